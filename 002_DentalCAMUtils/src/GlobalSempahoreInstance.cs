@@ -1,0 +1,8 @@
+namespace DentalCAM.Utils {
+    /// <summary>
+    /// Names the process-wide semaphores; there is one, for calculation.
+    /// </summary>
+    public enum GlobalSempahoreInstance {
+        CALCULATION,
+    }
+}

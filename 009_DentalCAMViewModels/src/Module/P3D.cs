@@ -1,0 +1,26 @@
+using MeldeRix;
+
+namespace DentalCAM.ViewModels.Module
+{
+
+    public struct P3D
+    {
+        public float X;
+        public float Y;
+        public float Z;
+
+
+        /// <summary>
+        /// Copies the components of a MeldeRix vector into a plain float triple.
+        /// </summary>
+        public static P3D FromVector(Vectorf v)
+        {
+            return new P3D
+            {
+                X = v.X,
+                Y = v.Y,
+                Z = v.Z
+            };
+        }
+    }
+}
