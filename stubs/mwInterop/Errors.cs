@@ -1,0 +1,19 @@
+// Stands in for the MeldeRix engine's (mwInterop) error type InteropException: a message, an error code and
+// the engine's stack of (code, text) entries that ExceptionHandler (002) writes into its reports.
+using System;
+using System.Collections.Generic;
+
+namespace MeldeRix
+{
+    public class InteropException : Exception
+    {
+        public InteropException(string message) : base(message)
+        {
+            ExceptionStack = new List<Tuple<int, string>> { Tuple.Create(ErrorCode, message) };
+        }
+
+        public int ErrorCode { get; }
+
+        public IEnumerable<Tuple<int, string>> ExceptionStack { get; }
+    }
+}
