@@ -43,7 +43,9 @@ internal static class ServiceExtensions
     {
         services.AddHttpClient<IRestClient, RestClient>(client =>
         {
-            client.BaseAddress = env switch
+            // DENTALCAM_CLOUD_URL (e.g. http://127.0.0.1:5080, the local stand-in) replaces the environment's host
+            var cloudUrl = Environment.GetEnvironmentVariable("DENTALCAM_CLOUD_URL");
+            client.BaseAddress = !string.IsNullOrEmpty(cloudUrl) ? new Uri(cloudUrl) : env switch
             {
                 TaltetraCloudEnvironment.Dev => new Uri("https://api.development.taltetra.example"),
                 TaltetraCloudEnvironment.Test => new Uri("https://api.test.taltetra.example"),

@@ -58,7 +58,7 @@ public class LoggingInterceptor(ILogger logger = null!) : IInterceptor
 
         if (returnValue is Task task)
         {
-            var returnType = returnValue.GetType();
+            var returnType = invocation.Method.ReturnType;
 
             if (returnType.IsGenericType &&
                 returnType.GetGenericTypeDefinition() == typeof(Task<>))

@@ -1,0 +1,8 @@
+using ObdaRa.DTOs;
+
+namespace ObdaRa.Internal.Encryption;
+
+internal interface IJobEncryption
+{
+    string EncryptJobSegment(TaltetraVersion requiredDentalCamVersion, byte[] segmentData);
+}
