@@ -7,13 +7,11 @@ namespace MeldeRix
 {
     public class InteropException : Exception
     {
-        public InteropException(string message) : base(message)
-        {
-            ExceptionStack = new List<Tuple<int, string>> { Tuple.Create(ErrorCode, message) };
-        }
+        public InteropException(string message) : base(message) { }
 
         public int ErrorCode { get; }
 
-        public IEnumerable<Tuple<int, string>> ExceptionStack { get; }
+        /// <summary>Entries the engine adds while an error passes through it; none for an exception made outside it.</summary>
+        public IEnumerable<Tuple<int, string>> ExceptionStack { get; } = new List<Tuple<int, string>>();
     }
 }
