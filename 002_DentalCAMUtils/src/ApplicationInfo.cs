@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Management;
 using System.Reflection;
+using System.Runtime.InteropServices;
 
 namespace DentalCAM.Utils
 {
@@ -67,5 +68,13 @@ namespace DentalCAM.Utils
     }
 
     public static bool InTPC { get; set; }
+
+    /// <summary>
+    /// True in a remote desktop session (GetSystemMetrics SM_REMOTESESSION).
+    /// </summary>
+    public static bool IsRunRemotely => GetSystemMetrics(0x1000) != 0;
+
+    [DllImport("user32.dll")]
+    private static extern int GetSystemMetrics(int index);
   }
 }

@@ -3,14 +3,14 @@ using System.Windows.Media;
 
 namespace DentalCAM.Utils
 {
-  public class ComponentUtils
+  public static class ComponentUtils
   {
     #region Methods
 
     /// <summary>
     /// Depth-first search. It returns the first descendant of type T, or null when there is none.
     /// </summary>
-    public static T FindVisualChild<T>(DependencyObject parent)
+    public static T FindVisualChild<T>(this DependencyObject parent)
       where T : DependencyObject
     {
       var count = VisualTreeHelper.GetChildrenCount(parent);

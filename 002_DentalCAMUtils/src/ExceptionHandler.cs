@@ -274,6 +274,14 @@ namespace DentalCAM.Utils
     #endregion
   }
 
+  public static class ExceptionExtensions
+  {
+    public static void TraceException(this Exception exception)
+    {
+      ExceptionHandler.TraceException(exception);
+    }
+  }
+
   public class GenericEventArgs : EventArgs
   {
     public object Sender { get; set; }
@@ -294,6 +302,20 @@ namespace DentalCAM.Utils
       if (0 <= index && index < Args.Length)
       {
         arg = Args[index] as T;
+        return true;
+      }
+      arg = null;
+      return false;
+    }
+
+    /// <summary>
+    /// Value-type twin: true only when the item at index is a T.
+    /// </summary>
+    public bool TryGetArg<T>(int index, out T? arg) where T : struct
+    {
+      if (0 <= index && index < Args.Length && Args[index] is T value)
+      {
+        arg = value;
         return true;
       }
       arg = null;

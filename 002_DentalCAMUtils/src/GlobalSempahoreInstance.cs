@@ -4,5 +4,7 @@ namespace DentalCAM.Utils {
     /// </summary>
     public enum GlobalSempahoreInstance {
         CALCULATION,
+        StlPathCalcExeLock,
+        MW_DataGenSTL_1,
     }
 }

@@ -4,5 +4,7 @@ namespace DentalCAM.Utils {
     /// </summary>
     public enum GlobalSignalInstance {
         RESIDUAL_MATERIAL_UPDATE,
+        MwFtStlReady,
+        FilesystemEvent_1,
     }
 }

@@ -17,7 +17,7 @@ namespace DentalCAM.Utils
         /// characters.
         /// </summary>
         public static Encoding UTF8_ENCODING = new UTF8Encoding(false, true);
-        public static Encoding FALLBACK_ENCODING = Encoding.Default;
+        public static Encoding FALLBACK_ENCODING = CodePagesEncodingProvider.Instance.GetEncoding(1252);
 
         /// <summary>
         /// Lenient codec used only for the round-trip check, so invalid input yields replacement
@@ -77,11 +77,11 @@ namespace DentalCAM.Utils
 
         public static StreamWriter CreateWriter(string path, FileShare shareMode = FileShare.None)
         {
-            return new StreamWriter(File.Open(path, FileMode.OpenOrCreate, FileAccess.Write, shareMode), UTF8_ENCODING);
+            return new StreamWriter(File.Open(path, FileMode.Create, FileAccess.Write, shareMode), UTF8_ENCODING);
         }
         public static XMLStreamWriter CreateXMLWriter(string path, FileShare shareMode = FileShare.None)
         {
-            return new XMLStreamWriter(File.Open(path, FileMode.OpenOrCreate, FileAccess.Write, shareMode));
+            return new XMLStreamWriter(File.Open(path, FileMode.Create, FileAccess.Write, shareMode));
         }
 
         public static XMLStreamWriter CreateXMLWriter(FileStream stream)

@@ -62,5 +62,10 @@ namespace DentalCAM.Utils
                 { 0f, 0f, 0f, 1f }
             };
         }
+
+        public static Meshf ConvertMwMesh(this Meshd mesh)
+        {
+            return MeshHelper.Convert(mesh);
+        }
     }
 }

@@ -25,6 +25,17 @@ namespace DentalCAM.Utils
             Warning = 1,
             Error = 2,
             Other = 3,
+            Ok = Other,
+            OK = Other,
+            YesNo = Warning,
+            YESNO = Warning,
+            OkCancel = Warning,
+        }
+
+        public static class MsgWindowTypes
+        {
+            public const short OkType = (short)Style.Ok;
+            public const short ErrorWarningType = (short)Style.Error;
         }
 
         /// <summary>
@@ -70,6 +81,11 @@ namespace DentalCAM.Utils
         public static short OpenDialog(string message, Style style, bool isCancelButtonVisible = true, string title = "", int width = -1, string confirmButtonText = null)
         {
             string reply = null;
+            return OpenDialog(message, (short)style, ref reply, isCancelButtonVisible, title, width, confirmButtonText);
+        }
+
+        public static short OpenDialog(string message, Style style, ref string reply, bool isCancelButtonVisible, string title = "", int width = -1, string confirmButtonText = null)
+        {
             return OpenDialog(message, (short)style, ref reply, isCancelButtonVisible, title, width, confirmButtonText);
         }
 

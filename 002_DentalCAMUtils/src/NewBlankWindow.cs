@@ -32,5 +32,7 @@ namespace DentalCAM.Utils {
     public enum NewWindowType {
         NewDiscWindow,
         NewBlockWindow,
+        NORMAL = NewDiscWindow,
+        NewBlankInBlockHolder = NewBlockWindow,
     }
 }

@@ -4,8 +4,13 @@ namespace DentalCAM.Utils {
     /// </summary>
     public enum SelectionKind {
         Group,
-        Subgroup,
+        SubGroup,
         Text,
         None,
+        Material,
+        /// <summary>
+        /// One material entry picked (sent by the material selector).
+        /// </summary>
+        Single = Material,
     }
 }

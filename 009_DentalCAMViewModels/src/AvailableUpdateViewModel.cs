@@ -1,5 +1,5 @@
-using ObdaRa.Adapters;
 using ObdaRa.DTOs;
+using VhfVersion = ObdaRa.DTOs.TaltetraVersion;
 using DentalCAM.Utils;
 using DentalCAM.ViewModels.Module;
 using System;

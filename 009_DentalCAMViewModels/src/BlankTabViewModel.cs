@@ -1,6 +1,6 @@
 using DentalCAM.Utils;
 using DentalCAM.ViewModels.Module;
-using DentalCAM.ViewModels.Module.ParameterAddresses;
+using static DentalCAM.ViewModels.Module.ParameterAddresses;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -16,7 +16,6 @@ using System.Management;
 using static DentalCAM.ViewModels.Module.Material;
 using static DentalCAM.ViewModels.Module.Blank;
 using static DentalCAM.ViewModels.STLFileViewModelBase;
-using static DentalCAM.Utils.AvailableVolumeHelper;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.TextFormatting;

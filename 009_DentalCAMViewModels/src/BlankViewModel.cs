@@ -1,5 +1,4 @@
 using DentalCAM.ViewModels.Module;
-using DentalCAM.ViewModels.Module.Log;
 using DentalCAM.Utils;
 using System;
 using System.Collections.Generic;
@@ -10,7 +9,6 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Threading;
-using DentalCAM.ViewModels.Module.CBC;
 using Unclassified.TxLib;
 using System.ComponentModel;
 

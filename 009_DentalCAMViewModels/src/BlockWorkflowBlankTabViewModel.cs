@@ -3,16 +3,14 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using DentalCAM.ViewModels.Module.Blank;
+using static DentalCAM.ViewModels.Module.Blank;
 using DentalCAM.ViewModels.Module;
 using MeldeRix.CNCSimVisualization;
 using MeldeRix.Visualization;
 using Font = System.Drawing.Font;
 using FontFamily = System.Drawing.FontFamily;
-using DentalCAM.ViewModels.Module.Statistics;
 using System.Drawing.Text;
 using DentalCAM.Utils;
-using mw;
 
 namespace DentalCAM.ViewModels
 {

@@ -11,6 +11,7 @@ using System.Windows;
 using MaterialDesignThemes.Wpf;
 
 using ObdaRa.DTOs;
+using VhfVersion = ObdaRa.DTOs.TaltetraVersion;
 
 using DentalCAM.Utils;
 
@@ -233,7 +234,7 @@ public class LicensingTabViewModel : ViewModelBase
         string result = "";
         if (RegisteredMachines.Count() == incompatibleMachines.Count())
         {
-            if (MessageWindowLogic.OpenDialog(Tx.GEx("Update.AllMachinesNotCompatibleWithVersion", updateVersion.ToString()),
+            if (MessageWindowLogic.OpenDialog(Module.Language.GEx("Update.AllMachinesNotCompatibleWithVersion", updateVersion.ToString()),
                 MaterialDesignThemes.Wpf.PackIconKind.Alert, ref result, true, "", -1, null) == (short)MessageBoxResult.Yes)
             {
                 shouldInstall = true;
@@ -241,7 +242,7 @@ public class LicensingTabViewModel : ViewModelBase
         }
         else if (incompatibleMachines.Any())
         {
-            if (MessageWindowLogic.OpenDialog(Tx.GEx("Update.SomeMachinesNotCompatibleWithVersion", updateVersion.ToString()),
+            if (MessageWindowLogic.OpenDialog(Module.Language.GEx("Update.SomeMachinesNotCompatibleWithVersion", updateVersion.ToString()),
                 MaterialDesignThemes.Wpf.PackIconKind.Alert, ref result, true, "", -1, null) == (short)MessageBoxResult.Yes)
             {
                 shouldInstall = true;

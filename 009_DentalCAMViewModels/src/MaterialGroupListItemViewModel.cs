@@ -1,5 +1,5 @@
 using DentalCAM.ViewModels.Module;
-using DentalCAM.ViewModels.Module.ParameterAddresses;
+using static DentalCAM.ViewModels.Module.ParameterAddresses;
 using System.Windows.Media;
 using Unclassified.TxLib;
 

@@ -8,11 +8,11 @@ using DentalCAM.ViewModels.Module;
 using Unclassified.TxLib;
 using CAMMaterialSubgroup = DentalCAM.ViewModels.Module.ParameterAddresses.CAMMaterialSubgroup;
 using Material = DentalCAM.ViewModels.Module.Material;
-using MS = DentalCAM.ViewModels.Module.ParameterAddresses.HK.Set.MS;
 using Tools = DentalCAM.ViewModels.Module.Tools;
 
 namespace DentalCAM.ViewModels
 {
+    using MS = DentalCAM.ViewModels.Module.ParameterAddresses.HK.Set.MS; // inside the namespace: WPF has a global namespace MS
     /// <summary>
     /// View model behind the per-material settings panel. Define loads one material's values into
     /// the properties, and Save writes them back to every material of the chosen subgroup.

@@ -1,6 +1,6 @@
 using DentalCAM.Utils;
 using DentalCAM.ViewModels.Module;
-using DentalCAM.ViewModels.Module.ParameterAddresses;
+using static DentalCAM.ViewModels.Module.ParameterAddresses;
 using System;
 using System.Linq;
 using System.Windows;

@@ -1,9 +1,8 @@
 using DentalCAM.Localization;
 using DentalCAM.Utils;
 using DentalCAM.ViewModels.Module;
-using DentalCAM.ViewModels.Module.Grafic;
+using static DentalCAM.ViewModels.Module.Grafic;
 using MeldeRix;
-using MeldeRix.ColMath;
 using MeldeRix.CNCSim;
 using MeldeRix.CNCSimVisualization;
 using System;

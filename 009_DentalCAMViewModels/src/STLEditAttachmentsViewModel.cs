@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using DentalCAM.Utils;
 using DentalCAM.ViewModels.Module;
-using DentalCAM.ViewModels.Module.World3D.Elements;
 using MeldeRix.CNCSim;
 using MeldeRix.CNCSimVisualization;
 using Unclassified.TxLib;

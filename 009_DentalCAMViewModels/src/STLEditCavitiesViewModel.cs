@@ -10,7 +10,6 @@ using DentalCAM.Utils;
 using static DentalCAM.ViewModels.Module.Wimport;
 using DentalCAM.ViewModels.Module;
 using static DentalCAM.ViewModels.Module.Mill;
-using DentalCAM.ViewModels.Module.Backup;
 using static DentalCAM.ViewModels.Module.Preplines;
 
 using System.IO;

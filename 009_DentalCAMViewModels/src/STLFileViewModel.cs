@@ -1,7 +1,7 @@
 using DentalCAM.Utils;
 using DentalCAM.ViewModels.Module;
-using DentalCAM.ViewModels.Module.ParameterAddresses;
-using DentalCAM.ViewModels.Module.XML;
+using static DentalCAM.ViewModels.Module.ParameterAddresses;
+using static DentalCAM.ViewModels.Module.XML;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

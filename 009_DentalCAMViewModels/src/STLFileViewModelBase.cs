@@ -11,7 +11,7 @@ using MeldeRix.Visualization;
 using DentalCAM.Utils;
 using DentalCAM.ViewModels.Module;
 using Newtonsoft.Json;
-using DentalCAM.ViewModels.Module.ParameterAddresses;
+using static DentalCAM.ViewModels.Module.ParameterAddresses;
 using Unclassified.TxLib;
 
 namespace DentalCAM.ViewModels

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using ObdaRa.DTOs;
+using VhfVersion = ObdaRa.DTOs.TaltetraVersion;
 
 namespace DentalCAM.ViewModels.Interfaces
 {

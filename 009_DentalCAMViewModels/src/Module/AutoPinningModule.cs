@@ -1,7 +1,6 @@
 using DentalCAM.Utils;
 using MeldeRix;
 using MeldeRix.CNCSimVisualization;
-using MW_VMmcs;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using DentalCAM.ViewModels.Module;
 using MeldeRix;
-using MWDataGenerationWrapper;
 using static DentalCAM.ViewModels.Module.ToolCalc;
 
 namespace DentalCAM.ViewModels.Module

@@ -1,7 +1,4 @@
-using DentalCAM.Base;
-using DentalCAM.Model;
 using DentalCAM.Utils;
-using DentalCAM.WorkerNST_Control;
 using MeldeRix;
 using System;
 using System.Windows.Media.Media3D;

@@ -1,4 +1,3 @@
-using DentalCAM.Model.Base;
 using DentalCAM.Utils;
 using MeldeRix;
 using MeldeRix.CNCSim;
@@ -11,7 +10,6 @@ using System.IO;
 using System.Threading;
 using MwVector3 = MeldeRix.Vectorf;
 using MwBoundingBox = MeldeRix.BoundingBoxf;
-using DentalCAM.Model;
 
 namespace DentalCAM.ViewModels.Module
 {

@@ -1,6 +1,4 @@
-using DentalCAM.Base;
 using DentalCAM.Utils;
-using DentalCAM.WorkerNST_Control;
 using System;
 using System.Collections.Generic;
 using System.IO;

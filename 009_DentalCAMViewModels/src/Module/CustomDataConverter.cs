@@ -1,4 +1,4 @@
-using Material;
+using static DentalCAM.ViewModels.Module.Material;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

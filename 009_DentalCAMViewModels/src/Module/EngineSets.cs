@@ -1,12 +1,10 @@
 using DentalCAM.Utils;
 using DentalCAM.ViewModels.Module;
 using Unclassified.TxLib;
-using DC.GS;
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using MeshLib;
-using static Blank;
+using static DentalCAM.ViewModels.Module.Blank;
 using System.Drawing;
 
 namespace DentalCAM.ViewModels.Module;

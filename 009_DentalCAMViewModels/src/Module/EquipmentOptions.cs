@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using Unclassified.TxLib;
-using DC.GS;
 using DentalCAM.Utils;
 
 namespace DentalCAM.ViewModels.Module;

@@ -1,6 +1,5 @@
 using System;
 using DentalCAM.ViewModels.Module;
-using DentalCAMObdaRa;
 
 namespace DentalCAM.ViewModels.Module
 {

@@ -1,7 +1,6 @@
 using DentalCAM.Utils;
 using DentalCAM.ViewModels.Models.Settings;
 using DentalCAM.ViewModels.Module;
-using DentalCAM.ViewModels.SubForms;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -1,5 +1,4 @@
 using System;
-using Microsoft.WindowsAPICodePack.Dialogs;
 using System.Collections.Generic;
 using DentalCAM.ViewModels.Interfaces;
 

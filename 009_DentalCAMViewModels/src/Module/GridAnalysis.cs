@@ -1,14 +1,6 @@
 using System;
 using DentalCAM.Localization;
 using DentalCAM.Utils;
-using DentalCAM.ViewModels.Excel;
-using DentalCAM.ViewModels.Logging.Debugging;
-using DentalCAM.ViewModels.Module.Debugging;
-using DentalCAM.ViewModels.Properties;
-using DentalCAM.ViewModels.Services;
-using DentalCAM.ViewModels.Tracking;
-using MW_ViewerControlCS;
-using MWSCRIPTCOMLib;
 
 namespace DentalCAM.ViewModels.Module
 {

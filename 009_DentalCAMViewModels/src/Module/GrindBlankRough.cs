@@ -1,9 +1,9 @@
 using System;
 using System.IO;
 using DentalCAM.Utils;
-using static Mill;
-using static FBC;
-using static MW_DataGen;
+using static DentalCAM.ViewModels.Module.Mill;
+using static DentalCAM.ViewModels.Module.FBC;
+using static DentalCAM.ViewModels.Module.MW_DataGen;
 namespace DentalCAM.ViewModels.Module
 {
     /// <summary>

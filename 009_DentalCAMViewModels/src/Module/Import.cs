@@ -6,7 +6,7 @@ namespace DentalCAM.ViewModels.Module
 {
 	public static class Import
 	{
-		public static void CheckSTLInBlank(ref object[] iP, int MatID, ref MeldeRix.tdFe[] D, ref float minX, ref float maxX, ref float minY, ref float maxY, ref float minZ, ref float maxZ, bool isOriginalSTLUsed = true, Blank blank = null)
+		public static void CheckSTLInBlank(ref object[] iP, int MatID, ref tdFe[] D, ref float minX, ref float maxX, ref float minY, ref float maxY, ref float minZ, ref float maxZ, bool isOriginalSTLUsed = true, Blank blank = null)
 		{
 			if (blank == null)
 			{
@@ -37,13 +37,13 @@ namespace DentalCAM.ViewModels.Module
 			Nesting.GetDefaultScalFactors(ref m_proz_x, ref m_proz_y, ref m_proz_z, blank.GetShape(num));
 			// Both lists start with a default element so that mesh index 1 is the first real
 			// triangle, as in the arrays read from STL.
-			List<MeldeRix.tdFe> list = new List<MeldeRix.tdFe>
+			List<tdFe> list = new List<tdFe>
 			{
-				default(MeldeRix.tdFe)
+				default(tdFe)
 			};
-			List<MeldeRix.tdFe> list2 = new List<MeldeRix.tdFe>
+			List<tdFe> list2 = new List<tdFe>
 			{
-				default(MeldeRix.tdFe)
+				default(tdFe)
 			};
             
             double Surface = 0.0;
@@ -61,11 +61,11 @@ namespace DentalCAM.ViewModels.Module
 				// Rotating by pi about the first axis turns the disk mesh over; the surface total
 				// is built up again from the rotated triangles.
 				instance.GetTransMatrix(0, 0, 0, (float)Calc.Pi(), 0, 0, ref zA, 0);
-				for (int i = 1; i < Enumerable.Count<MeldeRix.tdFe>(list); i++)
+				for (int i = 1; i < Enumerable.Count<tdFe>(list); i++)
 				{
 					if (list[i].Color != 0)
 					{
-						MeldeRix.tdFe DfE = list[i];
+						tdFe DfE = list[i];
 						instance.TransDfe3D(ref DfE, ref zA);
                         if (isOriginalSTLUsed)
                         {
@@ -73,7 +73,7 @@ namespace DentalCAM.ViewModels.Module
                             // only then is it rotated and later written as W_original.stl.
                             if (m_proz_x != 1f || m_proz_y != 1f || m_proz_z != 1f)
                             {
-                                MeldeRix.tdFe dfe_2 = list2[i];
+                                tdFe dfe_2 = list2[i];
                                 instance.TransDfe3D(ref dfe_2, ref zA);
                                 list2[i] = dfe_2;
                             }
@@ -100,7 +100,7 @@ namespace DentalCAM.ViewModels.Module
             {
                 if (m_proz_x != 1f || m_proz_y != 1f || m_proz_z != 1f)
                 {
-                    MeldeRix.tdFe[] SFd = list2.ToArray();
+                    tdFe[] SFd = list2.ToArray();
                     MW_DataGen.SaveFieldInFile(ref SFd, blank.FolderName + iP[(int)ParameterAddresses.WorkConstants.Nest_WorkFolderName]?.ToString() + "\\W_original.stl", false);
                 }
             }
@@ -151,7 +151,7 @@ namespace DentalCAM.ViewModels.Module
 			maxZ = (maxZ + zVZ) * m_proz_z;
 		}
 
-		public static void CenterSTL(string FN, int MatID, int blankID, ref float minX, ref float maxX, ref float minY, ref float maxY, ref float minZ, ref float maxZ, ref MeldeRix.tdFe[] D, List<MeldeRix.tdFe> tempD, List<MeldeRix.tdFe> tempDUnscaled, ref double Surface, ref float ZvX, ref float ZvY, ref float ZvZ, float ScalX, float ScalY, float ScalZ, bool isOriginalSTLUsed)
+		public static void CenterSTL(string FN, int MatID, int blankID, ref float minX, ref float maxX, ref float minY, ref float maxY, ref float minZ, ref float maxZ, ref tdFe[] D, List<tdFe> tempD, List<tdFe> tempDUnscaled, ref double Surface, ref float ZvX, ref float ZvY, ref float ZvZ, float ScalX, float ScalY, float ScalZ, bool isOriginalSTLUsed)
 		{
 			MW_DataGen.ReadSTL(FN, out var SFd, out var _, false);
 			int num = 0;
@@ -159,22 +159,22 @@ namespace DentalCAM.ViewModels.Module
 			// so that num keeps matching the new index.
 			for (int i = 1; i < SFd.Length; i++)
 			{
-				MeldeRix.tdFe item = SFd[i];
+				tdFe item = SFd[i];
 				if (item.Point1X != 0f || item.Point2X != 0f || item.Point3X != 0f)
 				{
 					num++;
 					tempD.Add(item);
-					MeldeRix.tdFe value = tempD[num];
+					tdFe value = tempD[num];
 					value.Color = ParameterAddresses.DfEcode.Default;
 					tempD[num] = value;
 					tempDUnscaled.Add(value);
 				}
 			}
 			num = 0;
-			for (int j = 1; j < Enumerable.Count<MeldeRix.tdFe>(tempD); j++)
+			for (int j = 1; j < Enumerable.Count<tdFe>(tempD); j++)
 			{
 				num++;
-				MeldeRix.tdFe value2 = tempD[j];
+				tdFe value2 = tempD[j];
 				value2.Color = ParameterAddresses.DfEcode.Default;
 				tempD[j] = value2;
 				if (num == 1)
@@ -241,17 +241,17 @@ namespace DentalCAM.ViewModels.Module
 				ZvY = 0f;
 				ZvZ = 0f;
 			}
-			for (int k = 1; k < Enumerable.Count<MeldeRix.tdFe>(tempD); k++)
+			for (int k = 1; k < Enumerable.Count<tdFe>(tempD); k++)
 			{
 				if (tempD[k].Color != 0)
 				{
-					MeldeRix.tdFe DfE = tempD[k];
+					tdFe DfE = tempD[k];
 					ScaleDfE(ref DfE, ScalX, ScalY, ScalZ, ZvX, ZvY, ZvZ);
                     if (isOriginalSTLUsed)
                     {
                         if (ScalX != 1f || ScalY != 1f || ScalZ != 1f)
                         {
-                            MeldeRix.tdFe DfE_2 = tempD[k];
+                            tdFe DfE_2 = tempD[k];
                             // Applying the same shift with scale 1 keeps the unscaled copy
                             // centered the same way as the scaled one.
                             ScaleDfE(ref DfE_2, 1f, 1f, 1f, ZvX, ZvY, ZvZ);
@@ -276,7 +276,7 @@ namespace DentalCAM.ViewModels.Module
 			{
 				ScaleDfE(ref SFd[i], sX, sY, SZ, VX, VY, VZ);
 			}
-			List<MeldeRix.tdFe> list = new List<MeldeRix.tdFe>(SFd.Length);
+			List<tdFe> list = new List<tdFe>(SFd.Length);
 			for (int j = 1; j < SFd.Length; j++)
 			{
 				// Triangles with a negative color are left out of the rewritten file.
@@ -288,7 +288,7 @@ namespace DentalCAM.ViewModels.Module
 			MW_DataGen.WriteSTL(FN, tdFeUtils.ToMesh(list, false));
 		}
 
-		public static void ScaleWorkBlankWithOffset(float minX, float maxX, MeldeRix.tdFe[] meshPoints, float offset)
+		public static void ScaleWorkBlankWithOffset(float minX, float maxX, tdFe[] meshPoints, float offset)
 		{
 			float num = maxX;
 			float num2 = num - minX;
@@ -315,7 +315,7 @@ namespace DentalCAM.ViewModels.Module
 		/// <summary>
 		/// Translation happens first and scaling second, which is the reverse of ScaleTranslateDfE.
 		/// </summary>
-		public static void ScaleDfE(ref MeldeRix.tdFe DfE, float sX, float sY, float SZ, float VX, float VY, float VZ)
+		public static void ScaleDfE(ref tdFe DfE, float sX, float sY, float SZ, float VX, float VY, float VZ)
 		{
 			DfE.Point1X = (DfE.Point1X + VX) * sX;
 			DfE.Point2X = (DfE.Point2X + VX) * sX;
@@ -328,7 +328,7 @@ namespace DentalCAM.ViewModels.Module
 			DfE.Point3Z = (DfE.Point3Z + VZ) * SZ;
 		}
 
-		public static void ScaleTranslateDfE(ref MeldeRix.tdFe DfE, float sX, float sY, float SZ, float VX, float VY, float VZ)
+		public static void ScaleTranslateDfE(ref tdFe DfE, float sX, float sY, float SZ, float VX, float VY, float VZ)
 		{
 			DfE.Point1X = DfE.Point1X * sX + VX;
 			DfE.Point2X = DfE.Point2X * sX + VX;

@@ -4,7 +4,8 @@ using System.IO;
 using System.Threading.Tasks;
 using ObdaRa;
 using ObdaRa.DTOs;
-using ObdaRa.Interfaces;
+using VhfVersion = ObdaRa.DTOs.TaltetraVersion;
+using VhfCloudEnvironment = ObdaRa.TaltetraCloudEnvironment;
 using DentalCAM.Utils;
 using DentalCAM.ViewModels.Interfaces;
 

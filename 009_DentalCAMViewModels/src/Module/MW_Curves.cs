@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows;
 using System.IO;
 using MeldeRix;
-using DentalCAM.Resources.Languages.Resx;
 using DentalCAM.ViewModels.Module;
 using DentalCAM.Utils;
 

@@ -1,17 +1,6 @@
 using DentalCAM.Localization;
 using DentalCAM.Utils;
-using DentalCAM.ViewModels.Base.Dialog;
-using DentalCAM.ViewModels.Mesh;
-using DentalCAM.ViewModels.Mesh.MeldeRix;
-using DentalCAM.ViewModels.MW;
-using DentalCAM.ViewModels.MW.Managed;
-using Microsoft.Office.Interop.Excel;
 using MeldeRix;
-using Pelvalix.Module;
-using Pelvalix.Module.Managed;
-using Pelvalix.Module.Managed.UndercutAnalysis;
-using Pelvalix.MeldeRixInterface;
-using Pelvalix3DLibrary.IPhobject;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -19,15 +8,8 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Windows;
-using static DentalCAM.Utils.RhinoWrapper;
-using static MainMenu;
-using static Pelvalix.Module.Export;
-using static Pelvalix.Module.FP;
-using static Pelvalix.Module.GeneralFunctions;
-using static Pelvalix.Module.GeometricCalculations;
-using static Pelvalix.Module.Glob;
-using static Pelvalix.Module.Managed.Solid2TET;
-using static Pelvalix.Module.Mill;
+using static DentalCAM.ViewModels.Module.FP;
+using static DentalCAM.ViewModels.Module.Mill;
 
 
 namespace DentalCAM.ViewModels.Module

@@ -1,23 +1,11 @@
 using DentalCAM.Localization;
 using DentalCAM.Utils;
-using DentalCAM.ViewModels.Module.Entities;
-using DentalCAM.ViewModels.Module.Entities.Constants;
-using mw;
-using mwEntities;
 using System;
 using System.Drawing;
 using System.Windows;
 using System.Windows.Media.Media3D;
-using Mill;
-using DentalCAM.ViewModels.Module.Entities.Nesting;
-using DentalCAM.Main.ViewModels.Pages;
-using DentalCAM.Main.ViewModels.Communication;
-using DentalCAM.Utils.Loggers;
+using static DentalCAM.ViewModels.Module.Mill;
 using static System.Net.Mime.MediaTypeNames;
-using DentalCAM.Main.ViewModels.Communication.Import;
-using DentalCAM.ViewModels.Drilling.Entities;
-using DentalCAM.ViewModels.Drilling;
-using DentalCAM.ViewModels.Drilling.Constants;
 
 namespace DentalCAM.ViewModels.Module
 {

@@ -1,5 +1,5 @@
 using DentalCAM.Utils;
-using DentalCAM.ViewModels.Module.ParameterAddresses;
+using static DentalCAM.ViewModels.Module.ParameterAddresses;
 using MeldeRix;
 using System;
 using System.Collections.Generic;

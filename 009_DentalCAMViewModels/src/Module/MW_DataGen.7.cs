@@ -1,14 +1,9 @@
-using DentalCAM.ErrorLogger.Models;
 using MeldeRix;
 using System;
 using System.IO;
 using System.Collections.Generic;
 using DentalCAM.Utils;
-using DentalCAM.Utils.Impl;
-using DentalCAM.ViewModels.Nesting;
-using Mill;
-using OEM = DentalCAM.Customization.Implementation.OEM;
-using GCode2Info = DentalCAM.ViewModels.Module.ToolCalc.GCode2Info;
+using static DentalCAM.ViewModels.Module.Mill;
 using DentalCAM.ViewModels.Module;
 namespace DentalCAM.ViewModels.Module
 {

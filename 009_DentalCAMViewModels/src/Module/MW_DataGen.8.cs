@@ -1,26 +1,19 @@
 using DentalCAM.Utils;
 using HK = DentalCAM.ViewModels.Module.ParameterAddresses.HK;
 using static DentalCAM.ViewModels.Module.ParameterAddresses.WorkConstants;
-using Log;
-using Microsoft.WindowsAPICodePack.Dialogs.Controls;
-using Mill;
+using static DentalCAM.ViewModels.Module.Mill;
 using MeldeRix;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Windows.Media.Media3D;
-using TANK;
-using ZoomoWrap;
 using System.Reflection;
-using DentalCAM.ViewModels.Dental.Dentalcore.Module;
-using DentalCAM.ViewModels.Dental.DentalCore.ThreeShape;
 using Svg;
 using Text = System.Text;
 using System.Security.Cryptography;
 using System.Windows;
 using System.Windows.Interop;
-using ObdaRa.Services;
 namespace DentalCAM.ViewModels.Module
 {
     public static partial class MW_DataGen

@@ -15,17 +15,12 @@ using Microsoft.Win32;
 using System.Windows.Forms;
 using System.Windows.Threading;
 using System.Timers;
-using log4net;
 using DentalCAM.Localization;
 using Newtonsoft.Json.Linq;
-using Microsoft.Office.Interop.Excel;
 using System.Reflection;
 using Microsoft.Win32;
 using static DentalCAM.ViewModels.Module.Main;
-using static DentalCAM.ViewModels.Module.ParameterAddresses.HK.FmProduction.TabCAMOptions.GrindStrategyType;
 using static DentalCAM.ViewModels.Module.ParameterAddresses.HK.FbGeneralMW;
-using MeldeRix.Mesh;
-using vWait.Vx;
 
 namespace DentalCAM.ViewModels.Module
 {
@@ -34,6 +29,7 @@ namespace DentalCAM.ViewModels.Module
         #region === External Data Flow =================================================================
 
         #region === Read STL-File ===
+#if false // repeat of ReadSTL in MW_DataGen.8.cs, which is the copy built
         public static byte ReadSTL(string FN, out tdFe[] D, out ColoredMeshf mesh, bool ignoreFileNotFound = false)
         {
             byte b2;
@@ -108,6 +104,7 @@ namespace DentalCAM.ViewModels.Module
             }
             return b2;
         }
+#endif
         #endregion
 
         public static void MergeMeshesIntoSTL(string FN, ColoredMeshf[] meshes)

@@ -7,27 +7,12 @@ using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Windows;
 using System.Xml.Linq;
-using DentalCAM.Base;
 using DentalCAM.Localization;
-using DentalCAM.Stepco;
 using DentalCAM.Utils;
-using DentalCAM.Utils.Config;
-using DentalCAM.Utils.STL;
-using DentalCAM.Utils.StlClippingFilterPipeline;
-using DentalCAM.Utils.ViewModelBase;
-using DentalCAM.Utils.WpfGlobalization;
-using DentalCAM.Utils.WpfGlobalization.ResourceTools;
 using DentalCAM.ViewModels.Interfaces;
-using DentalCAM.ViewModels.Module.ParameterAddresses;
-using MaterialDesignExtensions.Controls;
-using Selvorix.Library.BackgroundWorker;
-using Selvorix.LoggingService;
-using Selvorix.LoggingService.LogDispatcher;
-using MW.Common;
-using MW.Wrapper;
+using static DentalCAM.ViewModels.Module.ParameterAddresses;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using static DentalCAM.Base.ExternalProcess;
 
 
 namespace DentalCAM.ViewModels.Module

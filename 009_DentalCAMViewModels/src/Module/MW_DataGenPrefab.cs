@@ -1,4 +1,3 @@
-using MeshToolkitWrapper;
 using DentalCAM.ViewModels.Module;
 using DentalCAM.Utils;
 using MeldeRix;
@@ -13,7 +12,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using ObdaRa;
-using Common;
 
 namespace DentalCAM.ViewModels.Module
 {

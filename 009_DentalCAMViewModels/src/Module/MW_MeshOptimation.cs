@@ -1,6 +1,5 @@
 using DentalCAM.Utils;
 using System.IO;
-using MachineType = DentalCAM.Utils.MachineUtils.MachineType;
 
 namespace DentalCAM.ViewModels.Module
 {

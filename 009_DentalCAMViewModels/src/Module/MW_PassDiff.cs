@@ -3,10 +3,8 @@ namespace DentalCAM.ViewModels.Module
 	using System.Collections.Generic;
 	using System;
 	using System.Runtime.InteropServices;
-	using ViewModels.Materials;
 	using MeldeRix;
 	using DentalCAM.Utils;
-	using DentalCAM.Wizard;
 	using DentalCAM.ViewModels;
 
 	/// <summary>

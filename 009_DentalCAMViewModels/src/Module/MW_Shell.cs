@@ -9,7 +9,6 @@ using System.IO;
 
 using Unclassified.TxLib;
 using DentalCAM.Utils;
-using Shell = Microsoft.WindowsAPICodePack.Shell.ShellObject;
 
 namespace DentalCAM.ViewModels.Module {
     public static class MW_Shell {

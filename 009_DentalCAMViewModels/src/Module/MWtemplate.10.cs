@@ -8,24 +8,8 @@ using System.Reflection;
 using Unclassified.TxLib;
 
 using DentalCAM.Utils;
-using DentalCAM.Communication;
-using DentalCAM.Core;
-using DentalCAM.CloudData;
-using DentalCAM.Dimension;
-using DentalCAM.BlankProcessing;
-using DentalCAM.ImplantBlanks;
-using DentalCAM.Settings;
 using DentalCAM.ViewModels;
-using DentalCAM.Models;
-using DentalCAM.Data;
-using DentalCAM.Drill;
-using DentalCAM.WorkingStep;
-using DentalCAM.Graphic;
 
-using VIEWMODEL = DentalCAM.ViewModels.BlankProcessingViewModel;
-using WEBSERVICES = DentalCAM.ViewModels.WebServices;
-using DentalCAM.Inlay;
-using DeepCloner.Helpers;
 
 namespace DentalCAM.ViewModels.Module
 {

@@ -1,9 +1,7 @@
 using System;
 using System.IO;
-using DentalCAM.ValueConverter;
 using DentalCAM.Utils;
 using System.IO.Compression;
-using DentalCAM.Localization.Properties;
 using System.Windows.Forms;
 using DentalCAM.ViewModels.Interfaces;
 

@@ -2,23 +2,8 @@ using System;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Windows.Media.Media3D;
-using DentalCAM.BasicData;
-using DentalCAM.DatabaseEntities;
-using DentalCAM.DatabaseFacade;
-using DentalCAM.EventAggregation.Events;
-using DentalCAM.UIDS.Interfaces;
-using DentalCAM.UIDS.Module.Crosstable;
-using DentalCAM.UIDS.Utils;
-using DentalCAM.Utils.Log;
 using DentalCAM.ViewModels;
-using DentalCAM.ViewModels.Communication;
 using DentalCAM.ViewModels.Module;
-using DentalCAM.ViewModels.Processing;
-using DentalCAM.ViewModels.Processing.Mesh;
-using DentalCAM.ViewModels.Processing.MWTemplate;
-using DentalCAM.ViewModels.Processing.MWTemplate.Base;
-using DentalCAM.ViewModels.Tools;
-using DentalCAM.ViewModels.Tools.Parser;
 using Newtonsoft.Json;
 
 

@@ -1,5 +1,3 @@
-using DentalCAM.RC.Network;
-using DentalCAM.RC.Network.SubClasses;
 using DentalCAM.Utils;
 using System;
 using System.IO;

@@ -3,12 +3,8 @@ using System.IO;
 using System.Management;
 using System.Windows;
 using System.Windows.Controls;
-using Hexagon.Wrapper.MicroWinECam;
-using mw.RemoteCtrl.Shared;
 using Unclassified.TxLib;
 using ObdaRa;
-using Excel = Microsoft.Office.Interop.Excel;
-using LogLevel = ObdaRa.LogLevel;
 
 namespace DentalCAM.ViewModels.Module
 {

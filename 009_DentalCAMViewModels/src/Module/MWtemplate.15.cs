@@ -2,7 +2,6 @@ namespace DentalCAM.ViewModels.Module
 {
     using DentalCAM.Localization;
     using DentalCAM.Utils;
-    using MeshToolkitWrapper;
     using System;
     using System.Drawing.Drawing2D;
     using System.IO;

@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using DentalCAM.ViewModels.Module.ParameterAddresses;
+using static DentalCAM.ViewModels.Module.ParameterAddresses;
 
 namespace DentalCAM.ViewModels.Module
 {

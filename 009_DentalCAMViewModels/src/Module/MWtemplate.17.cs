@@ -1,13 +1,8 @@
-using DentalCAM.ViewModels.Instrument;
-using DentalCAM.ViewModels.Module.Access;
-using DentalCAM.ViewModels.Task;
-using DentalCAM.ViewModels.Database;
 using System;
 using System.IO;
 using System.Xml.Linq;
 using Unclassified.TxLib;
 using System.Windows.Media.Media3D;
-using DentalCAM.ViewModels.Model;
 using System.Runtime.CompilerServices;
 using DentalCAM.Utils;
 

@@ -1,5 +1,4 @@
 using DentalCAM.Utils;
-using ModuleInterop;
 using System;
 using System.IO;
 using static DentalCAM.ViewModels.Module.Mill;

@@ -1,7 +1,6 @@
-using DentalCAM.ViewModels.Module.ParameterAddresses.HK;
-using DentalCAM.ViewModels.Module.ParameterAddresses;
+using static DentalCAM.ViewModels.Module.ParameterAddresses.HK;
+using static DentalCAM.ViewModels.Module.ParameterAddresses;
 using HK = DentalCAM.ViewModels.Module.ParameterAddresses.HK;
-using mwEntities;
 using System;
 using System.Linq;
 using System.IO;

@@ -1,7 +1,5 @@
-using DentalCAM.Entities;
 using DentalCAM.Localization;
 using DentalCAM.Utils;
-using HSCService;
 using System;
 using System.Diagnostics.Eventing.Reader;
 using System.Drawing.Printing;

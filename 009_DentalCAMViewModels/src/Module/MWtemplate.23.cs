@@ -1,7 +1,3 @@
-using DentalCAM.ViewModels.Module.GenericFormulas;
-using FormulaHelper;
-using MeshToolkitWrapper;
-using Microsoft.WindowsAPICodePack.Shell;
 using Svg;
 using System;
 using System.Drawing.Imaging;
@@ -9,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Timers;
-using TaltetraCloudServices;
 
 namespace DentalCAM.ViewModels.Module
 {

@@ -1,15 +1,7 @@
 using System.IO;
-using CNCControlAddIn;
 using DentalCAM.Utils;
-using DentalCAM.Utils.Nesting;
-using DentalCAM.Utils.PerformanceTest;
-using DentalCAM.Utils.SplitUnitError;
 using DentalCAM.ViewModels.Module;
-using DentalCAM.ViewModels.Module.TokenManager;
 using System;
-using DentalCAM.ViewModels.Nesting;
-using DentalCAM.ViewModels.Product;
-using static DentalCAM.ViewModels.Module.MSGtemplate;
 
 namespace DentalCAM.ViewModels.Module
 {

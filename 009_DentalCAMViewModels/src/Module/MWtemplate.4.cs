@@ -2,12 +2,11 @@ using System;
 using System.CodeDom;
 using System.IO;
 using System.Linq;
-using System.Management.Instrumentation;
 using System.Xml.Serialization;
 
 namespace DentalCAM.ViewModels.Module
 {
-    public static class MWtemplate
+    public static partial class MWtemplate
     {
 
 

@@ -4,8 +4,6 @@ using System.IO;
 using System.Windows;
 using System.Xml.Linq;
 
-using Utils;
-using mw;
 using DentalCAM.ViewModels.Module;
 using System.Security.Policy;
 using HK = DentalCAM.ViewModels.Module.ParameterAddresses.HK;

@@ -1,7 +1,5 @@
-using DentalCAM.Interop.Neon;
 using DentalCAM.Utils;
 using DentalCAM.ViewModels.Module;
-using mw.entities;
 using System;
 using System.IO;
 using System.Resources;

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Security.Principal;
-using DentalCAM.ViewModels.Utils;
 using FbMW = DentalCAM.ViewModels.Module.ParameterAddresses.HK.FbMW;
 
 namespace DentalCAM.ViewModels.Module {

@@ -3,9 +3,8 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using DentalCAM.Localization;
-using DentalCAM.ViewModels.Labware.Disk;
 using DentalCAM.ViewModels.Module;
-using MW_DataGen;
+using static DentalCAM.ViewModels.Module.MW_DataGen;
 
 namespace DentalCAM.ViewModels.Module
 {
@@ -488,7 +487,7 @@ namespace DentalCAM.ViewModels.Module
         {
             bool isSet = false;
             float TolRV = 0.0F;
-            var Typ = Convert.ToSingle(fB.GetParameter(GetFbMW().X_Typ));
+            var Typ = Convert.ToSingle(fB.GetParameter(ParameterAddresses.HK.FbMW.X_Typ));
 
             if (ForGoughe == 0)
             {
@@ -561,11 +560,6 @@ namespace DentalCAM.ViewModels.Module
             }
 
             return TolRV;
-        }
-
-        private static ParameterAddresses.FbSetMW GetFbMW()
-        {
-            return ParameterAddresses.HK.FbMW;
         }
 
         public static void CreateHeader(StreamWriter writer)

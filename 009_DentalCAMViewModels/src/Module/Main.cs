@@ -2,14 +2,10 @@ using System.Threading.Tasks;
 using MeldeRix;
 using MeldeRix.CNCSim;
 using ObdaRa.DTOs;
+using VhfVersion = ObdaRa.DTOs.TaltetraVersion;
 using DentalCAM.Localization;
 using DentalCAM.Utils;
-using DentalCAM.Utils.TransferExport;
-using DentalCAM.Utils.VersionInfoUtils;
-using DentalCAM.ViewModels.DataAccess;
 using DentalCAM.ViewModels.Interfaces;
-using DentalCAM.ViewModels.Module.ApplicationUpdater;
-using Microsoft.WindowsAPICodePack.Dialogs;
 using Unclassified.TxLib;
 using mwUtil;
 using Application = System.Windows.Application;
@@ -25,7 +21,7 @@ using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows;
-using Material = DentalCAM.ViewModels.Module.Workflow.Material;
+using Material = DentalCAM.ViewModels.Module.Material;
 
 namespace DentalCAM.ViewModels.Module
 {
@@ -1005,7 +1001,7 @@ namespace DentalCAM.ViewModels.Module
         {
             try
             {
-                ParameterAddresses.ParameterAddresses.SetHK();
+                ParameterAddresses.SetHK();
                 ReadParameters();
             }
             catch (Exception e)
@@ -1033,7 +1029,7 @@ namespace DentalCAM.ViewModels.Module
                 STLstatusProt.Instance.DefineSTLStatusTypes();
 
                 //Read parameters from disk
-                ParameterAddresses.ParameterAddresses.SetHK();
+                ParameterAddresses.SetHK();
                 string pdtFN = "";
                 // A Set.pdt taken from the job folder is used only when Folname is given and
                 // AutoCalc is 2.

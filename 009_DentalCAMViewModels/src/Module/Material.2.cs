@@ -7,7 +7,6 @@ namespace DentalCAM.ViewModels.Module
 	using System.Globalization;
 	using System.Linq;
 	using System.Windows;
-	using DentalCAM.ViewModels.Materials;
 	using Utils;
 	using static ViewModels.Module.ParameterAddresses;
 

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Xml.Linq;
 using DentalCAM.Utils;
-using DentalCAM.ViewModels.Module.ParameterAddresses;
+using static DentalCAM.ViewModels.Module.ParameterAddresses;
 
 namespace DentalCAM.ViewModels.Module;
 

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 
 using DentalCAM.Utils;
-using DentalCAM.ViewModels.Member;
 
 namespace DentalCAM.ViewModels.Module
 {

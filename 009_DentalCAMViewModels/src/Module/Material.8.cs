@@ -1,12 +1,7 @@
-using DeepCloner.Core;
-using DentalCAM.Data.Models;
 using DentalCAM.Utils;
 using DentalCAM.ViewModels.Interfaces;
-using DentalCAM.ViewModels.Localization;
-using DentalCAM.ViewModels.Module.ControlCenter.Engines;
-using DentalCAM.ViewModels.Module.ParameterAddresses;
-using DentalCAM.ViewModels.Module.ParameterAddresses.HK;
-using MeshToolkitWrapper;
+using static DentalCAM.ViewModels.Module.ParameterAddresses;
+using static DentalCAM.ViewModels.Module.ParameterAddresses.HK;
 using MeldeRix;
 using Newtonsoft.Json;
 using System;

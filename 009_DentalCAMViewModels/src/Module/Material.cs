@@ -1,7 +1,6 @@
 using DentalCAM.Localization;
 using DentalCAM.Utils;
 using DentalCAM.ViewModels.Module;
-using Microsoft.WindowsAPICodePack.Shell;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using DentalCAM.ViewModels.Module.ParameterAddresses.HK.ToolLibrary;
-using MachineCollection;
 using ObdaRa.DTOs;
 using static DentalCAM.ViewModels.Module.Material;
 

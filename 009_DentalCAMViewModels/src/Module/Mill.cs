@@ -1,6 +1,6 @@
 using DentalCAM.Utils;
 using DentalCAM.ViewModels.Interfaces;
-using DentalCAM.ViewModels.Module.ParameterAddresses;
+using static DentalCAM.ViewModels.Module.ParameterAddresses;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;

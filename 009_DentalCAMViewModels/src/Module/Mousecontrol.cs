@@ -4,19 +4,14 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
-using DentalCAM.Scan;
 using DentalCAM.ViewModels.Module.DeadArea;
 using DentalCAM.Utils;
 using Material = DentalCAM.ViewModels.Module.Material;
-using MeshToolkit.Wrapper;
 using MeldeRix;
 using MeldeRix.CNCSim;
 using MeldeRix.CNCSimVisualization;
 using MeldeRix.Visualization;
-using rvInvton;
-using MeshToolkit.Engines;
 using System.Numerics;
-using DentalCAM.ViewModels.Module.PackageManagement;
 
 namespace DentalCAM.ViewModels.Module
 {

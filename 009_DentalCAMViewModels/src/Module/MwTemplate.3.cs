@@ -1,32 +1,21 @@
-using DentalCAM.LoggingModule;
 using DentalCAM.Localization;
-using DentalCAM.ViewModels.Module.ParameterAddresses.CAM;
 using System;
 using System.IO;
 using System.Linq;
 using System.Security.Policy;
 using System.Runtime.ConstrainedExecution;
 using System.Net.NetworkInformation;
-using DentalCAM.ViewModels.Module.ParameterAddresses;
-using DentalCAM.Infrastructure.SQLiteAccessLayer;
+using static DentalCAM.ViewModels.Module.ParameterAddresses;
 using static DentalCAM.ViewModels.Module.ParameterAddresses.HK;
 using System.Windows;
 using System.Windows.Media.Media3D;
 using System.Security.Cryptography;
-using DentalCAM.UtilsModule.Geometry;
 using System.Windows.Forms;
 using System.DirectoryServices.ActiveDirectory;
-using Microsoft.Office.Interop;
 using System.Reflection;
 using System.Printing;
-using DentalCAM.ViewModels.Module.ParameterAddresses.SqlTables;
-using static MaterialDesignThemes.Wpf.Theme;
-using DentalCAM.Infrastructure.ApplicationSettings;
-using static DentalCAM.LoggingModule.Logger;
 using System.Windows.Ink;
-using DentalCAM.ViewModels.Module.ParameterAddresses.SqlTables.Tool;
 using System.Security.Principal;
-using DeepCloner.Core;
 
 namespace DentalCAM.ViewModels.Module
 {

@@ -2,8 +2,7 @@ using System;
 using System.IO;
 using System.Windows;
 using DentalCAM.Utils;
-using DentalCAM.ViewModels.Utils;
-using DentalCAM.ViewModels.Module.Mill;
+using static DentalCAM.ViewModels.Module.Mill;
 namespace DentalCAM.ViewModels.Module {
     public static class MySGlock {
         private static Byte MW_included;

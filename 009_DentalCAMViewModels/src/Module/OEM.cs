@@ -1,12 +1,13 @@
 using DentalCAM.Utils;
 using DentalCAM.ViewModels.Interfaces;
-using DentalCAM.ViewModels.Module.ParameterAddresses.HK;
+using static DentalCAM.ViewModels.Module.ParameterAddresses.HK;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using ObdaRa.DTOs;
+using VhfVersion = ObdaRa.DTOs.TaltetraVersion;
 
 namespace DentalCAM.ViewModels.Module
 {

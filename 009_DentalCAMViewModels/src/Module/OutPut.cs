@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using DentalCAM.ViewModels.Module.ParameterAddresses.HK;
+using static DentalCAM.ViewModels.Module.ParameterAddresses.HK;
 using DentalCAM.Utils;
 
 namespace DentalCAM.ViewModels.Module

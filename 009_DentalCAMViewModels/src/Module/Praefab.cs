@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Xml;
 
 using DentalCAM.Utils;
-using DentalCAM.ViewModels.Ja201.Cam;
 using DentalCAM.ViewModels.Module;
 
 namespace DentalCAM.ViewModels.Module {

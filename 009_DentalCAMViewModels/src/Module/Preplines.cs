@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DentalCAM.Utils;
-using Mill;
+using static DentalCAM.ViewModels.Module.Mill;
 using MeldeRix;
 using ObdaRa;
 

@@ -1,10 +1,5 @@
 using DentalCAM.Localization;
-using DentalCAM.ViewModels.Core.Frame;
-using DentalCAM.ViewModels.Data;
-using DentalCAM.ViewModels.Data.MachineConfiguration;
-using DentalCAM.ViewModels.Windows.MachineConfiguration;
 using Newtonsoft.Json.Linq;
-using DentalCAM.ViewModels.Windows;
 
 namespace DentalCAM.ViewModels.Module
 {

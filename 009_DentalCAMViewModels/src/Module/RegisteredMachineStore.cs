@@ -1,6 +1,5 @@
 using DentalCAM.Utils;
 using DentalCAM.ViewModels.Interfaces;
-using MultiVAX_DENTAL_ACCESS;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,5 @@
 using DentalCAM.Utils;
-using MW_Code;
 using System;
-using DentalCAM.ViewModels.Controll.Main;
 using Unclassified.TxLib;
 
 namespace DentalCAM.ViewModels.Module

@@ -1,6 +1,5 @@
 using DentalCAM.Utils;
 using DentalCAM.ViewModels.Interfaces;
-using MW_CAD_Tool;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
-using MeshToolkitWrapper;
 
 namespace DentalCAM.ViewModels.Module
 {
@@ -197,7 +196,7 @@ namespace DentalCAM.ViewModels.Module
             if (Convert.ToBoolean(Sum & 0x1000000))
                 Carry += 1;
 
-            B1 = (short)(Sum & unchecked((int)0xFFFFFF)) + (short)(Carry & (byte)127) * 16777216;
+            B1 = (Sum & unchecked((int)0xFFFFFF)) + (Carry & (byte)127) * 16777216;
             B2 = Carry & 128;
 
             if (Convert.ToBoolean(B2))
@@ -213,9 +212,9 @@ namespace DentalCAM.ViewModels.Module
 
             if (shift < 8)
             {
-                l0 = (int)Math.Round((short)(Val & unchecked((int)0xFFFFFF)) * Math.Pow(2, shift));
+                l0 = (int)Math.Round((Val & unchecked((int)0xFFFFFF)) * Math.Pow(2, shift));
                 l2 = SglShR(Val, 8 - shift);
-                l1 = (short)(l2 & unchecked((int)0x7F0000)) * 256;
+                l1 = (l2 & unchecked((int)0x7F0000)) * 256;
 
                 if ((l2 & unchecked((int)0x800000)) == 0)
                 {
@@ -230,9 +229,9 @@ namespace DentalCAM.ViewModels.Module
             }
             else if ((shift < 16) & (shift >= 8))
             {
-                l0 = (int)Math.Round((short)(Val & unchecked((int)0xFFFF)) * Math.Pow(2, shift));
+                l0 = (int)Math.Round((Val & unchecked((int)0xFFFF)) * Math.Pow(2, shift));
                 l2 = SglShR(Val, 16 - shift);
-                l1 = (short)(l2 & unchecked((int)0x7F00)) * 65536;
+                l1 = (l2 & unchecked((int)0x7F00)) * 65536;
 
                 if ((l2 & unchecked((int)0x8000)) == 0)
                 {
@@ -247,9 +246,9 @@ namespace DentalCAM.ViewModels.Module
             }
             else if ((shift < 24) & (shift >= 16))
             {
-                l0 = (int)Math.Round((short)(Val & unchecked((int)0xFF)) * Math.Pow(2, shift));
+                l0 = (int)Math.Round((Val & unchecked((int)0xFF)) * Math.Pow(2, shift));
                 l2 = SglShR(Val, 24 - shift);
-                l1 = (short)(l2 & unchecked((int)0x7F)) * 16777216;
+                l1 = (l2 & unchecked((int)0x7F)) * 16777216;
 
                 if ((l2 & unchecked((int)0x80)) == 0)
                 {

@@ -5,8 +5,6 @@ using DentalCAM.Localization;
 using DentalCAM.Utils;
 using DentalCAM.ViewModels.Interfaces;
 using Microsoft.WindowsAPICodePack.Dialogs;
-using ZetaView.Server;
-using ZetaView.Server.Parameters;
 
 namespace DentalCAM.ViewModels.Module
 {

@@ -1,5 +1,4 @@
 using DentalCAM.Utils;
-using MeasuringTool;
 using MeldeRix;
 using MeldeRix.CNCSim;
 using MeldeRix.CNCSimVisualization;

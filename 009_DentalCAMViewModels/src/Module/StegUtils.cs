@@ -7,7 +7,7 @@ using MeldeRix.CNCSim;
 using MeldeRix.CNCSimVisualization;
 using MeldeRix.Visualization;
 using System.Drawing;
-using BarView = DentalCAM.ViewModels.Module.STLEditSetBarsViewModel;
+using BarView = DentalCAM.ViewModels.STLEditSetBarsViewModel;
 using Materials = DentalCAM.ViewModels.Module.ParameterAddresses;
 using CamMaterialSet = DentalCAM.ViewModels.Module.ParameterAddresses.HK.Set;
 using WorkConstants = DentalCAM.ViewModels.Module.ParameterAddresses.WorkConstants;

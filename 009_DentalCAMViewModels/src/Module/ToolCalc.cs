@@ -1,6 +1,6 @@
 using System;
 using DentalCAM.Utils;
-using Mill;
+using static DentalCAM.ViewModels.Module.Mill;
 
 namespace DentalCAM.ViewModels.Module
 {

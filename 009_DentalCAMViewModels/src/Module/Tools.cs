@@ -2,7 +2,7 @@ namespace DentalCAM.ViewModels.Module
 {
     using DentalCAM.Utils;
     using DentalCAM.ViewModels.Interfaces;
-    using DentalCAM.ViewModels.Module.ParameterAddresses;
+    using static DentalCAM.ViewModels.Module.ParameterAddresses;
     using Newtonsoft.Json;
     using System;
     using System.Collections.Generic;

@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Linq;
 using System.Runtime.InteropServices;
 using DentalCAM.Utils;
-using Mesh;
 using MeldeRix;
 using static DentalCAM.ViewModels.Module.ParameterAddresses.HK;
 using static DentalCAM.ViewModels.Module.ParameterAddresses.HK.Set;

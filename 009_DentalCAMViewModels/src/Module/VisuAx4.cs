@@ -1,12 +1,8 @@
 using DentalCAM.Utils;
-using Mesh;
 using MeldeRix;
 using static DentalCAM.ViewModels.Module.ParameterAddresses.HK;
-using static DentalCAM.ViewModels.Module.ParameterAddresses.HK.Read;
 using static DentalCAM.ViewModels.Module.ParameterAddresses.WorkConstants;
 
-using static DentalCAM.ViewModels.Module.ParameterAddresses.Machine;
-using Wpf.GridV2;
 
 namespace DentalCAM.ViewModels.Module
 {

@@ -5,7 +5,6 @@ using MeldeRix.CNCSim;
 using MeldeRix.CNCSimVisualization;
 using System.Linq;
 using System.Diagnostics.CodeAnalysis;
-using MeldeRix.Sketches;
 using System.Drawing;
 using DentalCAM.Utils;
 using DentalCAM.Localization;

@@ -6,9 +6,6 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Forms;
 using DentalCAM.Utils;
-using DentalCAM.ViewModels.Core.Frame;
-using DentalCAM.ViewModels.Data;
-using DentalCAM.ViewModels.Windows;
 
 namespace DentalCAM.ViewModels.Module
 {

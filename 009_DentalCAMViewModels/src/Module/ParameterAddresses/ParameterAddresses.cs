@@ -1,4 +1,4 @@
-namespace DentalCAM.ViewModels.Module.ParameterAddresses
+namespace DentalCAM.ViewModels.Module
 {
     /// <summary>
     /// Holds no state of its own. It writes slot numbers into the static index fields of DfEcode,
@@ -6,7 +6,7 @@ namespace DentalCAM.ViewModels.Module.ParameterAddresses
     /// group numbers its own slots, so the same number appears in several groups and means a
     /// different slot in each.
     /// </summary>
-    public static class ParameterAddresses
+    public static partial class ParameterAddresses
     {
         /// <summary>
         /// Assigns every slot index. Any code that indexes a parameter table with these fields sees

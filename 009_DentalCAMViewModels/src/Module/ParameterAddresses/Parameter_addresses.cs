@@ -1,30 +1,34 @@
 using System;
 
-namespace DentalCAM.ViewModels.Module.ParameterAddresses
+namespace DentalCAM.ViewModels.Module
 {
+    public static partial class ParameterAddresses
+    {
     /// <summary>
     /// Each field holds a parameter address (index), not the parameter value itself.
     /// </summary>
-    public struct GeneralMillParas
+    public static partial class HK { public static class Mill
     {
-        public short
+        public static short
             GridSize, FileOutCompact, SmaxInsideBars, NumVectorArcBars, DistSinStekWork;
+    }
     }
     
     /// <summary>
     /// Addresses into the bar parameter table. The bracketed tags in the comments give the field's
     /// value kind and its slot number.
     /// </summary>
-    public struct BarHK
+    public static partial class HK { public static partial class Set { public static class Bar
     {
-        public short D0;                            //Kugelfr.-D. [f00]
-        public short Angle;                         //Winkel zur Endseitendefinition [f01]                
-        public short FinishingSurface;              //Schlichtaufmass [f02]                               
-        public short DefaultType;                   //DfEc [b03]                                          
-        public short SinBarB;                       //SinBar-Breite [f17]                                 
-        public short SinBarH;                       //Sinbar- Höhe [f18]                                  
-        public short SinBarStyle;                   //SinbarKuppelform [b19]
+        public static short D0;                            //Kugelfr.-D. [f00]
+        public static short Angle;                         //Winkel zur Endseitendefinition [f01]                
+        public static short FinishingSurface;              //Schlichtaufmass [f02]                               
+        public static short DefaultType;                   //DfEc [b03]                                          
+        public static short SinBarB;                       //SinBar-Breite [f17]                                 
+        public static short SinBarH;                       //Sinbar- Höhe [f18]                                  
+        public static short SinBarStyle;                   //SinbarKuppelform [b19]
     }; 
+    } }
     
     /// <summary>
     /// Default-type codes. They are static fields rather than constants, so they read 0 until
@@ -37,9 +41,10 @@ namespace DentalCAM.ViewModels.Module.ParameterAddresses
         public static short Fit;
         public static short Drilling;
     }
-    public struct GraficHK
+    public static partial class HK {
+    public static class Grafic
     {
-        public short
+        public static short
          GridStep, GridAddition,		//Konst. G_RSTEP und G_RADD
          ColFactor,			//HK-Color-Gitteranzahl Span-3D-Grafikveraenderung
          ColRed, ColYel, ColBlue, 	//HK-Color-Grenzwerte
@@ -51,13 +56,13 @@ namespace DentalCAM.ViewModels.Module.ParameterAddresses
          CalcMonitor;		    //Monitorparameter bei Berechnungen
     }
     
-    public struct BlankOpti
+    public static class BlOpti
     {
         /// <summary>
         /// Unlike the other address structs these are floats, so this struct holds the optimization
         /// values themselves, not addresses.
         /// </summary>
-        public float AMax, AStep, BStep, GridSize, MatTol;
+        public static float AMax, AStep, BStep, GridSize, MatTol;
     }
 
     /// <summary>
@@ -68,18 +73,18 @@ namespace DentalCAM.ViewModels.Module.ParameterAddresses
         public short MatTolZ, Flughoehe, PLVergroesserung, AnzParas;
     }
 
-    public struct GeneralFB
+    public static class FBGeneral
     {
-        public short MatTolZ, FlightLevel, PLEnlargement, NumParameters;
+        public static short MatTolZ, FlightLevel, PLEnlargement, NumParameters;
     }
 
-    public struct FBSets
+    public static class fB
     {
         /// <summary>
         /// Addresses into a machining-type parameter record. NumPs comes last and holds the
         /// parameter count.
         /// </summary>
-        public short 
+        public static short 
             Number, Typ, FBName, ToolNumber, Angle, ContourOffset, ZOverlapGS,
             WZGSpeed, WZGstatNumber, WZGvs1, WZGvs2, WZGvs3, WZGvs4, WZGImmersionAngle, KF_ZStep, KF_Vectorlength, 
             KF_Enlargement, KF_MaxImmersionAngle, KF_2DOS, KF_dTvg, KF_FixETT, TF_ZStep, TF_PathSpacing,
@@ -96,13 +101,13 @@ namespace DentalCAM.ViewModels.Module.ParameterAddresses
             NumPs;
     }
 
-    public struct FbSetMW
+    public static class FbMW
     {
         /// <summary>
         /// Addresses into a machining-type record of the MW variant. NumP holds the parameter
         /// count.
         /// </summary>
-        public short X_Execute, X_Number, X_Typ, X_FBName, X_ToolNumber, X_Angle, X_ContourOffset,
+        public static short X_Execute, X_Number, X_Typ, X_FBName, X_ToolNumber, X_Angle, X_ContourOffset,
             X_WZGStation, X_Deliver, X_PathSpacing, X_SpindleSpeed, X_VS, X_EdgeOverlap, 
             X_M_RemainingSurface, X_M_Fitting, X_DPredecessorWZG, X_PreplineLimit, X_5axRelease,
             X_M_SinBar, X_Offset2DCurve, X_PathStyle, X_ResidualMaterialThickness, X_PathSpacing_T2,
@@ -116,17 +121,19 @@ namespace DentalCAM.ViewModels.Module.ParameterAddresses
         /// T0/T1 each carry two addresses: A is read through the b03 access and B through the i04
         /// access.
         /// </summary>
-        public short T0_A, T0_B;   //A = Zugriff b03, B = Zugriff i04
-        public short T1_A, T1_B;   //A = Zugriff b03, B = Zugriff i04
-        public short NumP;
+        public static short T0_A, T0_B;   //A = Zugriff b03, B = Zugriff i04
+        public static short T1_A, T1_B;   //A = Zugriff b03, B = Zugriff i04
+        public static short NumP;
     }
 
 
-    public struct GAgridSets
+    public static class GAGrid
     {
-        public short GS;
+        public static short GS;
+    }
     }
 
+#if false // repeats of ToolSets.cs, SetHK.cs and FBSetGeneralMW.cs: those fuller copies are built (as HK.T, HK.Set, HK.FbGeneralMW)
     public struct ToolSets
     {
         /// <summary>
@@ -201,25 +208,16 @@ namespace DentalCAM.ViewModels.Module.ParameterAddresses
             ExecuteWork,    
             WorkDirection;  
     }
+#endif
 
     /// <summary>
     /// Global address tables. Every field is static and mutable, so its values are shared
     /// process-wide and are default until assigned.
     /// </summary>
-    public static class HK
+    public static partial class HK
     {
-        public static GraficHK Grafic; 
-        public static BlankOpti BlOpti; 
-        public static SetHK Set;    
-        public static GeneralMillParas Mill;
-        public static FBSets fB;   
-        public static GeneralFB FBGeneral;
-        public static ToolSets T; 
-        public static GAgridSets GAGrid;   
         public static short NumParasP;
 
-        public static FbSetMW FbMW;
-        public static FBSetGeneralMW FbGeneralMW;
     }
 
     /// <summary>
@@ -381,5 +379,6 @@ namespace DentalCAM.ViewModels.Module.ParameterAddresses
         BlockGrinding,
         DiscGrinding,
         BlockMilling
+    }
     }
 }

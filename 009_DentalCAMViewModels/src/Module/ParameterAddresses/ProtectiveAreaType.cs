@@ -1,5 +1,7 @@
-namespace DentalCAM.ViewModels.Module.ParameterAddresses
+namespace DentalCAM.ViewModels.Module
 {
+    public static partial class ParameterAddresses
+    {
     /// <summary>
     /// Values start at 1, so a stored 0 matches neither shape.
     /// </summary>
@@ -11,5 +13,6 @@ namespace DentalCAM.ViewModels.Module.ParameterAddresses
         /// </summary>
         Circular = 1,
         Trioval = 2
+    }
     }
 }

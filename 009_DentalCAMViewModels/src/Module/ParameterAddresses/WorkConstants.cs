@@ -1,5 +1,7 @@
-namespace DentalCAM.ViewModels.Module.ParameterAddresses
+namespace DentalCAM.ViewModels.Module
 {
+    public static partial class ParameterAddresses
+    {
     /// <summary>
     /// Slot numbers for exchanging job values with the machining engine, grouped by prefix: Imp_
     /// for import, Nest_ for nesting, C_ for calculation results, then clamping, tools and job
@@ -173,5 +175,6 @@ namespace DentalCAM.ViewModels.Module.ParameterAddresses
         public static short NumPs { get; set; }
         public static short JobBlockCalculated { get; set; }
         public static short BlockPosition { get; set; }
+    }
     }
 }
