@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.Windows.Input;
-using DentalCAMSetup.Utils;
+using DentalCAM.Utils;
 
 namespace DentalCAMSetup.ViewModels
 {

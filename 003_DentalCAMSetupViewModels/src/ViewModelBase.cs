@@ -1,7 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using DentalCAMSetup.Utils;
+using DentalCAM.Utils;
 
 namespace DentalCAMSetup.ViewModels
 {

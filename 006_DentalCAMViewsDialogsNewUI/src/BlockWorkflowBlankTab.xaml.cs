@@ -130,8 +130,8 @@ namespace DentalCAM.Views.Dialogs.NewUI
                         DraggedStlControl.Items.Add(container.DataContext);
                         DraggedStlControl.Width = container.ActualWidth;
                         DraggedStlControl.Height = container.ActualHeight;
-                        ScrollViewer.SetHorizontalScrollBarVisibility(DraggedStlControl, ScrollBarVisibility.Disabled);
-                        ScrollViewer.SetVerticalScrollBarVisibility(DraggedStlControl, ScrollBarVisibility.Disabled);
+                        System.Windows.Controls.ScrollViewer.SetHorizontalScrollBarVisibility(DraggedStlControl, ScrollBarVisibility.Disabled);
+                        System.Windows.Controls.ScrollViewer.SetVerticalScrollBarVisibility(DraggedStlControl, ScrollBarVisibility.Disabled);
 
                         Canvas.SetLeft(DraggedStlControl, mousePosition.X - MousePositionInStl.X);
                         Canvas.SetTop(DraggedStlControl, mousePosition.Y - MousePositionInStl.Y);

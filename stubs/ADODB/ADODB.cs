@@ -64,7 +64,7 @@ namespace ADODB
         private List<Row> rows = new List<Row>();
         private int pos;
 
-        public bool BOF => rows.Count == 0 || pos < 0;
+        public bool BOF => rows.Count == 0;
         public bool EOF => rows.Count == 0 || pos >= rows.Count;
         public Fields Fields => new Fields(this);
 

@@ -1,6 +1,6 @@
 using System;
 using System.Windows;
-using DentalCAMSetup.Utils;
+using DentalCAM.Utils;
 
 namespace DentalCAMSetup.ViewModels.Dialogs
 {

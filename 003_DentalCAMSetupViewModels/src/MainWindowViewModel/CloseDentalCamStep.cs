@@ -4,7 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows;
-using DentalCAMSetup.Localization;
+using DentalCAM.Localization;
 using Microsoft.Win32;
 using DentalCAMSetup.Utils.Modules;
 

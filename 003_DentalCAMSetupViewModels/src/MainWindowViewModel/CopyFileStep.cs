@@ -1,5 +1,5 @@
 using System;
-using DentalCAMSetup.Utils;
+using DentalCAM.Utils;
 using DentalCAMSetup.Utils.Modules;
 using Microsoft.Win32;
 using System.IO;
@@ -71,6 +71,11 @@ namespace DentalCAMSetup.ViewModels.MainWindowViewModel
         );
         #endregion
 
+        /// <summary>
+        /// Set when this run found no user data folder, so CreateSettingsStep writes the first Set.pdt.
+        /// </summary>
+        internal static bool IsNewUserDataDir;
+
         protected bool WasUserFilesCopySuccess;
         protected bool WasProgramFilesCopySuccess;
         protected bool WasOldProgramFilesDirBackUpSuccess;
@@ -113,7 +118,8 @@ namespace DentalCAMSetup.ViewModels.MainWindowViewModel
                 }
 
                 // Copy default files, if dest you user data dir didn't already exist
-                if (!Directory.Exists(Path.GetDirectoryName(modMain.G.UserDataDirPath)))
+                IsNewUserDataDir = !Directory.Exists(Path.GetDirectoryName(modMain.G.UserDataDirPath));
+                if (IsNewUserDataDir)
                 {
                     // Copy user data
                     var srcUserDatDir = sourceDirPath;

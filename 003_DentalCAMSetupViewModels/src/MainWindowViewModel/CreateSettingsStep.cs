@@ -1,5 +1,5 @@
 using System;
-using DentalCAMSetup.Utils;
+using DentalCAM.Utils;
 using DentalCAMSetup.Utils.Modules;
 using System.IO;
 using Microsoft.VisualBasic;
@@ -23,10 +23,8 @@ namespace DentalCAMSetup.ViewModels.MainWindowViewModel
         {
             try
             {
-                // This is true only when the user data parent did not exist before this run.
-                // CopyFileStep has since created the folder, so this condition may no longer hold
-                // here.
-                if(!Directory.Exists(Path.GetDirectoryName(modMain.G.UserDataDirPath)))
+                // True only when the user data folder did not exist before CopyFileStep created it.
+                if(CopyFileStep.IsNewUserDataDir)
                 {
                     int fileNumber = FileSystem.FreeFile();
                     FileSystem.FileOpen(fileNumber, Path.Combine(modMain.G.UserDataDirPath, "Set.pdt"), OpenMode.Output);

@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Windows;
-using DentalCAMSetup.Utils;
+using DentalCAM.Utils;
 using Microsoft.Win32;
 using DentalCAMSetup.Utils.Modules;
 

@@ -52,10 +52,12 @@ namespace DentalCAMSetup.ViewModels.MainWindowViewModel
             set
             {
                 _isUpdateModeChecked = value;
+                // Update mode overwrites the listed default files of an existing user data folder.
+                modMain.G.IsPreDllUpdate = value;
                 OnPropertyChanged(nameof(IsUpdateModeChecked));
             }
         }
-        public bool IsCreateDesktopIconChecked { get; set; }
+        public bool IsCreateDesktopIconChecked { get => modMain.G.InSet.DesktopShortcut; set => modMain.G.InSet.DesktopShortcut = value; }
         public bool IsInstallDriverChecked
         {
             get { return _isInstallDriverChecked; }
@@ -113,6 +115,8 @@ namespace DentalCAMSetup.ViewModels.MainWindowViewModel
             set
             {
                 _selectedLanguageIndex = value;
+                // The list shows the languages in the order of G's 1-based index.
+                modMain.G.selectedLanguageIndex = value + 1;
                 OnPropertyChanged(nameof(SelectedLanguageIndex));
             }
         }
@@ -122,6 +126,9 @@ namespace DentalCAMSetup.ViewModels.MainWindowViewModel
             set
             {
                 _selectedMachineTypeIndex = value;
+                // The list holds the machine series numbers; -1 means nothing is selected.
+                if (value >= 0)
+                    modMain.G.InSet.Baureihe = Convert.ToInt16(MachineTypeList[value]);
                 OnPropertyChanged(nameof(SelectedMachineTypeIndex));
             }
         }
@@ -157,8 +164,7 @@ namespace DentalCAMSetup.ViewModels.MainWindowViewModel
                 // Create dictionary containing all flags and their parameters, even those omitted
                 var argsDict = ParseCommandLineArgs();
                 // The ToString and Convert calls throw if a flag is missing, so the catch below
-                // ends the process with -1. An empty machine model string also makes
-                // Convert.ToInt16 throw.
+                // ends the process with -1. A missing machine model gives series 0.
                 modMain.G.CamName = argsDict[Flags.ExeName].ToString();
                 modMain.G.InSet.DestPath = argsDict[Flags.Destination].ToString();
                 modMain.G.InSet.InstallerPath = argsDict[Flags.InstallerPath].ToString();
@@ -168,7 +174,8 @@ namespace DentalCAMSetup.ViewModels.MainWindowViewModel
                 modMain.G.InSet.StartMenuShortcut = Convert.ToBoolean(argsDict[Flags.StartMenuShortcut]);
                 modMain.G.InSet.StartupShortcut = Convert.ToBoolean(argsDict[Flags.StartupShortcut]);
                 string lang = argsDict[Flags.Language].ToString();
-                modMain.G.InSet.Baureihe = Convert.ToInt16(argsDict[Flags.MachineModel]);
+                string machineModel = argsDict[Flags.MachineModel].ToString();
+                modMain.G.InSet.Baureihe = machineModel == "" ? (short)0 : Convert.ToInt16(machineModel);
                 // Any --mode value other than exactly "silent" counts as an interactive run.
                 modMain.G.isSilentInstallation = argsDict[Flags.Mode].ToString() == "silent";
 
@@ -186,10 +193,13 @@ namespace DentalCAMSetup.ViewModels.MainWindowViewModel
                 // Load dental cam licence flag
                 modMain.G.InSet.DentalCAM = modOEM.DentalCAMlicence();
 
-                // The index is 1-based, and 0 means an unknown or missing language. For example,
-                // "en" gives 2 and "" gives 0. Set.pdt later stores it times 1000.
+                // The index is 1-based; an unknown or missing language falls back to English (2),
+                // the main program's default. For example, "de-DE" gives 1. Set.pdt later stores
+                // it times 1000.
                 var languages = new string[] { "de-DE", "en", "it-IT", "fr-FR", "es-ES", "ja-JP", "zh-Hans-CN" };
                 modMain.G.selectedLanguageIndex = Array.IndexOf(languages, lang) + 1;
+                if (modMain.G.selectedLanguageIndex == 0)
+                    modMain.G.selectedLanguageIndex = 2;
 
                 modLog.LogMessage("Executed with args: " + GetCommandLineArgs());
                 // Installation starts as soon as the window loads, with no user input in between.

@@ -5,8 +5,8 @@ using System.Linq;
 using System.Security.Principal;
 using System.Threading;
 using System.Timers;
-using DentalCAMSetup.Localization;
-using DentalCAMSetup.Utils;
+using DentalCAM.Localization;
+using DentalCAM.Utils;
 using Microsoft.Win32;
 using DentalCAMSetup.Utils.Modules;
 

@@ -1,5 +1,4 @@
 using System.Windows;
-using DentalCAMSetup.Localization;
 using DentalCAMSetup.Utils.Modules;
 
 namespace DentalCAMSetup.ViewModels.MainWindowViewModel

@@ -1,6 +1,6 @@
 using DentalCAM.Utils;
 using DentalCAM.ViewModels;
-using DentalCAM.ViewModels.BlankTabViewModel;
+using static DentalCAM.ViewModels.BlankTabViewModel;
 using System.Collections;
 using System.Collections.Generic;
 using System.Windows;

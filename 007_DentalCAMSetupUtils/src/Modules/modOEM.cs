@@ -1,6 +1,8 @@
+using DentalCAM.Utils;
 using System;
 using System.IO;
 using System.Runtime.CompilerServices;
+using Format = DentalCAM.ViewModels.Module.Format;
 
 namespace DentalCAMSetup.Utils.Modules
 {
@@ -99,7 +101,7 @@ namespace DentalCAMSetup.Utils.Modules
 
             string outStr = result;
             if (outStr.Length < 3)
-                outStr = new string('0', 3 - outStr.Length + Convert.ToInt32(outStr));
+                outStr = new string('0', 3 - outStr.Length) + Convert.ToInt32(outStr);
 
             return outStr;
         }
@@ -135,7 +137,7 @@ namespace DentalCAMSetup.Utils.Modules
 
             ZerlegeOEMS(DeCodiereOEMStr(OEMStr), ref P);
             using (var sw = new StreamWriter(
-                File.Open(FN, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Write)))
+                File.Open(FN, FileMode.Create, FileAccess.Write, FileShare.Write)))
             {
                 sw.WriteLine(OEMStr);
                 sw.WriteLine("---");

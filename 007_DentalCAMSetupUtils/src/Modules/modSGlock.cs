@@ -355,7 +355,7 @@ namespace DentalCAMSetup.Utils.Modules
             int Low3 = L1High3 + L2High3;
             int Low2 = L1Low2 + L2Low2;
             if (Conversions.ToBoolean(Low2 & 16777216)) Low3 += 1;
-            SglUAdd_ret = (short)(Low2 & 16777215) + (short)(Low3 & 127) * 16777216;
+            SglUAdd_ret = (Low2 & 16777215) + (Low3 & 127) * 16777216;
             if (Conversions.ToBoolean(Low3 & 128)) SglUAdd_ret |= int.MinValue;
             return SglUAdd_ret;
         }
@@ -373,7 +373,7 @@ namespace DentalCAMSetup.Utils.Modules
             int Low2;
             Low2 = L1Low2 - L2Low2;
             if (Low2 < 0) { Low3 -= 1; Low2 += 16777216; }
-            SglUSub_ret = Low2 + (short)(Low3 & 127) * 16777216;
+            SglUSub_ret = Low2 + (Low3 & 127) * 16777216;
             if (Conversions.ToBoolean(Low3 & 128)) SglUSub_ret |= int.MinValue;
             return SglUSub_ret;
         }
@@ -383,25 +383,25 @@ namespace DentalCAMSetup.Utils.Modules
             int SglShL_ret = 0;
             if (shift < 8)
             {
-                int val1 = (int)Math.Round((short)(Val & 16777215) * Math.Pow(2, shift));
+                int val1 = (int)Math.Round((Val & 16777215) * Math.Pow(2, shift));
                 int val2 = SglShR(Val, 8 - shift);
-                int val3 = (short)(val2 & 8323072) * 256;
+                int val3 = (val2 & 8323072) * 256;
                 SglShL_ret = ((val2 & 8388608) == 0) ? (val1 | val3) : ((val1 | val3) | int.MinValue);
                 return SglShL_ret;
             }
             if (shift < 16 & shift >= 8)
             {
-                int val1 = (int)Math.Round((short)(Val & 65535) * Math.Pow(2, shift));
+                int val1 = (int)Math.Round((Val & 65535) * Math.Pow(2, shift));
                 int val2 = SglShR(Val, 16 - shift);
-                int val3 = (short)(val2 & 32512) * 65536;
+                int val3 = (val2 & 32512) * 65536;
                 SglShL_ret = ((val2 & 32768) == 0) ? (val1 | val3) : ((val1 | val3) | int.MinValue);
                 return SglShL_ret;
             }
             if (shift < 24 & shift >= 16)
             {
-                int val1 = (int)Math.Round((short)(Val & 255) * Math.Pow(2, shift));
+                int val1 = (int)Math.Round((Val & 255) * Math.Pow(2, shift));
                 int val2 = SglShR(Val, 24 - shift);
-                int val3 = (short)(val2 & 127) * 16777216;
+                int val3 = (val2 & 127) * 16777216;
                 SglShL_ret = ((val2 & 128) == 0) ? (val1 | val3) : ((val1 | val3) | int.MinValue);
                 return SglShL_ret;
             }

@@ -1,4 +1,5 @@
 using ADODB;
+using DentalCAM.Utils;
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
