@@ -86,7 +86,7 @@ namespace DentalCAM.ViewModels
         /// </summary>
         /// <param name="C">Anchor number</param>
         /// <param name="ID3D">Anchor ID</param>
-        public void Define(short C, short ID3D)
+        public void Define(short C, short ID3D = -1)
         {
             IDText = C.ToString();
             CNr = C;

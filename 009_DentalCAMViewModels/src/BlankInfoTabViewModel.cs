@@ -780,7 +780,7 @@ namespace DentalCAM.ViewModels
                 // cleared.
                 if (!machineTypeList.Contains(_blank.MachineType))
                 {
-                    MessageWindowLogic.OpenDialog(Language.GEx("Missing machine type", _blank.MachineType, _blank.MachineType), (short)EMessageBoxIcon.MsgboxError, ref tmpfn);
+                    MessageWindowLogic.OpenDialog(Language.GEx("Missing machine type", _blank.MachineType, _blank.MachineType), (short)MessageWindowLogic.Style.Error, ref tmpfn);
                     return;
                 }
 
@@ -790,9 +790,9 @@ namespace DentalCAM.ViewModels
                 // the user's consent, before it is loaded into nesting.
                 if (isBlankInCalculationQueue)
                 {
-                    var result = MessageWindowLogic.OpenDialog(Tx.T("Job calculation queue"), (short)EMessageBoxIcon.MsgboxYesNo, ref tmpfn);
+                    var result = MessageWindowLogic.OpenDialog(Tx.T("Job calculation queue"), (short)MessageWindowLogic.Style.YesNo, ref tmpfn);
 
-                    if (result != (short)EMessageBoxResult.MsgboxResultYes)
+                    if (result != MessageWindowLogic.ResultConfirmed)
                         return;
 
                     Mediator.Instance.Send("MainCancelBlankCalculation", _blankID);
@@ -899,7 +899,7 @@ namespace DentalCAM.ViewModels
 
             InitializeVisualizers();
             World3D.Instance.RestetmLastCamera();
-            World3D.Instance.SetStandardPerspective(BlankInfoVisualizer, 0, _blank.GetShape(0).MaterialID, 1, false, defaultX: 0, defaultY: 0, defaultZ: 0, scalingIndex: 0, machineIndex: _blank.MachineIndex);
+            World3D.Instance.SetStandardPerspective(BlankInfoVisualizer, 0, _blank.GetShape(0).MaterialID, 1, false, currentMachineIndex: _blank.MachineIndex);
             // InitFromJson loads the blank into the newly created simulator, so it must run after
             // InitializeVisualizers.
             blank.InitFromJson(blank.FolderName, -1, 0, 0, true, false, BlankInfoSimulator);
@@ -1127,7 +1127,7 @@ namespace DentalCAM.ViewModels
             string tmpIdent = null;
 
             // The dialog result 1 is treated as "yes".
-            if (MessageWindowLogic.OpenDialog(Language.GEx(462, BlankID).ToString(), (short)EMessageBoxIcon.MsgboxYesNo, ref tmpIdent) == 1)
+            if (MessageWindowLogic.OpenDialog(Language.GEx(462, BlankID).ToString(), (short)MessageWindowLogic.Style.YesNo, ref tmpIdent) == 1)
             {
                 DeleteBlank();
             }
@@ -1365,7 +1365,7 @@ namespace DentalCAM.ViewModels
             int materialID = blank.GetShape(blank.ActiveShapeIndex).MaterialID;
             // The tool group is stored in tens, so integer division by 10 gives the group number,
             // e.g. 47 gives group 4.
-            int toolGroup = Material.GetToolGroup(materialID) / 10;
+            int toolGroup = (int)Material.GetToolGroup(materialID) / 10;
             List<int> tools = Tools.GetToolsByToolGroup(toolGroup, OEM.Instance.GetSeriesIndex(blank.MachineType).ToString(), Material.GetMaterialSubgroup(materialID), materialID);
             ParameterAddresses.CAMMaterialSubgroup? materialSubgroup = Material.GetMaterialSubgroup(materialID);
 

@@ -705,7 +705,7 @@ namespace DentalCAM.ViewModels
                 Minidiator.Send("NewBlankCallDefine", new object[] { false });
 
                 NewBlankWindowParameters p = new NewBlankWindowParameters();
-                NewBlankWindowLogic.OpenDialog(NewWindowType.NORMAL, ref p);
+                NewBlankWindowLogic.OpenDialog(NewWindowType.NORMAL, out p);
             });
 
             PrefabLoadButtonPressedCommand = new DelegateCommand(parameter =>

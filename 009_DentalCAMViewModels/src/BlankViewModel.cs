@@ -431,7 +431,7 @@ namespace DentalCAM.ViewModels
                             // though this dialog does not use it.
                             string noValue = "";
                             var result = MessageWindowLogic.OpenDialog(
-                                Language.GEx(716).ToString(), (short)MessageWindow.IconType.Error, ref noValue);
+                                Language.GEx(716).ToString(), (short)MessageWindowLogic.Style.Error, ref noValue);
 
                             Minidiator.Send("SetIsWindowLoading", false);
                             // Returning from inside Invoke does not end OnLoadBlank. The cancel
@@ -510,7 +510,7 @@ namespace DentalCAM.ViewModels
                         {
                             string noValue = "";
                             var result = MessageWindowLogic.OpenDialog(
-                                Tx.T("Too many STLs"), (short)MessageWindow.IconType.Error, ref noValue);
+                                Tx.T("Too many STLs"), (short)MessageWindowLogic.Style.Error, ref noValue);
 
                             // IsBeingUsed was set to true above, so every refusal after that point
                             // must set it back to false. Otherwise the blank stays locked.
@@ -937,7 +937,7 @@ namespace DentalCAM.ViewModels
 
                     Minidiator.Send("PropertiesUpdateIsAutoNestingEnabled", CheckDoesMaterialSupportNesting(Nesting.GetMaterialID(-1, true)));
                     Minidiator.Send("PropertiesUpdateIsAutoPinningEnabled", true);
-                    Minidiator.Send("MainUpdateIsNestingHitTestVsible", true);
+                    Minidiator.Send("MainUpdateIsNestingHitTestVisible", true);
                     Minidiator.Send("MainUpdateIsCalculationHitTestVisible", true);
                     Minidiator.Send("MainTopTabControlSelectedIndexUpdated", 4);
 
@@ -1235,11 +1235,11 @@ namespace DentalCAM.ViewModels
             string noval = "";
             var result = MessageWindowLogic.OpenDialog(
                 Language.GEx(462, ID).ToString(),
-                (short)MessageWindow.IconType.Warning,
+                (short)MessageWindowLogic.Style.Warning,
                 ref noval);
 
             // Any button other than accept, including closing the dialog, cancels the delete.
-            if (result != Convert.ToInt16(MessageWindow.ButtonsType.AcceptBtn))
+            if (result != MessageWindowLogic.ResultConfirmed)
                 return;
 
             #endregion Validate

@@ -452,7 +452,7 @@ namespace DentalCAM.ViewModels
             Mediator.Instance.Send("NewBlankCallDefine", parameters);
             NewBlankWindowParameters retVal = default;
 
-            if (NewBlankWindowLogic.OpenDialog(NewWindowType.NewBlankInBlockHolder, ref retVal))
+            if (NewBlankWindowLogic.OpenDialog(NewWindowType.NewBlankInBlockHolder, out retVal))
             {
                 CreateBlockShape(retVal.materialID, retVal.blankID, retVal.blankHeight, retVal.diameter, retVal.scalingFactors,
                                retVal.color, retVal.numberOfLayers, retVal.layers);

@@ -399,7 +399,7 @@ namespace DentalCAM.ViewModels
 
 				// The tool area button is disabled when the material of shape -1 is reported as
 				// prefab (1).
-				Mediator.Instance.Send("PropertiesUpdateIsToolAreaButtonEnabled", (Material.MaterialIsPreFabAb(Blank.GetMaterialID(-1)) == 1 ? false : true));
+				Mediator.Instance.Send("PropertiesUpdateIsToolAreaButtonEnabled", (Module.Material.MaterialIsPreFabAb(Blank.GetMaterialID(-1)) == 1 ? false : true));
 
 				OnPropertyChanged("Diameter");
 				OnPropertyChanged("BlankHeight");
@@ -412,7 +412,7 @@ namespace DentalCAM.ViewModels
 				{
 					Scaling += (" " + Format.GAS(blankShape.Scalings[1], OEM.Instance.OEM_AnzDecScal()) + " " + Format.GAS(blankShape.Scalings[2], OEM.Instance.OEM_AnzDecScal()));
 				}
-				MaterialType = (Material.GetMaterialName(Material.GetMaterialIndex(blankShape.MaterialID)));
+				MaterialType = (Module.Material.GetMaterialName(Module.Material.GetMaterialIndex(blankShape.MaterialID)));
 				JobComment = (Mediator.Instance.Send("PropertiesGetJobComment"))?.ToString();
 
 				// The residual material tab needs simulator, visualizer and blank before it is

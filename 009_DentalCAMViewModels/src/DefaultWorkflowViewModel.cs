@@ -13,8 +13,8 @@ namespace DentalCAM.ViewModels
     {
         public DefaultWorkflowViewModel()
         {
-            // Unset kind marks this as the generic workflow rather than a specific job type.
-            Kind = WorkflowKind.Unset;
+            // Default kind marks this as the generic workflow rather than a specific job type.
+            Kind = WorkflowKind.Default;
             Steps = new List<WorkflowStepViewModel>
             {
                 new WorkflowStepViewModel

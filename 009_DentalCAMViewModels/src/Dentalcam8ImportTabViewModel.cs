@@ -212,7 +212,7 @@ namespace DentalCAM.ViewModels
                                     .Where(directory => directory.Substring(directory.LastIndexOf("\\") + 1).StartsWith("W"))
                                 .ToList();
 
-                                var workDeadAreaMapping = new Dictionary<string, DeadArea.DeadAreaInfo>();
+                                var workDeadAreaMapping = new Dictionary<string, Module.DeadArea.DeadAreaInfo>();
                                 // Calculated jobs are restored only if the blank has BZ folders
                                 // and BD.dcm marks a calculation.
                                 if (uninportedWorkFolders.Count > 0 && aborted)
@@ -269,7 +269,7 @@ namespace DentalCAM.ViewModels
                                                 // key, so it stays unique even when two jobs reuse
                                                 // the same old number.
                                                 string newWorkDeadAreaMappingIndexPath = $@"{newCalculatedWorkLocationRel}\{deadAreaOldNumberString}";
-                                                workDeadAreaMapping[newWorkDeadAreaMappingIndexPath] = new DeadArea.DeadAreaInfo(realDeadArea_WS, true, deadAreaNewNumber);
+                                                workDeadAreaMapping[newWorkDeadAreaMappingIndexPath] = new Module.DeadArea.DeadAreaInfo(realDeadArea_WS, true, deadAreaNewNumber);
 
                                                 var temporaryFiles = new[] {
                                                 temporaryDeadArea_DVCMFA,
@@ -389,7 +389,7 @@ namespace DentalCAM.ViewModels
                                             var deadAreaPath = workDeadAreaMapping.ContainsKey(matchingWorkFolder)
                                                 ? temporaryBlankLocation + @"\" + realDeadArea_DVCMFA
                                                 : matchingWorkFolder;
-                                            workDeadAreaMapping[deadAreaPath] = new DeadArea.DeadAreaInfo(realDeadArea_WS, false, deadAreaNewNumber);
+                                            workDeadAreaMapping[deadAreaPath] = new Module.DeadArea.DeadAreaInfo(realDeadArea_WS, false, deadAreaNewNumber);
                                         }
                                         else
                                         {
@@ -408,14 +408,14 @@ namespace DentalCAM.ViewModels
                                             File.Copy(blankdir + @"\" + oldDeadArea_MT, temporaryBlankLocation + @"\" + realDeadArea_M, true);
 
                                             workDeadAreaMapping[$@"{temporaryBlankLocation}" + @"\" + realDeadArea_DVCMFA] =
-                                                new DeadArea.DeadAreaInfo(realDeadArea_WS, false, deadAreaNewNumber);
+                                                new Module.DeadArea.DeadAreaInfo(realDeadArea_WS, false, deadAreaNewNumber);
                                         }
                                     }
                                     #endregion
 
                                     #region Clean up duplicates
 
-                                    var sortedWorkDeadAreaMapping = new Dictionary<string, DeadArea.DeadAreaInfo>();
+                                    var sortedWorkDeadAreaMapping = new Dictionary<string, Module.DeadArea.DeadAreaInfo>();
                                     // Recoverable regions are visited first, then by ascending
                                     // index. This order decides which copy survives among
                                     // geometric duplicates.
@@ -706,7 +706,7 @@ namespace DentalCAM.ViewModels
                     // The count covers only blanks that passed all steps. Blanks that failed, or
                     // whose material is not a disc, are left out.
                     string[] args = { afterCleaningBlanks.Count.ToString() ?? "" };
-                    MessageWindowLogic.OpenDialog(Language.FormatString(message, args), 3, ref dialogResult);
+                    MessageWindowLogic.OpenDialog(DentalCAM.Localization.Language.FormatString(message, args), 3, ref dialogResult);
                 }
             }
             catch (Exception ex)
@@ -871,7 +871,7 @@ namespace DentalCAM.ViewModels
         /// </summary>
         protected bool OpenInfoDialog()
         {
-            var helpLanguage = Language.GetCurrentLanguage().HelpLanguageId;
+            var helpLanguage = DentalCAM.Localization.Language.GetCurrentLanguage().HelpLanguageId;
             string finalUrl = $"https://help.example/{helpLanguage}/cam9/archive-import";
 
             var resultLink = new Hyperlink(new Run(finalUrl))

@@ -304,7 +304,7 @@ namespace DentalCAM.ViewModels
                 showDialog = Convert.ToBoolean(argument);
 
             string result = "";
-            if (!showDialog || MessageWindowLogic.OpenDialog(Tx.T("Dialog.Stop calculation"), MaterialDesignThemes.Wpf.PackIconKind.Delete, ref result, true, "", -1, null) == (short)MessageBoxResult.Yes)
+            if (!showDialog || MessageWindowLogic.OpenDialog(Tx.T("Dialog.Stop calculation"), MessageWindowLogic.Style.Warning, ref result, true, "", -1, null) == MessageWindowLogic.ResultConfirmed)
             {
                 var blankDetailPath = Path.Combine(Job.Blank.OriginalBlankArchive, "BD.json");
                 if (!File.Exists(blankDetailPath))

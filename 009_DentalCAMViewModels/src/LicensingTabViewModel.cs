@@ -235,7 +235,7 @@ public class LicensingTabViewModel : ViewModelBase
         if (RegisteredMachines.Count() == incompatibleMachines.Count())
         {
             if (MessageWindowLogic.OpenDialog(Module.Language.GEx("Update.AllMachinesNotCompatibleWithVersion", updateVersion.ToString()),
-                MaterialDesignThemes.Wpf.PackIconKind.Alert, ref result, true, "", -1, null) == (short)MessageBoxResult.Yes)
+                MessageWindowLogic.Style.Warning, ref result, true, "", -1, null) == MessageWindowLogic.ResultConfirmed)
             {
                 shouldInstall = true;
             }
@@ -243,7 +243,7 @@ public class LicensingTabViewModel : ViewModelBase
         else if (incompatibleMachines.Any())
         {
             if (MessageWindowLogic.OpenDialog(Module.Language.GEx("Update.SomeMachinesNotCompatibleWithVersion", updateVersion.ToString()),
-                MaterialDesignThemes.Wpf.PackIconKind.Alert, ref result, true, "", -1, null) == (short)MessageBoxResult.Yes)
+                MessageWindowLogic.Style.Warning, ref result, true, "", -1, null) == MessageWindowLogic.ResultConfirmed)
             {
                 shouldInstall = true;
             }

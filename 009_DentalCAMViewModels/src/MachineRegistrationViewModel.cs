@@ -166,8 +166,8 @@ namespace DentalCAM.ViewModels
         {
             string passthrough = "";
 
-            if (MessageWindowLogic.OpenDialog(Tx.T("Update.DeleteMachine"), (short) MessageWindowType.YesNo, ref passthrough) 
-                == (short) MessageWindowAnswers.Yes)
+            if (MessageWindowLogic.OpenDialog(Tx.T("Update.DeleteMachine"), (short) MessageWindowLogic.Style.YesNo, ref passthrough) 
+                == MessageWindowLogic.ResultConfirmed)
             {
                 // Removing from the store fires CollectionChanged, which drops the row from
                 // RegisteredMachines before the emptiness check below.
@@ -269,7 +269,7 @@ namespace DentalCAM.ViewModels
                 if (!machine.IsLicenseValid)
                 {
                     string passthrough = "";
-                    MessageWindowLogic.OpenDialog(Tx.T("Update.IncompatibleMachineLicense"), (short) MessageWindowType.OK, ref passthrough);
+                    MessageWindowLogic.OpenDialog(Tx.T("Update.IncompatibleMachineLicense"), (short) MessageWindowLogic.Style.OK, ref passthrough);
                     return;
                 }
             }

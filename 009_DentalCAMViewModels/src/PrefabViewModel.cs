@@ -155,16 +155,16 @@ namespace DentalCAM.ViewModels
 
             // The group comes from the first listed code, even if that code is later filtered out
             // for this machine.
-            MaterialSubgroupGroupValue = Material.GetMaterialGroup(Convert.ToInt32(MaterialCodes[0])).ToString();
+            MaterialSubgroupGroupValue = Module.Material.GetMaterialGroup(Convert.ToInt32(MaterialCodes[0])).ToString();
             var codes = new List<string>();
             foreach (var code in MaterialCodes)
             {
                 // Only codes usable on the current machine series are kept; the subgroups list
                 // stays parallel to the codes list.
-                if (Material.IsMaterialUsableOnMachine(Convert.ToInt32(code), GlobalV.S[(int)HK.Set.Series].GetIntVal().ToString()))
+                if (Module.Material.IsMaterialUsableOnMachine(Convert.ToInt32(code), GlobalV.S[(int)HK.Set.Series].GetIntVal().ToString()))
                 {
                     codes.Add(code);
-                    MaterialSubgroups.Add(Tx.T($"Material.SubGroups.{Material.GetMaterialSubgroup(Convert.ToInt32(code))}"));
+                    MaterialSubgroups.Add(Tx.T($"Material.SubGroups.{Module.Material.GetMaterialSubgroup(Convert.ToInt32(code))}"));
                 }
             }
 
@@ -174,12 +174,12 @@ namespace DentalCAM.ViewModels
             {
                 MaterialComboBoxVisibility = Visibility.Hidden;
                 MaterialSubgroupGroupText = Tx.T("MaterialSubgroup");
-                MaterialSubgroupGroupValue = Material.GetMaterialSubgroup(Convert.ToInt32(codes[0])).ToString();
+                MaterialSubgroupGroupValue = Module.Material.GetMaterialSubgroup(Convert.ToInt32(codes[0])).ToString();
             }
             else if (MaterialSubgroups.Count > 1 && (MaterialCodes[0] == "51" || MaterialCodes[1] == "51" || MaterialCodes[0] == "261" || MaterialCodes[1] == "261"))
             {
                 MaterialSubgroupGroupText = Tx.T("MaterialSubgroup");
-                MaterialSubgroupGroupValue = Material.GetMaterialSubgroup(Convert.ToInt32(codes[0])).ToString();
+                MaterialSubgroupGroupValue = Module.Material.GetMaterialSubgroup(Convert.ToInt32(codes[0])).ToString();
                 MaterialComboBoxVisibility = Visibility.Hidden;
                 // The holder type selects which of the two paired codes applies; the index refers
                 // to the unfiltered list.

@@ -13,7 +13,7 @@ namespace DentalCAM.ViewModels
     {
         public PrefabWorkflowViewModel()
         {
-            Kind = WorkflowKind.PrefabWorkflow;
+            Kind = WorkflowKind.Prefab;
 
             // Steps.First() is read in OnActiveStepChanged as the Selection step, so that step
             // must stay first.

@@ -30,7 +30,7 @@ namespace DentalCAM.ViewModels
 
     public Module.Work SelectedWork
     {
-      get => Module.Mousecontrol.Instance.SelWork >= (short)0 ? Module.GlobalV.Mp.SendWork((int)Module.Mousecontrol.Instance.SelWork) : (Module.Work) null;
+      get => Module.Mousecontrol.Instance.SelWork >= (short)0 ? Module.GlobalV.Mp.SendWork((short) Module.Mousecontrol.Instance.SelWork) : (Module.Work) null;
     }
 
     private bool AreMultipleWorksSelected => this.SelectedWorks.Count > 1;
@@ -1687,8 +1687,8 @@ namespace DentalCAM.ViewModels
       List<Module.Blank.Shape> blankShapes = Module.Nesting.GetShapes();
       // SeriesAvailable is a comma list of codes; code/1000 is the series, e.g. "8000" → 8. Only
       // series able to mill every shape's material are listed.
-      this.MachineTypeList = ((IEnumerable<string>) strArray).Where<string>((Func<string, bool>) (machine => blankShapes.All<Module.Blank.Shape>((Func<Module.Blank.Shape, bool>) (shape => Module.Material.SeriesHasMaterial(shape.MaterialID, Convert.ToInt32(machine) / 1000, -1) == (short) 1)))).Select<string, string>((Func<string, string>) (machine => Module.OEM.Instance.Seriesname((short) (int.Parse(machine) / 1000), (short) 0, (short) 0))).ToList<string>();
-      string machineName = Module.OEM.Instance.Seriesname(Convert.ToInt16(Module.GlobalV.S[(int) ParameterAddresses.HK.Set.Series].GetVal()), (short) 0, (short) 0);
+      this.MachineTypeList = ((IEnumerable<string>) strArray).Where<string>((Func<string, bool>) (machine => blankShapes.All<Module.Blank.Shape>((Func<Module.Blank.Shape, bool>) (shape => Module.Material.SeriesHasMaterial(shape.MaterialID, Convert.ToInt32(machine) / 1000, -1) == (short) 1)))).Select<string, string>((Func<string, string>) (machine => Module.OEM.Instance.Seriesname((short) (int.Parse(machine) / 1000), (short) 0, (byte) 0))).ToList<string>();
+      string machineName = Module.OEM.Instance.Seriesname(Convert.ToInt16(Module.GlobalV.S[(int) ParameterAddresses.HK.Set.Series].GetVal()), (short) 0, (byte) 0);
       this.UpdateSelectedMachineType(machineName);
     }
 
@@ -1796,7 +1796,7 @@ namespace DentalCAM.ViewModels
       this.LabelPopupIsOpen = false;
       this.WorkLabelText = string.Empty;
       if (Module.Mousecontrol.Instance.MouseAction == Module.Mousecontrol.Instance.ma.STLedit)
-        Module.World3D.Instance.SetMouseControl(DentalCAM.Utils.Minidiator.Send("MainGetMainVisualizer") as SimulatorVisualizer);
+        Module.World3D.Instance.SetMouseControl(DentalCAM.Utils.Minidiator.Send("MainGetMainVisualizer") as SimulatorVisualizer, true);
       if (this.PopupPlacementTarget == null)
         this.PopupPlacementTarget = (System.Windows.UIElement) (Border) parameter;
       short newPressedButton;
@@ -1827,10 +1827,10 @@ namespace DentalCAM.ViewModels
       if (Module.Mousecontrol.Instance.Allow3DNavi == (short) 1)
       {
         if ((int) newPressedButton == 2)
-          Module.Mousecontrol.Instance.MouseDownEvent((int) newPressedButton, screenPosX, screenPosY);
+          Module.Mousecontrol.Instance.MouseDownEvent((short) newPressedButton, screenPosX, screenPosY);
       }
       else
-        Module.Mousecontrol.Instance.MouseDownEvent((int) newPressedButton, screenPosX, screenPosY);
+        Module.Mousecontrol.Instance.MouseDownEvent((short) newPressedButton, screenPosX, screenPosY);
     }
 
     /// <summary>
@@ -1841,14 +1841,14 @@ namespace DentalCAM.ViewModels
     {
       this.ClearAllBeforeSelection = true;
       Module.Mousecontrol.Instance.SelWork = (short) -1;
-      Module.Main.SelWlist((int) Module.Mousecontrol.Instance.SelWork);
+      Module.Main.SelWlist((short) Module.Mousecontrol.Instance.SelWork);
       this.ClearAllBeforeSelection = false;
       foreach (MinimalPrefabViewModel prefab in this.Prefabs)
       {
         if (prefab.IsSelected)
         {
           Module.Mousecontrol.Instance.SelWork = prefab.WorkIndex;
-          Module.Main.SelWlist((int) Module.Mousecontrol.Instance.SelWork);
+          Module.Main.SelWlist((short) Module.Mousecontrol.Instance.SelWork);
         }
       }
       DentalCAM.Utils.Minidiator.Send("JobDetailsClearWorks", (object) false);
@@ -1857,7 +1857,7 @@ namespace DentalCAM.ViewModels
       {
         if (prefab.IsSelected)
         {
-          Module.Work work = Module.GlobalV.Mp.SendWork((int) prefab.WorkIndex);
+          Module.Work work = Module.GlobalV.Mp.SendWork((short) prefab.WorkIndex);
           DentalCAM.Utils.Minidiator.Send("JobDetailsAddWork", (object) new object[2]
           {
             (object) work,
@@ -1892,7 +1892,7 @@ namespace DentalCAM.ViewModels
         // A mouse action of 0 or less means none is active; moves are dropped.
         if (Module.Mousecontrol.Instance.MouseAction <= (short) 0)
           return;
-        Module.Mousecontrol.Instance.MouseMoveEvent((int) newPressedButton, screenPosX, screenPosY);
+        Module.Mousecontrol.Instance.MouseMoveEvent((short) newPressedButton, screenPosX, screenPosY);
       }
       catch (Exception ex)
       {
@@ -1904,7 +1904,7 @@ namespace DentalCAM.ViewModels
     {
       float posX = (float) Mouse.GetPosition((IInputElement) (Border) parameter).X;
       float posY = (float) Mouse.GetPosition((IInputElement) (Border) parameter).Y;
-      Module.Mousecontrol.Instance.MouseUp((int) this.currentlyPressedButton, posX, posY);
+      Module.Mousecontrol.Instance.MouseUp((short) this.currentlyPressedButton, posX, posY);
       // The button recorded at press time is reported on release, because WPF no longer shows it
       // as pressed.
       this.currentlyPressedButton = (short) 0;
@@ -1920,7 +1920,7 @@ namespace DentalCAM.ViewModels
     {
       if (Module.Mousecontrol.Instance.MouseAction != Module.Mousecontrol.Instance.ma.Nesting || Module.Mousecontrol.Instance.SelWork <= (short) 0)
         return;
-      string.IsNullOrEmpty(Module.GlobalV.Mp.SendWork((int) Module.Mousecontrol.Instance.SelWork).GetParameter(ParameterAddresses.WorkConstants.Nest_UserMark).ToString());
+      string.IsNullOrEmpty(Module.GlobalV.Mp.SendWork((short) Module.Mousecontrol.Instance.SelWork).GetParameter(ParameterAddresses.WorkConstants.Nest_UserMark).ToString());
     }
 
     private void OnWorkChangedShape(Module.Work work)
@@ -1949,14 +1949,14 @@ namespace DentalCAM.ViewModels
       }
       if (Module.Mousecontrol.Instance.SelWork < (short) 0)
         return;
-      Module.Work work = Module.GlobalV.Mp.SendWork((int) Module.Mousecontrol.Instance.SelWork);
+      Module.Work work = Module.GlobalV.Mp.SendWork((short) Module.Mousecontrol.Instance.SelWork);
       Module.Blank.Shape workShape = this.GetBlankShapeFromWork(work);
       // Stops here when no shape is selected or the work's block is the first selected one;
       // otherwise the selected work lies on another block.
       if (this.FirstSelectedShape == null || workShape != null && (int) workShape.BlockPosition == (int) this.FirstSelectedShape.Position)
         return;
       Module.Mousecontrol.Instance.SelWork = (short) -1;
-      Module.Main.SelWlist((int) Module.Mousecontrol.Instance.SelWork);
+      Module.Main.SelWlist((short) Module.Mousecontrol.Instance.SelWork);
     }
 
     /// <summary>
@@ -2029,7 +2029,7 @@ namespace DentalCAM.ViewModels
       selectionViewModel.IsCalculateDrillingActivated = true;
       selectionViewModel.LockKind = !work.IsLocked ? "LockOpenVariant" : "Lock";
       selectionViewModel.MachiningQuality = Convert.ToInt32(work.GetParameter(ParameterAddresses.WorkConstants.Imp_Quality));
-      selectionViewModel.CurrentMeshType = Convert.ToBoolean((object) isPrefab) ? STLFileViewModelBase.MeshType.Prefab : STLFileViewModelBase.MeshType.Normal;
+      selectionViewModel.CurrentMeshType = Convert.ToBoolean((object) isPrefab) ? STLFileViewModelBase.MeshType.Prefab : STLFileViewModelBase.MeshType.RegularSTL;
       stlFileSelectionViewModelList.Add(selectionViewModel);
       // A new list instance is assigned so bindings see a change; changing the list in place
       // raises no notification.
@@ -2061,7 +2061,7 @@ namespace DentalCAM.ViewModels
           this.STLSelectionList[index1].MachiningQuality = quality;
           for (short index2 = 1; (int) index2 <= (int) Module.GlobalV.Mp.CountWorks(); ++index2)
           {
-            Module.Work work = Module.GlobalV.Mp.SendWork((int) index2);
+            Module.Work work = Module.GlobalV.Mp.SendWork((short) index2);
             // Example: ID "STL 3" parses to 3, so quality goes to work index 3.
             string str = this.STLSelectionList[index1].ID.Substring(this.STLSelectionList[index1].ID.IndexOf("STL ") + 4);
             int stlNumber = Convert.ToInt32(str);
@@ -2140,7 +2140,7 @@ namespace DentalCAM.ViewModels
     {
       if (workIndex <= (short) 0)
         return;
-      Module.Work work = Module.GlobalV.Mp.SendWork((int) workIndex);
+      Module.Work work = Module.GlobalV.Mp.SendWork((short) workIndex);
       Module.Blank.Shape workShape = this.GetBlankShapeFromWork(work);
       if (workShape == null)
         return;
@@ -2743,7 +2743,7 @@ namespace DentalCAM.ViewModels
             if ((int) workIndex == -1)
               break;
             selectedWork.RemoveBarsFromWork(false);
-            Module.Nesting.ReSwitchWork((int) workIndex, 3, 1);
+            Module.Nesting.ReSwitchWork((short) workIndex, 3, 1);
             Directory.Delete(selectedWork.WorkFolder, true);
             if (Module.Material.GetMaterialShape(Module.Nesting.GetMaterialID(-1, true)) == ParameterAddresses.CAMMaterialShape.Block)
             {
@@ -2761,7 +2761,7 @@ namespace DentalCAM.ViewModels
                 shapesChanged = true;
               }
             }
-            Module.World3D.Instance.collisionGrid.RemoveWorkFromColGrid((int) workIndex);
+            Module.World3D.Instance.collisionGrid.RemoveWorkFromColGrid((short) workIndex);
           }
           if (shapesChanged)
           {
@@ -2797,7 +2797,7 @@ namespace DentalCAM.ViewModels
     {
       for (short index = 1; (int) index <= (int) Module.GlobalV.Mp.CountWorks(); ++index)
       {
-        Module.Work work = Module.GlobalV.Mp.SendWork((int) index);
+        Module.Work work = Module.GlobalV.Mp.SendWork((short) index);
         if ((int) index != workIndex && blockPosition == Convert.ToInt32(work.GetParameter(ParameterAddresses.WorkConstants.BlockPosition)) && Convert.ToInt32(work.GetParameter(ParameterAddresses.WorkConstants.Nest_MMill)) != 3)
           return true;
       }
@@ -3111,7 +3111,7 @@ namespace DentalCAM.ViewModels
     private void DeleteLabels()
     {
       for (short workIndex = 1; (int) workIndex <= (int) Module.GlobalV.Mp.CountWorks(); ++workIndex)
-        this.UpdateUserLabel(Module.GlobalV.Mp.SendWork((int) workIndex));
+        this.UpdateUserLabel(Module.GlobalV.Mp.SendWork((short) workIndex));
     }
 
     private void UpdateUserLabel(Module.Work work)
@@ -3139,7 +3139,7 @@ namespace DentalCAM.ViewModels
         int selectedMaterialId = -1;
         for (short index = 1; (int) index <= (int) Module.GlobalV.Mp.CountWorks(); ++index)
         {
-          int referencePoint = Convert.ToInt32(Module.GlobalV.Mp.SendWork((int) index).GetParameter(ParameterAddresses.WorkConstants.ReferencePoint));
+          int referencePoint = Convert.ToInt32(Module.GlobalV.Mp.SendWork((short) index).GetParameter(ParameterAddresses.WorkConstants.ReferencePoint));
           if ((int) shapes[referencePoint - 1].BlockPosition == (int) this.FirstSelectedShape.Position)
           {
             selectedMaterialId = shapes[referencePoint - 1].MaterialID;
@@ -3148,7 +3148,7 @@ namespace DentalCAM.ViewModels
         }
         for (short workIndex = 1; (int) workIndex <= (int) Module.GlobalV.Mp.CountWorks(); ++workIndex)
         {
-          Module.Work work = Module.GlobalV.Mp.SendWork((int) workIndex);
+          Module.Work work = Module.GlobalV.Mp.SendWork((short) workIndex);
           int referencePoint = Convert.ToInt32(work.GetParameter(ParameterAddresses.WorkConstants.ReferencePoint));
           if (selectedMaterialId == shapes[referencePoint - 1].MaterialID)
           {
@@ -3165,7 +3165,7 @@ namespace DentalCAM.ViewModels
         Module.Mousecontrol.Instance.SetMouseAction(Module.Mousecontrol.Instance.ma.SetBar);
         for (short workIndex = 1; (int) workIndex <= (int) Module.GlobalV.Mp.CountWorks(); ++workIndex)
         {
-          Module.Work work = Module.GlobalV.Mp.SendWork((int) workIndex);
+          Module.Work work = Module.GlobalV.Mp.SendWork((short) workIndex);
           List<Module.Steg3D> barsAsList = work.GetBarsAsList();
           List<(float, float)> pinPositions = new List<(float, float)>();
           foreach (Module.Steg3D steg3D in barsAsList)

@@ -1111,8 +1111,8 @@ namespace DentalCAM.ViewModels
                                                                               )) == ParameterAddresses.CAMStrategyType.BlockGrinding);
 
             // show blank - turn on/off wireframe mode for blocks
-            World3D.Instance.VisSetChange(simulator, typeId: 1, blank: 1, isNotBlockstrategy: Convert.ToByte(wireframeOn));
-            World3D.Instance.BlankShift(simulator, 1);
+            World3D.Instance.VisSetChange(simulator, 1, 1, 0, Convert.ToByte(wireframeOn));
+            World3D.Instance.BlankShift(simulator, 1, blank.GetShape(0).MaterialID);
         }
 
         /// <summary>

@@ -343,7 +343,7 @@ namespace DentalCAM.ViewModels
                         c--;
                         if (c < 1)
                         {
-                            c = KPI.Length - 1;
+                            c = (short)(KPI.Length - 1);
                         }
                     } while (c != mK);
 
@@ -369,7 +369,7 @@ namespace DentalCAM.ViewModels
                             c--;
                             if (c < 1)
                             {
-                                c = KPI.Length - 1;
+                                c = (short)(KPI.Length - 1);
                             }
 
                             if (SelK[c] == 0)
@@ -389,7 +389,7 @@ namespace DentalCAM.ViewModels
                             c--;
                             if (c < 1)
                             {
-                                c = KPI.Length - 1;
+                                c = (short)(KPI.Length - 1);
                             }
                         } while (c != mK);
 

@@ -23,6 +23,31 @@ namespace DentalCAM.ViewModels
 {
     public class STLEditCavitiesViewModel : ViewModelBase
     {
+        /// <summary>Message names sent and registered here; ToString() gives the Mediator key.</summary>
+        private enum Messages
+        {
+            CavitiesWorkUpdate, MainGetMainSimulator, MainGetMainVisualizer, MainGetSettingBarsSimulator, PropertiesGetWorkspaceStatus,
+            STLEditCallLoadPrepFolder, STLEditCavitiesCallDefine, STLEditCavitiesCallDeleteCavity, STLEditCavitiesCallLoadWork,
+            STLEditCavitiesCallMouseClickCav, STLEditCavitiesCallMouseClickCav3D_ON, STLEditCavitiesCallMouseMoveCav,
+            STLEditCavitiesCallMouseUpCav, STLEditCavitiesCallSelectCavity, STLEditCavitiesListVisibilityUpdated,
+            STLEditIsEditCavitiesExpandedReset, STLEditResetEdit, SetIsWindowLoading
+        }
+
+        /// <summary>Editing steps (CWF): Start returns to the menu and goes on to CavArea; each step's tab is CWF - 1.</summary>
+        private enum STLEditCavWindow { Start = 0, CavArea = 1, CavObFind = 2, CavInsertDir = 3 }
+
+        /// <summary>Panel (tab) index; as a SetCWF target, DefineCavity is Start, DefinePositioning CavArea, DefineMachiningAngle CavObFind.</summary>
+        private enum EditCavitiesCurrentlySelectedTab { DefineCavity = 0, DefinePositioning = 1, DefineMachiningAngle = 2 }
+
+        /// <summary>Material.MaterialAllowPassDiff answers 1 when the material needs an insertion direction.</summary>
+        private enum STLPassStatus : sbyte { Required = 1 }
+
+        /// <summary>Index into GridValue.Side.</summary>
+        private enum WSide { Begin = 0, End = 1 }
+
+        /// <summary>Button codes Mousecontrol passes on (1 left, 2 right, 4 middle).</summary>
+        private enum MouseButton : short { Left = 1, Right = 2, Middle = 4 }
+
 
         #region Properties
 
@@ -49,7 +74,7 @@ namespace DentalCAM.ViewModels
         private const short AnzStrahl = 30;
         private const double GS = 0.08;
         private const double PLstp = 0.1;
-        private const short Side = 1;
+        private const byte Side = 1;
         private const short gSide = 0;
 
         private byte CWF = (byte)STLEditCavWindow.CavArea;
@@ -336,7 +361,7 @@ namespace DentalCAM.ViewModels
             Mediator.Instance.Send(Messages.STLEditCallLoadPrepFolder.ToString(), cW);
 
             //Anlegen Sterne + Strahlen
-            Preplines.CreateStern((float)GS, ref RV, AnzStrahl, 10f);
+            Preplines.CreateStern((float)GS, ref RV, AnzStrahl, 10f, 0f);
             Preplines.CreateStern((float)GS, ref RM, AnzStrahl, 10.08f, 10f);
 
             World3D.Instance.SetStandardPerspective(Mediator.Instance.Send(Messages.MainGetMainVisualizer.ToString(), null) as MeldeRix.CNCSimVisualization.SimulatorVisualizer, 1, Nesting.GetMaterialID(-1));
@@ -1278,7 +1303,7 @@ namespace DentalCAM.ViewModels
         {
             string res = "";
 
-            byte answer = MessageWindowLogic.OpenDialog(Tx.T("Dialog.Discard all changes"), 1, ref res);
+            short answer = MessageWindowLogic.OpenDialog(Tx.T("Dialog.Discard all changes"), 1, ref res);
             if (answer == 1)
             {
                 World3D.Instance.Remove3D(Simulator, World3D.Instance.Typ3D.GraficElement, 0, 0);
@@ -1446,8 +1471,8 @@ namespace DentalCAM.ViewModels
             p3 = p1;
             p3.Z -= 10;
 
-            World3D.Instance.TransformPoint(ref p1.X, ref p1.Y, ref p1.Z, ref matrix);
-            World3D.Instance.TransformPoint(ref p3.X, ref p3.Y, ref p3.Z, ref matrix);
+            World3D.Instance.TransformPoint(ref p1.X, ref p1.Y, ref p1.Z, ref matrix, 0, 0, 0);
+            World3D.Instance.TransformPoint(ref p3.X, ref p3.Y, ref p3.Z, ref matrix, 0, 0, 0);
 
             pd1.X = p1.X - p3.X;
             pd1.Y = p1.Y - p3.Y;

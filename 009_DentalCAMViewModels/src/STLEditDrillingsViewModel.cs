@@ -404,7 +404,7 @@ namespace DentalCAM.ViewModels
                 if (CWF == 1)
                 {
                     RefreshDrillView();
-                    Module.World3D.Instance.SetMouseControl(view);
+                    Module.World3D.Instance.SetMouseControl(view, true);
                 }
                 else if (CWF == 2)
                 {
@@ -451,7 +451,7 @@ namespace DentalCAM.ViewModels
                     var si = Minidiator.Send("MainGetMainSimulator") as Simulator;
                     Module.World3D.Instance.UpdateDrillVectorColor(newDrillX.GetID3D(), si, work, DDir);
 
-                    Module.World3D.Instance.SetMouseControl(view);
+                    Module.World3D.Instance.SetMouseControl(view, true);
 
                     CurrentlySelectedIndex = -1;
 
@@ -944,7 +944,7 @@ namespace DentalCAM.ViewModels
             for (I = 1; I < Bd.Length; ++I)
             {
                 BDL[I] = Bd[I];
-                Module.Import.ScaleDfE(ref BDL[I], D, D);
+                Module.Import.ScaleDfE(ref BDL[I], D, D, 1, 0, 0, 0);
 
                 // The normal sign encodes the side. CheckBohrZusatzinfo reads it back from the
                 // first triangle (positive means side 0).
@@ -1280,7 +1280,7 @@ namespace DentalCAM.ViewModels
                             DfEHm[I].Point3Y = DfEHm[I].Point3Y * mD;
                         }
 
-                        Module.Import.ScaleDfE(ref DfEHm[I], 1, 1, MaxH);
+                        Module.Import.ScaleDfE(ref DfEHm[I], 1, 1, MaxH, 0, 0, 0);
 
                         Module.World3D.Instance.TransDfe3D(ref DfEHm[I], ref TM);
                         Module.World3D.Instance.MoveDfe(ref DfEHm[I], -1 * DfEL[1].Point1X, -1 * DfEL[1].Point1Y, -1 * DfEL[1].Point1Z);

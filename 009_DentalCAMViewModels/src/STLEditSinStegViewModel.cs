@@ -264,16 +264,16 @@ namespace DentalCAM.ViewModels
 
                     // Leaving the edit and restoring the view happen only when the user answers
                     // Yes. Any other answer leaves the edit open and the state unchanged.
-                    if (MessageWindowLogic.OpenDialog(Tx.T("Dialog.Delete sinterbar"), DialogCase.ConfirmToCancel, ref choice) == (int)MessageWindowResult.Yes)
+                    if (MessageWindowLogic.OpenDialog(Tx.T("Dialog.Delete sinterbar"), MessageWindowLogic.Style.YesNo, ref choice, true) == MessageWindowLogic.ResultConfirmed)
                     {
                         // Passes 0 to leave without applying the changes. STLEditSinUpdate passes
                         // 1 for the confirmed path.
                         await STLprep_Sintersteg.LeaveSinterbarEdit(0);
                         previouslyCanceled = true;
                         Mediator.Instance.Send("SetIsWindowLoading", false);
-                        Mousecontrol.Instance.SetMouseAction(Mousecontrol.mouseaction.Nesting);
+                        Mousecontrol.Instance.SetMouseAction(Mousecontrol.Instance.ma.Nesting);
 
-                        World3D.Instance.SetMeshTransparency(Mediator.Instance.Send("MainGetMainSimulator", null) as Simulator);
+                        World3D.Instance.SetMeshTransparency(Mediator.Instance.Send("MainGetMainSimulator", null) as Simulator, 0);
                     } 
 
         }

@@ -320,7 +320,7 @@ namespace DentalCAM.ViewModels
             short graphObj;
             // The blank is highlighted when one exists and the material reports 1 from
             // MaterialIsPreFabAb; otherwise the work space object is used.
-            if (Nesting.GetBlank() != null && Material.MaterialIsPreFabAb(Nesting.GetMaterialID(-1, true)) == 1)
+            if (Nesting.GetBlank() != null && Module.Material.MaterialIsPreFabAb(Nesting.GetMaterialID(-1, true)) == 1)
             {
                 graphObj = World3D.Instance.Typ3D.WorkBlank;
             }

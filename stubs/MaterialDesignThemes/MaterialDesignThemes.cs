@@ -30,6 +30,8 @@ namespace MaterialDesignThemes.Wpf
         Home,
         LessThanOrEqual,
         LightningBolt,
+        Lock,
+        LockOpenVariant,
         Magic,
         ObjectImport,
         Pharmacy,

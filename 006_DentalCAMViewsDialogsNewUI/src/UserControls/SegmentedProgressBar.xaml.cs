@@ -189,7 +189,7 @@ namespace DentalCAM.Views.Dialogs.NewUI.UserControls
 
         #endregion Dependency Properties
 
-        protected class SegmentData
+        public class SegmentData
         {
             public double Progress { get; set; }
 
@@ -207,7 +207,7 @@ namespace DentalCAM.Views.Dialogs.NewUI.UserControls
             public GridLength EmptyLength { get; set; }
         }
 
-        protected enum SegmentStatus
+        public enum SegmentStatus
         {
             Complete,
             Empty,

@@ -89,14 +89,12 @@ namespace DentalCAM.Views.Dialogs.NewUI.UserControls {
         public event EventHandler<int> ActiveStepIndexChanged;
 
         /// <summary>
-        /// The setter raises the change handler itself, and the metadata callback raises it again,
-        /// so ActiveStepIndexChanged fires twice per set from code.
+        /// The metadata callback raises ActiveStepIndexChanged once per change.
         /// </summary>
         public int ActiveStepIndex {
             get { return (int)GetValue(ActiveStepIndexProperty); }
             set {
                 SetValue(ActiveStepIndexProperty, value);
-                OnActiveStepIndexChanged();
             }
         }
 

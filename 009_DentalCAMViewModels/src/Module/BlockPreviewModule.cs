@@ -106,14 +106,14 @@ namespace DentalCAM.ViewModels.Module
             tdFe[] R = null;
             var blockId = GetFreeBlockID();
             Material.GenerateBlock(
-                BlankDir: BlockDir,
-                BlankID: blankId,
-                BlankHeight: blankHeight,
-                BlankAnpassen: zShift,
-                L: ref L,
-                R: ref R,
-                Nr: blockId,
-                PlaneOutput: 0);
+                outputDir: BlockDir,
+                blankId: blankId,
+                height: blankHeight,
+                zShift: zShift,
+                T: ref L,
+                D: ref R,
+                freeBlockID: blockId,
+                blockPosition: 0);
             // Reads Block0.stl regardless of the blockId chosen above, so this relies on
             // PlaneOutput 0 writing to that name.
             var blockFileName = GetBlockMeshFilePath(0);

@@ -96,7 +96,7 @@ namespace DentalCAM.ViewModels.Module
                         return;
 
                     // Durchgang der Strecke, um Maximalwert zu erhalten
-                    while (!GD[xGrid, yGrid].Side[0].HasValue)
+                    while (GD[xGrid, yGrid].Side[0].HasValue == 0)
                     {
                         xGrid += Vx;
                         yGrid += Vy;
@@ -414,7 +414,7 @@ namespace DentalCAM.ViewModels.Module
                     // than 0.3 below the lid level. The cell index is not bounds-checked.
                     for (int i = Xp; i <= Xp + R / GS_Dmax; i++)
                     {
-                        if (GD[i, Yp].Side[1].HasValue)
+                        if (GD[i, Yp].Side[1].HasValue != 0)
                         {
                             // Side 1 was stored negated in ImportSTL; it is negated back here to
                             // compare in lid coordinates.
@@ -595,7 +595,7 @@ namespace DentalCAM.ViewModels.Module
                 int Yg = (int)Math.Round((double)(Ym / GS_Dmax + TAZ[i].dY));
                 if (ToolCalc.InRange(ref GD, Xg, Yg, 0, 0, 0, 0) == 1)
                 {
-                    if (GD[Xg, Yg].Side[Side].HasValue)
+                    if (GD[Xg, Yg].Side[Side].HasValue != 0)
                     {
                         if (GD[Xg, Yg].Side[Side].Z > ZLid)
                             ZLid = GD[Xg, Yg].Side[Side].Z;
@@ -690,7 +690,7 @@ namespace DentalCAM.ViewModels.Module
                                 break;
                             }
 
-                            if (GD[Xm + R[i].V[lPcs].dX, Ym + R[i].V[lPcs].dY].Side[S].HasValue == false)
+                            if (GD[Xm + R[i].V[lPcs].dX, Ym + R[i].V[lPcs].dY].Side[S].HasValue == 0)
                             {
                                 Complete = false;
                                 break;
@@ -719,7 +719,7 @@ namespace DentalCAM.ViewModels.Module
                         for (int i = 1; i <= R.Length - 1; i++)
                         {
                             if (ToolCalc.InRange(ref GD, Xm + R[i].V[lPcs].dX, Ym + R[i].V[lPcs].dY, 0, 0, 0, 0) == 0 ||
-                                GD[Xm + R[i].V[lPcs].dX, Ym + R[i].V[lPcs].dY].Side[S].HasValue == false)
+                                GD[Xm + R[i].V[lPcs].dX, Ym + R[i].V[lPcs].dY].Side[S].HasValue == 0)
                             {
                                 Valid = false;
                                 break;
@@ -746,7 +746,7 @@ namespace DentalCAM.ViewModels.Module
                         {
                             for (lPcs = ZminPos; lPcs <= R[1].V.GetUpperBound(0) - 2; lPcs++)
                             {
-                                if (GD[Xm + R[i].V[lPcs].dX, Ym + R[i].V[lPcs].dY].Side[S].HasValue == true && GD[Xm + R[i].V[lPcs + 2].dX, Ym + R[i].V[lPcs + 2].dY].Side[S].HasValue == true)
+                                if (GD[Xm + R[i].V[lPcs].dX, Ym + R[i].V[lPcs].dY].Side[S].HasValue != 0 && GD[Xm + R[i].V[lPcs + 2].dX, Ym + R[i].V[lPcs + 2].dY].Side[S].HasValue != 0)
                                 {
                                     if (GD[Xm + R[i].V[lPcs].dX, Ym + R[i].V[lPcs].dY].Side[S].Z > GD[Xm + R[i].V[lPcs + 2].dX, Ym + R[i].V[lPcs + 2].dY].Side[S].Z)
                                     {
@@ -805,7 +805,7 @@ namespace DentalCAM.ViewModels.Module
                 {
                     try
                     {
-                        if (GD[Xm + R[i].V[AltPcs].dX, Ym + R[i].V[AltPcs].dY].Side[S].HasValue == true)
+                        if (GD[Xm + R[i].V[AltPcs].dX, Ym + R[i].V[AltPcs].dY].Side[S].HasValue != 0)
                         {
                             Rmin[i] = (float)(Math.Pow(Math.Pow(R[i].V[AltPcs].dX * GS, 2) + Math.Pow(R[i].V[AltPcs].dY * GS, 2), 0.5));
                             break;
@@ -844,7 +844,7 @@ namespace DentalCAM.ViewModels.Module
                     // wenn der eigene Punkt nichts enthät wie eine Bohrung
                     if ((GD[Xm + R[i].V[AltPcs].dX, Ym + R[i].V[AltPcs].dY].Side[S].Z <
                       (GD[Xm + R[i].V[AltPcs + 1].dX, Ym + R[i].V[AltPcs + 1].dY].Side[S].Z - 1)) ||
-                      (GD[Xm + R[i].V[AltPcs].dX, Ym + R[i].V[AltPcs].dY].Side[S].HasValue == false))
+                      (GD[Xm + R[i].V[AltPcs].dX, Ym + R[i].V[AltPcs].dY].Side[S].HasValue == 0))
                     {
                         Rmin[i] = (float)(Math.Pow(
                                    Math.Pow(R[i].V[AltPcs + 1].dX * GS, 2) +

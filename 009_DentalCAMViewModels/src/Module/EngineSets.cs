@@ -290,6 +290,13 @@ public static class EngineSets
 
 	}
 
+	// Engine types GetEngineTyp returns. Nothing names iXMill1l's number; chosen: 7 (the 740i), since the A range
+	// 262..278 written for it is 270 +- 8 degrees, the MaxAngle of types 1 and 7 only.
+	public enum Typ : short
+	{
+		iXMill1l = 7
+	}
+
 	/// <summary>
 	/// Maps a series index to an engine type. Zero means the configured series, and any series the
 	/// branches do not match yields 0. Branch order matters: for example 19 and 23 are caught as

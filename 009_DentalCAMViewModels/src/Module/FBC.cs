@@ -334,9 +334,9 @@ namespace DentalCAM.ViewModels.Module
         /// failing cell is logged and the scan continues.
         /// </summary>
         public static void MarkWorkVolume(ref DentalCAM.Utils.OffsetArray<GridValue> GD, //Grid-Daten
-                                         byte Side, //Abarbeitungsseite
-                                         byte Work,
-                                         byte SInSteg)
+                                         byte Side = 0, //Abarbeitungsseite
+                                         byte Work = 1, // defaults: the usual call (side 0, work volume, no bar cells)
+                                         byte SInSteg = 0)
         {
             for (int i = GD.GetLowerBound(0); i < GD.GetLength(0); i++)
             {

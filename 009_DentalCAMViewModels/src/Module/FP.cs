@@ -724,7 +724,7 @@ namespace DentalCAM.ViewModels.Module
         /// Adjusts a step value before use. Pi is the parameter number and fB is the step it
         /// belongs to.
         /// </summary>
-        public static object CheckHSCParameter(object Value, short Pi, ref FB fB)
+        public static double CheckHSCParameter(object Value, short Pi, ref FB fB)
         {
             object returnValue = Value;
             object tmpValue = null;
@@ -780,7 +780,7 @@ namespace DentalCAM.ViewModels.Module
                     returnValue = Convert.ToDouble(returnValue) * 0.7;
             }
 
-            return returnValue;
+            return Convert.ToDouble(returnValue);
         }
 
         public static string GetLoadedFBName()
@@ -792,7 +792,7 @@ namespace DentalCAM.ViewModels.Module
         /// loaded before. If the file is missing or unreadable, the error is traced and every
         /// quality is left with its default general parameters and no steps.
         /// </summary>
-        public static void GetFB(int Mat_ID, byte ForMill)
+        public static void GetFB(int Mat_ID, byte ForMill = 0)
         {
             short Li, Qi, TNr = 0, PNr = 0;
             object[] V = null;

@@ -9,6 +9,8 @@ namespace DentalCAM.ViewModels.Module
         public static readonly string RELEASE_UPDATE_HOST = "http://203.0.113.10/RELEASE_PATH_PLACEHOLDER/";
         public static readonly string BETA_UPDATE_HOST = "http://203.0.113.10/BETA_PATH_PLACEHOLDER/";
         public static readonly string UPDATE_LOG_FILE_NAME = "Log_UPD.txt";
+        // Degrees to radians (pi / 180): radians divided by it give the degrees Create3dRotation takes.
+        public const float GradToRad = MathF.PI / 180f;
 
         public static byte MyComputer;
         public static byte NewRoughStrategie;

@@ -315,7 +315,7 @@ namespace DentalCAM.ViewModels.Module
 		/// <summary>
 		/// Translation happens first and scaling second, which is the reverse of ScaleTranslateDfE.
 		/// </summary>
-		public static void ScaleDfE(ref tdFe DfE, float sX, float sY, float SZ, float VX, float VY, float VZ)
+		public static void ScaleDfE(ref tdFe DfE, float sX, float sY, float SZ = 1, float VX = 0, float VY = 0, float VZ = 0)
 		{
 			DfE.Point1X = (DfE.Point1X + VX) * sX;
 			DfE.Point2X = (DfE.Point2X + VX) * sX;

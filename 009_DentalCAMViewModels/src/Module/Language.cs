@@ -23,6 +23,9 @@ namespace DentalCAM.ViewModels.Module
       LNGdongle = 1;
     }
 
+    /// <summary>Text ids for GEx (the main program's translations hold them as _DBID.000739..743).</summary>
+    public enum LI { g_crash_err = 739, g_crash_rot_err = 740, g_msgbox_barPin = 741, g_msgbox_type3Bar = 742, g_no_workspace = 743 }
+
     public static string GEx(object key, params string[] inserts)
     {
       return DentalCAM.Localization.Language.FormatString(key, inserts);

@@ -314,16 +314,16 @@ namespace DentalCAM.ViewModels.Module
                 {
                     if (EngineSets.GetParalellAxisTurn(0) == 2)
                     {
-                        World3D.Instance.GetTransMatrix(0.0f, 0.0f, 0.0f, 0.0f, (float)Calc.Pi(), 0.0f, ref TransMatrixYturn, (short)0);
+                        World3D.Instance.GetTransMatrix(0.0f, 0.0f, 0.0f, 0.0f, (float)Calc.Pi(), 0.0f, ref TransMatrixYturn, 0);
                     }
                     else
                     {
-                        World3D.Instance.GetTransMatrix(0.0f, 0.0f, 0.0f, (float)Calc.Pi(), 0.0f, 0.0f, ref TransMatrixYturn, (short)0);
+                        World3D.Instance.GetTransMatrix(0.0f, 0.0f, 0.0f, (float)Calc.Pi(), 0.0f, 0.0f, ref TransMatrixYturn, 0);
                     }
                 }
                 else
                 {
-                    World3D.Instance.GetTransMatrix(0.0f, 0.0f, 0.0f, 0.0f, 0.0f, 0.0f, ref TransMatrixYturn, (short)0);
+                    World3D.Instance.GetTransMatrix(0.0f, 0.0f, 0.0f, 0.0f, 0.0f, 0.0f, ref TransMatrixYturn, 0);
                 }
                 if (EngineSets.GetEngineTyp(0) == 5 && Material.MaterialIsIOP(Nesting.GetMaterialID(-1, true), null) == 1 && Mill.mGS.ProtDiskJobCount == 2)
                 {
@@ -346,7 +346,7 @@ namespace DentalCAM.ViewModels.Module
 
                 // This is a rotation of 3/4·pi (135°) about Z.
                 World3D.Instance.GetTransMatrix(0.0f, 0.0f, 0.0f, 0.0f, 0.0f, 1.0f / 4.0f * 3.0f * (float)Calc.Pi(),
-                    ref TransMatrixESTAb, (short)0);
+                    ref TransMatrixESTAb, 0);
                 TransformationMatrixManaged arr1 = TransformationMatrixUtils.ToMwMatrix(TransMatrix);
                 // The combined matrix applies the work transformation first and then the 135°
                 // rotation. It is copied row by row into a 4x4 array for TransSTL.
@@ -522,7 +522,7 @@ namespace DentalCAM.ViewModels.Module
                     // translation plus the label vector.
                     World3D.Instance.GetTransMatrix(Convert.ToSingle(W.GetParameter(ParameterAddresses.WorkConstants.Nest_TranslationX)) + Convert.ToSingle(W.GetParameter(ParameterAddresses.WorkConstants.Nest_UserMarkVX)),
                         Convert.ToSingle(W.GetParameter(ParameterAddresses.WorkConstants.Nest_TranslationY)) + Convert.ToSingle(W.GetParameter(ParameterAddresses.WorkConstants.Nest_UserMarkVY)), Nesting.GetHeight() / 2.0f + 0.5f,
-                        0.0f, 0.0f, 0.0f, ref TransMatrix, (short)0);
+                        0.0f, 0.0f, 0.0f, ref TransMatrix, 0);
                     float offsetX = 0.0f, offsetY = 0.0f;
                     TransSTL(InDir + "UserLabel.stl", ref TransMatrix, ref offsetX, ref offsetY, ReferencePoint, true, null);
                     if (W.GetParameter(ParameterAddresses.WorkConstants.Nest_UserMark).ToString() != "")
@@ -590,11 +590,11 @@ namespace DentalCAM.ViewModels.Module
                 {
                     if (EngineSets.GetParalellAxisTurn(0) == 1)
                     {
-                        World3D.Instance.GetTransMatrix(0.0f, 0.0f, 0.0f, (float)Calc.Pi(), 0.0f, 0.0f, ref TransMatrix, (short)0);
+                        World3D.Instance.GetTransMatrix(0.0f, 0.0f, 0.0f, (float)Calc.Pi(), 0.0f, 0.0f, ref TransMatrix, 0);
                     }
                     else
                     {
-                        World3D.Instance.GetTransMatrix(0.0f, 0.0f, 0.0f, 0.0f, (float)Calc.Pi(), 0.0f, ref TransMatrix, (short)0);
+                        World3D.Instance.GetTransMatrix(0.0f, 0.0f, 0.0f, 0.0f, (float)Calc.Pi(), 0.0f, ref TransMatrix, 0);
                     }
                     for (i = 0; i <= ffnames.Count - 1; i++)
                     {

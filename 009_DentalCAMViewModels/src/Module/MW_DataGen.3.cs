@@ -28,7 +28,7 @@ namespace DentalCAM.ViewModels.Module
 
 		#region Methods
 
-		private static void GenDFstl(ref Work W, ref string InDir, float Zmat, string dirCNCFolder)
+		private static void GenDFstl(ref Work W, ref string InDir, float Zmat, string cncFolder)
 		{
 			// Indexed by path-set number 1..4 as filled by GenCurveFileDFstl; slot 0 stays unused,
 			// so the script loop below starts at 1.
@@ -99,7 +99,7 @@ namespace DentalCAM.ViewModels.Module
 					}
 					// The same options are written to Start_D<i>.txt first, so each calculation
 					// can be rerun by hand with identical arguments.
-					MW_Shell.ShellWait(GetMWCoreDir(false) + "stlpathcalc.exe", MWoptions, Main.GetPathBS(InDir, 0), false, true, false, "", "", dirCNCFolder, false);
+					MW_Shell.ShellWait(GetMWCoreDir(false) + "stlpathcalc.exe", MWoptions, Main.GetPathBS(InDir, 0), false, true, false, "", "", cncFolder, false);
 				}
 			}
 
@@ -463,7 +463,7 @@ namespace DentalCAM.ViewModels.Module
 		/// </summary>
 		/// <param name="referencePoint">Blank reference point, 0 = reference point by model height calculations</param>
 		/// <param name="scaleMesh">If true, rescales the mesh to the blank shape</param>
-		public static void TransSTL(string FN, ref float[,] TM, ref float ZWmin, ref float ZWmax, int referencePoint, bool scaleMesh = true, Blank blank = null)
+		public static void TransSTL(string FN, ref float[,] TM, ref float ZWmin, ref float ZWmax, int referencePoint = 0, bool scaleMesh = true, Blank blank = null)
 		{
 			tdFe[] RestDfE = null;
 			// A missing file is ignored, and ZWmin and ZWmax stay unchanged.

@@ -255,7 +255,7 @@ namespace DentalCAM.ViewModels.Module
             // resize calls keep one slot more than the number of entries.
             CalcMonitor.ShowGrid(ref GD, -1f, 1f);
             ToolCalc.ToolAreaSet[] TAzVal = (ToolCalc.ToolAreaSet[])null;
-            ToolCalc.GetToolArea2D(3f, 1f, (short)1, ref TAzVal);
+            ToolCalc.GetToolArea2D(3f, 1f, 1, ref TAzVal);
             byte num2;
             do
             {
@@ -638,16 +638,16 @@ namespace DentalCAM.ViewModels.Module
 
         private static void GenDrillCoverVkD(ref DentalCAM.ViewModels.Module.Work W)
         {
-            short num = Convert.ToInt16((object)W.GetParameter((Enum)ParameterAddresses.WorkConstants.Nest_Windex));
+            short num = Convert.ToInt16((object)W.GetParameter(ParameterAddresses.WorkConstants.Nest_Windex));
             // File.Copy is called without overwrite, so the copy throws if the target file already
             // exists in the input folder.
-            for (short index = 1; (double)index <= Convert.ToDouble((object)W.GetParameter((Enum)ParameterAddresses.WorkConstants.C_NumDrillings)); ++index)
+            for (short index = 1; (double)index <= Convert.ToDouble((object)W.GetParameter(ParameterAddresses.WorkConstants.C_NumDrillings)); ++index)
             {
                 System.IO.File.Copy(ApplicationInfo.UserDataPath + "\\tempFA\\W" + num.ToString() + "BV0_" + index.ToString() + ".stl", MW_DataGen.GetInDir_MW() + "BV0_" + index.ToString() + ".stl");
                 System.IO.File.Copy(ApplicationInfo.UserDataPath + "\\tempFA\\W" + num.ToString() + "BV1_" + index.ToString() + ".stl", MW_DataGen.GetInDir_MW() + "BV1_" + index.ToString() + ".stl");
             }
-            System.IO.File.Copy(ApplicationInfo.UserDataPath + "\\tempFA\\W" + W.GetParameter((Enum)ParameterAddresses.WorkConstants.Nest_Windex)?.ToString() + "BD0.stl", MW_DataGen.GetInDir_MW() + "BD0.stl");
-            System.IO.File.Copy(ApplicationInfo.UserDataPath + "\\tempFA\\W" + W.GetParameter((Enum)ParameterAddresses.WorkConstants.Nest_Windex)?.ToString() + "BD1.stl", MW_DataGen.GetInDir_MW() + "BD1.stl");
+            System.IO.File.Copy(ApplicationInfo.UserDataPath + "\\tempFA\\W" + W.GetParameter(ParameterAddresses.WorkConstants.Nest_Windex)?.ToString() + "BD0.stl", MW_DataGen.GetInDir_MW() + "BD0.stl");
+            System.IO.File.Copy(ApplicationInfo.UserDataPath + "\\tempFA\\W" + W.GetParameter(ParameterAddresses.WorkConstants.Nest_Windex)?.ToString() + "BD1.stl", MW_DataGen.GetInDir_MW() + "BD1.stl");
         }
 
         private static void GenDrillCover(
@@ -662,7 +662,7 @@ namespace DentalCAM.ViewModels.Module
             float Z0 = 0.0f;
             List<List<tdFe>> tdFeList = new List<List<tdFe>>();
             // When there are no drillings, nothing is written and the grid stays as it is.
-            if (Convert.ToDouble((object)W.GetParameter((Enum)ParameterAddresses.WorkConstants.C_NumDrillings)) == 0.0)
+            if (Convert.ToDouble((object)W.GetParameter(ParameterAddresses.WorkConstants.C_NumDrillings)) == 0.0)
                 return;
 
             if (OEM.Instance.HaveBohrVektorDatei())
@@ -678,7 +678,7 @@ namespace DentalCAM.ViewModels.Module
                 int num3 = 0;
                 CalcMonitor.ShowGrid(ref GD, 0.0f, 1f);
                 OffsetArray<GridValue> dest = new OffsetArray<GridValue>((long)GD.GetLowerBound(0), (long)GD.GetUpperBound(0), (long)GD.GetLowerBound(1), (long)GD.GetUpperBound(1));
-                for (short index1 = 1; (double)index1 <= Convert.ToDouble((object)W.GetParameter((Enum)ParameterAddresses.WorkConstants.C_NumDrillings)); ++index1)
+                for (short index1 = 1; (double)index1 <= Convert.ToDouble((object)W.GetParameter(ParameterAddresses.WorkConstants.C_NumDrillings)); ++index1)
                 {
                     P3D datum = new P3D();
                     datum.X = X0;
@@ -688,7 +688,7 @@ namespace DentalCAM.ViewModels.Module
                     // updates the local value afterwards.
                     MW_DataGen.SaveVector("BV" + index1.ToString(), ref datum, "");
                     MeldeRix.ColoredMeshf Mesh1;
-                    MW_DataGen.ReadSTL(ApplicationInfo.UserDataPath + "\\tempFA\\W" + W.GetParameter((Enum)ParameterAddresses.WorkConstants.Nest_Windex)?.ToString() + "B" + index1.ToString() + "_D.stl", out DfE, out Mesh1, false);
+                    MW_DataGen.ReadSTL(ApplicationInfo.UserDataPath + "\\tempFA\\W" + W.GetParameter(ParameterAddresses.WorkConstants.Nest_Windex)?.ToString() + "B" + index1.ToString() + "_D.stl", out DfE, out Mesh1, false);
                     for (int index2 = 1; index2 < DfE.Length; ++index2)
                     {
                         // Color 0 marks top faces and color 1 marks bottom faces; every other
@@ -730,7 +730,7 @@ namespace DentalCAM.ViewModels.Module
                         else
                             MW_DataGen.WriteSTL(MW_DataGen.InDir + "BGzbg.stl", tdFeUtils.ToMesh(tdFeList[index2], false));
                     }
-                    System.IO.File.Copy(ApplicationInfo.UserDataPath + "\\tempFA\\W" + W.GetParameter((Enum)ParameterAddresses.WorkConstants.Nest_Windex)?.ToString() + "B" + index1.ToString() + "_D.stl", MW_DataGen.InDir + "\\BPf" + index1.ToString() + ".stl", true);
+                    System.IO.File.Copy(ApplicationInfo.UserDataPath + "\\tempFA\\W" + W.GetParameter(ParameterAddresses.WorkConstants.Nest_Windex)?.ToString() + "B" + index1.ToString() + "_D.stl", MW_DataGen.InDir + "\\BPf" + index1.ToString() + ".stl", true);
                 }
                 CalcMonitor.ShowGrid(ref GD, 0.0f, 1f);
                 for (byte index3 = 0; (int)index3 <= 1; ++index3)

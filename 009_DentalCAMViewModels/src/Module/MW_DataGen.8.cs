@@ -786,11 +786,14 @@ namespace DentalCAM.ViewModels.Module
         /// <summary>
         /// Returns 1 on success and 0 on failure. It keeps TryReadStl's rules for missing files.
         /// </summary>
-        public static Byte ReadSTL(String FN, out tdFe[] D, out ColoredMeshf mesh, bool ignoreFileNotFound = false)
+        public static Byte ReadSTL(String FN, out tdFe[] D, out ColoredMeshf mesh, bool ignoreFileNotFound = false, bool readRGB = true)
         {
             if (!TryReadStl(FN, out D, out mesh, ignoreFileNotFound))
 
                 return 0;
+            // Without readRGB the triangles keep no colour from the file.
+            if (!readRGB)
+                for (int i = 1; i < D.Length; i++) D[i].Color = 0;
 
             return 1;
         }

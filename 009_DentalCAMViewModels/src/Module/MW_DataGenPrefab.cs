@@ -23,12 +23,12 @@ namespace DentalCAM.ViewModels.Module
         {
 
             int i;
-            Interop.MW.PathSets[] MyBFlaeche = null;
-            Interop.MW.PathSets[] MyBFlaeche1 = null;
+            PathSets[] MyBFlaeche = null;
+            PathSets[] MyBFlaeche1 = null;
             int j;
             tdFe[] Teile = null;
             tdFe[] Teile1 = null;
-            Interop.MW.PathSets[] MyBegZyl;
+            PathSets[] MyBegZyl;
 
             float BlankDurchmesser = 0, BlankHoehe = 0;
             // Comments follow.
@@ -194,7 +194,7 @@ namespace DentalCAM.ViewModels.Module
             Teile = new tdFe[Teile1.Length];
 
 
-            MyBegZyl = new Interop.MW.PathSets[1];
+            MyBegZyl = new PathSets[1];
             MW_DataGen_Wing.GenWS(ref W, ref GD, AnzStege, ref MyBFlaeche1, ref MyBegZyl);
 
             // The work volume is marked again on both sides after GenWS, so the per-side surfaces
@@ -301,8 +301,8 @@ namespace DentalCAM.ViewModels.Module
         public static void GenerateLimitingSurfacesPreFab(ref Work W,ref OffsetArray<Mill.GridValue> GD, float Zmat, ref OffsetArray<byte> MyWV, short NumBars)
         {
             int i;
-            Interop.MW.PathSets[] MyBFlaeche = null;
-            Interop.MW.PathSets[] MyBFlaeche1 = null;
+            PathSets[] MyBFlaeche = null;
+            PathSets[] MyBFlaeche1 = null;
             int j, k;
             ToolCalc.ToolAreaSet[] AreaQ = null;
             tdFe[] Teile = null, Teile1 = null;
@@ -618,7 +618,7 @@ namespace DentalCAM.ViewModels.Module
             }
             MW_DataGen.SaveFieldInFile(ref Teile1, MW_DataGen.GetInDir_MW() + "WVColcheck.stl");
 
-            Interop.MW.PathSets[] MyBegZyl = new Interop.MW.PathSets[1];
+            PathSets[] MyBegZyl = new PathSets[1];
 
             MW_DataGen_Wing.GenWS(ref W, ref GD, NumBars, ref MyBFlaeche1, ref MyBegZyl);
 

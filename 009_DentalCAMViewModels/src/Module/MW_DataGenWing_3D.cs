@@ -10,6 +10,14 @@ namespace DentalCAM.ViewModels.Module
 
         private const short GZS = 8;
 
+        // MW_DataGen.ReadSTL into the list this class works on (same 1-based layout; a failed read gives an empty list).
+        private static byte ReadSTL(string FN, out List<tdFe> D, out MeldeRix.ColoredMeshf mesh, bool ignoreFileNotFound = false)
+        {
+            byte result = MW_DataGen.ReadSTL(FN, out tdFe[] triangles, out mesh, ignoreFileNotFound);
+            D = new List<tdFe>(triangles ?? new tdFe[0]);
+            return result;
+        }
+
         private struct tStyles
         {
             public byte WorkSpace;
@@ -143,7 +151,7 @@ namespace DentalCAM.ViewModels.Module
             }
 
             // Mal Größe des gesamten Stempels ausrechnen
-            MW_DataGen.ReadSTL(InDir + "WS.stl", out D, out Mesh, false);
+            ReadSTL(InDir + "WS.stl", out D, out Mesh, false);
             for (I = 1; I <= D.Count - 1; I++)
             {
                 if ((I == 1) || D[(int)(I)].Point1X < BBox[1])
@@ -202,11 +210,11 @@ namespace DentalCAM.ViewModels.Module
             // Der Stempel selber
             if ((int)Material.MaterialIsIOP() == 1 && (int)Mill.mGS.ProtDiskJobCount == 2)
             {
-                MW_DataGen.ReadSTL(InDir + "STL_IOMB.stl", out D, out Mesh, false);
+                ReadSTL(InDir + "STL_IOMB.stl", out D, out Mesh, false);
             }
             else
             {
-                MW_DataGen.ReadSTL(InDir + "W.stl", out D, out Mesh, false);
+                ReadSTL(InDir + "W.stl", out D, out Mesh, false);
             }
 
             for (I = 1; I <= D.Count - 1; I++)
@@ -222,7 +230,7 @@ namespace DentalCAM.ViewModels.Module
             if (Convert.ToDouble(W.GetParameter(ParameterAddresses.WorkConstants.Nest_SB_On)) == 1)
             {
                 SBOFF = -1f;
-                MW_DataGen.ReadSTL(InDir + "SB.stl", out D, out Mesh, false);
+                ReadSTL(InDir + "SB.stl", out D, out Mesh, false);
                 for (I = 1; I <= D.Count - 1; I++)
                 {
                     var _DI2 = D[I];
@@ -235,7 +243,7 @@ namespace DentalCAM.ViewModels.Module
             // Cad-Bodies
             for (I = 1; I <= Convert.ToDouble(W.GetParameter(ParameterAddresses.WorkConstants.C_NumDrillings)); I++)
             {
-                MW_DataGen.ReadSTL(InDir + "BD" + I.ToString() + ".stl", out D, out Mesh, false);
+                ReadSTL(InDir + "BD" + I.ToString() + ".stl", out D, out Mesh, false);
                 for (X = 1; X <= D.Count - 1; X++)
                 {
                     var _DI3 = D[X];
@@ -262,7 +270,7 @@ namespace DentalCAM.ViewModels.Module
                 // Steg file reads successfully contribute.
                 for (I = 1; I < BarM.Length; I++)
                 {
-                    if (BarM[I].WI_BarTransMatrix > 0 && MW_DataGen.ReadSTL(InDir + "Steg" + I.ToString() + ".stl", out D, out Mesh, false) == 1)
+                    if (BarM[I].WI_BarTransMatrix > 0 && ReadSTL(InDir + "Steg" + I.ToString() + ".stl", out D, out Mesh, false) == 1)
                     {
                         Main.DCCP(CNCFolder, "AddToWing: " + InDir + Bars[I - 1].GetBarFileName());
                         AddToRemoveWing(ref Srm, ref D);
@@ -278,7 +286,7 @@ namespace DentalCAM.ViewModels.Module
                     }
                 }
             }
-            else if (MW_DataGen.ReadSTL(InDir + "Steg1.stl", out D, out Mesh, false) == 1)
+            else if (ReadSTL(InDir + "Steg1.stl", out D, out Mesh, false) == 1)
             {
                 AddToRemoveWing(ref Srm, ref D);
                 for (I = 1; I <= D.Count - 1; I++)
@@ -631,7 +639,7 @@ namespace DentalCAM.ViewModels.Module
             }
 
             // Mal Größe des gesamten Stempels ausrechnen
-            MW_DataGen.ReadSTL(InDir + "WS.stl", out D, out Mesh, false);
+            ReadSTL(InDir + "WS.stl", out D, out Mesh, false);
             for (I = 1; I <= D.Count - 1; I++)
             {
                 if ((I == 1) || D[(int)(I)].Point1X < BBox[1])
@@ -686,7 +694,7 @@ namespace DentalCAM.ViewModels.Module
             }
 
             // Der Stempel selber
-            MW_DataGen.ReadSTL(InDir + "W.stl", out D, out Mesh, false);
+            ReadSTL(InDir + "W.stl", out D, out Mesh, false);
             for (I = 1; I <= D.Count - 1; I++)
             {
                 var _DI1 = D[I];
@@ -698,7 +706,7 @@ namespace DentalCAM.ViewModels.Module
             // Cad-Bodies
             for (I = 1; I <= Convert.ToDouble(W.GetParameter(ParameterAddresses.WorkConstants.C_NumDrillings)); I++)
             {
-                MW_DataGen.ReadSTL(InDir + "BD" + I.ToString() + ".stl", out D, out Mesh, false);
+                ReadSTL(InDir + "BD" + I.ToString() + ".stl", out D, out Mesh, false);
                 for (X = 1; X <= D.Count - 1; X++)
                 {
                     var _DI2 = D[X];
@@ -715,7 +723,7 @@ namespace DentalCAM.ViewModels.Module
                 var Bars = W.GetBarsAsList();
                 for (I = 1; I < StegM.Length; I++)
                 {
-                    if (StegM[I].WI_BarTransMatrix > 0 && MW_DataGen.ReadSTL(InDir + "Steg" + I.ToString() + ".stl", out D, out Mesh, false) == 1)
+                    if (StegM[I].WI_BarTransMatrix > 0 && ReadSTL(InDir + "Steg" + I.ToString() + ".stl", out D, out Mesh, false) == 1)
                     {
                         Main.DCCP(CNCFolder, "AddToWing: " + InDir + Bars[I].GetBarFileName());
                         AddToRemoveWing(ref Srm, ref D);
@@ -729,7 +737,7 @@ namespace DentalCAM.ViewModels.Module
                     }
                 }
             }
-            else if (MW_DataGen.ReadSTL(InDir + "Steg1.stl", out D, out Mesh, false) == 1)
+            else if (ReadSTL(InDir + "Steg1.stl", out D, out Mesh, false) == 1)
             {
                 AddToRemoveWing(ref Srm, ref D);
 

@@ -328,6 +328,12 @@ namespace DentalCAM.ViewModels.Module
                 writer.WriteLine(AddTab(3) + "<check_surf>IVCS0</check_surf>");
             else writer.WriteLine(AddTab(3) + "<check_surf>IVCS1</check_surf>");
         }
+        // The same special machining under its other name (called at the same place, after coping).
+        private static void AddSonderMachining_Brilalor(System.IO.StreamWriter writer, ref FB fB, Byte ExitMissContainment = 0)
+        {
+            AddSonderMachining_Proficad(writer, ref fB, ExitMissContainment);
+        }
+
         /// <summary>
         /// Adds the WBP machining surface for Provical materials, followed by the SV surfaces
         /// unless ExitMissContainment is 1. Other materials get nothing.

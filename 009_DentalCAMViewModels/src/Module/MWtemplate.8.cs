@@ -39,9 +39,9 @@ namespace DentalCAM.ViewModels.Module
 			writer.WriteLine(AddTab(2) + "<rates>");
 			// Feed, plunge and retract all use the same value, X_VS after the HSC check, rounded
 			// to whole units. Changing one rate alone means splitting this source.
-			writer.WriteLine(AddTab(3) + "<feed>" + System.Math.Round(Utils.FP.CheckHSCParameter(fB.GetParameter(FbMW.X_VS), FbMW.X_VS, ref fB), 0) + "</feed>");
-			writer.WriteLine(AddTab(3) + "<plunge>" + System.Math.Round(Utils.FP.CheckHSCParameter(fB.GetParameter(FbMW.X_VS), FbMW.X_VS, ref fB), 0) + "</plunge>");
-			writer.WriteLine(AddTab(3) + "<retract>" + System.Math.Round(Utils.FP.CheckHSCParameter(fB.GetParameter(FbMW.X_VS), FbMW.X_VS, ref fB), 0) + "</retract>");
+			writer.WriteLine(AddTab(3) + "<feed>" + System.Math.Round(FP.CheckHSCParameter(fB.GetParameter(FbMW.X_VS), FbMW.X_VS, ref fB), 0) + "</feed>");
+			writer.WriteLine(AddTab(3) + "<plunge>" + System.Math.Round(FP.CheckHSCParameter(fB.GetParameter(FbMW.X_VS), FbMW.X_VS, ref fB), 0) + "</plunge>");
+			writer.WriteLine(AddTab(3) + "<retract>" + System.Math.Round(FP.CheckHSCParameter(fB.GetParameter(FbMW.X_VS), FbMW.X_VS, ref fB), 0) + "</retract>");
 			writer.WriteLine(AddTab(2) + "</rates>");
 			writer.WriteLine(AddTab(2) + "<feed_rate_advanced>");
 			writer.WriteLine(AddTab(3) + "<use_rapid_feed>true</use_rapid_feed>");
@@ -228,9 +228,9 @@ namespace DentalCAM.ViewModels.Module
 			writer.WriteLine(AddTab(1) + "<cycle name=\"" + fB.GetParameter(FbMW.X_Number)?.ToString() + "\" type=\"finish\">");
 			writer.WriteLine(AddTab(2) + "<post_process_only>false</post_process_only>");
 			writer.WriteLine(AddTab(2) + "<rates>");
-			writer.WriteLine(AddTab(3) + "<feed>" + System.Math.Round(Utils.FP.CheckHSCParameter(fB.GetParameter(FbMW.X_VS), FbMW.X_VS, ref fB), 0) + "</feed>");
-			writer.WriteLine(AddTab(3) + "<plunge>" + System.Math.Round(Utils.FP.CheckHSCParameter(fB.GetParameter(FbMW.X_VS), FbMW.X_VS, ref fB), 0) + "</plunge>");
-			writer.WriteLine(AddTab(3) + "<retract>" + System.Math.Round(Utils.FP.CheckHSCParameter(fB.GetParameter(FbMW.X_VS), FbMW.X_VS, ref fB), 0) + "</retract>");
+			writer.WriteLine(AddTab(3) + "<feed>" + System.Math.Round(FP.CheckHSCParameter(fB.GetParameter(FbMW.X_VS), FbMW.X_VS, ref fB), 0) + "</feed>");
+			writer.WriteLine(AddTab(3) + "<plunge>" + System.Math.Round(FP.CheckHSCParameter(fB.GetParameter(FbMW.X_VS), FbMW.X_VS, ref fB), 0) + "</plunge>");
+			writer.WriteLine(AddTab(3) + "<retract>" + System.Math.Round(FP.CheckHSCParameter(fB.GetParameter(FbMW.X_VS), FbMW.X_VS, ref fB), 0) + "</retract>");
 			writer.WriteLine(AddTab(2) + "</rates>");
 			writer.WriteLine(AddTab(2) + "<feed_rate_advanced>");
 			writer.WriteLine(AddTab(3) + "<use_rapid_feed>true</use_rapid_feed>");

@@ -483,7 +483,7 @@ namespace DentalCAM.ViewModels.Module
         /// it is 0.02 for grinding materials, and 0.008 for Typ 4 or 5 on materials that are not
         /// ground.
         /// </summary>
-        private static float GetCutTolerance(ref FB fB, byte ForGoughe)
+        private static float GetCutTolerance(ref FB fB, byte ForGoughe = 0)
         {
             bool isSet = false;
             float TolRV = 0.0F;

@@ -535,21 +535,7 @@ namespace DentalCAM.ViewModels.Module
                     if (!string.IsNullOrWhiteSpace(S))
                     {
                         CheckString(S, ref Pi, ref PS);
-                        // These keys hold paths or version text and are stored exactly as read.
-                        // Every other key is stored as an integer scaled by 1000. This list must
-                        // match the exclusions in SaveSettings, or values will be scaled twice or
-                        // not at all.
-                        if (Pi == ParameterAddresses.HK.Set.ArchiveFolder
-                            || Pi == ParameterAddresses.HK.Set.LastFilename
-                            || Pi == ParameterAddresses.HK.Set.TransferFolder
-                            || Pi == ParameterAddresses.HK.Set.STLimpPath
-                            || Pi == ParameterAddresses.HK.Set.Directory_STL_Log
-                            || Pi == ParameterAddresses.HK.Set.RootDir
-                            || Pi == ParameterAddresses.HK.Set.STLimp_LastFilenameClassic
-                            || Pi == ParameterAddresses.HK.Set.SeriesAvailable
-                            || Pi == ParameterAddresses.HK.Set.UpdateDialogVersion
-                            || Pi == ParameterAddresses.HK.Set.DefaultMachineTypeForMeshType
-                            || Pi == ParameterAddresses.HK.Set.CurrentlyExecutedVersion)
+                        if (IsRawSetting(Pi))
                         {
                             // An index beyond the array, for example from a file written by a
                             // build with more parameters, is ignored.
@@ -593,6 +579,25 @@ namespace DentalCAM.ViewModels.Module
                 GlobalV.S[ParameterAddresses.HK.Set.Aiditehalter].SetValue(0);
                 GlobalV.S[ParameterAddresses.HK.Set.CrescentHolder4].SetValue(0);
             }
+        }
+
+        /// <summary>
+        /// These keys hold paths or version text and are stored exactly as read. Every other key is
+        /// stored as an integer scaled by 1000. ReadSettings and SaveSettings both use this list.
+        /// </summary>
+        private static bool IsRawSetting(int Pi)
+        {
+            return Pi == ParameterAddresses.HK.Set.ArchiveFolder
+                || Pi == ParameterAddresses.HK.Set.LastFilename
+                || Pi == ParameterAddresses.HK.Set.TransferFolder
+                || Pi == ParameterAddresses.HK.Set.STLimpPath
+                || Pi == ParameterAddresses.HK.Set.Directory_STL_Log
+                || Pi == ParameterAddresses.HK.Set.RootDir
+                || Pi == ParameterAddresses.HK.Set.STLimp_LastFilenameClassic
+                || Pi == ParameterAddresses.HK.Set.SeriesAvailable
+                || Pi == ParameterAddresses.HK.Set.UpdateDialogVersion
+                || Pi == ParameterAddresses.HK.Set.DefaultMachineTypeForMeshType
+                || Pi == ParameterAddresses.HK.Set.CurrentlyExecutedVersion;
         }
 
         /// <summary>
@@ -686,10 +691,9 @@ namespace DentalCAM.ViewModels.Module
             // Index 0 is skipped to match the 1-based layout that ReadParameters creates.
             for (short i = 1; i < iC; i++)
             {
-                // These three keys are excluded even when they look numeric. A version string such
-                // as "9.0" must not come back as 9000.
-                if (double.TryParse(GlobalV.S[i].GetVal().ToString(), out double felsort)
-                    && i != ParameterAddresses.HK.Set.SeriesAvailable && i != ParameterAddresses.HK.Set.UpdateDialogVersion && i != ParameterAddresses.HK.Set.CurrentlyExecutedVersion)
+                // The keys ReadSettings stores raw are excluded even when they look numeric. A
+                // version string such as "9.0" must not come back as 9000.
+                if (double.TryParse(GlobalV.S[i].GetVal().ToString(), out double felsort) && !IsRawSetting(i))
                 {
                     fr.WriteLine("P" + i + "=" + Math.Round(felsort * 1000.0, 0));
                 }
@@ -1003,6 +1007,9 @@ namespace DentalCAM.ViewModels.Module
             {
                 ParameterAddresses.SetHK();
                 ReadParameters();
+                // The one job (works, CNC folders) the whole program shares; Work needs the sizes
+                // SetHK gives.
+                GlobalV.Mp = new MP();
             }
             catch (Exception e)
             {

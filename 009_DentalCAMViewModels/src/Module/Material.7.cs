@@ -391,7 +391,7 @@ namespace DentalCAM.ViewModels.Module
         if (NumberOfBlocks >= RP.Length)
         {
           var title = Tx.T("Dialog.BlockLimitExceeded") + (RP.Length - 1);
-          MessageWindowLogic.OpenDialog(title, FuncDesigner.Common.Enums.Severity.Error, ref tXLS, true,
+          MessageWindowLogic.OpenDialog(title, MessageWindowLogic.Style.Error, ref tXLS, true,
             Tx.T("Dialog.TooManyBlocks"));
           return false;
         }

@@ -463,6 +463,12 @@ namespace DentalCAM.ViewModels.Module
             return result;
         }
 
+        // The same prosthetic holder family under its former name (the _PDSFF_ blocks).
+        public static byte MaterialIsProteticDentsply(int MatID)
+        {
+            return MaterialIsProteticValtara(MatID);
+        }
+
         public static float ProteticDiskAdhesiveBelt()
         {
             return 2f;

@@ -53,6 +53,9 @@ namespace DentalCAM.ViewModels.Module
 
         public static float MaxBlockWidth { get; private set; }
 
+        // Block slots a machine offers (the size of the block workflow's slot array).
+        public const int NBlocksInMachine = BlockWorkflowBlankTabViewModel.MaxBlockCount;
+
         /// <summary>
         /// Returns a Z limit only for material 23 and materials 338..341, chosen by blank ID.
         /// Example: blank 300 gives 2, blank 302 gives 1.5, and blanks 301 and 303 give -1. Any
@@ -477,7 +480,7 @@ namespace DentalCAM.ViewModels.Module
                     NewMaterialData material2 = materialData[i];
                     // Only materials enabled for OEM 10 that are not archived are kept. Each kept
                     // material gets a fresh parameter array sized NumP+1, so index NumP is valid.
-                    if (OEMHasMaterial((short)10, material2.oeMs) == 1 && !material2.archived)
+                    if (OEMHasMaterial(10, material2.oeMs) == 1 && !material2.archived)
                     {
                         material2.MS.P = new object[DentalCAM.ViewModels.Module.ParameterAddresses.HK.Set.MS.NumP + 1];
                         M.Add(material2);
@@ -502,7 +505,7 @@ namespace DentalCAM.ViewModels.Module
                                 // is a kept '2' with the same stem. Order in the JSON therefore
                                 // matters: a twin that is not adjacent leaves the '1' entry as a
                                 // plain material with its suffix stripped.
-                                if (i < materialData.Length - 1 && OEMHasMaterial((short)10, materialData[i + 1].oeMs) == 1 && !materialData[i + 1].archived && materialData[i + 1].camMaterialCode.Substring(materialData[i + 1].camMaterialCode.Length - 1, 1) == "2" && materialData[i + 1].camMaterialCode.Substring(0, materialData[i + 1].camMaterialCode.Length - 2) == material2.camMaterialCode.Substring(0, material2.camMaterialCode.Length - 2))
+                                if (i < materialData.Length - 1 && OEMHasMaterial(10, materialData[i + 1].oeMs) == 1 && !materialData[i + 1].archived && materialData[i + 1].camMaterialCode.Substring(materialData[i + 1].camMaterialCode.Length - 1, 1) == "2" && materialData[i + 1].camMaterialCode.Substring(0, materialData[i + 1].camMaterialCode.Length - 2) == material2.camMaterialCode.Substring(0, material2.camMaterialCode.Length - 2))
                                 {
                                     M[M.Count - 1].materialHasGrinding = true;
                                 }
@@ -517,7 +520,7 @@ namespace DentalCAM.ViewModels.Module
                             else if (material2.camMaterialCode.Substring(material2.camMaterialCode.Length - 1, 1) == "2")
                             {
                                 M[M.Count - 1].isGrinding = true;
-                                if (i > 0 && OEMHasMaterial((short)10, materialData[i - 1].oeMs) == 1 && !materialData[i - 1].archived && materialData[i - 1].camMaterialCode.Substring(materialData[i - 1].camMaterialCode.Length - 1, 1) == "1" && materialData[i - 1].camMaterialCode.Substring(0, materialData[i - 1].camMaterialCode.Length - 2) == material2.camMaterialCode.Substring(0, material2.camMaterialCode.Length - 2))
+                                if (i > 0 && OEMHasMaterial(10, materialData[i - 1].oeMs) == 1 && !materialData[i - 1].archived && materialData[i - 1].camMaterialCode.Substring(materialData[i - 1].camMaterialCode.Length - 1, 1) == "1" && materialData[i - 1].camMaterialCode.Substring(0, materialData[i - 1].camMaterialCode.Length - 2) == material2.camMaterialCode.Substring(0, material2.camMaterialCode.Length - 2))
                                 {
                                     M[M.Count - 1].materialHasGrinding = true;
                                     // This strips the suffix from the preceding '1' twin. The

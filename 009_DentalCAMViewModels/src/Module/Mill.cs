@@ -283,7 +283,7 @@ namespace DentalCAM.ViewModels.Module
                         List<tdFe> Dfes = new List<tdFe>();
                         string BlankFolder = Nesting.GetBlank().FolderName;
                         List<Blank.Shape> shapes = Nesting.GetShapes(); //Blank-Variable
-                        MachinePosition[] refPoints;
+                        P3D[] refPoints;
                         Material.GetRefPointsOfBlank(Nesting.GetShapes(), out refPoints);
                         // refPoints is indexed from 1, so shape i uses refPoints[i + 1]. The STL
                         // data also starts at index 1.
@@ -912,7 +912,7 @@ namespace DentalCAM.ViewModels.Module
                     }
                 }
             }
-            World3D.Instance.SetStandardPerspective(Minidiator.Send("MainGetMainVisualizer", null) as MeldeRix.CNCSimVisualization.SimulatorVisualizer, 0);
+            World3D.Instance.SetStandardPerspective(Minidiator.Send("MainGetMainVisualizer", null) as MeldeRix.CNCSimVisualization.SimulatorVisualizer, 0, Nesting.GetMaterialID(-1, true));
         }
 
         /// <summary>
@@ -1094,7 +1094,6 @@ namespace DentalCAM.ViewModels.Module
                 ResidualMaterialColorDisplayer.STLProt(ref work, W, Nesting.GetUserBlankID(), Pr.GetCNCFolder(0, null), Nesting.GetBlank().CurrentCalculatedJobFolderAbsolute);
             }
 
-            Transfer.KillFolder(MW_DataGen.GetMWDir());
             Transfer.AddCalculatedSegments("TOE=" + DateTime.Now.ToString(), Pr);
 
             if (ExternUI.Instance.ExternUI_Type() == 2)
@@ -1120,6 +1119,7 @@ namespace DentalCAM.ViewModels.Module
                 Main.Protocol("", ExternUI.Instance.ExternUI_OriginalFilePath() + "\\stop_stlpathcalc");
             }
 
+            Transfer.KillFolder(MW_DataGen.GetMWDir());
             SaveProgress(1, Pr.GetCNCFolder(0, null) + "\\CAMprog.txt");
             Main.DCCP(JobFolder, "END");
 
@@ -1350,7 +1350,7 @@ namespace DentalCAM.ViewModels.Module
         /// grid that covers the triangle's bounding box is filled first. Only cells that exist
         /// inside GD and are not null are copied over.
         /// </summary>
-        public static void SetDfeInGrid(ref tdFe DfE, ref OffsetArray<GridValue> GD, float GridStep, byte IsNoSteg, float dZ = 0, bool notSinterBarConnection = false)
+        public static void SetDfeInGrid(ref tdFe DfE, ref OffsetArray<GridValue> GD, float GridStep, byte IsNoSteg = 0, float dZ = 0, bool notSinterBarConnection = false)
         {
             long YTop, YBottom;
             float MinZ, MaxZ;
@@ -2511,6 +2511,9 @@ namespace DentalCAM.ViewModels.Module
             public float NZ;
             public short Style;
         }
+        /// <summary>Index into GridValue.Side.</summary>
+        public enum MillSide { Operating = 0, Opposing = 1 }
+
         public class GridValue
         {
 

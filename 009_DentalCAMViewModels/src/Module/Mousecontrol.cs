@@ -131,7 +131,7 @@ namespace DentalCAM.ViewModels.Module
             // Every mode change resets the stored camera and hides the bar draft before the new
             // mode sets its own view.
             World3D.Instance.RestetmLastCamera();
-            StegUtils.SetBarDraftVisible((int)BarsVisibility.Hidden, 1);
+            StegUtils.SetBarDraftVisible((int)BarsVisibility.Hidden, 1, 1);
 
             // machining or edit
             Blank.Shape shape = Nesting.GetBlank()?.GetShape();

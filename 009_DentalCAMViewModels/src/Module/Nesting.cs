@@ -183,8 +183,10 @@ namespace DentalCAM.ViewModels.Module
         /// </summary>
         /// <param name="activeShapeIndex">Default -1. Currently selected shape if none is given.</param>
         /// <param name="updateProtDiskCount">If false, don't update protective disk count</param>
+        /// <param name="isblank">Older callers' flag: the blank's material, which this always returns.</param>
+        /// <param name="yesUseHSCBlock">Older callers' flag: likewise, the blank's (HSC block's) material.</param>
         /// <returns>Material id of the current shape.</returns>
-        public static short GetMaterialID(int activeShapeIndex = -1, bool updateProtDiskCount = true)
+        public static short GetMaterialID(int activeShapeIndex = -1, bool updateProtDiskCount = true, bool isblank = false, bool yesUseHSCBlock = false)
         {
             return blank.GetMaterialID(activeShapeIndex, updateProtDiskCount);
         }

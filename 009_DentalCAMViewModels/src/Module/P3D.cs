@@ -9,6 +9,8 @@ namespace DentalCAM.ViewModels.Module
         public float Y;
         public float Z;
 
+        public static readonly P3D Null = new P3D();
+
 
         /// <summary>
         /// Copies the components of a MeldeRix vector into a plain float triple.

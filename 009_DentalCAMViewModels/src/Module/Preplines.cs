@@ -246,7 +246,7 @@ namespace DentalCAM.ViewModels.Module
 
                 // An upper bound of 2 or more means at least two preplines were accepted. A small
                 // bridge is never treated as a single crown.
-                if (PL.GetUpperBound(0) >= 2 || indicationType == (byte)Manager.MasterSlave.Information.IndicationType.SmallBridge)
+                if (PL.GetUpperBound(0) >= 2 || indicationType == (byte)IndicationType.SmallBridge)
                 {
                     isSingleCrown = 0;
                     break;

@@ -49,7 +49,7 @@ namespace DentalCAM.ViewModels.Module
 
                 File.Copy(GlobalV.Mp.GetCNCFolder() + @"\JobPictureTopView.png",
                     Path.Combine(ApplicationInfo.UserDataPath, @"P.png"), true);
-                Mediator.Instance.Send("MainSetReportSource", Path.Combine(ApplicationInfo.UserDataPath, @"P.bmp"));
+                Mediator.Instance.Send("MainSetReportSource", Path.Combine(ApplicationInfo.UserDataPath, @"P.png"));
                 var image = System.Drawing.Image.FromFile(Mediator.Instance.Send("MainGetReportSource").ToString());
 
                 // Index 0 of the work list is skipped, so works are numbered from 1 and their rows

@@ -89,7 +89,7 @@ namespace DentalCAM.ViewModels.Module
                     // A vertical drag across the full visualizer height changes the height by 30
                     // mm. For example, dragging up by a quarter of the height adds 7.5 mm. The Y
                     // reference is reset each move so the change is incremental.
-                    MouseMoveBarMonitor_mZ += ((MouseMoveBarMonitor_mY - Y) / BarView.Instance.BarVisualizerHeight) * 30;
+                    MouseMoveBarMonitor_mZ += (float)(((MouseMoveBarMonitor_mY - Y) / BarView.Instance.BarVisualizerHeight) * 30);
                     MouseMoveBarMonitor_mY = Y;
                     SetBarHeight(MouseMoveBarMonitor_mZ, 2, mBarZmani_BarEnd, selectedBar);
                 }

@@ -8,6 +8,9 @@ namespace DentalCAM.ViewModels.Module
     /// </summary>
     public class Tool
     {
+        /// <summary>Values of the HK.T.Typ parameter (0 end mill, 1 ball nose, 2 torus, 3 conical).</summary>
+        public enum Shapes { Ball = 1 }
+
         public string ID { get; set; }
 
         public int? ToolNumber { get; set; }
@@ -56,15 +59,18 @@ namespace DentalCAM.ViewModels.Module
             TP[PNr].SetValue(Value, 0);
         }
 
-        public void FillFlexRow(ref System.Windows.Controls.DataGrid FG, ref Int16 Row)
+        // These three do nothing and have no caller. Their form arguments are plain objects:
+        // reading tools.json reflects over every method of Tool, and WPF parameter types made
+        // that fail where WPF is absent.
+        public void FillFlexRow(ref object FG, ref Int16 Row)
         {
         }
 
-        public void GetFromForm(ref System.Windows.Window f)
+        public void GetFromForm(ref object f)
         {
         }
 
-        public void SetInForm(ref System.Windows.Window f)
+        public void SetInForm(ref object f)
         {
         }
 

@@ -229,4 +229,9 @@ namespace DentalCAM.ViewModels.Module
         private static Semaphore semaphore;
         private static object LOCK = new object();
     }
+
+    // Values for the Nesting.LoadBlank slots UCArchivIndex (archive 0), Skip3Dworld and SkipSetReg (1 and 0, as Mill.GenJob passes them).
+    public enum eNestingTool { None = 0 }
+    public enum eBlankState { Valid = 1 }
+    public enum eMachineTool { None = 0 }
 }

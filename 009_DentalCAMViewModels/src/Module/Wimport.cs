@@ -1239,7 +1239,7 @@ namespace DentalCAM.ViewModels.Module
 		}
 
 
-		public static void GenWSgrafic(ref PathSets[] P, float Zmat, ref tdFe[] WV, float GS, float VZ)
+		public static void GenWSgrafic(ref PathSets[] P, float Zmat, ref tdFe[] WV, float GS, float VZ = 0)
 		{
 			List<PathSets> Pr = null;
 			byte StepSize = 3;

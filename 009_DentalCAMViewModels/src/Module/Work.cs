@@ -486,7 +486,7 @@ namespace DentalCAM.ViewModels.Module
             }
         }
 
-        public void RotateMe(float Anglestep)
+        public void RotateMe(float Anglestep = 0)
         {
             // Keeps the rotation in the range [0, 2π). For example, 0.1 rad plus a step of -0.3
             // gives -0.2 after %, which becomes 6.083 once 2π is added.
@@ -786,7 +786,7 @@ namespace DentalCAM.ViewModels.Module
         /// gives translation only. Any other value leaves TM unchanged. onlyTilt uses just the X
         /// and Y rotations and takes priority.
         /// </summary>
-        public void SendTransMatrix(ref float[,] TM, byte Revers, byte SkipVzXYRot = 0, bool onlyTilt = false)
+        public void SendTransMatrix(ref float[,] TM, byte Revers = 0, byte SkipVzXYRot = 0, bool onlyTilt = false)
         {
             if (onlyTilt)
             {
@@ -866,7 +866,7 @@ namespace DentalCAM.ViewModels.Module
         /// PathID 1 appends to PathWV and 2 to PathWS. Any other ID goes to the open-area path, and
         /// NumPathElements and SendPathPoint follow the same mapping.
         /// </summary>
-        public void AddToPath(float x, float Y, float Z, byte PathID, byte TypOfPathPoint)
+        public void AddToPath(float x, float Y, float Z, byte PathID, byte TypOfPathPoint = 0)
         {
             bool flag = PathID == 1;
             if (flag)
@@ -1194,7 +1194,7 @@ namespace DentalCAM.ViewModels.Module
             blank = blank == null ? Nesting.GetBlank() : blank;
 
             List<PathPoint> contourPath;
-            if (contourType == ContourType.WorkS)
+            if (contourType == ContourType.WorkSpace)
             {
                 if (isCClamp)
                 {

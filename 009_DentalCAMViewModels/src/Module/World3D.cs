@@ -146,7 +146,7 @@ namespace DentalCAM.ViewModels.Module
         #region Views and Visibility
 
         public void SetStandardPerspective(SimulatorVisualizer viewer, short PIndex, int materialID, byte UNUSED_ExternViewer = 0,
-            bool animate = false, float Xc = 0.0f, float Yc = 0.0f, float R = 0.0f, float ZC = 0.0f, int currentMachineIndex = 0, short blankID = 0, bool force = false)
+            bool animate = false, float Xc = 0.0f, float Yc = 0.0f, float R = 0.0f, float ZC = 0.0f, int currentMachineIndex = 0, int blankID = 0, bool force = false)
         {
             CameraSettings camera = new CameraSettings();
 
@@ -1251,7 +1251,7 @@ namespace DentalCAM.ViewModels.Module
         /// Places every mesh of work Wi with TM. It can recolour by the work's mMill state, set
         /// visibility, and refresh collisions. mMill 3 hides the meshes.
         /// </summary>
-        public void TransformWork(Simulator simulator, ref Work W, float[,] TM, byte SkipColControl, byte SetZScolor, byte SetVis, short Wi = 0,
+        public void TransformWork(Simulator simulator, ref Work W, float[,] TM, byte SkipColControl = 0, byte SetZScolor = 0, byte SetVis = 0, short Wi = 0,
             bool isCalledFromLoadInBlank = false, Blank blank = null, bool skipCollisionControl = false)
         {
             short i;
@@ -1724,7 +1724,7 @@ namespace DentalCAM.ViewModels.Module
             DfE.Point3Z += VZ;
         }
 
-        public void TransformPoint(ref float x, ref float Y, ref float Z, ref float[,] TM, float VX, float VY, float VZ)
+        public void TransformPoint(ref float x, ref float Y, ref float Z, ref float[,] TM, float VX = 0, float VY = 0, float VZ = 0)
         {
             float TX = (x * TM[0, 0]) + (Y * TM[0, 1]) + (Z * TM[0, 2]);
             float TY = (x * TM[1, 0]) + (Y * TM[1, 1]) + (Z * TM[1, 2]);
@@ -1890,7 +1890,7 @@ namespace DentalCAM.ViewModels.Module
             Viewer.ShowEdges(simulator, Vis);
         }
 
-        public void BlankShift(Simulator simulator, byte OnOff, int materialID, bool rotateHolders = true)
+        public void BlankShift(Simulator simulator, short OnOff, int materialID, bool rotateHolders = true)
         {
             float[,] TM = null;
             List<ObjectList> ObjectList = ObjectLists[simulator];
@@ -1922,7 +1922,7 @@ namespace DentalCAM.ViewModels.Module
             }
         }
 
-        private void RotateHolders(Simulator simulator, short objectID, byte onOff, int materialID)
+        private void RotateHolders(Simulator simulator, short objectID, short onOff, int materialID)
         {
             List<ObjectList> ObjectList = ObjectLists[simulator];
 
@@ -1963,9 +1963,9 @@ namespace DentalCAM.ViewModels.Module
         /// <summary>
         /// Pushes the four statuses to the properties panel first, then reads them back and applies
         /// them. Column 0 is holders, 1 blanks, 2 colour layers, 3 workspace, dead areas and
-        /// sinter-bar holes.
+        /// sinter-bar holes. Left out, blanks and workspace are shown and colour layers hidden.
         /// </summary>
-        public void VisSetChange(Simulator simulator, byte SVM, byte BL, byte mL, byte WV)
+        public void VisSetChange(Simulator simulator, byte SVM, byte BL = 1, byte mL = 0, byte WV = 1)
         {
             if (simulator == null)
                 simulator = Mediator.Instance.Send("MainGetMainSimulator") as Simulator;
@@ -2140,7 +2140,7 @@ namespace DentalCAM.ViewModels.Module
                         Vectorf int_Point = default;
                         Viewer.HitTest(viewer, simulator, sX, sY, out ResID3D, out ResFP, out int_Point, false);
                         if (MoS != 1)
-                            if (StegUtils.GetDfe(ResID3D, ResFP, out DfE) == 1)
+                            if (StegUtils.GetDfe(ResID3D, ResFP, ref DfE) == 1)
                             {
                                 Array.Resize(ref PossibleDfE, PossibleDfE.Length + 1);
                                 Array.Resize(ref PossibilityDist, PossibilityDist.Length + 1);

@@ -52,6 +52,17 @@ namespace DentalCAM.ViewModels.Module
             Invalid
         }
 
+        /// <summary>
+        /// Indication ids of FP.GetIndicationName. The table has no splint or bar: a splint maps to
+        /// denture base (12), an implant bar to implant bridge (11); both telescope kinds to coping.
+        /// </summary>
+        public enum Product
+        {
+            Milling_Crown = 0, Milling_Bridge = 1, Milling_Inlay = 2, Milling_Abutment = 3, Milling_Veneer = 4,
+            Prosthetics_ImplantCrown = 9, Milling_Coping = 10, Milling_PrimaryCoping = 10, Milling_SecondaryCoping = 10,
+            Prosthetics_ImplantBar = 11, DentureBase = 12, Milling_Splint = 12
+        }
+
         static private XML _instance = null;
         private string[] XmlData;
         private Dictionary<int, List<string>> constructionInfo;

@@ -15,7 +15,7 @@ namespace DentalCAM.Tests.Views
     {
         private static readonly XNamespace X = "http://schemas.microsoft.com/winfx/2006/xaml";
         private static readonly string Root = FindRoot();
-        private static readonly string Src = Path.Combine(Root, "006_DentalCAMViewsDialogsNewUI", "src");
+        internal static readonly string Src = Path.Combine(Root, "006_DentalCAMViewsDialogsNewUI", "src");
         private static readonly string Dictionary = Path.Combine(Src, "Themes", "Styles.xaml");
 
         private static readonly Regex EventAttribute = new Regex(@"^(Handler|\w*(Click|Loaded|Changed|Down|Up|Move|Wheel|Opened|Closing|Rendered|Deactivated|Checked|Over|Drop|Enter|Input|Feedback))$");

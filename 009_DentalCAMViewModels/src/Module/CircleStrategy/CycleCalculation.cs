@@ -6,6 +6,7 @@ namespace DentalCAM.ViewModels.Module.CircleStrategy
     using DentalCAM.Utils;
     using DentalCAM.ViewModels.Interfaces;
     using ObdaRa.DTOs;
+    using Material = DentalCAM.ViewModels.Module.Material;
 
     /// <summary>
     /// Class to handle calculations of circles.
@@ -300,7 +301,7 @@ namespace DentalCAM.ViewModels.Module.CircleStrategy
                         GlobalSempahore.GetInstance(GlobalSempahoreInstance.StlPathCalcExeLock).WaitOne();
                         try
                         {
-                            MW_Shell.ShellWait(MW_DataGen.GetMWCoreDir(blisk_grind_strategy) + "stlpathcalc.exe", StartPara, MW_DataGen.GetMWDir().Substring(0, MW_DataGen.GetMWDir().Length - 1), StdOutCapture: false, StdErrCapture: false, StdOutCaptureLog: true, FnLog: MW_DataGen.GetMWDir() + "stlpathcalc.log", FnLogCopy: NCOutFolder + "\\Log_C" + Format.fctAddZeros(this.cycleNumber.ToString(), 2) + ".log", CNCFolder, _writeStopLog: false);
+                            MW_Shell.ShellWait(MW_DataGen.GetMWCoreDir(blisk_grind_strategy) + "stlpathcalc.exe", StartPara, MW_DataGen.GetMWDir().Substring(0, MW_DataGen.GetMWDir().Length - 1), bShowApp: false, CheckCancelProcess: false, CopyLog: true, LogS: MW_DataGen.GetMWDir() + "stlpathcalc.log", LogD: NCOutFolder + "\\Log_C" + Format.fctAddZeros(this.cycleNumber.ToString(), 2) + ".log", CNCFolder, displayErrorMessage: false);
                         }
                         finally
                         {

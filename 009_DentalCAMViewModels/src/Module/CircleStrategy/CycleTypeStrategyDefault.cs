@@ -5,6 +5,7 @@ namespace DentalCAM.ViewModels.Module.CircleStrategy
     using DentalCAM.ViewModels.Interfaces;
     using DentalCAM.ViewModels.Module;
     using ObdaRa.DTOs;
+    using Material = DentalCAM.ViewModels.Module.Material;
 
     /// <summary>
     /// The default Cycle type strategy.

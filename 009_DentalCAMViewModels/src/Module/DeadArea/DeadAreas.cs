@@ -273,14 +273,14 @@ namespace DentalCAM.ViewModels.Module.DeadArea
 
             // Read the closed work space
             tdFe[] modiField;
-            World3D.Instance.ReadSTL(workFolder + @"\WS.stl", out modiField, out ColoredMeshf _, false);
+            MW_DataGen.ReadSTL(workFolder + @"\WS.stl", out modiField, out ColoredMeshf _, false);
             // Index 0 of the field is skipped, matching the 1-based STL fields used elsewhere.
             for (int i = 1; i < modiField.Length; i++)
             {
                 World3D.Instance.TransDfe3D(ref modiField[i], ref transformationMatrix);
             }
 
-            World3D.Instance.SaveFieldInFile(ref modiField, outputFolder + @"\" + WS, false);
+            MW_DataGen.SaveFieldInFile(ref modiField, outputFolder + @"\" + WS, false);
             // A null bounding box is taken here to mean an empty mesh, which is not recentred.
             if (ds3.BoundingBox != null)
             {
@@ -321,13 +321,13 @@ namespace DentalCAM.ViewModels.Module.DeadArea
                 MeshHelper.WriteSTL(ds3, outputFolder + @"\" + WSC);
             }
 
-            World3D.Instance.ReadSTL(workFolder + @"\WV.stl", out modiField, out ColoredMeshf _, false);
+            MW_DataGen.ReadSTL(workFolder + @"\WV.stl", out modiField, out ColoredMeshf _, false);
             for (int i = 1; i < modiField.Length; i++)
             {
                 World3D.Instance.TransDfe3D(ref modiField[i], ref transformationMatrix);
             }
 
-            World3D.Instance.SaveFieldInFile(ref modiField, outputFolder + @"\" + WV, false);
+            MW_DataGen.SaveFieldInFile(ref modiField, outputFolder + @"\" + WV, false);
             // Reuses ds3 for the WV contour. This one has no null check on the bounding box.
             ds3 = work.ExtrudeMeshFromContour(ContourType.WorkV, transformationMatrix, blank);
             ds3.Move(new Vectord(0, 0, -ds3.BoundingBox.Center.Z)); // Mitte berechnen und um diesen Wert runter verschieben

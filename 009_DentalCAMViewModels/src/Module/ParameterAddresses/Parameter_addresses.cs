@@ -228,7 +228,8 @@ namespace DentalCAM.ViewModels.Module
         DryMachining = 0,
         WetMachining = 1,
         DefaultDry = 2,
-        DefaultWet = 3
+        DefaultWet = 3,
+        Invalid = -1
     }
 
     /// <summary>
@@ -267,7 +268,10 @@ namespace DentalCAM.ViewModels.Module
         Ceramics         = 19,
         HybridCeramics   = 20,
         ModelPlaster     = 21,
-        Proficad         = 22
+        Proficad         = 22,
+        ThreeDPrinting   = 23,
+        AluminiumTitaniumCorundum = 24,
+        Zirconia         = 25
     }
     public enum CAMMaterialShape
     {
