@@ -111,7 +111,7 @@ namespace DentalCAM.Tests.ObdaRa
         [Fact]
         public async Task Material_database_of_a_version_comes_from_the_service()
         {
-            var db = await _client.GetMaterialDatabaseAsync("9.1.1");
+            var db = await _client.GetMaterialDatabaseAsync("9.1");
             var material = Assert.Single(db.Materials);
             Assert.Equal(18, Assert.Single(db.BlockSizes).Z);
             Assert.Equal((MaterialGroup.Zirconia, MaterialSubgroup.Translucent, MaterialDiameter.MD98500, ToolGroup.Zirconia),

@@ -1,0 +1,154 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using DentalCAM.Tests.ObdaRa;
+using DentalCAM.Utils;
+using DentalCAM.ViewModels.Module;
+using Xunit;
+using HK = DentalCAM.ViewModels.Module.ParameterAddresses.HK;
+
+namespace DentalCAM.Tests.Core
+{
+    [Collection("Core")]
+    public class SettingsTests
+    {
+        [Fact]
+        public void SetPdtIsReadScaledAndWrittenBackTheSameWay()
+        {
+            string pdt = ApplicationInfo.UserDataPath + "\\Set.pdt";
+            File.WriteAllLines(pdt, new[]
+            {
+                "P" + HK.Set.LastHeight + "=18500",
+                "P" + HK.Set.LastFilename + "=/jobs/part.stl",
+                "P" + HK.Set.DefaultMachineTypeForMeshType + "=3",
+            });
+            ParameterAddresses.SetHK();
+            Main.ReadParameters();
+            Assert.Equal(18.5, Convert.ToDouble(GlobalV.S[HK.Set.LastHeight].GetVal()));
+            Assert.Equal("/jobs/part.stl", GlobalV.S[HK.Set.LastFilename].GetVal());
+            Assert.Equal("3", GlobalV.S[HK.Set.DefaultMachineTypeForMeshType].GetVal());
+            Assert.Equal(1.8, GlobalV.S[HK.Set.DDrops].GetVal()); // a key the file lacks keeps its default
+
+            // Main.Ini reads the equipment options before anything saves them with the settings.
+            EquipmentOptions.Instance.ReadAON();
+            Main.SaveSettings();
+            string[] saved = File.ReadAllLines(pdt);
+            Assert.Contains("P" + HK.Set.LastHeight + "=18500", saved);
+            Assert.Contains("P" + HK.Set.LastFilename + "=/jobs/part.stl", saved);
+            Assert.Contains("P" + HK.Set.DefaultMachineTypeForMeshType + "=3", saved);
+
+            Main.ReadParameters();
+            Main.SaveSettings();
+            Assert.Equal(saved, File.ReadAllLines(pdt));
+            Assert.Equal("3", GlobalV.S[HK.Set.DefaultMachineTypeForMeshType].GetVal());
+        }
+    }
+
+    [Collection("Core")]
+    public class MaterialTests
+    {
+        [Fact]
+        public void MaterialFileAnswersIndexSetValuesAndMachineUse()
+        {
+            // Two discs: code 7 for machine series 8, code 9 for series 9 with a stored engraving height.
+            File.WriteAllText(ApplicationInfo.UserDataPath + "\\Materials.json", @"{ ""BlockSizes"": [], ""Materials"": [
+                { ""Id"": ""00000000-0000-0000-0000-000000000007"", ""CAMMaterialCode"": ""7"", ""Name"": ""Zirconia"", ""Group"": 1,
+                  ""Subgroup"": 1, ""Shape"": 1, ""StrategyType"": 1, ""GenericMaterial"": false, ""MachineModels"": [ { ""MachineModelCode"": ""8"" } ] },
+                { ""Id"": ""00000000-0000-0000-0000-000000000009"", ""CAMMaterialCode"": ""9"", ""Name"": ""PMMA"", ""Group"": 3,
+                  ""Subgroup"": 10, ""Shape"": 1, ""StrategyType"": 1, ""GenericMaterial"": false, ""MachineModels"": [ { ""MachineModelCode"": ""9"" } ] } ] }");
+            File.WriteAllText(ApplicationInfo.UserDataPath + "\\MST\\MS_9.msv", "$" + HK.Set.MS.EngravingHeight + "$4500$\n");
+
+            Assert.True(Material.GetMaterial());
+            Assert.Equal(1, Material.GetMaterialIndex(9));
+            Assert.Equal(0, Material.GetMaterialIndex(55)); // unknown codes fall back to the first material
+            Assert.Equal(3f, Material.GetMSP(Material.GetMaterialIndex(7), HK.Set.MS.EngravingHeight));
+            Assert.Equal(4.5f, Material.GetMSP(Material.GetMaterialIndex(9), HK.Set.MS.EngravingHeight));
+
+            Assert.True(EngineSets.BlankUsableOnMachine(new Blank.Shape { MaterialID = 7, BlankHeight = 14 }, 8));
+            Assert.False(EngineSets.BlankUsableOnMachine(new Blank.Shape { MaterialID = 7, BlankHeight = 14 }, 9));
+            Assert.True(EngineSets.BlankUsableOnMachine(new Blank.Shape { MaterialID = 9, BlankHeight = 20 }, 9));
+            // Series 9 takes no disc taller than 30, whatever the material table says.
+            Assert.False(EngineSets.BlankUsableOnMachine(new Blank.Shape { MaterialID = 9, BlankHeight = 35 }, 9));
+        }
+    }
+
+    [Collection("Core")]
+    public class ToolTests
+    {
+        [Fact]
+        public void ToolFileAnswersNamesAndToolGroups()
+        {
+            // Cam number 41 roughs zirconia (tens digit 4), 1041 is its 35 mm twin, 1009 the probe, 15 a group 1 cone.
+            File.WriteAllText(ApplicationInfo.UserDataPath + "\\tools.json", @"[
+                { ""ToolCamNumber"": 41, ""MachineModels"": [ ""10"", ""11"" ], ""AssignedOEMs"": [ { ""ID"": ""a"", ""ToolName"": ""R41"" }, { ""ID"": ""b"", ""ToolName"": ""Partner R41"" } ] },
+                { ""ToolCamNumber"": 1041, ""MachineModels"": [ ""10"" ], ""AssignedOEMs"": [ { ""ID"": ""a"", ""ToolName"": ""R1041"" } ] },
+                { ""ToolCamNumber"": 43, ""MachineModels"": [ ""11"" ], ""AssignedOEMs"": [ { ""ID"": ""a"", ""ToolName"": ""F43"" } ] },
+                { ""ToolCamNumber"": 1009, ""MachineModels"": [ ""10"" ], ""AssignedOEMs"": [ { ""ID"": ""a"", ""ToolName"": ""Probe"" } ] },
+                { ""ToolCamNumber"": 15, ""MachineModels"": [ ""10"" ], ""AssignedOEMs"": [ { ""ID"": ""a"", ""ToolName"": ""C15"" } ] } ]");
+
+            Assert.True(Tools.GetCNCTools());
+            string oem = OEM.Instance.OemGuid;
+            try
+            {
+                OEM.Instance.OemGuid = "b";
+                Assert.Equal("Partner R41", Tools.GetToolName(0));
+                Assert.Equal("F43", Tools.GetToolName(2)); // no name for this OEM: the first one
+            }
+            finally
+            {
+                OEM.Instance.OemGuid = oem;
+            }
+
+            var zirconia = ParameterAddresses.CAMMaterialSubgroup.Translucent;
+            Assert.Equal(new[] { 0 }, Tools.GetToolsByToolGroup(4, "10", zirconia, 7));
+            Assert.Equal(new[] { 0, 2 }, Tools.GetToolsByToolGroup(4, "11", zirconia, 7));
+            Assert.Equal(new[] { 4 }, Tools.GetToolsByToolGroup(1, "10", zirconia, 7));
+        }
+    }
+
+    [Collection("Core")]
+    public class CloudDataTests : IClassFixture<CloudServiceFixture>
+    {
+        [Fact]
+        public async Task CloudDataIsWrittenWhereTheProgramReadsItAndMachinesStayUnlicensed()
+        {
+            // On Windows UserDataPath + "\\x" and Path.Combine(UserDataPath, "x") are one file; here a link joins them.
+            foreach (string name in new[] { "MachineModels.json", "OEM.json", "tools.json" })
+            {
+                File.Delete(ApplicationInfo.UserDataPath + "\\" + name);
+                File.CreateSymbolicLink(ApplicationInfo.UserDataPath + "\\" + name, Path.Combine(ApplicationInfo.UserDataPath, name));
+            }
+
+            var service = new LicenseService();
+            await OEM.PullAndWriteOEMData(service, ApplicationInfo.UserDataPath);
+            Assert.Equal(new[] { "Z5 Mill", "Demo Mill W4" }, OEM.Instance.DeserializeOemMachineModels().Select(m => m.OemMachineModelName));
+            Assert.Equal(new[] { "1", "10" }, OEM.Instance.DeserializeOems().Select(o => o.Code));
+
+            Assert.True(await Tools.PullAndWriteTools(service, ApplicationInfo.UserDataPath));
+            Assert.True(Tools.GetCNCTools());
+            Assert.Equal(new[] { "Z150-C15", "Z100-Z16", "T120-T13" }, Enumerable.Range(0, 3).Select(Tools.GetToolName));
+
+            var store = new RegisteredMachineStore();
+            store.AddMachine(new RegisteredMachine { MachineSerialNumber = "12345", OemPartner = "Taltetra", MachineLicenseVersion = "9.0" });
+            store.SerializeRegisteredMachines();
+            Assert.Null(await service.GetMachinesAsync(new List<string> { "12345" })); // the licence server refuses
+            store.DeserializeRegisteredMachines();
+            RegisteredMachine machine = Assert.Single(store.Machines);
+            Assert.False(store.IsMachineLicenseValid(machine.MachineLicenseVersion, Constants.Version));
+        }
+    }
+
+    [Collection("Core")]
+    public class LicenceTests
+    {
+        [Fact]
+        public void LicenceChecksStayClosed()
+        {
+            Assert.Throws<Exception>(Main.CheckLicenses);
+            Assert.Equal(0, OEM.Instance.OEMStrVerifiziere(new string('1', 36), 0, 1)); // checksum does not match
+            Assert.Equal(0, OEM.Instance.OEMStrVerifiziere("1111", 0, 1));
+        }
+    }
+}
