@@ -62,7 +62,10 @@ namespace DentalCAM.Helper
                 return;
             }
 
-            MainWindow = new MainWindow { DataContext = new MainTabViewModel(licenseService, machineStore) };
+            // Made before the window: an object initializer runs after the constructor, and the
+            // window's panels read MainTabViewModel.Instance and STLEditViewModel.Instance there.
+            var mainViewModel = new MainTabViewModel(licenseService, machineStore);
+            MainWindow = new MainWindow { DataContext = mainViewModel };
             MainWindow.Show();
         }
 

@@ -326,7 +326,7 @@ namespace DentalCAM.ViewModels
             Minidiator.Register("MainSetReportSource", parameter => { ReportSource = parameter?.ToString(); });
             Minidiator.Register("MainGetReportSource", parameter => ReportSource);
             Minidiator.Register("MainTabCallDeleteIfEmptyBlock", parameter => { DeleteIfEmptyBlock(); });
-            Minidiator.Register("DisposeAllSceneViewers", parameter => { DisposeSimulators(); });
+            Minidiator.Register("DisposeAllSceneViewers", parameter => { DisposeSceneViewers(); });
 
             // Calculation queue
             Minidiator.Register("MainNewJobAddedToCalculationQueue", parameter => { AddToCalculationQueue(parameter as JobViewModel); });
@@ -350,23 +350,27 @@ namespace DentalCAM.ViewModels
         #region Load
 
         /// <summary>
-        /// The window's load sequence: the nesting 3D views, the job list and queue, the blank
-        /// lists, the first tab, then the cloud's versions for the licensing tab and the update
+        /// The window's load sequence: the nesting 3D views, the blank lists, the job list and
+        /// queue, the first tab, then the cloud's versions for the licensing tab and the update
         /// dialog. A cloud that cannot be reached leaves the update check out.
         /// </summary>
         public async Task OnLoadWindow(object sender, bool isReload)
         {
-            (mainSimulator, settingBarsSimulator, stlFileSimulator) = Main.InitializeVisualizer();
-            World3D.Instance.InitializeObjectList(mainSimulator);
-            World3D.Instance.InitializeObjectList(settingBarsSimulator);
-            World3D.Instance.InitializeObjectList(stlFileSimulator);
+            // The object lists are made before the simulators are handed out: InitializeObjectList
+            // takes the one MainGetMainSimulator answers for a simulator it already lists.
+            var (main, settingBars, stlFile) = Main.InitializeVisualizer();
+            World3D.Instance.InitializeObjectList(main);
+            World3D.Instance.InitializeObjectList(settingBars);
+            World3D.Instance.InitializeObjectList(stlFile);
+            (mainSimulator, settingBarsSimulator, stlFileSimulator) = (main, settingBars, stlFile);
             MainSimulatorVisualizer?.Initialize(new MachineTreeViewModel(mainSimulator));
             MainSettingBarsSimulatorVisualizer?.Initialize(new MachineTreeViewModel(settingBarsSimulator));
             StlFilesimulatorVisualizerSTL?.Initialize(new MachineTreeViewModel(stlFileSimulator));
 
+            // The archive refresh creates a missing archive folder, which InitializeJobs reads.
+            Minidiator.Send("BlankTabCallRefreshArchive");
             Jobs.InitializeJobs(null, true);
             calculationTimer.Start();
-            Minidiator.Send("BlankTabCallRefreshArchive");
             MainSideTabSelectedIndex = 0;
             MainTopTabSelectedIndex = 0;
             displayMachineRegistrationWindow = machineStore.Machines.Count == 0;
@@ -414,7 +418,8 @@ namespace DentalCAM.ViewModels
                     try
                     {
                         // Prepares the file into the program's import folder (preview, heights).
-                        var stl = new STLFileViewModel { Name = file };
+                        // No indication yet (-1); "used" makes UpdateProperties fill in the name.
+                        var stl = new STLFileViewModel(file, -1, false, false, "", 0, Tx.T("Material.Undefined"), true);
                         if (!stl.TransferToImpFolder(false))
                             continue;
                         stl.UpdateProperties();
@@ -431,11 +436,16 @@ namespace DentalCAM.ViewModels
             autoImportStlTimer.Start();
         }
 
-        private void DisposeSimulators()
+        /// <summary>Releases every 3D view before the program ends: its own and those of the other panels.</summary>
+        private void DisposeSceneViewers()
         {
-            mainSimulator?.Dispose();
-            settingBarsSimulator?.Dispose();
-            stlFileSimulator?.Dispose();
+            MainSimulatorVisualizer?.Dispose();
+            MainSettingBarsSimulatorVisualizer?.Dispose();
+            StlFilesimulatorVisualizerSTL?.Dispose();
+            Minidiator.Send("BlankInfoDisposeVisualizer");
+            Minidiator.Send("CalculationTabDisposeVisualizer");
+            Minidiator.Send("BlockWorkflowBlankTabDisposeVisualizer");
+            Minidiator.Send("STLSelectionDisposeVisualizer");
         }
 
         #endregion
@@ -593,8 +603,12 @@ namespace DentalCAM.ViewModels
 
         #endregion
 
-        /// <summary>The STLs of the blank tab's list (BlankTabSelectedSTLs).</summary>
-        private IEnumerable<STLFileViewModel> ListedStls() => (Minidiator.Send("BlankTabSelectedSTLs") as IEnumerable<object>)?.OfType<STLFileViewModel>() ?? Enumerable.Empty<STLFileViewModel>();
+        /// <summary>
+        /// The STLs of the selection step's list. Read from the blank tab directly: its
+        /// BlankTabSelectedSTLs answer follows the panel the chosen holder shows (block: the
+        /// assigned STLs), which would empty the holder list.
+        /// </summary>
+        private IEnumerable<STLFileViewModel> ListedStls() => BlankTabViewModel.STLSelectionList;
 
         private Visibility PanelVisibility(Panels panel) => ActivePanel == panel ? Visibility.Visible : Visibility.Collapsed;
 
