@@ -1,0 +1,134 @@
+using System;
+using System.IO;
+using System.Linq;
+using DentalCAM.Utils;
+using DentalCAM.ViewModels.Module;
+using DentalCAM.ViewModels.Module.DeadArea;
+using Xunit;
+using DfEcode = DentalCAM.ViewModels.Module.ParameterAddresses.DfEcode;
+
+namespace DentalCAM.Tests.Files
+{
+    [Collection("Core")]
+    public class GridMathTests
+    {
+        [Fact]
+        public void WorkVolumeOutlineIsTracedAroundTheMarkedCells()
+        {
+            var grid = new OffsetArray<Mill.GridValue>(0, 9, 0, 9);
+            for (int x = 3; x <= 5; x++)
+                for (int y = 3; y <= 5; y++)
+                    grid[x, y].Side[0] = new Mill.GridSide { HasValue = 1, NoBar = 1, Style = DfEcode.Default, Z = 4 };
+            // A bar cell and a cell of the sinter bar are not part of the work volume.
+            grid[8, 8].Side[0] = new Mill.GridSide { HasValue = 1, NoBar = 0 };
+            grid[8, 1].Side[0] = new Mill.GridSide { HasValue = 1, NoBar = 1, Style = DfEcode.SInBar };
+
+            FBC.MarkWorkVolume(ref grid);
+            Assert.Equal(9, Enumerable.Range(0, 100).Count(i => grid[i / 10, i % 10].Side[0].Marker == 1));
+
+            PathSets[] path = null;
+            var start = FBC.CPA(ref grid, 0, ref path);
+            Assert.Equal((3, 3), start);
+            Assert.Equal((3, 3), (path[1].X, path[1].Y));
+            Assert.Equal((3, 3), (path[path.Length - 1].X, path[path.Length - 1].Y));
+            var outline = path.Skip(1).Select(p => (p.X, p.Y)).Distinct().OrderBy(p => p).ToArray();
+            Assert.Equal(8, outline.Length);
+            Assert.DoesNotContain((4, 4), outline);
+            Assert.All(path.Skip(1), p => Assert.Equal(2f, p.Zmiddle));
+
+            // A flat surface has the normal (0, 0, 1).
+            FBC.CalcNV(ref grid, 0, 0.05f);
+            Assert.Equal((0f, 0f, 1f), (grid[4, 4].Side[0].NX, grid[4, 4].Side[0].NY, grid[4, 4].Side[0].NZ));
+        }
+
+        [Fact]
+        public void PassCriteriaRaysRunOutwardInGridSteps()
+        {
+            GridAnalysis.CheckStraight[] rays = null;
+            GridAnalysis.CreatePKS(1f, ref rays, 4, 4f, 2f);
+
+            Assert.Equal(5, rays.Length);
+            string Ray(int n) => string.Join(" ", rays[n].V.Skip(1).Select(v => v.dX + "," + v.dY));
+            Assert.Equal("2,0 3,0 4,0", Ray(1));
+            Assert.Equal("0,-2 0,-3 0,-4", Ray(2));
+            Assert.Equal("-2,0 -3,0 -4,0", Ray(3));
+            Assert.Equal("0,2 0,3 0,4", Ray(4));
+        }
+
+        [Fact]
+        public void TrianglesAreRotatedMovedAndMeasured()
+        {
+            var triangle = new tdFe { Point2X = 3, Point3Y = 4, NormalX = 1 };
+            Assert.Equal(6, Calc.CalcDRF(triangle), 5);
+            Assert.Equal(0.5236f, Calc.ArcSin(0.5f), 4);
+
+            // A quarter turn takes (3, 0) to (0, 3) and the normal along.
+            float[,] matrix = null;
+            Calc.GetRotationMatrix((float)(Math.PI / 2), ref matrix);
+            Calc.RotateDfE(ref triangle, ref matrix);
+            Assert.Equal(new[] { 0f, 3f, -4f, 0f, 0f, 1f }, new[] { triangle.Point2X, triangle.Point2Y, triangle.Point3X, triangle.Point3Y, triangle.NormalX, triangle.NormalY }.Select(v => MathF.Round(v, 5)));
+
+            // The move mirrors Y before shifting it.
+            Calc.TransDfE(ref triangle, 10, 2, 1);
+            Assert.Equal(new[] { 10f, -1f, 1f }, new[] { triangle.Point2X, MathF.Round(triangle.Point2Y, 5), triangle.Point2Z });
+
+            var centroid = Calc.ComputeCentroid(new[] { new tdFe(), new tdFe { Point2X = 3, Point3Y = 3, Point1Z = 3 } });
+            Assert.Equal((1f, 1f, 1f), (centroid.X, centroid.Y, centroid.Z));
+            Assert.Equal(1, new[] { new tdFe(), triangle }.ToMesh().TriangleCount);
+        }
+    }
+
+    [Collection("Core")]
+    public class MachineCapabilityTests
+    {
+        [Fact]
+        public void SeriesMapToEngineTypesHoldersAndPostprocessors()
+        {
+            short[] series = { 5, 9, 11, 12, 14, 15, 16, 17, 20, 21, 19, 23, 26, 28, 30 };
+            Assert.Equal(new short[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 2, 2, 3, 5, 0 }, series.Select(s => EngineSets.GetEngineTyp(s)));
+
+            Assert.True(EngineSets.SupportsDisc(9));
+            Assert.False(EngineSets.SupportsDisc(10));
+            Assert.True(EngineSets.SupportsBlocks(10));
+            Assert.True(EngineSets.SupportsBlocks(9));
+            Assert.False(EngineSets.SupportsBlocks(17));
+
+            Assert.Equal(14, EngineSets.GetDefaultMachinIndexFromEngineType(5));
+            Assert.Equal(19, EngineSets.GetDefaultMachinIndexFromEngineType(0));
+            Assert.Equal((3, 2), EngineSets.GetBlockHolderDimensions(9, false));
+            Assert.Equal((2, 2), EngineSets.GetBlockHolderDimensions(5, true));
+            Assert.True(EngineSets.DoesMachineSupportIonization(1, 23));
+            Assert.False(EngineSets.DoesMachineSupportIonization(1, 20));
+
+            // With no series given, the configured one counts.
+            object configured = GlobalV.S[ParameterAddresses.HK.Set.Series].GetVal();
+            try
+            {
+                GlobalV.S[ParameterAddresses.HK.Set.Series].SetValue(14);
+                Assert.Equal(5, EngineSets.GetEngineTyp());
+                Assert.Equal("taltetra5axR", EngineSets.GetPostProcessName());
+            }
+            finally
+            {
+                GlobalV.S[ParameterAddresses.HK.Set.Series].SetValue(configured);
+            }
+        }
+    }
+
+    [Collection("Core")]
+    public class DeadAreaFileTests
+    {
+        [Fact]
+        public void DeadAreaFilesAreNamedAndFoundByTheirId()
+        {
+            Assert.Equal(("TF7_WS.stl", "TF7_WV.stl", "TF7_WS_C_W007.stl", "TF7_WV_C_W007.stl"), DeadAreas.GetDeadAreaFileNames(7));
+            Assert.Equal(9, DeadAreas.GetDeadAreaId("TF9_WS_C_W009.stl"));
+            Assert.Equal(12, DeadAreas.GetDeadAreaId("TF12_WS_C.stl"));
+
+            string folder = Input.Folder();
+            foreach (string name in new[] { "TF3_WS_C_W003.stl", "TF1_WS_C_W001.stl", "TF1_WS.stl", "TF1_WV_C_W001.stl", "BD.json" })
+                File.WriteAllText(Path.Combine(folder, name), "");
+            Assert.Equal(new[] { 1, 3 }, DeadAreas.GetAllDeadAreaIds(folder));
+        }
+    }
+}
