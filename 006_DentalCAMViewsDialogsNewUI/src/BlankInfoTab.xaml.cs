@@ -168,6 +168,16 @@ namespace DentalCAM.Views.Dialogs.NewUI
             
         }
 
+        private void BlankInfoVisualizerBorder_MouseDown(object sender, MouseButtonEventArgs e)
+        {
+            (mainGrid.DataContext as BlankInfoTabViewModel).SimulatorVisualizerSTLPressedCommand.Execute(sender);
+        }
+
+        private void ViewPanel_PreviewMouseUp(object sender, MouseButtonEventArgs e)
+        {
+            (VisualizerOptions.DataContext as PropertiesAndJobDetailsViewModelBase).ViewButtonPressedCommand.Execute(null);
+        }
+
         private void ViewPanel_PreviewMouseDown(object sender, MouseButtonEventArgs e)
         {
             var listBox = (ListBox)sender;

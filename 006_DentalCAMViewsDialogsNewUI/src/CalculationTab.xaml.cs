@@ -56,6 +56,11 @@ namespace DentalCAM.Views.Dialogs.NewUI
 
         }
 
+        private void ViewPanel_PreviewMouseUp(object sender, MouseButtonEventArgs e)
+        {
+            (VisualizerOptions.DataContext as PropertiesAndJobDetailsViewModelBase).ViewButtonPressedCommand.Execute(null);
+        }
+
         /// <summary>
         /// Clicking an item that is already selected clears the selection and then sets it again,
         /// and the click is marked handled. Index 0 is left cleared.

@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using DentalCAM.Utils;
+using DentalCAM.ViewModels;
 
 namespace DentalCAM.Views.Dialogs.NewUI
 {
@@ -26,6 +27,16 @@ namespace DentalCAM.Views.Dialogs.NewUI
                 base.OnMouseLeftButtonDown(e);
                 machineRegistrationWindow.DragMove();
             }
+        }
+
+        private void window_Loaded(object sender, RoutedEventArgs e)
+        {
+            ((MachineRegistrationViewModel)DataContext).WindowLoadedCommand.Execute(null);
+        }
+
+        private void window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
+        {
+            ((MachineRegistrationViewModel)DataContext).WindowClosingCommand.Execute(null);
         }
 
         private void Cancel_Click(object sender, RoutedEventArgs e)

@@ -190,14 +190,65 @@ namespace DentalCAM.Views.Dialogs.NewUI
             }
         }
 
+        private void ViewPanel_PreviewMouseUp(object sender, MouseButtonEventArgs e)
+        {
+            (DataContext as MainTabViewModel).PropertiesViewModel.ViewButtonPressedCommand.Execute(null);
+        }
+
+        /// <summary>
+        /// The STL edit panels: each expander carries its expand command in Tag (RoutedEventArgs
+        /// as parameter; the view model marks it handled so outer expanders do not react).
+        /// </summary>
+        private void EditPanel_Expanded(object sender, RoutedEventArgs e)
+        {
+            ((DelegateCommand)((Expander)sender).Tag).Execute(e);
+        }
+
+        private void SetPinsPanel_Collapsed(object sender, RoutedEventArgs e)
+        {
+            STLEditViewModel.Instance.SetPinsPanelCollapsedCommand.Execute(null);
+        }
+
+        private void OrientationPanel_Collapsed(object sender, RoutedEventArgs e)
+        {
+            STLEditViewModel.Instance.AdjustOrientationPanelCollapsedCommand.Execute(null);
+        }
+
+        private void MainVisualizerBorder_MouseDown(object sender, MouseButtonEventArgs e)
+        {
+            (DataContext as MainTabViewModel).PropertiesViewModel.SettingBarsMainVisualizerPressedCommand.Execute(sender);
+        }
+
+        private void MainVisualizerBorder_MouseMove(object sender, MouseEventArgs e)
+        {
+            (DataContext as MainTabViewModel).PropertiesViewModel.MainVisualizerMouseMoveCommand.Execute(sender);
+        }
+
+        private void MainVisualizerBorder_MouseUp(object sender, MouseButtonEventArgs e)
+        {
+            (DataContext as MainTabViewModel).PropertiesViewModel.MainVisualizerMouseUpCommand.Execute(sender);
+        }
+
+        private void MainVisualizerBorder_MouseWheel(object sender, MouseWheelEventArgs e)
+        {
+            (DataContext as MainTabViewModel).PropertiesViewModel.MainVisualizerMouseWheelCommand.Execute(e);
+        }
+
         private void SimulatorVisualizerBorder_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             (sender as Border).CaptureMouse();
+            (barEditor.DataContext as STLEditSetBarsViewModel).SettingBarsSmallVisualizerPressedCommand.Execute(sender);
+        }
+
+        private void SimulatorVisualizerBorder_MouseMove(object sender, MouseEventArgs e)
+        {
+            (barEditor.DataContext as STLEditSetBarsViewModel).SettingBarsSmallVisualizerMouseMovedCommand.Execute(sender);
         }
 
         private void SimulatorVisualizerBorder_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             (sender as Border).ReleaseMouseCapture();
+            (barEditor.DataContext as STLEditSetBarsViewModel).SettingBarsSmallVisualizerReleasedCommand.Execute(sender);
         }
 
         private void BarVisualizer_SizeChanged(object visualizerControl, SizeChangedEventArgs e)
@@ -243,6 +294,7 @@ namespace DentalCAM.Views.Dialogs.NewUI
             // Usable height runs from the visualizer top down to the toolbar top, for example 600
             // minus 120 gives 480.
             viewModel.NestingVisualizerUsableHeight = usableHeight - TopWindow;
+            viewModel.PropertiesViewModel.SimulatorVisualizerSizeChangedCommand.Execute(new object[] { e.NewSize.Width, e.NewSize.Height });
 
         }
 

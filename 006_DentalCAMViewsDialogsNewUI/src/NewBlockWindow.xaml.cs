@@ -77,6 +77,11 @@ namespace DentalCAM.Views.Dialogs.NewUI
             return viewModel.IsBlankSaved;
         }
 
+        private void ColorList_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            ((NewBlankViewModel)mainBlockPanel.DataContext).ColorListSelectionChangedCommand.Execute(null);
+        }
+
         private void Cancel_Click(object sender, RoutedEventArgs e)
         {
             Close();

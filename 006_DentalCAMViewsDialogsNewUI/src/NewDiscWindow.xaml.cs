@@ -63,6 +63,11 @@ namespace DentalCAM.Views.Dialogs.NewUI
             return viewModel.IsBlankSaved;
         }
 
+        private void ColorList_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+        {
+            ((NewBlankViewModel)mainDiscPanel.DataContext).ColorListSelectionChangedCommand.Execute(null);
+        }
+
         private void Cancel_Click(object sender, RoutedEventArgs e)
         {
             Close();

@@ -79,6 +79,16 @@ namespace DentalCAM.Views.Dialogs.NewUI
             Close();
         }
 
+        private void window_ContentRendered(object sender, System.EventArgs e)
+        {
+            ((STLSelectionViewModel)DataContext).WindowContentRenderedCommand.Execute(null);
+        }
+
+        private void simulatorVisualizerSTL_SizeChanged(object sender, SizeChangedEventArgs e)
+        {
+            ((STLSelectionViewModel)DataContext).SimulatorVisualizerSizeChangedCommand.Execute(new object[] { e.NewSize.Width, e.NewSize.Height });
+        }
+
         private void window_OnLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             // Only the top 75 pixels act as a drag area, and dragging is disabled while maximized

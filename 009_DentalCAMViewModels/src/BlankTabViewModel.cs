@@ -447,6 +447,9 @@ namespace DentalCAM.ViewModels
                 STLSelectionList = new List<STLFileViewModel>(STLSelectionList);
             });
 
+            // The delete button of an STL in the selection list (STLFileViewModel.Delete).
+            Minidiator.Register("MainSTLFileDeleted", parameter => DeselectObject(parameter));
+
             Minidiator.Register("BlankTabClearSTLSelectionList", parameter =>
             {
                 STLSelectionList = new List<STLFileViewModel>();

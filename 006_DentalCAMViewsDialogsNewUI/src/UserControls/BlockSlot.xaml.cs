@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using DentalCAM.ViewModels;
 
 namespace DentalCAM.Views.Dialogs.NewUI.UserControls
 {
@@ -82,6 +83,21 @@ namespace DentalCAM.Views.Dialogs.NewUI.UserControls
             // set in XAML on those TextBlocks are overwritten.
             SetStyleRecursively<TextBlock>(informationPanel, belowMinimumSize ? InformationPanelSmallTextStyle : InformationPanelNormalTextStyle);
 		}
+
+        private void BlockPanel_DragEnter(object sender, DragEventArgs e)
+        {
+            ((BlockSlotViewModel)DataContext).BlockPanelDragEnterCommand.Execute(e);
+        }
+
+        private void BlockPanel_DragLeave(object sender, DragEventArgs e)
+        {
+            ((BlockSlotViewModel)DataContext).BlockPanelDragLeaveCommand.Execute(e);
+        }
+
+        private void BlockPanel_Drop(object sender, DragEventArgs e)
+        {
+            ((BlockSlotViewModel)DataContext).BlockPanelDropCommand.Execute(e);
+        }
 
         /// <summary>
         /// Walks only Decorator children and Panel children; content inside ContentControls,
