@@ -1,3 +1,4 @@
+// Stands in for the 3M .lgd scan decoder (M3.Decode3M), which neither the project nor a served package holds.
 using System;
 
 namespace DentalCAM.ViewModels

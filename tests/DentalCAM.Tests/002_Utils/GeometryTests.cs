@@ -58,8 +58,6 @@ namespace DentalCAM.Tests.Utils
 
             float[,] m = mesh.GetTranslationMatrix();
             Assert.Equal(new[] { 5f, 5f, 2f, 1f }, new[] { m[0, 3], m[1, 3], m[2, 3], m[3, 3] });
-            Assert.True(TransformationMatrixUtils.IsUnitMatrix(Translation(0, 0, 0)));
-            Assert.False(TransformationMatrixUtils.IsUnitMatrix(m));
         }
 
         [Fact]

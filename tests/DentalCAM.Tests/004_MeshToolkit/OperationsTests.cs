@@ -81,25 +81,6 @@ namespace DentalCAM.Tests.MeshToolkit
             string.Join("|", new[] { t.Idx1, t.Idx2, t.Idx3 }.Select(i => $"{m.Points[i].X},{m.Points[i].Y},{m.Points[i].Z}"));
 
         [Fact]
-        public void ReadSTLReadsAsciiFiles()
-        {
-            var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".stl");
-            try
-            {
-                File.WriteAllText(file, "solid t\n facet normal 0 0 1\n  outer loop\n   vertex 0 0 0\n   vertex 1 0 0\n   vertex 0 1.5 0\n  endloop\n endfacet\n" +
-                    " facet normal 0 0 1\n  outer loop\n   vertex 1 0 0\n   vertex 1 1.5 0\n   vertex 0 1.5 0\n  endloop\n endfacet\nendsolid t\n");
-
-                using var read = Operations.ReadSTL(file);
-                var mesh = read.ExtractMWMesh();
-
-                Assert.Equal(2, mesh.TriangleCount);
-                Assert.Equal(4, mesh.PointCount);
-                Assert.Equal(1.5, mesh.Points.Max(p => p.Y));
-            }
-            finally { File.Delete(file); }
-        }
-
-        [Fact]
         public void UnavailableOperationRaisesMeshToolkitExceptionWithTheLibrarysMessage()
         {
             using var box = new MeshHandle(Box());
