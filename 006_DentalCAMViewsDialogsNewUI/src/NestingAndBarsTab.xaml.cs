@@ -214,6 +214,32 @@ namespace DentalCAM.Views.Dialogs.NewUI
             STLEditViewModel.Instance.AdjustOrientationPanelCollapsedCommand.Execute(null);
         }
 
+        /// <summary>
+        /// Tabs and sliders of the STL editors: Tag carries the command that applies the choice
+        /// once the mouse is released (the bound selection or value is in the view model by then).
+        /// </summary>
+        private void EditorCommand_PreviewMouseUp(object sender, MouseButtonEventArgs e)
+        {
+            ((DelegateCommand)((FrameworkElement)sender).Tag).Execute(null);
+        }
+
+        /// <summary>Sinter bar sliders, Tag "S", "H1", "H2" or "H3": the value before the change is kept for undo.</summary>
+        private void SinterBarSlider_PreviewMouseDown(object sender, MouseButtonEventArgs e)
+        {
+            MainTabViewModel.Instance.STLEditSinStegViewModel.SaveLastValueCommand.Execute(((FrameworkElement)sender).Tag);
+        }
+
+        /// <summary>The height command takes the slider index, 0 for H1 to 2 for H3.</summary>
+        private void SinterBarSlider_PreviewMouseUp(object sender, MouseButtonEventArgs e)
+        {
+            STLEditSinStegViewModel viewModel = MainTabViewModel.Instance.STLEditSinStegViewModel;
+            string slider = (string)((FrameworkElement)sender).Tag;
+            if (slider == "S")
+                viewModel.SSliderValueChangedCommand.Execute(null);
+            else
+                viewModel.HSliderValueChangedCommand.Execute(slider[1] - '1');
+        }
+
         private void MainVisualizerBorder_MouseDown(object sender, MouseButtonEventArgs e)
         {
             (DataContext as MainTabViewModel).PropertiesViewModel.SettingBarsMainVisualizerPressedCommand.Execute(sender);

@@ -11,8 +11,8 @@ namespace DentalCAM.Tests.Views
 {
     /// <summary>
     /// Reads 006's XAML (WPF does not run here) and checks each binding path against the public members of the view
-    /// model that is the element's DataContext: from d:DataContext/d:DesignInstance, a DataContext object or binding, a
-    /// DataTemplate's DataType or the item type of its ItemsSource. DentalCAM.ViewModels is read as metadata only
+    /// model that is the element's DataContext: from d:DataContext/d:DesignInstance, a DataContext object or binding (also
+    /// with Source={x:Static}), a DataTemplate's DataType or the item type of its ItemsSource. DentalCAM.ViewModels is read as metadata only
     /// (MetadataLoadContext): its view models hold WPF value types and cannot be loaded here.
     /// </summary>
     public class BindingTests
@@ -137,6 +137,8 @@ namespace DentalCAM.Tests.Views
                 context = TypeOf(element, design.Value);
             else if (contextObject != null)
                 context = Resolve(element, element.GetPrefixOfNamespace(contextObject.Name.Namespace) + ":" + contextObject.Name.LocalName) ?? Unknown;
+            else if (dataContext != null && Regex.Match(dataContext.Value, @"^\{Binding\s+([\w.]+),\s*Source=(\{x:Static\s+[\w:.]+\})\}$") is Match b && b.Success)
+                context = Check(TypeOf(element, b.Groups[2].Value), b.Groups[1].Value, element);
             else if (dataContext != null && dataContext.Value.StartsWith("{Binding"))
                 context = PathOf(dataContext.Value) is string p ? Check(context, p, element) : Unknown;
             else if (dataContext != null && dataContext.Value.StartsWith("{x:Static"))
@@ -164,11 +166,12 @@ namespace DentalCAM.Tests.Views
             }
 
             XAttribute source = element.Attribute("ItemsSource");
-            Type itemType = source != null && PathOf(source.Value) is string sp && sp != "" ? ItemType(Check(context, sp, new XElement("x"))) : Unknown;
+            Type itemType = source != null && PathOf(source.Value) is string sp && sp != "" ? ItemType(Check(context, sp, new XElement("x")))
+                : name.Contains('.') ? items : Unknown; // a property element (X.ItemTemplate) hands on its owner's item type
             foreach (XElement child in element.Elements())
             {
                 bool property = child.Name.LocalName.Contains('.');
-                Walk(child, property && child.Name.LocalName.EndsWith(".DataContext") ? parent : context, property ? itemType : Unknown, inTemplate);
+                Walk(child, property && child.Name.LocalName.EndsWith(".DataContext") ? parent : context, property || name.Contains('.') ? itemType : Unknown, inTemplate);
             }
         }
 
