@@ -79,6 +79,7 @@ namespace DentalCAM.ViewModels
             // of { work index, cut out the selected work }.
             Minidiator.Register("CClampEditCallLoadWork", parameter => LoadWork((Work)parameter));
             Minidiator.Register("CClampEditUpdate", parameter => OnCClampEditUpdate());
+            Minidiator.Register("CClampEditCancel", parameter => OnCClampEditCancel());
             Minidiator.Register("CClampEditFromAutoNesting", parameter => OnEditFromAutoNesting((Work)parameter));
             Minidiator.Register("CClampGetIsConfirmed", parameter => IsCClampConfirmed);
             Minidiator.Register("CClampSetIsConfirmed", parameter => { IsCClampConfirmed = Convert.ToBoolean(parameter); });

@@ -90,6 +90,7 @@ namespace DentalCAM.ViewModels
             {
                 STLEditAttachmentsUpdate();
             });
+            Mediator.Instance.Register("STLEditAttachmentsCancel", parameter => STLEditAttachmentsCancel());
 
             Mediator.Instance.Register("STLEditAttachmentsListVisibilityUpdated", parameter =>
                 AttachmentsListVisibility = (Visibility)parameter);

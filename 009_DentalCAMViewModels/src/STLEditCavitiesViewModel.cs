@@ -299,6 +299,7 @@ namespace DentalCAM.ViewModels
             Mediator.Instance.Register(Messages.STLEditCavitiesCallMouseClickCav.ToString(), O => { object[] a = (object[])O; MouseClickCav(Convert.ToInt16(a[0]), Convert.ToSingle(a[1]), Convert.ToSingle(a[2]), Convert.ToInt16(a[3])); });
 
             Mediator.Instance.Register(Messages.CavitiesWorkUpdate.ToString(), O => { CavitiesWorkUpdate(); });
+            Mediator.Instance.Register("CavitiesWorkCancel", O => { CavitiesWorkCancel(); });
 
             Mediator.Instance.Register(Messages.STLEditCavitiesListVisibilityUpdated.ToString(), O => CavitiesListVisibility = (Visibility)O);
 

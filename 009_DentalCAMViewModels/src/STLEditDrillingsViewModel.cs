@@ -210,6 +210,7 @@ namespace DentalCAM.ViewModels
 
 
             Mediator.Instance.Register("DrillingWorkUpdate", (parameter) => DrillingWorkUpdate());
+            Mediator.Instance.Register("DrillingWorkCancel", (parameter) => DrillingWorkCancel());
 
             Mediator.Instance.Register("STLEditDrillingsListVisibilityUpdated", (parameter) => DrillingsListVisibility = (Visibility)parameter);
 

@@ -129,6 +129,8 @@ namespace DentalCAM.ViewModels
             // The main view sends these messages. The mouse messages carry the button followed by
             // X and Y in work coordinates.
             Minidiator.Register("STLEditDropsCallDefine", parameter => { Define(); });
+            Minidiator.Register("STLEditDropsUpdate", parameter => { STLEditDropsUpdate(); });
+            Minidiator.Register("STLEditDropsCancel", parameter => { STLEditDropsCancel(); });
             Minidiator.Register("STLEditDropsCallLoadWork", parameter => { LoadWork((Work)parameter); });
             Minidiator.Register("STLEditDropsCallMouseMoveDrop", parameter =>
             {

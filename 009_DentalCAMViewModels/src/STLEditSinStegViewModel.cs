@@ -192,6 +192,8 @@ namespace DentalCAM.ViewModels
             CancelEditSinterBarsButtonPressedCommand = new DelegateCommand(async (parameter) => await STLEditSinCancel(), null);
 
             Mediator.Instance.Register("STLEditSinStegViewModel.SaveLastCornerValue", (parameter) => SaveLastCornerValue(parameter));
+            Mediator.Instance.Register("STLEditSinUpdate", async (parameter) => await STLEditSinUpdate());
+            Mediator.Instance.Register("STLEditSinCancel", async (parameter) => await STLEditSinCancel());
 
             // The parameter must be an object array ordered as type, strength, height 1, height 2,
             // height 3. Each element must be convertible with Convert, or this throws.
