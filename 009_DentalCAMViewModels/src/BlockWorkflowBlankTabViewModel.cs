@@ -167,6 +167,7 @@ namespace DentalCAM.ViewModels
             Minidiator.Register("BlockWorkflowGetBlockSlotByIndex", parameter => BlockSlots[Convert.ToInt32(parameter)]);
 
             Minidiator.Register("BlockWorkflowCallDefine", parameter => InitializeBlockWorkflow());
+            Minidiator.Register("BlockWorkflowClearAllBlocks", parameter => DeletePreviouslyDefinedBlocks());
 
             Minidiator.Register("BlockWorkflowBlankTabDisposeVisualizer", DisposeVisualizers);
             Minidiator.Register("BlockWorkflowBlankTabViewModel.SetUnassignedStls", parameter => { UnassignedStls = (parameter as List<STLFileViewModel>); });
