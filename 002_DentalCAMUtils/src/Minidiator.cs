@@ -20,8 +20,8 @@ namespace DentalCAM.Utils
 
         public static void Register(string message, Func<object, Task<object>> callback)
         {
-            // The cast only picks the Register overload; the delegate keeps its type, so SendTask
-            // still returns the task's result.
+            // Registered as Func<object, Task>, so SendTask awaits it but returns null instead of
+            // the task's result.
             Mediator.Instance.Register(message, (Func<object, Task>)callback);
         }
 

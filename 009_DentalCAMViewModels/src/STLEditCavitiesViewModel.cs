@@ -1472,8 +1472,8 @@ namespace DentalCAM.ViewModels
             p3 = p1;
             p3.Z -= 10;
 
-            World3D.Instance.TransformPoint(ref p1.X, ref p1.Y, ref p1.Z, ref matrix, 0, 0, 0);
-            World3D.Instance.TransformPoint(ref p3.X, ref p3.Y, ref p3.Z, ref matrix, 0, 0, 0);
+            World3D.Instance.TransformPoint(ref p1.X, ref p1.Y, ref p1.Z, ref matrix);
+            World3D.Instance.TransformPoint(ref p3.X, ref p3.Y, ref p3.Z, ref matrix);
 
             pd1.X = p1.X - p3.X;
             pd1.Y = p1.Y - p3.Y;

@@ -945,7 +945,7 @@ namespace DentalCAM.ViewModels
             for (I = 1; I < Bd.Length; ++I)
             {
                 BDL[I] = Bd[I];
-                Module.Import.ScaleDfE(ref BDL[I], D, D, 1, 0, 0, 0);
+                Module.Import.ScaleDfE(ref BDL[I], D, D);
 
                 // The normal sign encodes the side. CheckBohrZusatzinfo reads it back from the
                 // first triangle (positive means side 0).
@@ -1281,7 +1281,7 @@ namespace DentalCAM.ViewModels
                             DfEHm[I].Point3Y = DfEHm[I].Point3Y * mD;
                         }
 
-                        Module.Import.ScaleDfE(ref DfEHm[I], 1, 1, MaxH, 0, 0, 0);
+                        Module.Import.ScaleDfE(ref DfEHm[I], 1, 1, MaxH);
 
                         Module.World3D.Instance.TransDfe3D(ref DfEHm[I], ref TM);
                         Module.World3D.Instance.MoveDfe(ref DfEHm[I], -1 * DfEL[1].Point1X, -1 * DfEL[1].Point1Y, -1 * DfEL[1].Point1Z);

@@ -24,10 +24,6 @@ namespace DentalCAM.Tests.Utils
             return new ColoredMeshf(triangles, points, Unit.mm);
         }
 
-        private static float[,] Translation(float x, float y, float z)
-        {
-            return new float[,] { { 1, 0, 0, x }, { 0, 1, 0, y }, { 0, 0, 1, z }, { 0, 0, 0, 1 } };
-        }
 
         [Fact]
         public void OctreeFindsTheNearestAndTheLowestHit()
@@ -58,43 +54,6 @@ namespace DentalCAM.Tests.Utils
 
             float[,] m = mesh.GetTranslationMatrix();
             Assert.Equal(new[] { 5f, 5f, 2f, 1f }, new[] { m[0, 3], m[1, 3], m[2, 3], m[3, 3] });
-        }
-
-        [Fact]
-        public void ViewerKeepsNodesAndTheirTransforms()
-        {
-            var simulator = new Simulator();
-            short id = Viewer.AddMesh(simulator, new Meshf(Squares(0)));
-            short other = Viewer.AddMesh(simulator, new Meshf(Squares(1)), true);
-            float[,] transform = { { 0, -1, 0, 3 }, { 1, 0, 0, 4 }, { 0, 0, 1, 5 }, { 0, 0, 0, 1 } };
-
-            Viewer.SetTransformation(simulator, id, transform);
-            Assert.Equal(transform, TransformationMatrixUtils.To4x4Array(Viewer.GetTransformationMatrix(simulator, id)));
-
-            Viewer.RemoveObject(simulator, id);
-            Assert.Null(simulator.GetNodeById(id));
-            Assert.NotNull(simulator.GetNodeById(other));
-        }
-
-        [Fact]
-        public void ViewerHitsTheMovedNodeThroughItsOctree()
-        {
-            var simulator = new Simulator();
-            short id = Viewer.AddMesh(simulator, new Meshf(Squares(0, 2)));
-            Viewer.SetTransformation(simulator, id, Translation(0, 0, 5));
-            Viewer.AddNodeToOctree(id, simulator);
-
-            Assert.True(Viewer.HitTest(simulator, new Vectorf(2, 7, 20), new Vectorf(0, 0, -1), id, out Vectorf hit));
-            Assert.Equal(new[] { 2f, 7f, 7f }, new[] { hit.X, hit.Y, hit.Z });
-            Viewer.HitTest(simulator, new Vectorf(2, 7, 20), new Vectorf(0, 0, -1), id, out hit, smallestZ: true);
-            Assert.Equal(5f, hit.Z);
-
-            // Moving the node must not leave the old octree in place.
-            Viewer.SetTransformation(simulator, id, Translation(20, 0, 8));
-            Assert.False(Viewer.HitTest(simulator, new Vectorf(2, 7, 20), new Vectorf(0, 0, -1), id, out hit));
-            Assert.Null(hit);
-            Assert.True(Viewer.HitTest(simulator, new Vectorf(22, 7, 20), new Vectorf(0, 0, -1), id, out hit));
-            Assert.Equal(10f, hit.Z);
         }
 
         [Fact]

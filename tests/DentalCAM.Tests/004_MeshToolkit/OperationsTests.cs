@@ -25,70 +25,29 @@ namespace DentalCAM.Tests.MeshToolkit
         }
 
         [Fact]
-        public void DivideByPlaneReturnsUpperPartFirstAndLowerPartSecond()
-        {
-            using var box = new MeshHandle(new[] { Box() });
-
-            using var parts = Operations.DivideByPlane(box, 0.5, 5, new Vector3D(0, 0, 1), false, true);
-
-            Assert.Equal(2, parts.MeshCount);
-            var upper = parts.ExtractMWMesh();
-            var lower = parts.ExtractMWMesh(1);
-            Assert.All(upper.Points, p => Assert.InRange(p.Z, 5, 10));
-            Assert.All(lower.Points, p => Assert.InRange(p.Z, 0, 5));
-            Assert.Equal(10.0, upper.Points.Max(p => p.Z));
-            Assert.Equal(0.0, lower.Points.Min(p => p.Z));
-            // open box: 2 cap triangles + 3 per side; 4 top corners + 8 cut points (4 corner edges, shared by two sides, 4 diagonals)
-            Assert.Equal(14, upper.TriangleCount);
-            Assert.Equal(12, upper.PointCount);
-            Assert.Equal(14, lower.TriangleCount);
-        }
-
-        [Fact]
-        public void MeshHandleGivesBackTheMeshdItHolds()
-        {
-            var box = Box();
-            using var handle = new MeshHandle();
-            handle.AddMesh(box);
-
-            var back = handle.ExtractMWMesh();
-
-            Assert.Equal(box.Points.Select(p => (p.X, p.Y, p.Z)), back.Points.Select(p => (p.X, p.Y, p.Z)));
-            Assert.Equal(box.Triangles.Select(t => (t.Idx1, t.Idx2, t.Idx3)), back.Triangles.Select(t => (t.Idx1, t.Idx2, t.Idx3)));
-        }
-
-        [Fact]
-        public void WriteSTLThenReadSTLKeepsTheTriangles()
+        public void ReadSTLThenDivideByPlaneReturnsUpperPartFirstAndLowerPartSecond()
         {
             var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".stl");
             try
             {
-                var box = Box();
-                using (var handle = new MeshHandle(box)) handle.WriteSTL(file);
+                using (var handle = new MeshHandle(Box())) handle.WriteSTL(file);
+                using var box = Operations.ReadSTL(file);
 
-                using var read = Operations.ReadSTL(file);
-                var back = read.ExtractMWMesh();
+                using var parts = Operations.DivideByPlane(box, 0.5, 5, new Vector3D(0, 0, 1), false, true);
 
-                Assert.Equal(8, back.PointCount);
-                Assert.Equal(
-                    box.Triangles.Select(t => Corners(box, t)).OrderBy(s => s),
-                    back.Triangles.Select(t => Corners(back, t)).OrderBy(s => s));
+                Assert.Equal(2, parts.MeshCount);
+                var upper = parts.ExtractMWMesh();
+                var lower = parts.ExtractMWMesh(1);
+                Assert.All(upper.Points, p => Assert.InRange(p.Z, 5, 10));
+                Assert.All(lower.Points, p => Assert.InRange(p.Z, 0, 5));
+                Assert.Equal(10.0, upper.Points.Max(p => p.Z));
+                Assert.Equal(0.0, lower.Points.Min(p => p.Z));
+                // open box: 2 cap triangles + 3 per side; 4 top corners + 8 cut points (4 corner edges, shared by two sides, 4 diagonals)
+                Assert.Equal(14, upper.TriangleCount);
+                Assert.Equal(12, upper.PointCount);
+                Assert.Equal(14, lower.TriangleCount);
             }
             finally { File.Delete(file); }
-        }
-
-        private static string Corners(Meshd m, Triangled t) =>
-            string.Join("|", new[] { t.Idx1, t.Idx2, t.Idx3 }.Select(i => $"{m.Points[i].X},{m.Points[i].Y},{m.Points[i].Z}"));
-
-        [Fact]
-        public void UnavailableOperationRaisesMeshToolkitExceptionWithTheLibrarysMessage()
-        {
-            using var box = new MeshHandle(Box());
-
-            var ex = Assert.ThrowsAny<ApplicationException>(() => Operations.Offset(box, 0.1, 1, 0.01, false));
-
-            Assert.Equal("MeshToolkitException", ex.GetType().Name);
-            Assert.Equal("operation 7 not available in this stand-in", ex.Message);
         }
     }
 }

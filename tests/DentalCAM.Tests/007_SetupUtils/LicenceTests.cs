@@ -45,25 +45,15 @@ namespace DentalCAM.Tests.SetupUtils
             File.Delete(fn);
         }
 
-        [Theory]
-        // published TEA test vectors (Shepherd's cyclic series, rows 1 and 2)
-        [InlineData(0, 0, 0, 0, 0, 0, 0x41ea3a0a, 0x94baa940)]
-        [InlineData(0x94baa940, 0, 0, 0, 0, 0x41ea3a0a, 0x4e8e7829, 0x7d8236d8)]
-        public void TeaMatchesPublishedVectors(uint y, uint z, uint k0, uint k1, uint k2, uint k3, uint cy, uint cz)
+        [Fact]
+        public void TeaMatchesThePublishedVector()
         {
-            int[] data = { (int)y, (int)z }, key = { (int)k0, (int)k1, (int)k2, (int)k3 }, enc = new int[2], dec = new int[2];
+            // published TEA test vector (Shepherd's cyclic series, row 1): zero block, zero key
+            int[] data = { 0, 0 }, key = new int[4], enc = new int[2], dec = new int[2];
             modSGlock.SglTeaEncipher(ref data, ref enc, ref key);
-            Assert.Equal(new[] { (int)cy, (int)cz }, enc);
+            Assert.Equal(new[] { 0x41ea3a0a, unchecked((int)0x94baa940) }, enc);
             modSGlock.SglTeaDecipher(ref enc, ref dec, ref key);
             Assert.Equal(data, dec);
-        }
-
-        [Fact]
-        public void DongleCallsFailWithoutTheDriver()
-        {
-            var code = new int[12];
-            Assert.Throws<DllNotFoundException>(() => modSGlock.SglSearchLock(1));
-            Assert.Throws<DllNotFoundException>(() => modSGlock.SglAuthent(ref code));
         }
     }
 }

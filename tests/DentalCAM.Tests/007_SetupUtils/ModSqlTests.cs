@@ -18,7 +18,11 @@ namespace DentalCAM.Tests.SetupUtils
             cn.Open();
             using var cmd = cn.CreateCommand();
             cmd.CommandText = "CREATE TABLE Tools (ID INTEGER PRIMARY KEY, Name TEXT, Diameter DOUBLE);"
-                + "INSERT INTO Tools VALUES (1, 'Bur', 1.5), (2, 'O''Brien', 2.0);";
+                + "INSERT INTO Tools VALUES (1, $name1, $diameter1), (2, $name2, $diameter2);";
+            cmd.Parameters.AddWithValue("$name1", "Bur");
+            cmd.Parameters.AddWithValue("$diameter1", 1.5);
+            cmd.Parameters.AddWithValue("$name2", "O'Brien");
+            cmd.Parameters.AddWithValue("$diameter2", 2.0);
             cmd.ExecuteNonQuery();
         }
 

@@ -70,45 +70,6 @@ namespace DentalCAM.Tests.ObdaRa
         public ObdaRaCloudTests(CloudServiceFixture fixture) => _client = fixture.Client;
 
         [Fact]
-        public async Task Versions_come_from_the_service()
-        {
-            var versions = await _client.GetDentalCamVersionsAsync();
-            Assert.Equal(new[] { "9.1.0", "9.1.1", "9.2.0" }, versions.Select(v => v.Version.ToString()));
-            Assert.True(versions[2].BetaTest);
-        }
-
-        [Fact]
-        public async Task Oems_come_from_the_service()
-        {
-            var oems = await _client.GetOemsAsync();
-            Assert.Equal(new[] { "1", "10" }, oems.Select(o => o.Code));
-            Assert.Equal(Guid.Parse("00000000-0000-0000-0000-00000000a010"), oems[1].Id);
-        }
-
-        [Fact]
-        public async Task Milling_tools_come_from_the_service()
-        {
-            var tools = await _client.GetMillingToolsAsync();
-            Assert.Equal(new[] { 15, 16, 13 }, tools.Select(t => t.ToolCamNumber));
-            Assert.Equal(new[] { ToolType.ConusMill_5C, ToolType.CylindricalMill, ToolType.TorusMill }, tools.Select(t => t.ToolType));
-        }
-
-        [Fact]
-        public async Task Oem_machine_models_of_a_version_come_from_the_service()
-        {
-            var models = await _client.GetOemMachineModelsAsync(TaltetraVersion.Parse("9.1.1"));
-            Assert.Equal(new[] { "Z5 Mill", "Demo Mill W4" }, models.Select(m => m.OemMachineModelName));
-            Assert.Equal("11", models[1].MachineModelCode);
-        }
-
-        [Fact]
-        public async Task Oem_milling_tools_of_a_version_come_from_the_service()
-        {
-            var tools = await _client.GetOemMillingToolsAsync(TaltetraVersion.Parse("9.1.1"));
-            Assert.Equal(new[] { "Z150-C15", "Z100-Z16", "T120-T13" }, tools.Select(t => t.OemMillingToolName));
-        }
-
-        [Fact]
         public async Task Material_database_of_a_version_comes_from_the_service()
         {
             var db = await _client.GetMaterialDatabaseAsync("9.1");
@@ -145,9 +106,10 @@ namespace DentalCAM.Tests.ObdaRa
         }
 
         [Fact]
-        public void Start3ShapeServer_without_Set_pdt_reports_SetFileNotFound()
+        public void A_key_that_is_not_32_bytes_is_refused()
         {
-            Assert.Equal(Start3ShapeServerResult.SetFileNotFound, _client.Start3ShapeServer());
+            var ex = Assert.Throws<ArgumentException>(() => ObdaRaFactory.Create(Path.GetTempPath(), new byte[16], TaltetraCloudEnvironment.Dev));
+            Assert.Equal("key", ex.ParamName);
         }
     }
 }

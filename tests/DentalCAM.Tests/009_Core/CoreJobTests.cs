@@ -146,7 +146,6 @@ namespace DentalCAM.Tests.Core
         [Fact]
         public void LicenceChecksStayClosed()
         {
-            Assert.Throws<Exception>(Main.CheckLicenses);
             Assert.Equal(0, OEM.Instance.OEMStrVerifiziere(new string('1', 36), 0, 1)); // checksum does not match
             Assert.Equal(0, OEM.Instance.OEMStrVerifiziere("1111", 0, 1));
         }

@@ -133,7 +133,7 @@ namespace DentalCAM.ViewModels.Module
     }
     }
 
-#if false // repeats of ToolSets.cs, SetHK.cs and FBSetGeneralMW.cs: those fuller copies are built (as HK.T, HK.Set, HK.FbGeneralMW)
+#if false // repeats of ToolSets.cs, SetHK.cs and FBSetGeneralMW.cs: the copies in their own files are built (as HK.T, HK.Set, HK.FbGeneralMW) because the code uses their members
     public struct ToolSets
     {
         /// <summary>
