@@ -32,9 +32,10 @@ namespace DentalCAM.Views.Dialogs.NewUI
         {
             if (e.Key == Key.Return)
             {
-                // Return is treated like clicking the run-update button, so the same Click
-                // handlers run.
+                // Return is treated like clicking the run-update button: the same Click
+                // handlers run, then its command, in the order a click runs them.
                 ButtonRunUpdate.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+                ButtonRunUpdate.Command.Execute(ButtonRunUpdate.CommandParameter);
             }
         }
 

@@ -466,6 +466,7 @@ namespace DentalCAM.ViewModels
             });
             MachineSearchTextChangedCommand = new DelegateCommand(param => OnMachineSearchTextChanged());
             SaveCommand = new DelegateCommand(OnSave);
+            ContinueInDemoModeCommand = new DelegateCommand(param => (param as Window).Close());
             
             // Subscribed for the lifetime of the store, so it keeps running after the window
             // closes. It relies on CurrentCAMVersion being set by OnWindowLoaded before any

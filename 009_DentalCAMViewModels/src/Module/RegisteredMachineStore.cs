@@ -191,6 +191,7 @@ namespace DentalCAM.ViewModels.Module
         {
             // serialize RegisteredMachines
             string serializedMachines = JsonConvert.SerializeObject(Machines, Formatting.Indented);
+            Directory.CreateDirectory(ApplicationInfo.UserDataPath + @"\machines");
             IOStreamHelper.WriteAllText(_serializationPath, serializedMachines);
         }
 

@@ -105,7 +105,7 @@ namespace DentalCAM.Tests.ObdaRa
         public async Task Oem_milling_tools_of_a_version_come_from_the_service()
         {
             var tools = await _client.GetOemMillingToolsAsync(TaltetraVersion.Parse("9.1.1"));
-            Assert.Equal(new[] { "Z150-C15", "Z100-Z16", "T120-T13" }, tools.Select(t => t.OemMillingToolName));
+            Assert.Equal(new[] { "Z150-C15-35", "Z100-Z16-35", "T120-T13-35" }, tools.Select(t => t.OemMillingToolName));
         }
 
         [Fact]

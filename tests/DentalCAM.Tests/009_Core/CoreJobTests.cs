@@ -128,11 +128,12 @@ namespace DentalCAM.Tests.Core
 
             Assert.True(await Tools.PullAndWriteTools(service, ApplicationInfo.UserDataPath));
             Assert.True(Tools.GetCNCTools());
-            Assert.Equal(new[] { "Z150-C15", "Z100-Z16", "T120-T13" }, Enumerable.Range(0, 3).Select(Tools.GetToolName));
+            Assert.Equal(new[] { "Z150-C15-35", "Z100-Z16-35", "T120-T13-35" }, Enumerable.Range(0, 3).Select(Tools.GetToolName));
 
             var store = new RegisteredMachineStore();
             store.AddMachine(new RegisteredMachine { MachineSerialNumber = "12345", OemPartner = "Taltetra", MachineLicenseVersion = "9.0" });
             store.SerializeRegisteredMachines();
+            Assert.True(Directory.Exists(ApplicationInfo.UserDataPath + @"\machines")); // saving makes the folder a fresh install lacks
             Assert.Null(await service.GetMachinesAsync(new List<string> { "12345" })); // the licence server refuses
             store.DeserializeRegisteredMachines();
             RegisteredMachine machine = Assert.Single(store.Machines);

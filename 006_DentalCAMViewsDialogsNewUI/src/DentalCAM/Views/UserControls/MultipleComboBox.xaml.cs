@@ -24,6 +24,7 @@ namespace DentalCAM.Views.UserControls
         public MultipleComboBox()
         {
             InitializeComponent();
+            Loaded += (sender, e) => LoadData();
         }
 
         /// <summary>
