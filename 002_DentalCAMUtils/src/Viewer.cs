@@ -80,9 +80,12 @@ namespace DentalCAM.Utils
             Node(simulator, id).Transparency = transparency;
         }
 
+        /// <summary>
+        /// An id the scene does not hold (World3D's 0, "no object") is left alone.
+        /// </summary>
         public static void SetVisibility(Simulator simulator, short id, bool visible)
         {
-            Node(simulator, id).IsVisible = visible;
+            simulator.GetNodeById(id)?.IsVisible = visible;
         }
 
         public static void AddNodeToOctree(short id, Simulator simulator)

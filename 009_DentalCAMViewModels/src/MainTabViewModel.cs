@@ -552,12 +552,12 @@ namespace DentalCAM.ViewModels
 
         /// <summary>
         /// Leaves the nesting (the blank is saved on the way) and goes back to the first workflow
-        /// step; a block blank left without works is deleted instead of kept in the archive.
+        /// step; a block blank whose blocks are all deleted is deleted instead of kept in the archive.
         /// </summary>
         public void DeleteIfEmptyBlock()
         {
             Blank blank = Nesting.GetBlank();
-            bool isEmptyBlock = blank != null && blank.ActualWorks.Count == 0
+            bool isEmptyBlock = blank != null && blank.GetBlockMaterialIDs(false).Count == 0
                 && Module.Material.GetMaterialShape(blank.GetMaterialID()) == ParameterAddresses.CAMMaterialShape.Block;
 
             Nesting.Reset_Renamed(Convert.ToByte(isEmptyBlock));

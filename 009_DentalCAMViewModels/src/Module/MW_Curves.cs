@@ -151,7 +151,7 @@ namespace DentalCAM.ViewModels.Module
                 curvesfile.WriteLine("END_X01");
                 curvesfile.Close();
             }
-            using (XMLStreamWriter partdef = IOStreamHelper.CreateXMLWriter(File.Open(MW_DataGen.GetInDir_MW() + MW_Shell.GetPartDefFileName((short)(Index * -1), 0, 0), FileMode.OpenOrCreate, FileAccess.Write, FileShare.Write)))
+            using (XMLStreamWriter partdef = IOStreamHelper.CreateXMLWriter(File.Open(MW_DataGen.GetInDir_MW() + MW_Shell.GetPartDefFileName((short)(Index * -1), 0, 0), FileMode.Create, FileAccess.Write, FileShare.Write)))
             {
                 partdef.WriteLine("<?xml version=\"1.0\"?>");
                 partdef.WriteLine("<partdef xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">");
@@ -763,7 +763,7 @@ namespace DentalCAM.ViewModels.Module
 
             Main.DCCP(dirCNCFolder, "Create PartDef");
 
-            using (XMLStreamWriter partdef = IOStreamHelper.CreateXMLWriter(File.Open(MW_DataGen.GetInDir_MW() + MW_Shell.GetPartDefFileName(b, Run, CountRuns), FileMode.OpenOrCreate, FileAccess.Write, FileShare.Write)))
+            using (XMLStreamWriter partdef = IOStreamHelper.CreateXMLWriter(File.Open(MW_DataGen.GetInDir_MW() + MW_Shell.GetPartDefFileName(b, Run, CountRuns), FileMode.Create, FileAccess.Write, FileShare.Write)))
             {
 
                 partdef.WriteLine("<?xml version=\"1.0\"?>");

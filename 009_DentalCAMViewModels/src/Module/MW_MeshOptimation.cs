@@ -22,9 +22,7 @@ namespace DentalCAM.ViewModels.Module
             if (!Directory.Exists(WorkFolder))
                 Directory.CreateDirectory(WorkFolder);
 
-            // OpenOrCreate does not truncate, so a longer leftover file would keep trailing bytes
-            // after the new content.
-            using (TextWriter stream = IOStreamHelper.CreateXMLWriter(File.Open(WorkFolder + "\\PartDef_MO.xml", FileMode.OpenOrCreate, FileAccess.Write, FileShare.Write)))
+            using (TextWriter stream = IOStreamHelper.CreateXMLWriter(File.Open(WorkFolder + "\\PartDef_MO.xml", FileMode.Create, FileAccess.Write, FileShare.Write)))
             {
                 stream.WriteLine("<?xml version=\"1.0\"?>");
                 stream.WriteLine("<partdef xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">");

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using DentalCAM.Tests.ObdaRa;
 using DentalCAM.Utils;
 using DentalCAM.ViewModels.Module;
+using MeldeRix.CNCSim;
 using Xunit;
 using HK = DentalCAM.ViewModels.Module.ParameterAddresses.HK;
 
@@ -149,6 +150,31 @@ namespace DentalCAM.Tests.Core
             Assert.Throws<Exception>(Main.CheckLicenses);
             Assert.Equal(0, OEM.Instance.OEMStrVerifiziere(new string('1', 36), 0, 1)); // checksum does not match
             Assert.Equal(0, OEM.Instance.OEMStrVerifiziere("1111", 0, 1));
+        }
+    }
+
+    [Collection("Core")]
+    public class BarDraftTests
+    {
+        [Fact]
+        public void ModeChangeHidesBarDraftsThatHaveNoNodeYet()
+        {
+            // The scenes MainTabViewModel answers with once the window has made them.
+            var main = new Simulator();
+            var bars = new Simulator();
+            Minidiator.Register("MainGetMainSimulator", parameter => main);
+            Minidiator.Register("MainGetSettingBarsSimulator", parameter => bars);
+            try
+            {
+                // Reset3DBar leaves the draft ids at 0; every Mousecontrol.SetMouseAction then hides the drafts.
+                StegUtils.Reset3DBar();
+                StegUtils.SetBarDraftVisible((int)BarsVisibility.Hidden, 1, 1);
+            }
+            finally
+            {
+                Minidiator.Unregister("MainGetMainSimulator");
+                Minidiator.Unregister("MainGetSettingBarsSimulator");
+            }
         }
     }
 }
