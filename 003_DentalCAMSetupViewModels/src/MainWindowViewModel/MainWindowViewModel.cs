@@ -162,9 +162,9 @@ namespace DentalCAMSetup.ViewModels.MainWindowViewModel
             try
             {
                 // Create dictionary containing all flags and their parameters, even those omitted
-                var argsDict = ParseCommandLineArgs();
-                // The ToString and Convert calls throw if a flag is missing, so the catch below
-                // ends the process with -1. A missing machine model gives series 0.
+                var argsDict = ParseCommandLineArgs(GetCommandLineArgs());
+                // The parser throws if a required flag is missing, so the catch below ends the
+                // process with -1. A missing machine model gives series 0.
                 modMain.G.CamName = argsDict[Flags.ExeName].ToString();
                 modMain.G.InSet.DestPath = argsDict[Flags.Destination].ToString();
                 modMain.G.InSet.InstallerPath = argsDict[Flags.InstallerPath].ToString();
@@ -255,7 +255,7 @@ namespace DentalCAMSetup.ViewModels.MainWindowViewModel
         /// <summary>
         /// Parse command line arguments into a dictionary containing all flags and parameters, even for flags that don't appear on the command line
         /// </summary>
-        private Dictionary<string, object> ParseCommandLineArgs()
+        internal static Dictionary<string, object> ParseCommandLineArgs(string commandLine)
         {
             // Mandatory args with parameter
             var mandatoryWithParamsFlags = new string[] 
@@ -283,12 +283,14 @@ namespace DentalCAMSetup.ViewModels.MainWindowViewModel
             var flagDict = new Dictionary<string, object>();
             var flagStartIndex = 0;
             // If WMI returns null, the IndexOf call below throws a NullReferenceException.
-            var commandLine = GetCommandLineArgs();
 
             for (int i = 0; i < allFlags.Length; i++)
             {
                 // Get current flag and its parameters
                 flagStartIndex = commandLine.IndexOf(allFlags[i]);
+                // "--icon" is also the start of "--iconSmall": found only there, --icon is absent
+                if (allFlags[i] == Flags.Icon && flagStartIndex == commandLine.IndexOf(Flags.SmallIcon))
+                    flagStartIndex = -1;
                 // Check if at least mandatory flags are present on command line
                 if(flagStartIndex == -1 && mandatoryWithParamsFlags.Contains(allFlags[i]))
                 {
@@ -297,8 +299,8 @@ namespace DentalCAMSetup.ViewModels.MainWindowViewModel
                 // Get next argument after current argument that is present on command line. E.g.: given the args "--a --b AAA --d XXX --e --c YYY", this would be "--c"
                 var nextFlagIndex = i;
                 // Skips the later flags that are absent, so the value ends at the next one that is
-                // present. If none is present, nextFlagIndex stops at the last index and the
-                // Substring below uses IndexOf == -1.
+                // present. If none is present, nextFlagIndex stops at the last index and the value
+                // is the rest of the line.
                 while(nextFlagIndex < allFlags.Length - 1 && commandLine.IndexOf(allFlags[nextFlagIndex + 1]) == -1)
                 {
                     nextFlagIndex++;
@@ -313,15 +315,13 @@ namespace DentalCAMSetup.ViewModels.MainWindowViewModel
                 {
                     // Check whether the optional flags are not present
                     if (flagStartIndex == -1 &&
-                        (allFlags[i] == Flags.Icon || allFlags[i] == Flags.Language || allFlags[i] == Flags.MachineModel)
+                        (allFlags[i] == Flags.Icon || allFlags[i] == Flags.SmallIcon || allFlags[i] == Flags.Language || allFlags[i] == Flags.MachineModel || allFlags[i] == Flags.Mode)
                     )
                     {
-                        // Only --icon, --lang and --machineModel get an empty default. An absent
-                        // --iconSmall or --mode runs into the Substring with index -1.
                         flagDict[allFlags[i]] = "";
                     }
-                    // If the current flag is the last one, the flag value is the rest
-                    else if (i == allFlags.Length - 1)
+                    // If no later flag is on the command line, the flag value is the rest
+                    else if (nextFlagIndex == allFlags.Length - 1)
                     {
                         // The +1 skips the separator after the flag name, then the surrounding
                         // quotes are trimmed.
