@@ -73,6 +73,7 @@ namespace DentalCAM.Views.Dialogs.NewUI
             (sender as ListView).ItemContainerGenerator.StatusChanged += OnItemContainerGeneratorStatusChanged;
 
             UpdateBorderVisibility();
+            (mainGrid.DataContext as BlankInfoTabViewModel).JobSelectionChangedCommand.Execute(null);
         }
 
         private void UpdateBorderVisibility()
@@ -165,7 +166,7 @@ namespace DentalCAM.Views.Dialogs.NewUI
 
         private void JobExpander_STLSelectionChanged(object sender, int selectedIndex)
         {
-            
+            ((sender as CustomJobExpander).DataContext as BlankInfoTabViewModel.BlankInfoJobViewModel).STLSelectionChangedCommand.Execute(selectedIndex);
         }
 
         private void BlankInfoVisualizerBorder_MouseDown(object sender, MouseButtonEventArgs e)

@@ -182,6 +182,14 @@ namespace DentalCAM.Views.Dialogs.NewUI
             }
         }
 
+        private void DropArea_Drop(object sender, DragEventArgs e)
+        {
+            if (e.Data.GetDataPresent(DataFormats.FileDrop))
+            {
+                (DataContext as MainTabViewModel).BlankTabViewModel.DropCommand.Execute(e);
+            }
+        }
+
         bool firstRendering = true;
         /// <summary>
         /// The first render maximizes the window. The grid, hidden in markup, is only revealed in a

@@ -84,6 +84,11 @@ namespace DentalCAM.Views.Dialogs.NewUI
             ((STLSelectionViewModel)DataContext).WindowContentRenderedCommand.Execute(null);
         }
 
+        private void MachiningStrategy_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+        {
+            ((STLSelectionViewModel)DataContext).MachiningStrategySelectionChangedCommand.Execute(null);
+        }
+
         private void simulatorVisualizerSTL_SizeChanged(object sender, SizeChangedEventArgs e)
         {
             ((STLSelectionViewModel)DataContext).SimulatorVisualizerSizeChangedCommand.Execute(new object[] { e.NewSize.Width, e.NewSize.Height });

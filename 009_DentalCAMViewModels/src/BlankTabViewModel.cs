@@ -730,6 +730,10 @@ namespace DentalCAM.ViewModels
 
             DeselectObjectCommand = new DelegateCommand((parameter) => { this.DeselectObject(parameter); });
 
+            // Files dropped on the object selection are imported like the auto-imported ones.
+            DropCommand = new DelegateCommand(parameter => MainTabViewModel.Instance.ImportStls(
+                ((string[])((DragEventArgs)parameter).Data.GetData(DataFormats.FileDrop)).Where(file => Path.GetExtension(file).Equals(".stl", StringComparison.OrdinalIgnoreCase))));
+
             ClearFiltersCommand = new DelegateCommand(parameter =>
             {
                 ClearFilter();

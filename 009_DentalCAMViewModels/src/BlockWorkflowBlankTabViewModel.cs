@@ -175,6 +175,8 @@ namespace DentalCAM.ViewModels
             Minidiator.Register("BlockWorkflowBlankTabViewModel.AddUnassignedStl", parameter => AddUnassignedStl(parameter as STLFileViewModel));
             Minidiator.Register("BlockWorkflowBlankTabViewModel.RemoveUnassignedStl", parameter => RemoveUnassignedStl(parameter as STLFileViewModel));
             Minidiator.Register("BlockWorkflowBlankTabViewModel.RemoveUnassignedStlAt", parameter => RemoveUnassignedStlAt(Convert.ToInt32(parameter)));
+            // Sent with the import folder of an object whose folder is deleted after loading.
+            Minidiator.Register("RemoveAvailableSTLwithoutSTLImp", parameter => UnassignedStls.Where(stl => stl.ImpFolderPath == parameter as string).ToList().ForEach(stl => RemoveUnassignedStl(stl)));
             Minidiator.Register("BlockWorkflowBlankTabViewModel.GetAssignedStls", _ => AssignedStls);
             Minidiator.Register("BlockWorkflowBlankTabViewModel.SetMachineType", parameter =>
             {

@@ -413,27 +413,36 @@ namespace DentalCAM.ViewModels
                 if (!Directory.Exists(folder))
                     return;
 
-                foreach (string file in Directory.GetFiles(folder, "*.stl").Where(autoImportedStls.Add))
-                {
-                    try
-                    {
-                        // Prepares the file into the program's import folder (preview, heights).
-                        // No indication yet (-1); "used" makes UpdateProperties fill in the name.
-                        var stl = new STLFileViewModel(file, -1, false, false, "", 0, Tx.T("Material.Undefined"), true);
-                        if (!stl.TransferToImpFolder(false))
-                            continue;
-                        stl.UpdateProperties();
-                        Minidiator.Send("BlankTabAddSTLSelectionItem", stl);
-                        Minidiator.Send("BlockWorkflowBlankTabViewModel.AddUnassignedStl", stl);
-                        OnPropertyChanged(nameof(HolderTypes));
-                    }
-                    catch (Exception ex)
-                    {
-                        ExceptionHandler.TraceException(ex);
-                    }
-                }
+                ImportStls(Directory.GetFiles(folder, "*.stl").Where(autoImportedStls.Add));
             };
             autoImportStlTimer.Start();
+        }
+
+        /// <summary>
+        /// Imports each STL file (auto import and files dropped on the window) and offers it to
+        /// the blank tab and to the block workflow.
+        /// </summary>
+        public void ImportStls(IEnumerable<string> files)
+        {
+            foreach (string file in files)
+            {
+                try
+                {
+                    // Prepares the file into the program's import folder (preview, heights).
+                    // No indication yet (-1); "used" makes UpdateProperties fill in the name.
+                    var stl = new STLFileViewModel(file, -1, false, false, "", 0, Tx.T("Material.Undefined"), true);
+                    if (!stl.TransferToImpFolder(false))
+                        continue;
+                    stl.UpdateProperties();
+                    Minidiator.Send("BlankTabAddSTLSelectionItem", stl);
+                    Minidiator.Send("BlockWorkflowBlankTabViewModel.AddUnassignedStl", stl);
+                    OnPropertyChanged(nameof(HolderTypes));
+                }
+                catch (Exception ex)
+                {
+                    ExceptionHandler.TraceException(ex);
+                }
+            }
         }
 
         /// <summary>Releases every 3D view before the program ends: its own and those of the other panels.</summary>

@@ -72,6 +72,9 @@ namespace DentalCAM.Views.Dialogs.NewUI.UserControls
             }
 
             ExpanderClicked?.Invoke(this, EventArgs.Empty);
+            // Told after the job is selected, so the STL's details are those of this job.
+            if (IsSTLItem(e.OriginalSource as FrameworkElement))
+                STLSelectionChanged?.Invoke(this, STLList.SelectedIndex);
 
             // Marks the click handled so the Expander does not process it again after the item
             // selection above.
@@ -106,6 +109,11 @@ namespace DentalCAM.Views.Dialogs.NewUI.UserControls
             }
 
             return false;
+        }
+
+        private void Expander_Expanded(object sender, RoutedEventArgs e)
+        {
+            (DataContext as ViewModels.BlankInfoTabViewModel.BlankInfoJobViewModel).JobExpanderExpandedCommand.Execute(DataContext);
         }
 
         private bool IsSTLItem(FrameworkElement element)
