@@ -73,7 +73,10 @@ namespace DentalCAM.Views.Dialogs.NewUI
             (sender as ListView).ItemContainerGenerator.StatusChanged += OnItemContainerGeneratorStatusChanged;
 
             UpdateBorderVisibility();
-            (mainGrid.DataContext as BlankInfoTabViewModel).JobSelectionChangedCommand.Execute(null);
+            // SelectionChanged also bubbles up from each job's STL list; only the job list's own
+            // change selects another job.
+            if (e.OriginalSource == JobList)
+                (mainGrid.DataContext as BlankInfoTabViewModel).JobSelectionChangedCommand.Execute(null);
         }
 
         private void UpdateBorderVisibility()
