@@ -73,6 +73,10 @@ namespace DentalCAM.Views.Dialogs.NewUI
             (sender as ListView).ItemContainerGenerator.StatusChanged += OnItemContainerGeneratorStatusChanged;
 
             UpdateBorderVisibility();
+            // SelectionChanged also bubbles up from each job's STL list; only the job list's own
+            // change selects another job.
+            if (e.OriginalSource == JobList)
+                (mainGrid.DataContext as BlankInfoTabViewModel).JobSelectionChangedCommand.Execute(null);
         }
 
         private void UpdateBorderVisibility()
@@ -165,7 +169,7 @@ namespace DentalCAM.Views.Dialogs.NewUI
 
         private void JobExpander_STLSelectionChanged(object sender, int selectedIndex)
         {
-            
+            ((sender as CustomJobExpander).DataContext as BlankInfoTabViewModel.BlankInfoJobViewModel).STLSelectionChangedCommand.Execute(selectedIndex);
         }
 
         private void BlankInfoVisualizerBorder_MouseDown(object sender, MouseButtonEventArgs e)
