@@ -43,6 +43,12 @@ namespace DentalCAM.Helper
             machineStore.DeserializeRegisteredMachines();
             ViewModels.Module.Main.Ini(licenseService, machineStore, calcDir);
 
+            // Made before the window: an object initializer runs after the constructor, and the
+            // window's panels read MainTabViewModel.Instance and STLEditViewModel.Instance there.
+            // The calculation child needs it too: it answers the main simulator and the hidden window's state.
+            var mainViewModel = new MainTabViewModel(licenseService, machineStore);
+            // The title (Constants.Appl) and the multi-scaling panels, from the settings and OEM data Ini loaded.
+            Winstyle.IniWinStyle();
             if (calcDir != null)
             {
                 // The same licence check the main window runs on load.
@@ -55,6 +61,8 @@ namespace DentalCAM.Helper
                     MessageBox.Show("Error during app loading." + Environment.NewLine + ex.ToString(), Constants.Appl, MessageBoxButton.OK, MessageBoxImage.Error);
                     Environment.Exit(-1);
                 }
+                // The blank is loaded into the main simulator's 3D world; no window shows it.
+                mainViewModel.InitializeSimulators();
                 ToolPathCalculationModule.WaitForCalculation();
                 // Ends the process itself unless an external UI or a debugger is present.
                 ToolPathCalculationModule.StartCalculation(calcDir, licenseService);
@@ -62,9 +70,6 @@ namespace DentalCAM.Helper
                 return;
             }
 
-            // Made before the window: an object initializer runs after the constructor, and the
-            // window's panels read MainTabViewModel.Instance and STLEditViewModel.Instance there.
-            var mainViewModel = new MainTabViewModel(licenseService, machineStore);
             MainWindow = new MainWindow { DataContext = mainViewModel };
             MainWindow.Show();
         }

@@ -5,6 +5,5 @@ namespace DentalCAM.Utils {
     public enum GlobalSignalInstance {
         RESIDUAL_MATERIAL_UPDATE,
         MwFtStlReady,
-        FilesystemEvent_1,
     }
 }

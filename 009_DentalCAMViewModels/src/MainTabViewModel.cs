@@ -356,16 +356,9 @@ namespace DentalCAM.ViewModels
         /// </summary>
         public async Task OnLoadWindow(object sender, bool isReload)
         {
-            // The object lists are made before the simulators are handed out: InitializeObjectList
-            // takes the one MainGetMainSimulator answers for a simulator it already lists.
-            var (main, settingBars, stlFile) = Main.InitializeVisualizer();
-            World3D.Instance.InitializeObjectList(main);
-            World3D.Instance.InitializeObjectList(settingBars);
-            World3D.Instance.InitializeObjectList(stlFile);
-            (mainSimulator, settingBarsSimulator, stlFileSimulator) = (main, settingBars, stlFile);
-            MainSimulatorVisualizer?.Initialize(new MachineTreeViewModel(mainSimulator));
-            MainSettingBarsSimulatorVisualizer?.Initialize(new MachineTreeViewModel(settingBarsSimulator));
-            StlFilesimulatorVisualizerSTL?.Initialize(new MachineTreeViewModel(stlFileSimulator));
+            InitializeSimulators();
+            // The calculation child reports its mill times through this pipe and waits for it.
+            InterProcessCommunication.ListenForColumnsUpdate();
 
             // The archive refresh creates a missing archive folder, which InitializeJobs reads.
             Minidiator.Send("BlankTabCallRefreshArchive");
@@ -394,6 +387,21 @@ namespace DentalCAM.ViewModels
             {
                 ExceptionHandler.TraceException(ex);
             }
+        }
+
+        /// <summary>The nesting's 3D views; the calculation child, which has no window, makes them at its start.</summary>
+        public void InitializeSimulators()
+        {
+            // The object lists are made before the simulators are handed out: InitializeObjectList
+            // takes the one MainGetMainSimulator answers for a simulator it already lists.
+            var (main, settingBars, stlFile) = Main.InitializeVisualizer();
+            World3D.Instance.InitializeObjectList(main);
+            World3D.Instance.InitializeObjectList(settingBars);
+            World3D.Instance.InitializeObjectList(stlFile);
+            (mainSimulator, settingBarsSimulator, stlFileSimulator) = (main, settingBars, stlFile);
+            MainSimulatorVisualizer?.Initialize(new MachineTreeViewModel(mainSimulator));
+            MainSettingBarsSimulatorVisualizer?.Initialize(new MachineTreeViewModel(settingBarsSimulator));
+            StlFilesimulatorVisualizerSTL?.Initialize(new MachineTreeViewModel(stlFileSimulator));
         }
 
         /// <summary>
@@ -584,12 +592,15 @@ namespace DentalCAM.ViewModels
         }
 
         /// <summary>
-        /// Timer tick: when no calculation runs, the first ready job of the queue leaves it and is
-        /// calculated (in a child process), and the job queue shows it as the current job.
+        /// Timer tick: while a calculation runs, its progress goes to the progress bars; when none
+        /// runs, the first ready job of the queue leaves it and is calculated (in a child process),
+        /// and the job queue shows it as the current job.
         /// </summary>
         private void StartNextCalculation()
         {
             JobViewModel job = JobCalculationList.FirstOrDefault(queued => queued.Job.IsReadyForCalculation);
+            if (ToolPathCalculationModule.CheckIsCalculationInProgress())
+                Minidiator.Send("SetToolPathProgressBarValue", ToolPathCalculationModule.CheckCalculationProgress());
             if (job == null || ToolPathCalculationModule.CheckIsCalculationInProgress())
                 return;
 

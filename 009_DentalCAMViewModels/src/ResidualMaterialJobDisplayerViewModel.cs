@@ -971,7 +971,7 @@ namespace DentalCAM.ViewModels
                         {
                             // Waits up to 500 ms, so a halt is seen within about half a second
                             // even with no events.
-                            bool signaled = GlobalSignal.GetInstance(GlobalSignalInstance.FilesystemEvent_1).WaitOne(500);
+                            bool signaled = GlobalSignal.GetInstance(GlobalSignalInstance.MwFtStlReady).WaitOne(500);
                             if (_refreshGeneration != myGeneration) // checking if another refresh has been called in my absence
                                 break;
                             if (!signaled) // no event, retry

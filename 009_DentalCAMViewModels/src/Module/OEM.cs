@@ -834,6 +834,11 @@ namespace DentalCAM.ViewModels.Module
                 await LoadOEM(licenseService, machineStore);
                 Mediator.Instance.Send("SettingsUpdateOEMSpecificInfo", null);
             }
+            else
+            {
+                // A calculation run reads the OEM data the main program saved at its cloud load.
+                UpdateOEM(DeserializeOemMachineModels(), DeserializeOems(), false);
+            }
 
             // GetCNCTools is called first, so the backup is restored only when the current file
             // fails to load. The second call reloads the restored file.

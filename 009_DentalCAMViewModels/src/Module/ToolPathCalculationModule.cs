@@ -230,8 +230,8 @@ namespace DentalCAM.ViewModels.Module
         private static object LOCK = new object();
     }
 
-    // Values for the Nesting.LoadBlank slots UCArchivIndex (archive 0), Skip3Dworld and SkipSetReg (1 and 0, as Mill.GenJob passes them).
+    // Values for the Nesting.LoadBlank slots UCArchivIndex (archive 0), Skip3Dworld (0: the calculation loads the 3D world) and SkipSetReg (0).
     public enum eNestingTool { None = 0 }
-    public enum eBlankState { Valid = 1 }
+    public enum eBlankState { Valid = 0 }
     public enum eMachineTool { None = 0 }
 }

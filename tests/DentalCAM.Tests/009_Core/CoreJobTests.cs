@@ -8,6 +8,8 @@ using DentalCAM.Utils;
 using DentalCAM.ViewModels.Module;
 using Xunit;
 using HK = DentalCAM.ViewModels.Module.ParameterAddresses.HK;
+using Oem = ObdaRa.DTOs.Oem;
+using OemMachineModel = ObdaRa.DTOs.OemMachineModel;
 
 namespace DentalCAM.Tests.Core
 {
@@ -137,6 +139,26 @@ namespace DentalCAM.Tests.Core
             store.DeserializeRegisteredMachines();
             RegisteredMachine machine = Assert.Single(store.Machines);
             Assert.False(store.IsMachineLicenseValid(machine.MachineLicenseVersion, Constants.Version));
+        }
+
+        [Fact]
+        public void CalculationRunReadsTheOemDataTheMainProgramSaved()
+        {
+            var oem = Guid.NewGuid();
+            string code = GlobalV.S[HK.Set.OemID].GetVal().ToString();
+            new OEM_DB(new List<OemMachineModel> { new OemMachineModel(oem, Guid.NewGuid(), "Calc Mill", "7") },
+                new List<Oem> { new Oem(oem, code, "Partner") }, true);
+            GlobalV.AutoCalc = 2;
+            try
+            {
+                // Main.Ini's call: not awaited, its tool and material reloads may fail on their own.
+                _ = OEM.Instance.ReloadOEM(null);
+            }
+            finally
+            {
+                GlobalV.AutoCalc = 0;
+            }
+            Assert.Equal("Calc Mill", OEM.Instance.Seriesname(7));
         }
     }
 

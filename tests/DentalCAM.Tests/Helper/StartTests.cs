@@ -32,5 +32,19 @@ namespace DentalCAM.Tests.Helper
             Assert.Equal("fr-FR", Language.GetCurrentLanguage().CultureName);
             Assert.Throws<Exception>(Main.CheckLicenses);
         }
+
+        /// <summary>
+        /// Report.DoReport opens Report.xls beside the program and writes no report without it. The
+        /// program's output folder is this one's, bin/&lt;configuration&gt;/&lt;framework&gt;, under DentalCAM.Helper.
+        /// </summary>
+        [Fact]
+        public void TheReportTemplateLiesBesideTheProgram()
+        {
+            string tests = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", ".."));
+            string program = Path.Combine(tests, "..", "..", "DentalCAM.Helper", Path.GetRelativePath(tests, AppContext.BaseDirectory));
+
+            byte[] template = File.ReadAllBytes(Path.Combine(program, "Report.xls"));
+            Assert.Equal(new byte[] { 0xD0, 0xCF, 0x11, 0xE0, 0xA1, 0xB1, 0x1A, 0xE1 }, template[..8]); // a compound file, as .xls are
+        }
     }
 }
