@@ -49,6 +49,7 @@ namespace DentalCAM.Helper
             var mainViewModel = new MainTabViewModel(licenseService, machineStore);
             // The title (Constants.Appl) and the multi-scaling panels, from the settings and OEM data Ini loaded.
             Winstyle.IniWinStyle();
+
             if (calcDir != null)
             {
                 // The same licence check the main window runs on load.
