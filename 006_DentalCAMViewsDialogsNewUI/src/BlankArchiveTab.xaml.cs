@@ -52,8 +52,8 @@ namespace DentalCAM.Views.Dialogs.NewUI
         }
 
         /// <summary>
-        /// Any selection change reapplies the archive filters; nothing happens when the DataContext
-        /// is not a BlankTabViewModel.
+        /// Any selection change, and any text typed into a filter box, reapplies the archive filters;
+        /// nothing happens when the DataContext is not a BlankTabViewModel.
         /// </summary>
         private void ComboBox_SelectionChanged(object sender, System.EventArgs e)
         {

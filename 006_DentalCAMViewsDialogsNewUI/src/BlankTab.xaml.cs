@@ -47,5 +47,11 @@ namespace DentalCAM.Views.Dialogs.NewUI
                 }
             }
         }
+
+        /// <summary>Text typed into a filter box reapplies the filters.</summary>
+        private void Filters_TextChanged(object sender, TextChangedEventArgs e)
+        {
+            ((BlankTabViewModel)DataContext).BlankArchiveFilterChangedCommand.Execute(null);
+        }
     }
 }

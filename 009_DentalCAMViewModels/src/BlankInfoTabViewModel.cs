@@ -828,6 +828,7 @@ namespace DentalCAM.ViewModels
                 // Switches the main top tab to index 4.
                 Mediator.Instance.Send("MainTopTabControlSelectedIndexUpdated", 4);
                 GlobalV.S[(int)ParameterAddresses.HK.Set.Series].SetValue(DentalCAM.ViewModels.Module.OEM.Instance.GetSeriesIndex(_blank.MachineType), 0);
+                MainTabViewModel.SendMachineSeries(_blank.MachineType);
                 _blank.IsBeingUsed = true;
             }
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using DentalCAM.ViewModels.Module;
 using DentalCAM.Utils;
+using Force.DeepCloner;
 
 using static DentalCAM.ViewModels.Module.Material;
 
@@ -136,9 +137,9 @@ namespace DentalCAM.ViewModels
                 dataContainer = new DataContainer();
             }
 
-            // The template is changed in place below, so it must be a material the rest of the
-            // screen can afford to have renamed and re-coloured.
-            NewMaterialData materialDataTemplate = GetMaterialByID(_materialID);
+            // A copy of the template is changed below, so the source material keeps its name and
+            // colours.
+            NewMaterialData materialDataTemplate = GetMaterialByID(_materialID).DeepClone();
 
             UpdateMaterialParameters(materialDataTemplate);
 

@@ -56,6 +56,8 @@ namespace DentalCAM.ViewModels
         public BlankTabViewModel BlankArchiveViewModel { get; }
         public AutoTabViewModel AutoTabViewModel { get; }
         public CopyBlankTabViewModel CopyBlankTabViewModel { get; }
+        /// <summary>The new-disc and new-block dialogs' view model, made at start so its messages are answered with no dialog open.</summary>
+        public NewBlankViewModel NewBlankViewModel { get; }
         public STLEditViewModel STLEditViewModel { get; }
         public STLEditSetBarsViewModel STLEditSetBarsViewModel { get; }
         public STLEditAttachmentsViewModel STLEditAttachmentsViewModel { get; }
@@ -120,6 +122,7 @@ namespace DentalCAM.ViewModels
                     : value == ParameterAddresses.CAMMaterialHolderType.BlockHolder ? WorkflowKind.Block : WorkflowKind.Prefab;
                 workflows[kind].ActiveStepIndex = Workflow.ActiveStepIndex;
                 Workflow = workflows[kind];
+                UpdateBlankStepEnabled();
                 Minidiator.Send("BlankTabViewModel.SetSelectedHolderType", value);
                 Minidiator.Send("BlankTabUpdateDefaultPanelVisibility", kind == WorkflowKind.Disc || kind == WorkflowKind.Default ? Visibility.Visible : Visibility.Collapsed);
                 Minidiator.Send("BlankTabUpdateBlockWorkflowVisibility", kind == WorkflowKind.Block ? Visibility.Visible : Visibility.Collapsed);
@@ -269,6 +272,7 @@ namespace DentalCAM.ViewModels
             BlankArchiveViewModel = new BlankTabViewModel { ViewKind = BlankTabViewModel.ViewKinds.BlankArchive };
             AutoTabViewModel = new AutoTabViewModel();
             CopyBlankTabViewModel = new CopyBlankTabViewModel();
+            NewBlankViewModel = new NewBlankViewModel();
             STLEditViewModel = new STLEditViewModel();
             STLEditSetBarsViewModel = new STLEditSetBarsViewModel();
             STLEditAttachmentsViewModel = new STLEditAttachmentsViewModel();
@@ -344,6 +348,7 @@ namespace DentalCAM.ViewModels
             Minidiator.Register("MainTabViewModel.AddStl", parameter => { Stls = new List<STLFileViewModel>(Stls) { parameter as STLFileViewModel }; });
             Minidiator.Register("MainTabViewModel.AddStls", parameter => { Stls = Stls.Concat(parameter as List<STLFileViewModel>).ToList(); });
             Minidiator.Register("StlFileViewModel.OnIsIndicationSetChanged", parameter => { OnPropertyChanged(nameof(HolderTypes)); });
+            Minidiator.Register("StlFileViewModel.OnSelectionChanged", parameter => { UpdateBlankStepEnabled(); });
             Minidiator.Register("MainTabViewModel.RemoveStl", parameter => { Stls = Stls.Where(stl => stl != parameter).ToList(); });
         }
 
@@ -378,6 +383,8 @@ namespace DentalCAM.ViewModels
             try
             {
                 List<DentalCamVersion> versions = await licenseService.GetDentalCamVersionsAsync();
+                // The series names come from the cloud's OEM data as well.
+                SendMachineSeries(OEM.Instance.Seriesname(Convert.ToInt16(GlobalV.S[(int)ParameterAddresses.HK.Set.Series].GetVal())));
                 Minidiator.Send("LicensingTabInitializeUpdates", versions);
 
                 // As in the licensing tab: the newest version among the beta versions when a beta
@@ -434,6 +441,13 @@ namespace DentalCAM.ViewModels
                 }
             };
             autoImportStlTimer.Start();
+        }
+
+        /// <summary>Hands the machine series to the blank tabs and to the block workflow, which places its slots for it.</summary>
+        public static void SendMachineSeries(string seriesName)
+        {
+            Minidiator.Send("BlockWorkflowBlankTabViewModel.SetMachineType", seriesName);
+            Minidiator.Send("BlankTabSelectedMachineTypeUpdated", seriesName);
         }
 
         /// <summary>Releases every 3D view before the program ends: its own and those of the other panels.</summary>
@@ -609,6 +623,9 @@ namespace DentalCAM.ViewModels
         /// assigned STLs), which would empty the holder list.
         /// </summary>
         private IEnumerable<STLFileViewModel> ListedStls() => BlankTabViewModel.STLSelectionList;
+
+        /// <summary>The blank step can be chosen while a listed STL that fits the chosen holder is selected.</summary>
+        private void UpdateBlankStepEnabled() => Workflow.GetStep(WorkflowStepKind.Blank).IsEnabled = ListedStls().Any(stl => stl.IsSelected && stl.IsHolderTypeCompatible);
 
         private Visibility PanelVisibility(Panels panel) => ActivePanel == panel ? Visibility.Visible : Visibility.Collapsed;
 

@@ -807,7 +807,7 @@ namespace DentalCAM.ViewModels
             ScalingTextBoxKeyUpCommand = new DelegateCommand((parameter) => { OnScalingTextBoxKeyUp(parameter); });
             ScalingTextBoxLostFocusCommand = new DelegateCommand((parameter) => { OnScalingTextBoxLostFocus(parameter); });
             ClearFilterCommand = new DelegateCommand((parameter) => { OnClearFilter(Convert.ToBoolean(parameter)); });
-            CopyBlankButtonPressedCommand = new DelegateCommand((parameter) => { OnCopyBlankButtonPressed(); });
+            CopyBlankButtonPressedCommand = new DelegateCommand((parameter) => { OnCopyBlankButtonPressed(parameter as Window); });
             ColorListSelectionChangedCommand = new DelegateCommand((parameter) => { OnColorListSelectionChanged(); });
             ClearMaterialGroupCommand = new DelegateCommand((parameter) => { MaterialGroupSelectedIndex = -1; });
             ClearBlankHeightCommand = new DelegateCommand((parameter) => { BlankHeightSelectedIndex = -1; });
@@ -2192,14 +2192,16 @@ namespace DentalCAM.ViewModels
             MaterialFilterChangedCommand.Execute(null);
         }
 
-        private void OnCopyBlankButtonPressed()
+        private void OnCopyBlankButtonPressed(Window window)
         {
             // The copy target receives shape, group, ID and the selected color through the
-            // mediator.
+            // mediator, then its panel is shown in place of the dialog.
             Mediator.Instance.Send("MaterialFormUpdated", SelectedMaterial.Shape);
             Mediator.Instance.Send("MaterialGroupUpdated", SelectedMaterial.MaterialGroup);
             Mediator.Instance.Send("MaterialIDUpdated", SelectedMaterial.ID);
             Mediator.Instance.Send("ColorUpdated", ColorList[ColorSelectedIndex]);
+            MainTabViewModel.Instance.ActivePanel = MainTabViewModel.Panels.CopyBlank;
+            window.Close();
         }
 
         /// <summary>

@@ -3035,6 +3035,7 @@ namespace DentalCAM.ViewModels
       Module.GlobalV.S[(int) ParameterAddresses.HK.Set.Series].SetValue((object) seriesIndex);
       blank.EngineType = Module.EngineSets.GetEngineTyp(seriesIndex);
       blank.MachineType = this.MachineTypeList[this.MachineTypeSelectedIndex];
+      MainTabViewModel.SendMachineSeries(blank.MachineType);
       for (short workIndex = 1; (int) workIndex <= (int) Module.GlobalV.Mp.CountWorks(); ++workIndex)
         this.SetWorksToolSelectionToMaterialDefault(workIndex);
       Module.World3D.Instance.ReloadBlankHolders(DentalCAM.Utils.Minidiator.Send("MainGetMainSimulator") as MeldeRix.CNCSim.Simulator);

@@ -11,7 +11,7 @@ namespace DentalCAM.ViewModels.Module
 
     /// <summary>
     /// Reads Material.DataContainer from a JSON object with the properties "BlockSizes" and
-    /// "Materials".
+    /// "Materials", in any case ("blockSizes" and "materials" as the copy panel writes them).
     /// </summary>
     public class CustomDataConverter : JsonConverter
     {
@@ -32,14 +32,14 @@ namespace DentalCAM.ViewModels.Module
 
             // A missing property leaves the corresponding field at the DataContainer default
             // instead of failing.
-            JToken blockSizes = json["BlockSizes"];
+            JToken blockSizes = json.GetValue("BlockSizes", StringComparison.OrdinalIgnoreCase);
             if (blockSizes != null)
             {
                 // JToken isn't same as List this will convert the token.
                 dataContainer.blockSizes = blockSizes.ToObject<List<BlockSizes>>(serializer);
             }
 
-            JToken materialData = json["Materials"];
+            JToken materialData = json.GetValue("Materials", StringComparison.OrdinalIgnoreCase);
             if (materialData != null)
             {
                 // JToken isn't same as Array this will convert the token.
@@ -56,9 +56,7 @@ namespace DentalCAM.ViewModels.Module
             DataContainer dataContainer = (DataContainer)value;
 
             writer.WriteStartObject();
-            // The property names are written in lower camel case, while ReadJson looks up
-            // "BlockSizes" and "Materials". Reading the output back therefore relies on
-            // Newtonsoft's case-insensitive fallback when binding properties by name.
+            // The property names are written in lower camel case; ReadJson reads either case.
             writer.WritePropertyName("blockSizes");
             serializer.Serialize(writer, dataContainer.blockSizes);
             writer.WritePropertyName("materials");

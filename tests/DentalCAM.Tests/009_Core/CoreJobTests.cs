@@ -2,9 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using DentalCAM.Tests.ObdaRa;
 using DentalCAM.Utils;
+using DentalCAM.ViewModels;
 using DentalCAM.ViewModels.Module;
 using Xunit;
 using HK = DentalCAM.ViewModels.Module.ParameterAddresses.HK;
@@ -71,6 +74,35 @@ namespace DentalCAM.Tests.Core
             Assert.True(EngineSets.BlankUsableOnMachine(new Blank.Shape { MaterialID = 9, BlankHeight = 20 }, 9));
             // Series 9 takes no disc taller than 30, whatever the material table says.
             Assert.False(EngineSets.BlankUsableOnMachine(new Blank.Shape { MaterialID = 9, BlankHeight = 35 }, 9));
+        }
+
+        [Fact]
+        public void CopiedMaterialIsReadBackWithTheOthersAtTheNextLoadAndTheSourceKeepsItsName()
+        {
+            Files.Input.Materials();
+            // The copy panel's constructor binds to WPF's dispatcher, so its save runs on an instance made without it.
+            var panel = (CopyBlankTabViewModel)RuntimeHelpers.GetUninitializedObject(typeof(CopyBlankTabViewModel));
+            (panel._materialName, panel._materialColor, panel._blankHeight) = ("Zirconia copy", "A2", 14);
+            typeof(CopyBlankTabViewModel).GetField("_materialID", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(panel, 7);
+            // Windows sees one file; on Linux GetMaterial checks and reads two other names (Path.Combine, doubled backslash).
+            string written = ApplicationInfo.UserDataPath + "\\User-defined_materials.json";
+            string[] read = { Path.Combine(ApplicationInfo.UserDataPath + "\\", "User-defined_materials.json"), ApplicationInfo.UserDataPath + "\\\\User-defined_materials.json" };
+            try
+            {
+                typeof(CopyBlankTabViewModel).GetMethod("OnSaveMaterialButtonPressed", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(panel, null);
+                Assert.Equal("Zirconia", Material.GetMaterialByID(7).name);
+                Directory.CreateDirectory(ApplicationInfo.UserDataPath + "\\");
+                Array.ForEach(read, name => File.Copy(written, name));
+
+                Assert.True(Material.GetMaterial());
+                Assert.Equal(2, Material.GetMaterialIndex(1000)); // after the two of Materials.json
+                Assert.Equal("Zirconia copy", Material.GetMaterialByID(1000).name);
+                Assert.Equal("Zirconia", Material.GetMaterialByID(7).name);
+            }
+            finally
+            {
+                Array.ForEach(read.Append(written).ToArray(), File.Delete);
+            }
         }
     }
 
