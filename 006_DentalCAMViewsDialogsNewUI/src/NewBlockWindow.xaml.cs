@@ -31,7 +31,7 @@ namespace DentalCAM.Views.Dialogs.NewUI
         }
 
         /// <summary>
-        /// Blocks until the dialog closes, then reads the result from the view model declared in
+        /// Blocks until the dialog closes, then reads the result from the view model bound in
         /// XAML. Parameters are always filled, even on cancel; the return value tells whether a
         /// blank was saved.
         /// </summary>
