@@ -223,6 +223,16 @@ namespace DentalCAM.Views.Dialogs.NewUI
             ((DelegateCommand)((FrameworkElement)sender).Tag).Execute(null);
         }
 
+        /// <summary>
+        /// A machine picked from the open list (not one the view model selects): Tag carries the
+        /// command that switches the nesting to that machine.
+        /// </summary>
+        private void MachineType_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (((ComboBox)sender).IsDropDownOpen)
+                ((DelegateCommand)((FrameworkElement)sender).Tag).Execute(null);
+        }
+
         /// <summary>Sinter bar sliders, Tag "S", "H1", "H2" or "H3": the value before the change is kept for undo.</summary>
         private void SinterBarSlider_PreviewMouseDown(object sender, MouseButtonEventArgs e)
         {
