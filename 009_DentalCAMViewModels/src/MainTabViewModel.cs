@@ -621,10 +621,15 @@ namespace DentalCAM.ViewModels
         /// </summary>
         private void StartNextCalculation()
         {
+            // One read of the progress file: above 0 while a calculation runs.
+            int progress = ToolPathCalculationModule.CheckCalculationProgress();
+            if (progress > 0)
+            {
+                Minidiator.Send("SetToolPathProgressBarValue", progress);
+                return;
+            }
             JobViewModel job = JobCalculationList.FirstOrDefault(queued => queued.Job.IsReadyForCalculation);
-            if (ToolPathCalculationModule.CheckIsCalculationInProgress())
-                Minidiator.Send("SetToolPathProgressBarValue", ToolPathCalculationModule.CheckCalculationProgress());
-            if (job == null || ToolPathCalculationModule.CheckIsCalculationInProgress())
+            if (job == null)
                 return;
 
             JobCalculationList = JobCalculationList.Where(queued => queued != job).ToList();
