@@ -22,8 +22,8 @@ namespace DentalCAM.Utils
 
     public static double TwipsToDIPs(double twips)
     {
-      // Example: 1440 twips gives 1440 / 1440 * 96 / (96 / 72) = 72.
-      return twips / 1440.0 * 96.0 / (96.0 / 72.0);
+      // Example: 1440 twips gives 1440 / 1440 * 96 = 96.
+      return twips / 1440.0 * 96.0;
     }
     #endregion
   }
