@@ -63,9 +63,9 @@ public class CopyUserData
                 Directory.CreateDirectory(userDataPath);
             }
 
-            // File.Move throws if the source is missing or the target already exists. Only absent
-            // targets are attempted.
-            if (!File.Exists(userDataPath + file))
+            // File.Move throws if the source is missing or the target already exists. Only present
+            // sources with absent targets are attempted.
+            if (File.Exists(currPath + file) && !File.Exists(userDataPath + file))
             {
                 File.Move(currPath + file, userDataPath + file);
             }
