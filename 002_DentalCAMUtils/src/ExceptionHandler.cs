@@ -169,7 +169,7 @@ namespace DentalCAM.Utils
         {
           int intInteropCode = item.Item1;
           stackMessage += ":\n";
-          stackMessage += interopException.Message;
+          stackMessage += item.Item2;
         }
         exceptionText = stackMessage;
       }
