@@ -17,10 +17,11 @@ namespace DentalCAM.Utils
     public static async Task HttpDownloadAsync(IProgress<double> progress, string endpoint, string downloadLocation, string downloadFileName = "download")
     {
       long? totalBytes = null;
-      // ResponseHeadersRead starts streaming before the body is loaded into memory. No status
-      // check is made here.
+      // ResponseHeadersRead starts streaming before the body is loaded into memory. A non-success
+      // status throws before any file is created.
       using (var response = await client.GetAsync(endpoint, (HttpCompletionOption.ResponseHeadersRead)))
       {
+        response.EnsureSuccessStatusCode();
         totalBytes = response.Content.Headers.ContentLength;
         // CreateNew throws if the file already exists, so an earlier download is never
         // overwritten.
