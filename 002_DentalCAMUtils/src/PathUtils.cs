@@ -42,7 +42,7 @@ namespace DentalCAM.Utils
         {
             return !String.IsNullOrWhiteSpace(path) && Path.IsPathRooted(path) &&
                    !Path.GetPathRoot(path)
-                        .Equals(@"\\", StringComparison.Ordinal) && !Path.GetPathRoot(path)
+                        .Equals(@"\", StringComparison.Ordinal) && !Path.GetPathRoot(path)
                         .Equals(@"/", StringComparison.Ordinal);
         }
 
