@@ -98,6 +98,10 @@ namespace DentalCAM.Utils {
                     registry = SearchRegistryKey(users, registryPath);
                 }
 
+                if (registry == null) {
+                    registry = users.CreateSubKey(registryPath);
+                }
+
                 // The key is opened again from HKEY_USERS, writable, using its full name with the
                 // root name before the first backslash removed. Keys found by the search are
                 // opened read-only, so this reopen is what allows the write.
