@@ -36,7 +36,7 @@ namespace DentalCAM.Utils {
             StringBuilder retLine = new StringBuilder();
             // First test: a tag followed by more text on the same line, such as <a>text</a>. A
             // match sets emptyContent, which here means the line holds inline content.
-            Regex rx = new Regex("\\s*<(\\w+)\\s*(.*)\\/?>(?!$)");
+            Regex rx = new Regex("\\s*<(\\w+)\\s*((?:[^>\"']|\"[^\"]*\"|'[^']*')*)\\/?>(?!$)");
             Match m = rx.Match(line);
             bool isOpenCloseTag = m.Success;
             bool emptyContent = false;
@@ -87,7 +87,7 @@ namespace DentalCAM.Utils {
                     // Finds attribute names, including ones with prefixes such as x:y=. Each value
                     // runs until the character before the next name. It assumes one surrounding
                     // quote on each side, which is removed before the value is escaped again.
-                    rx = new Regex("\\w+(?::\\w+)*=");
+                    rx = new Regex("\\w+(?::\\w+)*=(?=(?:[^\"']|\"[^\"]*\"|'[^']*')*$)");
                     MatchCollection mc = rx.Matches(attData);
 
                     for (int i = 0; i < mc.Count; i++) {
@@ -130,7 +130,7 @@ namespace DentalCAM.Utils {
                 if (emptyContent) {
                     // Captures the text between the tags, or the text after the opening tag when
                     // the element does not close on this line.
-                    rx = new Regex("\\s*<.*>(.*)<\\/\\w+\\s*>|<.*>(.*)$");
+                    rx = new Regex("\\s*<\\w+(?:[^>\"']|\"[^\"]*\"|'[^']*')*>(.*)<\\/\\w+\\s*>|<\\w+(?:[^>\"']|\"[^\"]*\"|'[^']*')*>(.*)$");
                     m = rx.Match(line);
                     string content = null;
 
