@@ -90,12 +90,23 @@ namespace DentalCAMSetup.ViewModels.MainWindowViewModel
 
             foreach (var process in processes)
             {
-                string exePath = process.MainModule.FileName;
-                string exeDir = exePath.Substring(0, exePath.LastIndexOf(@"\"));
-                exeDir = exeDir.ToLower();
-                // A process whose main window title is "DCAM" is never counted as running.
-                if ((process.MainWindowTitle != "DCAM") && exeDir == dir)
-                    return true;
+                try
+                {
+                    string exePath = process.MainModule.FileName;
+                    string exeDir = exePath.Substring(0, exePath.LastIndexOf(@"\"));
+                    exeDir = exeDir.ToLower();
+                    // A process whose main window title is "DCAM" is never counted as running.
+                    if ((process.MainWindowTitle != "DCAM") && exeDir == dir)
+                        return true;
+                }
+                catch (System.ComponentModel.Win32Exception)
+                {
+                    continue;
+                }
+                catch (InvalidOperationException)
+                {
+                    continue;
+                }
             }
             return false;
         }
