@@ -107,7 +107,7 @@ namespace DentalCAMSetup.ViewModels.MainWindowViewModel
                                     var name = appKey.GetValue("DisplayName")?.ToString();
                                     File.AppendAllText("VersionLog.txt", "key: " + appKey + "\n");
                                     File.AppendAllText("VersionLog.txt", "name: " + name + "\n");
-                                    if (name != null && name.StartsWith("Microsoft Visual C++ 2015-2022"))
+                                    if (name != null && name.StartsWith("Microsoft Visual C++ 2015-2022") && name.Contains("(x64)"))
                                     {
 
                                         string command = appKey.GetValue("UninstallString").ToString() + " /quiet";// Taken from registry
@@ -118,9 +118,9 @@ namespace DentalCAMSetup.ViewModels.MainWindowViewModel
                                         var process = new Process();
                                         process.StartInfo = processInfo;
                                         process.Start();
-                                        // The uninstall is not awaited; the fixed two-second pause
-                                        // is the only wait before the new installer starts.
-                                        Thread.Sleep(2000);
+                                        // The uninstall is awaited before the new installer starts.
+                                        process.StandardOutput.ReadToEnd();
+                                        process.WaitForExit();
                                         break;
                                     }
                                 }
