@@ -55,7 +55,8 @@ namespace DentalCAMSetup.ViewModels.MainWindowViewModel
             // Comparing FullName values makes different spellings of the same folder count as
             // equal. In that case the old files are moved aside instead of uninstalled, so
             // revertStep can restore them.
-            if (new DirectoryInfo(uninstallFilePath).FullName == new DirectoryInfo(modMain.G.InSet.DestPath).FullName
+            if (string.Equals(new DirectoryInfo(uninstallFilePath).FullName.TrimEnd('\\', '/'),
+                    new DirectoryInfo(modMain.G.InSet.DestPath).FullName.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase)
                 && Directory.Exists(uninstallFilePath))
             {
                 string temporaryBackupDir = modMain.G.InSet.DestPath.TrimEnd('\\') + "_TEMP_BACKUP";
