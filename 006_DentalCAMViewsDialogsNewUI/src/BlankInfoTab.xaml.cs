@@ -38,8 +38,9 @@ namespace DentalCAM.Views.Dialogs.NewUI
                     var item = JobList.Items[int.Parse(parameter.ToString())];
                     var listViewItem = JobList.ItemContainerGenerator.ContainerFromItem(item) as ListViewItem;
 
-                    var jobExpander = ComponentUtils.FindVisualChild<CustomJobExpander>(listViewItem);
-                    jobExpander.IsExpanded = true;
+                    var jobExpander = listViewItem == null ? null : ComponentUtils.FindVisualChild<CustomJobExpander>(listViewItem);
+                    if (jobExpander != null)
+                        jobExpander.IsExpanded = true;
                 }
             });
 
