@@ -73,10 +73,10 @@ namespace DentalCAM.Views.Dialogs.NewUI
             }
             try
             {
-                // The handler runs once per Closed, and it calls OnClose with null, so the reply
-                // of a non-modal box is never passed to the callback.
+                // The handler runs once per Closed, and it passes the reply of the non-modal box
+                // to the callback as text.
                 Closed += (sender2, e2) => {
-                    viewModel.OnClose(null);
+                    viewModel.OnClose(viewModel.Reply.ToString());
                     Mediator.Instance.Send("MainUpdateOverlayBorderVisibility", 0);
                 };
                 // Show returns at once; the caller gets its answer only through onClose.
