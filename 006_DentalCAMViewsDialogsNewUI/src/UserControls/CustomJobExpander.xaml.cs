@@ -87,6 +87,9 @@ namespace DentalCAM.Views.Dialogs.NewUI.UserControls
         /// </summary>
         private bool IsNamedElementFound(FrameworkElement element, params string[] name)
         {
+            if (element == null)
+                return false;
+
             for (int i = 0; i < name.Length; i++)
             {
                 if (element.Name == name[i])
@@ -99,7 +102,7 @@ namespace DentalCAM.Views.Dialogs.NewUI.UserControls
             if (element.Parent != null)
             {
                 // A parent that is not a FrameworkElement becomes null here, and the next call
-                // then reads Name on null.
+                // then ends the search with false.
                 return IsNamedElementFound(element.Parent as FrameworkElement, name);
             }
             else
