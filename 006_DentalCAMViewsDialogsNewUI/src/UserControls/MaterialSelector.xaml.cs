@@ -213,12 +213,12 @@ namespace DentalCAM.Views.Dialogs.NewUI.UserControls
                 IsCategoryUsed = true
             };
 
-            // MaterialName carries the previous Text, because Text is only updated to the group
-            // name after the command has run.
+            // MaterialName carries the group name; Text is only updated to the group name after
+            // the command has run.
             MaterialSelectorSelectionChangedEventArgs args = new MaterialSelectorSelectionChangedEventArgs()
             {
                 Kind = SelectionKind.Group,
-                MaterialName = Text
+                MaterialName = groupName
             };
             SelectionChangedCommand.Execute(args);
             Text = groupName;
