@@ -129,12 +129,12 @@ namespace DentalCAM.Views.Dialogs.NewUI.UserControls
         }
 
         /// <summary>
-        /// The clear button is hidden only when the text is null or empty and ClearButtonVisibility
-        /// is Visible; any other ClearButtonVisibility value keeps it visible.
+        /// The clear button is hidden when the text is null or empty or when ClearButtonVisibility
+        /// is not Visible; otherwise it is visible.
         /// </summary>
         private void UpdateClearButtonVisisibility()
         {
-            clearButton.Visibility = (string.IsNullOrEmpty(CustomText) && ClearButtonVisibility == Visibility.Visible)
+            clearButton.Visibility = (string.IsNullOrEmpty(CustomText) || ClearButtonVisibility != Visibility.Visible)
                 ? Visibility.Hidden
                 : Visibility.Visible;
         }
