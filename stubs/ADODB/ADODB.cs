@@ -23,6 +23,7 @@ namespace ADODB
     public class Connection
     {
         internal SqliteConnection Db;
+        private SqliteTransaction tx;
 
         public object Properties => Db?.ConnectionString;
 
@@ -42,6 +43,24 @@ namespace ADODB
             var head = new byte[16];
             using (var s = File.OpenRead(file))
                 return s.Read(head, 0, 16) == 16 && Encoding.ASCII.GetString(head) == "SQLite format 3\0";
+        }
+
+        public int BeginTrans()
+        {
+            tx = Db.BeginTransaction();
+            return 1;
+        }
+
+        public void CommitTrans() { tx.Commit(); tx = null; }
+
+        public void RollbackTrans() { tx.Rollback(); tx = null; }
+
+        // a command on a connection with an open transaction must take part in it
+        internal SqliteCommand CreateCommand()
+        {
+            var cmd = Db.CreateCommand();
+            cmd.Transaction = tx;
+            return cmd;
         }
 
         public void Close()
@@ -77,7 +96,7 @@ namespace ADODB
             table = m.Success ? m.Groups[1].Value.Trim('[', ']') : null;
             if (m.Success) sql = "SELECT _rowid_, * FROM " + sql.Substring(m.Groups[1].Index);
             int skip = m.Success ? 1 : 0;
-            using var cmd = cn.Db.CreateCommand();
+            using var cmd = cn.CreateCommand();
             cmd.CommandText = sql;
             using var r = cmd.ExecuteReader();
             Names = Enumerable.Range(skip, r.FieldCount - skip).Select(r.GetName).ToArray();
@@ -120,7 +139,7 @@ namespace ADODB
         public void Update()
         {
             var row = rows[pos];
-            using var cmd = cn.Db.CreateCommand();
+            using var cmd = cn.CreateCommand();
             var cols = string.Join(", ", Names.Select(n => $"[{n}]"));
             var ps = string.Join(", ", Names.Select((n, i) => "$p" + i));
             cmd.CommandText = row.RowId == null
@@ -137,7 +156,7 @@ namespace ADODB
             var row = rows[pos];
             if (row.RowId != null)
             {
-                using var cmd = cn.Db.CreateCommand();
+                using var cmd = cn.CreateCommand();
                 cmd.CommandText = $"DELETE FROM [{table}] WHERE _rowid_ = $id";
                 cmd.Parameters.AddWithValue("$id", row.RowId);
                 cmd.ExecuteNonQuery();
@@ -156,7 +175,7 @@ namespace ADODB
 
         private object Scalar(string sql)
         {
-            using var cmd = cn.Db.CreateCommand();
+            using var cmd = cn.CreateCommand();
             cmd.CommandText = sql;
             return cmd.ExecuteScalar();
         }

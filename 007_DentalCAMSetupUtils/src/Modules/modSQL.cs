@@ -143,11 +143,14 @@ namespace DentalCAMSetup.Utils.Modules
         public static System.Boolean fctSaveRS(ref ADODB.Connection CN, ref System.String RecSetName, ref System.Object[,] Datenfeld)
         {
             System.Boolean ret = false;
+            System.Boolean inTrans = false;
             try
             {
                 ADODB.Recordset RS = new Recordset();
 
-                RS.Open("SELECT * FROM " + RecSetName, CN, CursorTypeEnum.adOpenForwardOnly, LockTypeEnum.adLockOptimistic);
+                CN.BeginTrans();
+                inTrans = true;
+                RS.Open("SELECT * FROM " + RecSetName, CN, CursorTypeEnum.adOpenKeyset, LockTypeEnum.adLockOptimistic);
                 dynamic i = 0;
                 if (!RS.BOF)
                 {
@@ -187,11 +190,23 @@ namespace DentalCAMSetup.Utils.Modules
                     i++;
                 }
                 RS.Close();
+                CN.CommitTrans();
+                inTrans = false;
                 ret = true;
                 return ret;
             }
             catch
             {
+                if (inTrans)
+                {
+                    try
+                    {
+                        CN.RollbackTrans();
+                    }
+                    catch
+                    {
+                    }
+                }
                 ret = false;
             }
 
