@@ -37,9 +37,9 @@ namespace DentalCAMSetup.Utils.Modules
             public UInt16 wProcessorArchitecture;
             public Int16 wReserved;
             public Int32 dwPageSize;
-            public Int32 lpMinimumApplicationAddress;
-            public Int32 lpMaximumApplicationAddress;
-            public Int32 dwActiveProcessorMask;
+            public IntPtr lpMinimumApplicationAddress;
+            public IntPtr lpMaximumApplicationAddress;
+            public IntPtr dwActiveProcessorMask;
             public Int32 dwNumberOfProcessors;
             public Int32 dwProcessorType;
             public Int32 dwAllocationGranularity;
