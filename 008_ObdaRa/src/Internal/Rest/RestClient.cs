@@ -53,7 +53,7 @@ namespace ObdaRa.Internal.Rest
             {
                 return await _httpClient.GetAsync(requestUri, cancellationToken);
             }
-            catch (TaskCanceledException)
+            catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested)
             {
                 throw new TaltetraCloudException(-1, "Request timed out.");
             }
