@@ -84,7 +84,9 @@ public class LoggingInterceptor(ILogger logger = null!) : IInterceptor
                     logger.Error(t.Exception?.GetBaseException(), "ASYNC EXCEPTION in {MethodName} after {Duration}ms", methodName, stopwatch.ElapsedMilliseconds);
                 else
                     logger.Information("EXITING {MethodName} [{Duration}ms]", methodName, stopwatch.ElapsedMilliseconds);
-            }, TaskContinuationOptions.ExecuteSynchronously);
+
+                return t;
+            }, TaskContinuationOptions.ExecuteSynchronously).Unwrap();
         }
     }
 
