@@ -74,8 +74,18 @@ namespace DentalCAM.ViewModels
                 Minidiator.Send("AvailableUpdate.OnDownloadingUpdate");
                 // The file name embeds the version's string form and is saved in the downloads
                 // folder.
-                await FileDownload.DownloadFileAsync(DownloadLink, Path.Combine(FileDownload.GetDownloadsFolder(), $"dentalcam_{UpdateVersion}.exe"));
-                Minidiator.Send("AvailableUpdate.OnDownloadedUpdate");
+                try
+                {
+                    await FileDownload.DownloadFileAsync(DownloadLink, Path.Combine(FileDownload.GetDownloadsFolder(), $"dentalcam_{UpdateVersion}.exe"));
+                }
+                catch (Exception)
+                {
+                    return;
+                }
+                finally
+                {
+                    Minidiator.Send("AvailableUpdate.OnDownloadedUpdate");
+                }
 
                 // Opens the Downloads shell folder so the user can start the saved installer, then
                 // shows the installation help.
