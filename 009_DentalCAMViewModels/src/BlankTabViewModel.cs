@@ -284,7 +284,7 @@ namespace DentalCAM.ViewModels
         public List<STLFileViewModel> STLSelectionList
         {
             get { return _STLSelectionList; }
-            set { _STLSelectionList = value; OnPropertyChanged(); }
+            set { _STLSelectionList = value; OnPropertyChanged(); OnPropertyChanged(nameof(CanUseSelectedBlank)); }
         }
 
         private String _selectedMachineType;
@@ -846,7 +846,7 @@ namespace DentalCAM.ViewModels
                     ApplyFilter(blankVm);
                 }
 
-                UsableBlanks = new List<BlankViewModel>(AllBlanks);
+                UsableBlanks = AllBlanks.Where(b => UsableBlanks.Any(u => u.Blank.FolderName == b.Blank.FolderName)).ToList();
 
             }
         }
@@ -1417,10 +1417,10 @@ namespace DentalCAM.ViewModels
                                 && SelectedHolderType == CAMMaterialHolderType.BlockHolder))
                        )
                     {
-                        // A blank that is already listed keeps its current filter result. Only
-                        // visible ones, or ones not listed yet, go into the new usable list.
-                        if (index == -1 || UsableBlanks[index].BlankVisibility == Visibility.Visible)
-                            tempUsableBlanks.Add(new BlankViewModel(AllBlanks[i].Blank.FolderName));
+                        // A blank that is already listed keeps its current filter result; one not
+                        // listed yet is shown. Hidden ones stay listed, so a later filter change can
+                        // show them again.
+                        tempUsableBlanks.Add(new BlankViewModel(AllBlanks[i].Blank.FolderName) { BlankVisibility = index == -1 ? Visibility.Visible : UsableBlanks[index].BlankVisibility });
                     }
 
                     // Every valid blank goes into AllBlanks, whatever machine, tab or holder
