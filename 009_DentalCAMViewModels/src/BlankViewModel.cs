@@ -157,8 +157,14 @@ namespace DentalCAM.ViewModels
                 return Blank.GetShape(0).BlankHeight.ToString();
             }
             // Convert.ToSingle throws on text that is not a number. The constructor can pass the
-            // localised "various" text here when a blank has more than one shape.
-            set { Blank.GetShape(0).BlankHeight = Convert.ToSingle(value); OnPropertyChanged("Height"); }
+            // localised "various" text here when a blank has more than one shape; that text is not
+            // written to the shape.
+            set
+            {
+                if (value != Tx.T("Blank.SizeVarious"))
+                    Blank.GetShape(0).BlankHeight = Convert.ToSingle(value);
+                OnPropertyChanged("Height");
+            }
         }
 
         public string RemainingSpace
