@@ -457,6 +457,9 @@ namespace DentalCAM.ViewModels
                 CreateBlockShape(retVal.materialID, retVal.blankID, retVal.blankHeight, retVal.diameter, retVal.scalingFactors,
                                retVal.color, retVal.numberOfLayers, retVal.layers);
 
+                if (BlockShape == null)
+                    return;
+
                 Minidiator.Send("BlockSlotViewModel.OnBlockCreated");
 
                 float zShift = Material.GetMaterialZShift(BlockShape.MaterialID, BlockShape.BlankHeight);
