@@ -221,10 +221,11 @@ namespace DentalCAM.ViewModels
                     OnCClampEditUpdate();
                 }
             }
-            catch
+            catch (Exception e)
             {
-                // Any exception simply leaves the step unchanged. The finally block still clears
-                // the loading state.
+                // Any exception is shown to the user. The finally block still clears the loading
+                // state.
+                ExceptionHandler.ShowException(e);
                 return;
             }
             finally
@@ -560,7 +561,7 @@ namespace DentalCAM.ViewModels
                 if (distanceMax > maxDistance) { point2 = curvePoints[i]; maxDistance = distanceMax; }
                 // point3 tracks the smallest X and point3b the largest X seen.
                 if (curvePoints[i].X < point3.X) point3 = curvePoints[i];
-                else if (curvePoints[i].X > point3b.X) point3b = curvePoints[i];
+                if (curvePoints[i].X > point3b.X) point3b = curvePoints[i];
             }
 
             // Of the crossings on each boundary line, the one with the highest Y is used. The
@@ -872,6 +873,11 @@ namespace DentalCAM.ViewModels
                     World3D.Instance.TransformPoint(ref x, ref y, ref z, ref TransMatrix, TransMatrix[0, 3], TransMatrix[1, 3], TransMatrix[2, 3]);
                     lines.AddPoint(new Point2d(x, y));
                 }
+            }
+
+            if (Nesting.maxPoint == null || Nesting.minPoint == null)
+            {
+                return -1;
             }
 
             var distanceMaxTp = FindClosestPointOnCurve(Nesting.maxPoint, lines);
