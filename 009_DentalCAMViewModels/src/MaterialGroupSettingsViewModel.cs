@@ -247,6 +247,9 @@ namespace DentalCAM.ViewModels
             set
             {
                 _toolUsageSequenceSelectedIndex = value;
+                // The chosen option's value is kept, so LanguageChanged can select it again.
+                if (value != -1)
+                    _toolUsageSemanticValue = SetToolUsageSequences(value);
                 OnPropertyChanged("ToolUsageSequenceSelectedIndex");
             }
         }
