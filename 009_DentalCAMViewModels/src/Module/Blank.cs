@@ -519,11 +519,9 @@ namespace DentalCAM.ViewModels.Module
                             }
 
                             // Each transformed block is written under its new BlockPosition. The
-                            // temporary file is then deleted by that position, which matches the
-                            // name it was generated under only when the position equals the loop
-                            // number.
+                            // temporary file read above by the loop number is then deleted.
                             MW_DataGen.SaveFieldInFile(tempList, folderName + "\\Block" + Shapes[i - 1].BlockPosition + ".stl", false);
-                            File.Delete(ApplicationInfo.UserDataPath + "\\Blanks\\Block" + Shapes[i - 1].BlockPosition + ".stl");
+                            File.Delete(ApplicationInfo.UserDataPath + "\\Blanks\\Block" + i + ".stl");
                         }
 
                         // Blank.stl holds every block together, since newBlock collects the
@@ -552,24 +550,34 @@ namespace DentalCAM.ViewModels.Module
                             // not run again. Only the first value is checked to decide.
                             if (workDeadAreaMapping.Values.Count > 0 && workDeadAreaMapping.Values.First().GetType() == typeof(string))
                             {
-                                var workDeadAreaMappingJson = new Dictionary<string, DeadAreaInfo>();
-                                foreach (var key in workDeadAreaMapping.Keys)
+                                try
                                 {
-                                    var deadArea = workDeadAreaMapping[key].ToString();
+                                    var workDeadAreaMappingJson = new Dictionary<string, DeadAreaInfo>();
+                                    foreach (var key in workDeadAreaMapping.Keys)
+                                    {
+                                        var deadArea = workDeadAreaMapping[key].ToString();
 
-                                    // Formatting to \\Calculated\\
-                                    var format = key.Substring(key.LastIndexOf(CALULATED_DIRECTORY_FOLDERNAME));
-                                    var updatedKey = PathUtils.MakeRelativePath(key, format);
+                                        // Formatting to \\Calculated\\
+                                        var format = key.Substring(key.LastIndexOf(CALULATED_DIRECTORY_FOLDERNAME));
+                                        var updatedKey = PathUtils.MakeRelativePath(key, format);
 
-                                    // The sub-job index is the three characters just before the
-                                    // first dot in the stored value, so that value must have at
-                                    // least three characters in front of a '.'.
-                                    var deadAreaSujbobIndex = int.Parse(deadArea.Substring(deadArea.IndexOf(".") - 3,3));
-                                    workDeadAreaMappingJson[updatedKey] = new DeadAreaInfo(deadArea, true, deadAreaSujbobIndex);
+                                        // The sub-job index is the three characters just before the
+                                        // first dot in the stored value, so that value must have at
+                                        // least three characters in front of a '.'.
+                                        var deadAreaSujbobIndex = int.Parse(deadArea.Substring(deadArea.IndexOf(".") - 3,3));
+                                        workDeadAreaMappingJson[updatedKey] = new DeadAreaInfo(deadArea, true, deadAreaSujbobIndex);
+                                    }
+                                    jsonObject["workDeadAreaMapping"] = JObject.FromObject(workDeadAreaMappingJson);
+
+                                    IOStreamHelper.WriteAllText(blankJsonPath, jsonObject.ToString());
                                 }
-                                jsonObject["workDeadAreaMapping"] = JObject.FromObject(workDeadAreaMappingJson);
-
-                                IOStreamHelper.WriteAllText(blankJsonPath, jsonObject.ToString());
+                                catch (Exception mappingEx)
+                                {
+                                    // The old mapping cannot be converted; it is left out of this
+                                    // load and the file is not rewritten.
+                                    ExceptionHandler.TraceException(mappingEx);
+                                    jsonObject.Remove("workDeadAreaMapping");
+                                }
                             }
                         }
                         
@@ -986,7 +994,7 @@ namespace DentalCAM.ViewModels.Module
                             Zeile = reader.ReadLine();
                             // Reads "Wn..." lines for work n until a line starting with AD= or a
                             // line for another work. A parse error on one line is swallowed, and
-                            // then the same line is checked again.
+                            // then the next line is read.
                             while (true)
                             {
                                 short c = 0;
@@ -1042,6 +1050,7 @@ namespace DentalCAM.ViewModels.Module
                                 }
                                 catch (Exception)
                                 {
+                                    Zeile = reader.ReadLine();
                                 }
 
                                 if (Zeile.Substring(0, 3) == "AD=") break;
@@ -1056,11 +1065,11 @@ namespace DentalCAM.ViewModels.Module
                             if (Zeile.Substring(0, 3) == "AD=")
                                 dwi = (short) Math.Round(Convert.ToDouble(Zeile.Substring(3)));
 
-                            // The same array is added for every drop, so all entries in iD refer
-                            // to one array and end up with the last drop's values.
-                            int[] dropVals = new int[5];
+                            // Each drop gets its own array in iD.
+                            int[] dropVals;
                             for (short i = 1; i <= dwi; i++)
                             {
+                                dropVals = new int[5];
                                 Zeile = reader.ReadLine();
                                 Main.ExtractNextVal(Zeile, Convert.ToInt16(Zeile.IndexOf("X=") + 1), ref dropVals[1]);
                                 Main.ExtractNextVal(Zeile, Convert.ToInt16(Zeile.IndexOf("Y=") + 1), ref dropVals[2]);
@@ -1269,9 +1278,9 @@ namespace DentalCAM.ViewModels.Module
                 // DC6 archives have no work lines; only TF= dead-area blocks are read. Each block
                 // runs until the first five characters change, and each one is turned into a
                 // volume written as TF<n>_WS.stl and TF<n>_WV.stl.
-                while (Zeile.Substring(0, 3) != "TF=")
+                while (!Zeile.StartsWith("TF="))
                 {
-                    if (reader.EndOfStream || Zeile == "E;")
+                    if (reader == null || reader.EndOfStream || Zeile == "E;")
                     {
                         break;
                     }
@@ -1282,7 +1291,7 @@ namespace DentalCAM.ViewModels.Module
                 short tfCount = 0;
                 do
                 {
-                    if (Zeile.Substring(0, 3) == "TF=")
+                    if (Zeile.StartsWith("TF="))
                     {
                         tfCount++;
                         var Zeile5 = Zeile.Substring(0, 5);
@@ -1307,7 +1316,7 @@ namespace DentalCAM.ViewModels.Module
                         MW_DataGen.SaveFieldInFile(ref wV, FolderName + "TF" + tfCount.ToString() + "_WS.stl");
                         MW_DataGen.SaveFieldInFile(ref wV, FolderName + "TF" + tfCount.ToString() + "_WV.stl");
                     }
-                } while (Zeile.Substring(0, 3) == "TF=");
+                } while (Zeile.StartsWith("TF="));
 
                 if (!skipDeadArea)
                 {
