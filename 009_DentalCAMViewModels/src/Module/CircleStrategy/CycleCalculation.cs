@@ -568,9 +568,8 @@ namespace DentalCAM.ViewModels.Module.CircleStrategy
                         File.Copy(zFile, OutFolSupport.Substring(0, OutFolSupport.LastIndexOf(@"\") + 1)
                             + "Input_W" + WNr + "\\RestblankS.stl", true);
 
-                        // This copy has no overwrite flag, so it throws if RestblankS.stl already
-                        // exists; the outer catch only traces it.
-                        File.Copy(zFile, @OutFolSupport + "\\RestblankS.stl");
+                        // This copy overwrites an existing RestblankS.stl in the support folder.
+                        File.Copy(zFile, @OutFolSupport + "\\RestblankS.stl", true);
                     }
                 }
             }
