@@ -399,9 +399,9 @@ namespace DentalCAM.ViewModels.Module.DeadArea
             string numberWithZeros;
             // can be either: work0010_TF9_WS_C_W009.stl, or TF1_WS_C.stl
             string[] t1 = filename.Split('_');
-            if (t1.Length == 4)
+            if (t1.Length >= 4)
             {
-                numberWithZeros = t1[3].Substring(1, 3);
+                numberWithZeros = t1[t1.Length - 1].Substring(1, 3);
             }
             else
             {
@@ -507,10 +507,10 @@ namespace DentalCAM.ViewModels.Module.DeadArea
                     {
                         // if we couldn't load the tf file for any reason, skip this TF file.
                         ExceptionHandler.LogMessage($"Unable to load dead area. Id: {deadAreaIds[i - 1]}");
-                        // This leaves the whole load, not just this zone. Later zones stay
-                        // default, BD.json is not rewritten, and the C-clamp flags, SetTFedit and
-                        // the source update are skipped.
-                        return;
+                        // Only this zone is skipped, with an empty curve so later curves keep their
+                        // zone index; the remaining zones and the steps after the loop still run.
+                        WorkSpaceCurves.Add(new Polyline2df());
+                        continue;
                     }
 
                     // A zone file on disk with no mapping entry gets a placeholder key and
