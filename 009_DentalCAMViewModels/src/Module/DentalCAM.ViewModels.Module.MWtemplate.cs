@@ -34,10 +34,11 @@ public static partial class MWtemplate
 		writer.WriteLine(AddTab(3) + "<rapid_feed_rate>100</rapid_feed_rate>");
 		writer.WriteLine(AddTab(2) + "</feed_rate_advanced>");
 		// For grinding-strategy materials with a front tooth cavity, only the cycle header and
-		// rates are written and the method returns here, before the tool, gouge checks, pattern,
-		// links and spindle.
+		// rates are written, the cycle is closed and the method returns here, before the tool,
+		// gouge checks, pattern, links and spindle.
 		if (Material.MaterialUseGrindingStrategy(Nesting.GetMaterialID(-1, isblank: true)) && W.GetIsFrontToothCavity(1) == 1)
 		{
+			writer.WriteLine(AddTab(1) + "</cycle>");
 			return;
 		}
 		// The tool diameter is reduced by the material allowance before it is defined, so a
