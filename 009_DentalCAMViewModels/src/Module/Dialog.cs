@@ -80,6 +80,14 @@ namespace DentalCAM.ViewModels.Module
           _listOfMaterials = Material.GetMaterialList(actualSeries);
         }
         
+        for (int i = 0; i < _listOfMaterials.Count; i++)
+        {
+          if (int.TryParse(_listOfMaterials[i].camMaterialCode, out int materialId) && !materialsIdListIndexes.ContainsKey(materialId))
+          {
+            materialsIdListIndexes.Add(materialId, i);
+          }
+        }
+
         Mediator.Instance.Send("MaterialListUpdated", _listOfMaterials);
         return;
       }
