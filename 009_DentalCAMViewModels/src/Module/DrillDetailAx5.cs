@@ -677,6 +677,8 @@ namespace DentalCAM.ViewModels.Module
                     // Alle Punkte auf Grund der Bohrung suchen
                     bool Blank = false;
                     lPcs = 1;
+                    ZminPos = 0;
+                    Found = 0;
                     // Walks outward ring by ring. Blank means a ray left the grid; Complete means
                     // every ray has data at this ring.
                     for (; lPcs <= R[1].V.Length - 1; lPcs++)
@@ -1543,14 +1545,13 @@ namespace DentalCAM.ViewModels.Module
                 float F = t / (L1 * L2);
 
                 // Im Falle der Indentität des Winkel = 0
-                if (F == 1)
+                if (F >= 1)
                 {
                     Angle = 0;
                 }
                 else
                 {
-                    // This is arccos(F) written with Atan. F just above 1 from rounding makes the
-                    // root NaN.
+                    // This is arccos(F) written with Atan.
                     Angle = (float)(Math.Atan(-F / Math.Sqrt(-F * F + 1)) + 2 * Math.Atan(1));
                 }
 
