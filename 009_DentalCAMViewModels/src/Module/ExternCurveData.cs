@@ -128,6 +128,7 @@ namespace DentalCAM.ViewModels.Module
       catch (Exception ex)
       {
         ExceptionHandler.TraceException(ex);
+        ECD_Reset();
       }
     }
 
