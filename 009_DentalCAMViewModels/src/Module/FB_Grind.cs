@@ -68,7 +68,7 @@ namespace DentalCAM.ViewModels.Module
 
             // Subtracts the edge overlap, e.g. X2 0.5 with overlap 0.2 becomes 0.3.
             X2 = X2 + Convert.ToSingle(fB.GetParameter(ParameterAddresses.HK.FbMW.X_EdgeOverlap)) * -1;
-            const byte FilterMat = 0;
+            const byte FilterMat = 1;
             // Along-path step per orbit point, e.g. spacing 0.48 over 24 points gives 0.02 per
             // record.
             var VSpP = XCirclePathSpacing / CircleResolution;
