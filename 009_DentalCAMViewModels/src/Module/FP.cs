@@ -936,7 +936,7 @@ namespace DentalCAM.ViewModels.Module
                 si = ei;
                 for (short Pi = 0; Pi < V.Length; Pi++)
                 {
-                    ei = Expression.IndexOf("$", ei) + 1;
+                    ei = ei > 0 ? Expression.IndexOf("$", ei) + 1 : 0;
                     if (ei > 0)
                     {
                         double val;
