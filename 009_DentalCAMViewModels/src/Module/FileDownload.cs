@@ -43,10 +43,10 @@ namespace DentalCAM.ViewModels.Module
             {
                 // Read output from HttpClient
                 using (var responseStreamTask = await client.GetAsync(url))
-                using (var stream = await responseStreamTask.Content.ReadAsStreamAsync())
+                using (var stream = await responseStreamTask.EnsureSuccessStatusCode().Content.ReadAsStreamAsync())
                 {
-                    // Opened only after the response arrives; an existing file is overwritten, and
-                    // a failed status still writes the body because the status is not checked.
+                    // Opened only after a successful response arrives; an existing file is overwritten,
+                    // and a failed status throws before the file is touched.
                     using (var fs = new FileStream(destinationPath, FileMode.Create, FileAccess.Write, FileShare.None))
                     {
                         await stream.CopyToAsync(fs);
