@@ -33,7 +33,7 @@ namespace DentalCAM.ViewModels.Module
                 {
                     // String.Format on a numeric string leaves it unchanged; only numeric types
                     // are formatted.
-                    GAS = String.Format(NumberFormat, Expression);
+                    GAS = String.Format(NumberFormat, _checkDouble);
                 }
             }
             else
