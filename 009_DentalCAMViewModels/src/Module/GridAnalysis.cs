@@ -184,7 +184,7 @@ namespace DentalCAM.ViewModels.Module
 			// Starts at the last index of ray 1, so only gaps that lie closer than that replace
 			// it. A value of 0 in array means the ray had no gap.
 			array[0] = RV[1].V.Length - 1;
-			short num4 = 0;
+			short num4 = 1;
 			for (short num = 1; num < RV.Length; num = (short)(num + 1))
 			{
 				if (array[0] > array[num] && array[num] > 0)
