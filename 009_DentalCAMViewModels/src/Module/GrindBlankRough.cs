@@ -626,7 +626,7 @@ namespace DentalCAM.ViewModels.Module
                 t2 = p[n].X;
                 while (true)
                 {
-                    if (n != 1) { n = 1; p[1].Y = p[1].Y - t1; }
+                    if (n != 1) { n = 1; p[1].Y = p[1].Y + t1; }
                     else
                     {
                         n = 2; t3 = p[2].Y;
@@ -660,11 +660,11 @@ namespace DentalCAM.ViewModels.Module
                     //
                     if (Material.NewGrindingStrategy(Nesting.GetMaterialID()) == (int)MaterialTech_Rough.Composite)
                     {
-                        if (Run < 3 && CountRun == 4 && Math.Abs(p[1].X - p[2].X) < 1 && limit_SL == 0)
+                        if (Run < 3 && CountRun == 4 && Math.Abs(p[1].Y - p[2].Y) < 1 && limit_SL == 0)
                         {
                             StepOver *= 1.5f; limit_SL = 3;
                         }
-                        if ((Run > 2 || CountRun == 2) && Math.Abs(p[1].Y - StopMass) < 0.4)
+                        if ((Run > 2 || CountRun == 2) && Math.Abs(p[1].X - StopMass) < 0.4)
                         {
                             break;
                         }
@@ -681,7 +681,7 @@ namespace DentalCAM.ViewModels.Module
 
                 while (true)
                 {
-                    // On W the start edge moves by +t1, while the other sides subtract t1. This
+                    // On W and S the start edge moves by +t1, while N and E subtract t1. This
                     // matches the sign flip applied to p[1] for runs 3 and 4.
                     if (n != 1) { n = 1; p[1].X = p[1].X + t1; }
                     else
