@@ -325,7 +325,7 @@ namespace DentalCAM.ViewModels.Module
       // takes the generic mesh path instead.
       int fDR = iP[(int)WorkConstants.Imp_STLFileName].ToString().LastIndexOf("-");
 
-      if (iP[(int)WorkConstants.Imp_STLFileName].ToString().IndexOf("_oversize", fDR) == -1)
+      if (fDR == -1 || iP[(int)WorkConstants.Imp_STLFileName].ToString().IndexOf("_oversize", fDR) == -1)
       {
         return 0;
       }
