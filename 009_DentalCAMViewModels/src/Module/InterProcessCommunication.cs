@@ -13,8 +13,15 @@ namespace DentalCAM.ViewModels.Module
         {
             using (NamedPipeClientStream client = new NamedPipeClientStream(".", "ColumnsPipe", PipeDirection.Out))
             {
-                // Connect has no timeout and blocks until a listener has created the pipe.
-                client.Connect();
+                // Connect gives up after a short wait when no listener has created the pipe.
+                try
+                {
+                    client.Connect(1000);
+                }
+                catch (TimeoutException)
+                {
+                    return;
+                }
                 using (StreamWriter writer = new StreamWriter(client))
                 {
                     writer.AutoFlush = true;
