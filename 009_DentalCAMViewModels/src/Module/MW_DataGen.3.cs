@@ -256,7 +256,7 @@ namespace DentalCAM.ViewModels.Module
 				i = (int)Grid.GetLowerBound(0);
 				// The scan steps by 2 cells but tests corners 4 cells away, so a face is only
 				// added where a 4x4-cell window is completely free.
-				while(i <= Grid.GetLength(0) - 4)
+				while(i < Grid.GetLength(0) - 4)
 				{
 					j = (int)Grid.GetLowerBound(1);
 					while(j < Grid.GetLength(1) - 4)
@@ -419,9 +419,8 @@ namespace DentalCAM.ViewModels.Module
 
 					float distCalc = (float)(Math.Pow(diffValX + diffValY, 0.5));
 
-					// The check s == 1 seeds the minimum only if point 1 is non-zero; otherwise
-					// minDist stays 0 and no later point can replace index 0.
-					if(s == 1 || minDist > distCalc)
+					// The first non-zero reference point seeds the minimum.
+					if(minPointHeight == 0 || minDist > distCalc)
 					{
 						minDist = distCalc;
 						minPointHeight = s;
@@ -701,10 +700,10 @@ namespace DentalCAM.ViewModels.Module
 			//Calc area for material outside of the rotary table
 			string MakeSth = "HESV";
 			MW_Curves.GetVector(ref MakeSth, ref V, ref V0);
-			// All three components are subtracted from V0.X, not from V0.X, V0.Y and V0.Z.
+			// Each component is subtracted from the matching component of V0.
 			V.X = V0.X - V.X;
-			V.Y = V0.X - V.Y;
-			V.Z = V0.X - V.Z;
+			V.Y = V0.Y - V.Y;
+			V.Z = V0.Z - V.Z;
 
 			ReadSTL(InDir + "RT.stl", out RT_STL, out ColoredMeshf mesh, false);
 			i = 1;
@@ -998,19 +997,20 @@ namespace DentalCAM.ViewModels.Module
 						{
 							MWtemplate.CreateHeader(Xwriter);
 
-							// RZE is shifted for every run and kept over loop turns, so the shift
-							// adds up over all scripts.
+							// A copy of RZE is shifted for every run, so the shift does not add up
+							// over scripts.
+							float RZErun = RZE;
 							if(Convert.ToDouble(FP.SendFB(i).GetParameter(X_Angle)) == 1.0)
 							{
-								RZE -= Material.GetMaterialZShift(Nesting.GetMaterialID(-1, true), Nesting.GetHeight());
+								RZErun -= Material.GetMaterialZShift(Nesting.GetMaterialID(-1, true), Nesting.GetHeight());
 							}
 							else
 							{
-								RZE += Material.GetMaterialZShift(Nesting.GetMaterialID(-1, true), Nesting.GetHeight());
+								RZErun += Material.GetMaterialZShift(Nesting.GetMaterialID(-1, true), Nesting.GetHeight());
 							}
 							FBi = FP.SendFB(i);
 							TLi = Tools.SendTool((short)(Convert.ToDouble(FP.SendFB(i).GetParameter(X_ToolNumber)) + 1.0));
-							if(MWtemplate.CreateCircel(Xwriter, ref FBi, ref TLi, ref W, ref RZE, ref WNr, ref RMsteg, ref j, ref ZWmin, ref ZWmax) == 0)
+							if(MWtemplate.CreateCircel(Xwriter, ref FBi, ref TLi, ref W, ref RZErun, ref WNr, ref RMsteg, ref j, ref ZWmin, ref ZWmax) == 0)
 							{
 								// A failed circle creation stops all remaining scripts, and the
 								// workspace recalculation below is skipped.
