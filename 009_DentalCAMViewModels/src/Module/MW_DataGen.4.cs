@@ -52,18 +52,20 @@ namespace DentalCAM.ViewModels.Module
             for (int i = 1; i < PS2.Length - 1; i++)
             {
                 DfE[i * 2 - 1].Point1X = Convert.ToSingle(PS2[i].X * MW_GS);
-                DfE[i * 2 - 1].Point2X = Convert.ToSingle(PS2[i].X * MW_GS);
+                DfE[i * 2 - 1].Point2X = Convert.ToSingle(PS2[i + 1].X * MW_GS);
                 DfE[i * 2 - 1].Point3X = Convert.ToSingle(PS2[i + 1].X * MW_GS);
                 DfE[i * 2 - 1].Point1Y = Convert.ToSingle(PS2[i].Y * MW_GS);
-                DfE[i * 2 - 1].Point2Y = Convert.ToSingle(PS2[i].Y * MW_GS);
+                DfE[i * 2 - 1].Point2Y = Convert.ToSingle(PS2[i + 1].Y * MW_GS);
                 DfE[i * 2 - 1].Point3Y = Convert.ToSingle(PS2[i + 1].Y * MW_GS);
                 DfE[i * 2 - 1].Point1Z = Z;
                 DfE[i * 2 - 1].Point2Z = Z;
                 DfE[i * 2 - 1].Point3Z = -1 * Z;
-                // The second facet copies the first and drops its second vertex to -Z, so the pair
-                // covers the step from top to bottom.
+                // The second facet copies the first, drops its second vertex to -Z and moves its
+                // third vertex below the first, so the pair covers the step from top to bottom.
                 DfE[i * 2] = DfE[i * 2 - 1];
                 DfE[i * 2].Point2Z = DfE[i * 2 - 1].Point3Z;
+                DfE[i * 2].Point3X = DfE[i * 2 - 1].Point1X;
+                DfE[i * 2].Point3Y = DfE[i * 2 - 1].Point1Y;
             }
 
             SaveFieldInFile(ref DfE, InDir + "WV_SinSteg.stl", Convert.ToBoolean(0));
