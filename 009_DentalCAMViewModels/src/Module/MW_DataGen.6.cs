@@ -48,7 +48,7 @@ namespace DentalCAM.ViewModels.Module
                 Xstart = Xs;
             }
             Dfr = D0 / 2;
-            lAngle = Angle / 2 / ((float)180);
+            lAngle = (float)(Angle / 2 / ((float)180) * Calc.Pi());
             Xend = (float)((Lgour - Xstart) * Math.Sin(lAngle) + Dfr);
 
 
@@ -620,7 +620,7 @@ namespace DentalCAM.ViewModels.Module
 
             for (int i = GD.GetLowerBound(0) + 1; i < GD.GetLength(0); i++)
             {
-                for (int j = GD.GetLowerBound(1); j <= GD.GetLength(1); j++)
+                for (int j = GD.GetLowerBound(1); j <= GD.GetLength(1) - 1; j++)
                 {
                     if ((GD[i, j].Side[0].Marker == 1) && (GD[i - 1, j].Side[0].Marker == 0) && (IstErledigt[i, j] == 0))
                     {
