@@ -455,9 +455,8 @@ namespace DentalCAM.ViewModels.Module
                     D[num].Point1X = (float)((double)P[index2].X * MW_DataGen.MW_GS + Normal.X * dInside);
                     D[num].Point1Y = (float)((double)P[index2].Y * MW_DataGen.MW_GS + Normal.Y * dInside);
                 }
-                // The outer belt is only built when dOutside > 0, yet its offset uses dInside on
-                // the opposite side of the normal. So its width follows the belt-width value, not
-                // the cut-edge thickness.
+                // The outer belt is only built when dOutside > 0, and its offset uses dOutside on
+                // the opposite side of the normal. So its width follows the cut-edge thickness.
                 if ((double)dOutside > 0.0)
                 {
                     int Nb = MW_DataGen.AddToDFE(ref D);
@@ -468,13 +467,13 @@ namespace DentalCAM.ViewModels.Module
                     D[Nb].Point2X = (float)((double)P[index2].X * MW_DataGen.MW_GS);
                     D[Nb].Point2Y = (float)((double)P[index2].Y * MW_DataGen.MW_GS);
                     D[Nb].Point2Z = Z[index2];
-                    D[Nb].Point3X = D[Nb].Point1X - Normal.X * dInside;
-                    D[Nb].Point3Y = D[Nb].Point1Y - Normal.Y * dInside;
+                    D[Nb].Point3X = D[Nb].Point1X - Normal.X * dOutside;
+                    D[Nb].Point3Y = D[Nb].Point1Y - Normal.Y * dOutside;
                     D[Nb].Point3Z = D[Nb].Point1Z;
                     int num = MW_DataGen.AddToDFE(ref D);
                     D[num] = D[num - 1];
-                    D[num].Point1X = (float)((double)P[index2].X * MW_DataGen.MW_GS - Normal.X * dInside);
-                    D[num].Point1Y = (float)((double)P[index2].Y * MW_DataGen.MW_GS - Normal.Y * dInside);
+                    D[num].Point1X = (float)((double)P[index2].X * MW_DataGen.MW_GS - Normal.X * dOutside);
+                    D[num].Point1Y = (float)((double)P[index2].Y * MW_DataGen.MW_GS - Normal.Y * dOutside);
                 }
             }
         }
@@ -684,9 +683,6 @@ namespace DentalCAM.ViewModels.Module
                     datum.X = X0;
                     datum.Y = Y0;
                     datum.Z = Z0;
-                    // Vector BV<n> is saved while datum is still zero. The projection below only
-                    // updates the local value afterwards.
-                    MW_DataGen.SaveVector("BV" + index1.ToString(), ref datum, "");
                     MeldeRix.ColoredMeshf Mesh1;
                     MW_DataGen.ReadSTL(ApplicationInfo.UserDataPath + "\\tempFA\\W" + W.GetParameter(ParameterAddresses.WorkConstants.Nest_Windex)?.ToString() + "B" + index1.ToString() + "_D.stl", out DfE, out Mesh1, false);
                     for (int index2 = 1; index2 < DfE.Length; ++index2)
@@ -719,6 +715,8 @@ namespace DentalCAM.ViewModels.Module
                             tdFeList[2].Add(DfE[index2]);
                         }
                     }
+                    // Vector BV<n> is saved once the projection has updated datum.
+                    MW_DataGen.SaveVector("BV" + index1.ToString(), ref datum, "");
                     // All three files are written again after each drill. Since the lists keep
                     // growing, the last write holds the faces of every drill.
                     for (int index2 = 0; index2 < 3; ++index2)
