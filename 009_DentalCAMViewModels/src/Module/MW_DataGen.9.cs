@@ -190,14 +190,15 @@ namespace DentalCAM.ViewModels.Module
                         // 21/20 = 1.05 stretches a point at Z 10 to 10.5. Materials 23 and 338 to
                         // 341 are left unscaled.
                         f = Zmat / Zm;
-                        ReadSTL(FN, out D, out _, false);
+                        byte readOk = ReadSTL(FN, out D, out _, false);
                         for (var i1 = 1; i1 < D.Length; i1++)
                         {
                             D[i1].Point1Z = D[i1].Point1Z * f;
                             D[i1].Point2Z = D[i1].Point2Z * f;
                             D[i1].Point3Z = D[i1].Point3Z * f;
                         }
-                        SaveFieldInFile(ref D, FN);
+                        if (readOk == 1)
+                            SaveFieldInFile(ref D, FN);
 
                     }
             }
