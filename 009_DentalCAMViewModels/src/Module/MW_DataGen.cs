@@ -612,19 +612,19 @@ namespace DentalCAM.ViewModels.Module
             {
                 // Vertices within 0.2 of the chosen Z bound stay in place. All other vertices move
                 // 1.3 along the vector, e.g. NV (0,0,1) with Jaw -1 moves Z by -1.3.
-                if (Math.Abs(myFe[n].Point1Z - YZBounds[Jaw * (-1) + 1]) > 0.2)
+                if (Math.Abs(myFe[n].Point1Z - YZBounds[Jaw * (-1)]) > 0.2)
                 {
                     myFe[n].Point1X = myFe[n].Point1X + NV.X * TransToolDiam_egal * Jaw;
                     myFe[n].Point1Y = myFe[n].Point1Y + NV.Y * TransToolDiam_egal * Jaw;
                     myFe[n].Point1Z = myFe[n].Point1Z + NV.Z * TransToolDiam_egal * Jaw;
                 }
-                if (Math.Abs(myFe[n].Point2Z - YZBounds[Jaw * (-1) + 1]) > 0.2)
+                if (Math.Abs(myFe[n].Point2Z - YZBounds[Jaw * (-1)]) > 0.2)
                 {
                     myFe[n].Point2X = myFe[n].Point2X + NV.X * TransToolDiam_egal * Jaw;
                     myFe[n].Point2Y = myFe[n].Point2Y + NV.Y * TransToolDiam_egal * Jaw;
                     myFe[n].Point2Z = myFe[n].Point2Z + NV.Z * TransToolDiam_egal * Jaw;
                 }
-                if (Math.Abs(myFe[n].Point3Z - YZBounds[Jaw * (-1) + 1]) > 0.2)
+                if (Math.Abs(myFe[n].Point3Z - YZBounds[Jaw * (-1)]) > 0.2)
                 {
                     myFe[n].Point3X = myFe[n].Point3X + NV.X * TransToolDiam_egal * Jaw;
                     myFe[n].Point3Y = myFe[n].Point3Y + NV.Y * TransToolDiam_egal * Jaw;
