@@ -265,7 +265,7 @@ namespace DentalCAM.ViewModels.Module
                     {
                         ADp[I].Point2Z = Zd[0, I - 1] + offset;
                     }
-                    ADp[I].Point3Z = Zd[0, I];
+                    ADp[I].Point3Z = Zd[0, I == 1 ? I : I - 1];
                 }
                 MW_DataGen.SaveFieldInFile(ref ADp, MW_DataGen.GetInDir_MW() + "A5BG0.stl", false);
                 for (int I = 1; I < ADp.Length; I++)
@@ -279,7 +279,7 @@ namespace DentalCAM.ViewModels.Module
                     {
                         ADp[I].Point2Z = Zd[1, I - 1] - offset;
                     }
-                    ADp[I].Point3Z = Zd[1, I];
+                    ADp[I].Point3Z = Zd[1, I == 1 ? I : I - 1];
                 }
                 MW_DataGen.SaveFieldInFile(ref ADp, MW_DataGen.GetInDir_MW() + "A5BG1.stl", false);
 
