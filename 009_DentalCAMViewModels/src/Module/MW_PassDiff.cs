@@ -177,9 +177,9 @@ namespace DentalCAM.ViewModels.Module
                 }
             }
 
-            // The seed defaults to the first selected triangle; a ray hit on the mesh overrides it
-            // when one matches.
-            var cavityStartIndex = 1;
+            // The seed defaults to the lowest triangle near the centre, else the first selected
+            // triangle; a ray hit on the mesh overrides it when one matches.
+            var cavityStartIndex = indexDfE > 0 ? indexDfE : 1;
             if (mesh != null)
             {
                 // Ray cast upward in +Z from Z -30 through the box centre. On a miss it is shifted
@@ -200,7 +200,7 @@ namespace DentalCAM.ViewModels.Module
                 {
                     var epsilon = 0.0001f;
                     // The hit triangle is matched to WPU by all nine vertex coordinates within
-                    // 0.0001; without a match the seed stays at index 1.
+                    // 0.0001; without a match the seed stays at its default.
                     for (int i = 1; i < WPU.Length; ++i)
                     {
                         if (Math.Abs(WPU[i].Point1X - hit.P1.X) <= epsilon && Math.Abs(WPU[i].Point1Y - hit.P1.Y) <= epsilon && Math.Abs(WPU[i].Point1Z - hit.P1.Z) <= epsilon &&
@@ -219,7 +219,8 @@ namespace DentalCAM.ViewModels.Module
             // the following line.
             DfE.Color = 1;
             // Color 1 (MW_C_FILL) marks the seed the flood fill grows from.
-            WPU[cavityStartIndex].Color = 1;
+            if (cavityStartIndex < WPU.Length)
+                WPU[cavityStartIndex].Color = 1;
 
             return cavityStartIndex;
         }
