@@ -604,7 +604,9 @@ namespace DentalCAM.ViewModels.Module
 
             if (Checker == 1)
             {
-                var MDS = DS;
+                var MDS = new OutPut.NCdataSet();
+                MDS.Style = DS.Style;
+                Array.Copy(DS.MP, MDS.MP, DS.MP.Length);
                 DevideMK(S, ref DS);
 
                 // Z is stored negated. Dividing by -1 restores the sign before comparing with
@@ -1104,15 +1106,14 @@ namespace DentalCAM.ViewModels.Module
                 else
                     FI = "*.apt";
                 List<string> FL = Directory.GetFiles(SPF, FI).ToList();
-                // OpenOrCreate does not truncate, so a shorter output leaves old tail content
-                // behind.
-                using (var SW = new StreamWriter(File.Open(files[Sidecounter], FileMode.OpenOrCreate, FileAccess.Write, FileShare.Write)))
+                // Create truncates an existing file, so no old content remains.
+                using (var SW = new StreamWriter(File.Open(files[Sidecounter], FileMode.Create, FileAccess.Write, FileShare.Write)))
                 {
                     //zeile schreiben
                     for (short i = 0; i <= FL.Count() - 1; i++)
                     {
                         SO = new string[1];
-                        XML.Instance.ReadXMLExtern(SF + FL[i], ref SO);
+                        XML.Instance.ReadXMLExtern(FL[i], ref SO);
                         for (var j = 1; j < SO.Length; j++)
                         {
                             SW.WriteLine(SO[j]);
