@@ -51,6 +51,8 @@ namespace DentalCAM.ViewModels.Module {
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             });
+            var outputTask = p.StandardOutput.ReadToEndAsync();
+            var errorTask = p.StandardError.ReadToEndAsync();
 
             // nesting progress calc. for refresh main GUI
             try {
@@ -82,11 +84,11 @@ namespace DentalCAM.ViewModels.Module {
                 if (!canceled) {
                     // Both streams are read to the end before WaitForExit. Waiting first could
                     // block if the child fills a pipe buffer.
-                    string failureStr = p.StandardOutput.ReadToEnd();
+                    string failureStr = outputTask.Result;
                     // Keeps only the text after the last colon. With no colon, LastIndexOf gives
                     // -1 and the whole output is kept.
                     failureStr = failureStr.Substring(failureStr.LastIndexOf(":") + 1);
-                    string errorStr = p.StandardError.ReadToEnd();
+                    string errorStr = errorTask.Result;
                     p.WaitForExit();
 
                     // Checked before failureStr is replaced by a translated message below, which
