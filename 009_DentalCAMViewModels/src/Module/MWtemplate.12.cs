@@ -48,7 +48,7 @@ namespace DentalCAM.ViewModels.Module
                 writer.WriteLine(AddTab(2) + "<silhouette_offset>0.0</silhouette_offset>");
                 float silhouetteOffset = 0f;
                 // DefineTool gets its own zero offset for the silhouette cycle, so it never shares
-                // state with the main cycle's toolOffset.
+                // state with the main cycle's toolDiameter.
                 DefineTool(writer, ref Tool, ref fB, ref silhouetteOffset);
                 writer.WriteLine(AddTab(2) + "<machining_direction x=\"0\" y=\"0\" z=\"1\"/>");
                 writer.WriteLine(AddTab(2) + "<tool_direction x=\"0\" y=\"0\" z=\"1\"/>");
@@ -83,10 +83,10 @@ namespace DentalCAM.ViewModels.Module
                 toolDiameter -= Material.GetAmA_GES();
             }
 
-            // toolOffset must start at zero before DefineTool. It is passed by ref and is later
-            // overwritten with the containment offset.
+            // The GES-reduced diameter is passed by ref, so DefineTool can change it further.
+            // toolOffset later holds the containment offset.
             float toolOffset = 0f;
-            DefineTool(writer, ref Tool, ref fB, ref toolOffset);
+            DefineTool(writer, ref Tool, ref fB, ref toolDiameter);
             writer.WriteLine(AddTab(2) + "<gouge_check>");
             writer.WriteLine(AddTab(3) + "<status>true</status>");
             writer.WriteLine(AddTab(3) + "<check_flute>true</check_flute>");
