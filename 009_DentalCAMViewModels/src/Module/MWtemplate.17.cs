@@ -458,12 +458,12 @@ namespace DentalCAM.ViewModels.Module
                     // Rest finishing is enabled when a predecessor tool diameter is set. When no
                     // corner radius is given and the OEM 5-axis strategy is on, the corner radius
                     // defaults to half that diameter, so 2.0 gives 1.0.
-                    if (Convert.ToInt32(fB.GetParameter(ParameterAddresses.HK.FbMW.X_DPredecessorWZG)) > 0)
+                    if (Convert.ToSingle(fB.GetParameter(ParameterAddresses.HK.FbMW.X_DPredecessorWZG)) > 0)
                     {
                         writer.WriteLine(AddTab(3) + "<rest_finish>true</rest_finish>");
                         writer.WriteLine(AddTab(3) + "<rest_finish_big_dia>" + SetDecPunkt(fB.GetParameter(ParameterAddresses.HK.FbMW.X_DPredecessorWZG)) + "</rest_finish_big_dia>");
 
-                        if (Convert.ToInt32(fB.GetParameter(ParameterAddresses.HK.FbMW.X_CornerradiusVG)) > 0)
+                        if (Convert.ToSingle(fB.GetParameter(ParameterAddresses.HK.FbMW.X_CornerradiusVG)) > 0)
                         {
                             writer.WriteLine(AddTab(3) + "<rest_finish_big_corner_radius>" + SetDecPunkt(fB.GetParameter(ParameterAddresses.HK.FbMW.X_CornerradiusVG)) + "</rest_finish_big_corner_radius>");
                         }
