@@ -167,7 +167,7 @@ namespace DentalCAM.ViewModels.Module
                 // 0.
                 writer.WriteLine(AddTab(3) + "<clearance_shaft_upper>" + SetDecPunkt(oCut) + "</clearance_shaft_upper>");
                 writer.WriteLine(AddTab(3) + "<clearance_arbor_lower>0.2</clearance_arbor_lower>");
-                writer.WriteLine(AddTab(3) + "<clearance_arbor_lower>0.2</clearance_arbor_lower>");
+                writer.WriteLine(AddTab(3) + "<clearance_arbor_upper>0.2</clearance_arbor_upper>");
             }
 
             // The gouge tolerance uses GetCutTolerance mode 1, and the cut tolerance further down
