@@ -48,7 +48,7 @@ namespace DentalCAM.ViewModels.Module
             byte WithWing = 0;
             // Any predecessor tool diameter above zero marks a rest-finish pass. That changes the
             // wing gouge surface, the wing machining surface and the rest_stock_surf entry.
-            if (Convert.ToInt32(fB.GetParameter(ParameterAddresses.HK.FbMW.X_DPredecessorWZG)) > 0) { WithWing = 1; }
+            if (Convert.ToSingle(fB.GetParameter(ParameterAddresses.HK.FbMW.X_DPredecessorWZG)) > 0) { WithWing = 1; }
             // Typ 5 and Typ 7 leave MIRROR, ReverseSide and ReverseSideWave at zero. Every later
             // side decision then takes the non-mirrored path for them.
             if ((Typ != 7) && (Typ != 5))
@@ -846,7 +846,7 @@ namespace DentalCAM.ViewModels.Module
             {
                 if ((Convert.ToInt32(fB.GetParameter(FbMW.X_Angle)) == 0) && (Mill.mGS.Side0_ObjectShutterMarker == 1)  || (Convert.ToInt32(fB.GetParameter(FbMW.X_Angle)) == 1) && (Mill.mGS.Side1_ObjectShutterMarker == 1))
                 {
-                    if (Convert.ToInt32(fB.GetParameter(FbMW.X_DPredecessorWZG)) == 0)
+                    if (Convert.ToSingle(fB.GetParameter(FbMW.X_DPredecessorWZG)) == 0)
                     {
                         sClearing = Convert.ToSingle(Tool.GetParameter(HK.T.lS));
                         // The move is lS minus half of Imp_ZheightBLO0 plus 0.2, rounded to one
@@ -1002,7 +1002,7 @@ namespace DentalCAM.ViewModels.Module
                     Give5axAngle == 0 &&
                     ReverseSideWave == 0 &&
                     (Nesting.GetMaterialID(-1, true) != 134) &&  // Wachsbrücke wird über ein anderes Verfahren gemacht 
-                    Convert.ToInt32(fB.GetParameter(FbMW.X_DPredecessorWZG)) == 0) // nur bei Keramikkronen wenn keine Fahne zum orientieren verwendet wird
+                    Convert.ToSingle(fB.GetParameter(FbMW.X_DPredecessorWZG)) == 0) // nur bei Keramikkronen wenn keine Fahne zum orientieren verwendet wird
                 {
                     if (((MIRROR == 0) && (ReverseSide == 0)) || (Convert.ToString(fB.GetParameter(FbMW.X_FBName)).Contains("_GES_") == true))
                     {
@@ -1331,8 +1331,8 @@ namespace DentalCAM.ViewModels.Module
                     writer.WriteLine(AddTab(3) + "<rest_finish_big_dia>" + SetDecPunkt(fB.GetParameter(FbMW.X_DPredecessorWZG)) + "</rest_finish_big_dia>");
                     String strCRvg = "";
 
-                    // A null or empty corner radius is read as "0", so Convert.ToSingle does not
-                    // throw. Only a positive numeric radius is written as it is.
+                    // A null or empty corner radius is read as "0", so float.TryParse gets text.
+                    // Only a positive numeric radius is written as it is.
                     if ((fB.GetParameter(FbMW.X_CornerradiusVG) == null) || Convert.ToString(fB.GetParameter(FbMW.X_CornerradiusVG)) == "")
                     {
                         strCRvg = "0";
@@ -1341,7 +1341,8 @@ namespace DentalCAM.ViewModels.Module
                     {
                         strCRvg = Convert.ToString(fB.GetParameter(FbMW.X_CornerradiusVG));
                     }
-                    if (Convert.ToSingle(strCRvg) > 0 && IsNumber(fB.GetParameter(FbMW.X_CornerradiusVG)))
+                    float crVg;
+                    if (float.TryParse(strCRvg, out crVg) && crVg > 0 && IsNumber(fB.GetParameter(FbMW.X_CornerradiusVG)))
                         writer.WriteLine(AddTab(3) + "<rest_finish_big_corner_radius>" + SetDecPunkt(fB.GetParameter(FbMW.X_CornerradiusVG)) + "</rest_finish_big_corner_radius>");
                     else
                     {
@@ -1469,7 +1470,7 @@ namespace DentalCAM.ViewModels.Module
                 // ends 1 below the bottom. For example, a height of 20 and a cutting edge of 6
                 // give a start of 4.6 and an end of -11.
                 firstStartP = Nesting.GetHeight() / 2 - Convert.ToSingle(Tool.GetParameter(HK.T.LCuttingEdge)) + 0.6f;
-                writer.WriteLine(AddTab(3) + "<heights start=\"" + SetDecPunkt(firstStartP) + "\"end=\"" + SetDecPunkt((Nesting.GetHeight() / -2 - 1) * 1) + "\"/>");
+                writer.WriteLine(AddTab(3) + "<heights start=\"" + SetDecPunkt(firstStartP) + "\" end=\"" + SetDecPunkt((Nesting.GetHeight() / -2 - 1) * 1) + "\"/>");
             }
             // NBA prostheses with IndicationType 2 and tools under 2.2 mm cut from the top down to
             // -1.
@@ -1477,7 +1478,7 @@ namespace DentalCAM.ViewModels.Module
                 && Material.MaterialIsProsthesesNBA(Nesting.GetMaterialID(-1, true)) == 1
                 && Convert.ToDouble(Tool.GetParameter(HK.T.D)) < 2.2)
             {
-                writer.WriteLine(AddTab(3) + "<heights start=\"" + SetDecPunkt(Nesting.GetHeight() / 2) + "\"end=\"" + SetDecPunkt(-1) + "\"/>");
+                writer.WriteLine(AddTab(3) + "<heights start=\"" + SetDecPunkt(Nesting.GetHeight() / 2) + "\" end=\"" + SetDecPunkt(-1) + "\"/>");
             }
             if (Convert.ToString(fB.GetParameter(FbMW.X_FBName)) == "S20_SinSteg_180" ||
                 Convert.ToString(fB.GetParameter(FbMW.X_FBName)) == "S20_SinSteg_0")
