@@ -106,11 +106,10 @@ namespace DentalCAM.ViewModels.Module
             writer.WriteLine(AddTab(3) + $"<links_containment>");
             writer.WriteLine(AddTab(4) + $"<name>B01</name>");
 
-            if (Convert.ToInt32(fB.GetParameter(ParameterAddresses.HK.FbMW.X_PathSpacing)) == 0) { 
+            if (Convert.ToSingle(fB.GetParameter(ParameterAddresses.HK.FbMW.X_PathSpacing)) == 0) { 
                 // Hole boundary for link moves, pulled inward by the tool radius, the side
                 // allowance and a 0.05 margin. Example: D 2 and allowance 0.1 give -1 - 0.1 - 0.05
-                // = -1.15. Convert.ToInt32 rounds, so a path spacing that rounds to 0 also takes
-                // this branch.
+                // = -1.15. Only a path spacing of exactly 0 takes this branch.
                 mOffset = (Convert.ToSingle(Tool.GetParameter(ParameterAddresses.HK.T.D)) * (-1) / 2) - Convert.ToSingle(fB.GetParameter(ParameterAddresses.HK.FbMW.X_SideMeasurementSupplement)) - 0.05f;
                 writer.WriteLine(AddTab(4) + $"<offset>" + SetDecPunkt(mOffset) + $"</offset>");
             }
@@ -250,7 +249,7 @@ namespace DentalCAM.ViewModels.Module
 	            writer.WriteLine(AddTab(3) + $"<containment>");
 	            writer.WriteLine(AddTab(4) + $"<name>B01</name>");
 
-	            if (Convert.ToInt32(fB.GetParameter(ParameterAddresses.HK.FbMW.X_PathSpacing)) == 0)
+	            if (Convert.ToSingle(fB.GetParameter(ParameterAddresses.HK.FbMW.X_PathSpacing)) == 0)
 	            {
 		            // Inner hole for cusp mode. It uses the same formula as the link containment
 		            // but with a 0.1 margin, so passes stay 0.05 further inside than the links do.
@@ -336,7 +335,7 @@ namespace DentalCAM.ViewModels.Module
             }
 
             // This compares the spacing as a float, so the angle limit applies only when spacing
-            // is exactly 0. The earlier integer checks also accept spacings that round to 0.
+            // is exactly 0.
             if (Convert.ToSingle(fB.GetParameter(ParameterAddresses.HK.FbMW.X_PathSpacing)) == 0)
             {
                 writer.WriteLine(AddTab(3) + $"<angles>");
