@@ -133,7 +133,7 @@ namespace DentalCAM.ViewModels.Module
             {
                 // A path spacing of 0 takes the shorter formula. Subtracting 0 would give the same
                 // value, so both branches agree in that case.
-                if (Convert.ToInt32(fB.GetParameter(ParameterAddresses.HK.FbMW.X_PathSpacing)) == 0)
+                if (Convert.ToSingle(fB.GetParameter(ParameterAddresses.HK.FbMW.X_PathSpacing)) == 0f)
                 {
                     fr1 = Convert.ToSingle(
                               Tool.GetParameter(ParameterAddresses.HK.T.D)) * -0.5f -
