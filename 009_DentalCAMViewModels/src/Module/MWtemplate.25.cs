@@ -385,7 +385,7 @@ namespace DentalCAM.ViewModels.Module
                 writer.WriteLine(AddTab(3) + "<clearance_shaft_lower>0.0</clearance_shaft_lower>");
                 writer.WriteLine(AddTab(3) + "<clearance_shaft_upper>" + SetDecPunkt(AditionalMaterialOffset) + "</clearance_shaft_upper>");
                 writer.WriteLine(AddTab(3) + "<clearance_arbor_lower>0.2</clearance_arbor_lower>");
-                writer.WriteLine(AddTab(3) + "<clearance_arbor_lower>0.2</clearance_arbor_lower>");
+                writer.WriteLine(AddTab(3) + "<clearance_arbor_upper>0.2</clearance_arbor_upper>");
             }
             writer.WriteLine(AddTab(3) + "<tolerance>" +
                              SetDecPunkt(GetCutTolerance(ref fB, 1)) +
