@@ -427,10 +427,14 @@ namespace DentalCAM.ViewModels.Module
                 }
                 if (!fitContainment)
                 {
-                    // The open tag is written only for non-plan blanks or special blanks, but the
-                    // name and the closing tag below are always written. A change to either
-                    // condition has to be made in both places.
+                    // The open tag, the name and the closing tag below are always written; the
+                    // condition only selects the offset formula. A change to either condition has
+                    // to be made in both places.
                     if (Material.MaterialPlanBlank(Nesting.GetMaterialID(-1, true)) == 0 || Material.MaterialHasSpecialBlank(Nesting.GetMaterialID(-1, true), Convert.ToInt16(Nesting.GetBlankID()), ref minDynamicBlankLength, ref maxDynamicBlankLength) == 1)
+                    {
+                        writer.WriteLine(AddTab(3) + "<containment>");
+                    }
+                    else
                     {
                         writer.WriteLine(AddTab(3) + "<containment>");
                     }
@@ -443,7 +447,7 @@ namespace DentalCAM.ViewModels.Module
                     {
                         writer.WriteLine(AddTab(4) + "<name>B01</name>");
                     }
-                    // This must stay the same as the condition that opened <containment> above, so
+                    // This must stay the same as the condition tested before <containment> above, so
                     // that the chosen offset formula belongs to the element that was opened.
                     if (Material.MaterialPlanBlank(Nesting.GetMaterialID(-1, true)) == 0 || Material.MaterialHasSpecialBlank(Nesting.GetMaterialID(-1, true), Convert.ToInt16(Nesting.GetBlankID()), ref minDynamicBlankLength, ref maxDynamicBlankLength) == 1)
                     {
