@@ -85,10 +85,9 @@ namespace DentalCAM.ViewModels.Module
             }
             else if (Typ == 4)
             {
-                // Convert.ToInt32 rounds to the nearest integer, and halves go to even. D 0.5
-                // becomes 0 and takes the anti-rotation branch, while D 0.6 becomes 1 and takes
-                // the drill branch. The real boundary is therefore near 0.5, not 1.
-                if (System.Convert.ToInt32(Tool.GetParameter(DentalCAM.ViewModels.Module.ParameterAddresses.HK.T.D)) < 1)
+                // Tools below 1 mm take the anti-rotation allowance, all others the drill
+                // allowance.
+                if (System.Convert.ToSingle(Tool.GetParameter(DentalCAM.ViewModels.Module.ParameterAddresses.HK.T.D)) < 1)
                 {
                     ext = System.Convert.ToSingle(Tool.GetParameter(DentalCAM.ViewModels.Module.ParameterAddresses.HK.T.D)) - Material.GetAmA_AntiRotationProtection();
                 }
@@ -157,7 +156,7 @@ namespace DentalCAM.ViewModels.Module
                                 + ("<clearance_shaft_upper>" 
                                 + (SetDecPunkt(clearance_shaft) + "</clearance_shaft_upper>"))));
                 writer.WriteLine((AddTab(3) + "<clearance_arbor_lower>0.2</clearance_arbor_lower>"));
-                writer.WriteLine((AddTab(3) + "<clearance_arbor_lower>0.2</clearance_arbor_lower>"));
+                writer.WriteLine((AddTab(3) + "<clearance_arbor_upper>0.2</clearance_arbor_upper>"));
             }
             writer.WriteLine((AddTab(3)
                             + ("<tolerance>" 
@@ -476,11 +475,10 @@ namespace DentalCAM.ViewModels.Module
                 writer.WriteLine((AddTab(3) + "<rest_finish_big_dia>" 
                                 + (SetDecPunkt(fB.GetParameter(DentalCAM.ViewModels.Module.ParameterAddresses.HK.FbMW.X_DPredecessorWZG)) + "</rest_finish_big_dia>")));
                 float single;
-                // Convert.ToSingle runs before TryParse, so a non-numeric corner radius throws
-                // before TryParse is reached. With no positive radius the big corner radius falls
-                // back to half the predecessor diameter, but only when the OEM five-axis flag is
-                // 1. Otherwise it is omitted.
-                if (System.Convert.ToSingle(fB.GetParameter(DentalCAM.ViewModels.Module.ParameterAddresses.HK.FbMW.X_CornerradiusVG)) > 0 && float.TryParse(fB.GetParameter(DentalCAM.ViewModels.Module.ParameterAddresses.HK.FbMW.X_CornerradiusVG).ToString(), out single))
+                // A non-numeric corner radius fails TryParse and counts as none. With no positive
+                // radius the big corner radius falls back to half the predecessor diameter, but
+                // only when the OEM five-axis flag is 1. Otherwise it is omitted.
+                if (float.TryParse(fB.GetParameter(DentalCAM.ViewModels.Module.ParameterAddresses.HK.FbMW.X_CornerradiusVG)?.ToString(), out single) && single > 0)
                 {
                     writer.WriteLine(AddTab(3) + "<rest_finish_big_corner_radius>" + SetDecPunkt(fB.GetParameter(DentalCAM.ViewModels.Module.ParameterAddresses.HK.FbMW.X_CornerradiusVG)) + "</rest_finish_big_corner_radius>");
                 }
