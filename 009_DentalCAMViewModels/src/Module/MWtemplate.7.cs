@@ -557,7 +557,7 @@ namespace DentalCAM.ViewModels.Module
                     writer.WriteLine(AddTab(3) + "<rest_finish>true</rest_finish>");
                     writer.WriteLine(AddTab(3) + "<rest_finish_big_dia>" + SetDecPunkt(fB.GetParameter(ParameterAddresses.HK.FbMW.X_DPredecessorWZG)) + "</rest_finish_big_dia>");
                     string cornerRadius;
-                    // A null or empty corner radius is treated as "0", so Convert.ToSingle below
+                    // A null or empty corner radius is treated as "0", so float.TryParse below
                     // always receives text.
                     if ((fB.GetParameter(ParameterAddresses.HK.FbMW.X_CornerradiusVG) == null) || (fB.GetParameter(ParameterAddresses.HK.FbMW.X_CornerradiusVG).ToString() == ""))
                     {
@@ -567,7 +567,8 @@ namespace DentalCAM.ViewModels.Module
                     {
                         cornerRadius = fB.GetParameter(ParameterAddresses.HK.FbMW.X_CornerradiusVG).ToString();
                     }
-                    if ((Convert.ToSingle(cornerRadius) > 0f) && IsNumber(fB.GetParameter(ParameterAddresses.HK.FbMW.X_CornerradiusVG)))
+                    float cornerRadiusValue;
+                    if (float.TryParse(cornerRadius, out cornerRadiusValue) && (cornerRadiusValue > 0f) && IsNumber(fB.GetParameter(ParameterAddresses.HK.FbMW.X_CornerradiusVG)))
                     {
                         writer.WriteLine(AddTab(3) + "<rest_finish_big_corner_radius>" + SetDecPunkt(fB.GetParameter(ParameterAddresses.HK.FbMW.X_CornerradiusVG)) + "</rest_finish_big_corner_radius>");
                     }
@@ -649,11 +650,11 @@ namespace DentalCAM.ViewModels.Module
                 // plus 0.6, and ends 1 below the bottom. For example, height 20 and edge 5 give
                 // 5.6 down to -11.
                 float heightStart = (Nesting.GetHeight() / 2f) - Convert.ToSingle(Tool.GetParameter(ParameterAddresses.HK.T.LCuttingEdge)) + 0.6f;
-                writer.WriteLine(AddTab(3) + "<heights start=\"" + SetDecPunkt(heightStart) + "\"end=\"" + SetDecPunkt((Nesting.GetHeight() / -2f) - 1f) + "\"/>");
+                writer.WriteLine(AddTab(3) + "<heights start=\"" + SetDecPunkt(heightStart) + "\" end=\"" + SetDecPunkt((Nesting.GetHeight() / -2f) - 1f) + "\"/>");
             }
             if ((Convert.ToInt32(W.GetParameter(ParameterAddresses.WorkConstants.Imp_IndicationType)) == 2) && (Material.MaterialIsProsthesesNBA(Nesting.GetMaterialID(-1, true)) == 1) && (Convert.ToDouble(Tool.GetParameter(ParameterAddresses.HK.T.D)) < 2.2))
             {
-                writer.WriteLine(AddTab(3) + "<heights start=\"" + SetDecPunkt(Nesting.GetHeight() / 2f) + "\"end=\"" + SetDecPunkt(-1) + "\"/>");
+                writer.WriteLine(AddTab(3) + "<heights start=\"" + SetDecPunkt(Nesting.GetHeight() / 2f) + "\" end=\"" + SetDecPunkt(-1) + "\"/>");
             }
             writer.WriteLine(AddTab(2) + "</pattern>");
             writer.WriteLine(AddTab(2) + "<!-- links parameters -->");
