@@ -136,7 +136,7 @@ namespace DentalCAM.ViewModels.Module
             // The start point sits half a tool diameter plus 0.2 inside the work boundary, and is
             // centred in Y on the bar width. With F_Length 40, D 1.0, VSZ 5 and width 2.65 it is
             // x=39.3, y=6.325.
-            writer.WriteLine(AddTab(3) + "<u_shape_start_point x=" + SetDecPunkt(F_Length - System.Convert.ToSingle(Tool.GetParameter(T.D)) / 2 - 0.2F) + " y=" + SetDecPunkt(VSZ + ToolWidth / 2) + " z=0/>");
+            writer.WriteLine(AddTab(3) + "<u_shape_start_point x=\"" + SetDecPunkt(F_Length - System.Convert.ToSingle(Tool.GetParameter(T.D)) / 2 - 0.2F) + "\" y=\"" + SetDecPunkt(VSZ + ToolWidth / 2) + "\" z=\"0\"/>");
             writer.WriteLine(AddTab(3) + "<u_shape_x_length>" + SetDecPunkt(Side) + "</u_shape_x_length>");
             writer.WriteLine(AddTab(3) + "<u_shape_y_length>" + SetDecPunkt(ToolWidth) + "</u_shape_y_length>");
             writer.WriteLine(AddTab(3) + "<u_shape_first_pass_along>X</u_shape_first_pass_along>");
