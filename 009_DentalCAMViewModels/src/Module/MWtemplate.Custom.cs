@@ -30,11 +30,11 @@ namespace DentalCAM.ViewModels.Module {
             // Only the cutting feed passes through the HSC check and is rounded to a whole number;
             // plunge and retract use the raw X_VS at half and double its value.
             writer.WriteLine( AddTab(3) + "<feed>" + Math.Round((double)FP.CheckHSCParameter(fB.GetParameter(FbMW.X_VS), FbMW.X_VS, ref fB), 0).ToString() + "</feed>" );
-            // Plunge and retract use ToString without SetDecPunkt, so their decimal separator
-            // follows the current culture.
-            writer.WriteLine( AddTab(3) + "<plunge>" + (System.Convert.ToSingle(fB.GetParameter(FbMW.X_VS)) * 0.5f).ToString() + "</plunge>" );
+            // Plunge and retract use ToString with the invariant culture, so their decimal separator
+            // is always a point.
+            writer.WriteLine( AddTab(3) + "<plunge>" + (System.Convert.ToSingle(fB.GetParameter(FbMW.X_VS)) * 0.5f).ToString(System.Globalization.CultureInfo.InvariantCulture) + "</plunge>" );
 
-            writer.WriteLine( AddTab(3) + "<retract>" + (System.Convert.ToSingle(fB.GetParameter(FbMW.X_VS)) * 2f).ToString() + "</retract>" );
+            writer.WriteLine( AddTab(3) + "<retract>" + (System.Convert.ToSingle(fB.GetParameter(FbMW.X_VS)) * 2f).ToString(System.Globalization.CultureInfo.InvariantCulture) + "</retract>" );
             writer.WriteLine(AddTab(2) + "</rates>");
 
             writer.WriteLine(AddTab(2) + "<feed_rate_advanced>");
@@ -153,8 +153,8 @@ namespace DentalCAM.ViewModels.Module {
             else {
                 TooloffsetZ_end = -10;
             }
-            // The attribute text has no space before end, and this is written exactly as built.
-            writer.WriteLine(AddTab(3) + "<heights start=\"" + SetDecPunkt(TooloffsetZ) + "\"end=\"" + SetDecPunkt(TooloffsetZ_end) + "\"/>");
+            // The attribute text has a space before end.
+            writer.WriteLine(AddTab(3) + "<heights start=\"" + SetDecPunkt(TooloffsetZ) + "\" end=\"" + SetDecPunkt(TooloffsetZ_end) + "\"/>");
             writer.WriteLine(AddTab(3) + "<stepover>" + SetDecPunkt(fB.GetParameter(FbMW.X_PathSpacing)) + "</stepover>");
 
             writer.WriteLine(AddTab(3) + "<depth_step>" + SetDecPunkt(fB.GetParameter(FbMW.X_Deliver)) + "</depth_step>");
