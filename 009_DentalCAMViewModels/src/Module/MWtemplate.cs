@@ -103,7 +103,7 @@ namespace DentalCAM.ViewModels.Module
                         {
                             Create_Slot_Undercut_Drilling(writer, ref fB, ref Tool, 4, ref W);
                         }
-                        else if (Convert.ToInt32(fB.GetParameter(ParameterAddresses.HK.FbMW.X_DPredecessorWZG)) == 0)
+                        else if (Convert.ToSingle(fB.GetParameter(ParameterAddresses.HK.FbMW.X_DPredecessorWZG)) == 0)
                         {
                             Create_Rough(writer, ref fB, ref Tool, 4, ref W, ref RZE);
                         }
@@ -355,7 +355,7 @@ namespace DentalCAM.ViewModels.Module
                     if (ZCA > 0f)
                     {
                         // 2012 change z clearance if rough FB
-                        if (fb?.GetParameter(ParameterAddresses.HK.FbMW.X_FBName).ToString() != "R25_0")
+                        if (fb?.GetParameter(ParameterAddresses.HK.FbMW.X_FBName).ToString() == "R25_0")
                         {						// necessary to save approximating moves and time
                             DefaultClearenceRV = "<height>" + Math.Round(ZCA, 0) + "</height>";
                         }
