@@ -85,7 +85,7 @@ namespace DentalCAM.ViewModels.Module
         public static byte OEM_HasBarCodeScan()
         {
             if ((OEM.Instance.OEMID() == 20 || OEM.Instance.OEMID() == 26) || (OEM.Instance.OEMID() == 29 || OEM.Instance.OEMID() == 50) ||
-                GlobalV.S[(int)ParameterAddresses.HK.Set.Series].GetVal() as int? == 6 || GlobalV.MyComputer == 1)
+                Convert.ToDouble(GlobalV.S[(int)ParameterAddresses.HK.Set.Series].GetVal()) == 6 || GlobalV.MyComputer == 1)
             {
                 return 1;
             }
