@@ -947,8 +947,7 @@ namespace DentalCAM.ViewModels.Module
 				vk = 1;
 			}
 
-			// The check is made with ID 0 instead of MatID.
-			if (Caldefen.IsCaldefenDisk(0) == 1)
+			if (Caldefen.IsCaldefenDisk(MatID) == 1)
 			{
 				vk = 1;
 			}
