@@ -34,6 +34,7 @@ namespace DentalCAM.ViewModels.Module
       }
 
       else zL = new float[shapes.Count + 1][];
+      List<float> givenLayers = customMultiLayers;
 
       for (int i = 1; i < zL.Count(); i++)
       {
@@ -49,7 +50,7 @@ namespace DentalCAM.ViewModels.Module
           if (shapes != null && shapes.Any() && shapes[i - 1].Layers.Count > 1)
             NumberOfLayers = shapes[i - 1].Layers.Count;
 
-          if (shapes != null)
+          if (shapes != null && shapes.Any())
           {
             Blankheight = shapes[i - 1].BlankHeight;
             Layers = GetMaterialLayers(shapes[i - 1].MaterialID, Blankheight + " mm", shapes[i - 1].Diameter,
@@ -85,7 +86,7 @@ namespace DentalCAM.ViewModels.Module
           {
             // When no custom fractions are given, those of the shape are used. This path
             // dereferences shapes, so it needs shapes to be non-null.
-            if (!customMultiLayers.Any())
+            if (!givenLayers.Any())
             {
               customMultiLayers = shapes[i - 1].Layers;
             }
@@ -344,9 +345,9 @@ namespace DentalCAM.ViewModels.Module
 
           MW_DataGen.WriteSTL(tXLSname, T.ToMesh());
 
-          // An upper bound above 0 means GetZmultiColorBlank produced layer boundaries for this
+          // An upper bound above 1 means GetZmultiColorBlank produced layer boundaries for this
           // disc.
-          if (zL[1].GetUpperBound(0) > 0) // Blankheight_1
+          if (zL[1].GetUpperBound(0) > 1) // Blankheight_1
           {
             MW_DataGen.ReadSTL(dir + @"BD\D98MLS.stl", out D, out _, false);
 
