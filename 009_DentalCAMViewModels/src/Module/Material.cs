@@ -618,7 +618,10 @@ namespace DentalCAM.ViewModels.Module
                 {
                     if (OEMHasBlank((short)blockSizes[j].code, Convert.ToInt16(GlobalV.S[DentalCAM.ViewModels.Module.ParameterAddresses.HK.Set.Series].GetVal())) == 1)
                     {
-                        blockHeights.Add(blockSizes[j].code, blockSizes[j].z);
+                        if (!blockHeights.ContainsKey(blockSizes[j].code))
+                        {
+                            blockHeights.Add(blockSizes[j].code, blockSizes[j].z);
+                        }
                         blocks.Add(blockSizes[j]);
                     }
                 }
@@ -808,7 +811,7 @@ namespace DentalCAM.ViewModels.Module
                     matID = GetMaterialIDFromGridingInfo(108, false);
                     break;
                 case 108:
-                    matID = GetMaterialIDFromGridingInfo(291, true);
+                    matID = GetMaterialIDFromGridingInfo(108, true);
                     break;
                 case 336:
                     matID = GetMaterialIDFromGridingInfo(335, false);
