@@ -149,7 +149,7 @@ namespace DentalCAM.ViewModels.Module
                 materialManufacturer = material.MaterialManufacturer,
                 materialHolderType = material.MaterialHolderType is null ? null : (ParameterAddresses.CAMMaterialHolderType?)material.MaterialHolderType.Value,
                 softwareVersion = material.SoftwareVersion,
-                genericMaterial = material.GenericMaterial.Value,
+                genericMaterial = material.GenericMaterial.GetValueOrDefault(),
                 machineModels = material.MachineModels,
                 oeMs = material.OEMs,
                 materialDiameter = material.MaterialDiameter == null ? null : (ParameterAddresses.CAMMaterialDiameter?)Enum.Parse(typeof(ParameterAddresses.CAMMaterialDiameter), material.MaterialDiameter.ToString()),
