@@ -478,11 +478,11 @@ namespace DentalCAM.ViewModels.Module
                 SelW = GlobalV.Mp.SendWork(SelWork);
                 var rotAngleRaw = Convert.ToSingle(SelW.GetParameter(ParameterAddresses.WorkConstants.C_RotAngleStep));
 
-                // With a rotation step set, a negative rotation snaps to exactly minus that step.
-                // A positive one keeps the value it was given.
-                if (rotAngleRaw != 0 && Arel < 0)
+                // With a rotation step set, a rotation snaps to exactly that step in its own
+                // direction.
+                if (rotAngleRaw != 0 && Arel != 0)
                 {
-                    Arel = -rotAngleRaw;
+                    Arel = Arel < 0 ? -rotAngleRaw : rotAngleRaw;
                 }
 
                 // Nest_RotationZ is in radians; Arel arrives in degrees.
@@ -683,11 +683,12 @@ namespace DentalCAM.ViewModels.Module
                 World3D.Instance.SetAllowedAreaVisibility(true);
 
                 var selWork = World3D.Instance.CheckWIobjekt(Msim, pickedId, ref FNstl, ref TYP);
+                SelWork = selWork;
 
                 if (Button == 1 || Button == 2)
                 {
-                    // The local selWork is what gets selected, but the test below reads the
-                    // SelWork field, which is not updated in this mode.
+                    // The local selWork is what gets selected; the SelWork field holds the same
+                    // value in this mode.
                     Main.SelWlist(selWork);
                     if (SelWork > 0)
                     {
@@ -1048,9 +1049,9 @@ namespace DentalCAM.ViewModels.Module
                 World3D.Instance.CalcMousePosition(X, Y, ref mX, ref mY);
             }
 
-            // Only nesting-style work moves need a selection, yet this early return also skips the
-            // bar, cavity, drop and sinter-bar move handlers when nothing is selected.
-            if (SelWork == 0) return;
+            // Only nesting-style work moves need a selection, so only they return early when
+            // nothing is selected.
+            if (SelWork == 0 && (MouseAction == ma.Nesting || MouseAction == ma.CClampEdit)) return;
 
             if (SelWork > 0)
             {
