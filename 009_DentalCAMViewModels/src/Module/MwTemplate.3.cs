@@ -684,6 +684,10 @@ namespace DentalCAM.ViewModels.Module
                     {
                         writer.WriteLine(AddTab(3) + "<containment>");
                     }
+                    else
+                    {
+                        writer.WriteLine(AddTab(3) + "<containment>");
+                    }
                     // BC01 is chosen with the same MinCClampPointX test as the extrusion mesh, so
                     // both always appear together.
                     if (float.TryParse(W.GetParameter(WorkConstants.MinCClampPointX)?.ToString(), out ZA_Abutment) && Typ == 0)
@@ -782,7 +786,7 @@ namespace DentalCAM.ViewModels.Module
                 // The start height is the second point of the CaC mesh, negated and raised by
                 // BorderAddition.
                 MW_DataGen.GetPath(ref Pt3D, "CaC.stl");
-                writer.WriteLine(AddTab(3) + "<heights start=\"" + SetDecPunkt(Pt3D[1].Z * -1 + BorderAddition) + "\"end=\"coping_min_mach\"/>");    // bei 3. Sprungstufe fängt der Restrohling wieder an
+                writer.WriteLine(AddTab(3) + "<heights start=\"" + SetDecPunkt(Pt3D[1].Z * -1 + BorderAddition) + "\" end=\"coping_min_mach\"/>");    // bei 3. Sprungstufe fängt der Restrohling wieder an
             }
             else if (Typ == 0)
             {
@@ -804,7 +808,7 @@ namespace DentalCAM.ViewModels.Module
                         {
                             offset = Mill.mGS.HSC_Zval[Convert.ToInt32(fB.GetParameter(HK.FbMW.X_Angle))] * -1 - Convert.ToSingle(fB.GetParameter(HK.FbMW.X_Deliver));
                         }
-                        writer.WriteLine(AddTab(3) + "<heights start=\"" + SetDecPunkt(offset) + "\"end=\"coping_min_mach\"/>");
+                        writer.WriteLine(AddTab(3) + "<heights start=\"" + SetDecPunkt(offset) + "\" end=\"coping_min_mach\"/>");
                     }
                     else
                     {
