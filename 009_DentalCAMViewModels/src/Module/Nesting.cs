@@ -1233,7 +1233,7 @@ namespace DentalCAM.ViewModels.Module
             }
 
             World3D.Instance.Remove3D(Minidiator.Send("MainGetMainSimulator") as MeldeRix.CNCSim.Simulator, World3D.Instance.Typ3D.Blank, 0, 0);
-            for (int i = 0; i < nroco; ++i)
+            for (int i = 0; i < (nroco > 1 ? nroco - 1 : nroco); ++i)
             {
                 if (nroco > 1)
                 {
@@ -1583,8 +1583,8 @@ namespace DentalCAM.ViewModels.Module
 
         /// <summary>
         /// Picks the first free folder W001..W1000 under the blank folder. In Z4 CAM mode it always
-        /// takes W001. An existing folder is emptied, never reused with content. Creation uses the
-        /// blank folder even when folderName is given.
+        /// takes W001. An existing folder is emptied, never reused with content. Creation uses
+        /// folderName when given, else the blank folder.
         /// </summary>
         public static string GetFreeFoldername(string folderName = null)
         {
@@ -1593,19 +1593,19 @@ namespace DentalCAM.ViewModels.Module
             for (var i = 1; i <= 1000; i++)
             {
                 foldername = "W" + Format.fctAddZeros(i.ToString(), 3);
-                if (!Directory.Exists(blank.FolderName + foldername) || GlobalV.IsZ4CAM == 1)
+                if (!Directory.Exists(folderName + foldername) || GlobalV.IsZ4CAM == 1)
                 {
                     break;
                 }
             }
 
-            if (!Directory.Exists(blank.FolderName + foldername))
+            if (!Directory.Exists(folderName + foldername))
             {
-                Directory.CreateDirectory(blank.FolderName + foldername);
+                Directory.CreateDirectory(folderName + foldername);
             }
             else
             {
-                Transfer.ClearFolder(blank.FolderName + foldername);
+                Transfer.ClearFolder(folderName + foldername);
             }
 
             return foldername;
