@@ -119,8 +119,8 @@ namespace DentalCAM.ViewModels.Module
         }
 
         /// <summary>
-        /// Reads one record: the style byte, then Int32 values into MP in order until the end of
-        /// the file.
+        /// Reads one record: the style byte, then Int32 values into MP in order until MP is full
+        /// or the file ends.
         /// </summary>
         public static NCdataSet DeserializeNCdataSet(string fileName)
         {
@@ -130,7 +130,7 @@ namespace DentalCAM.ViewModels.Module
                 result.Style = reader.ReadByte();
 
                 int index = 0;
-                while (reader.BaseStream.Position < reader.BaseStream.Length)
+                while (index < result.MP.Length && reader.BaseStream.Position < reader.BaseStream.Length)
                 {
                     result.MP[index] = reader.ReadInt32();
                     index++;
@@ -146,9 +146,8 @@ namespace DentalCAM.ViewModels.Module
 
         public static void CreateIniFile(ref Mill.MillFileSet DLs, int index)
         {
-            // OpenOrCreate does not truncate, so a longer existing file keeps its tail after the
-            // new record.
-            using (BinaryWriter BW = new BinaryWriter(File.Open(GlobalV.Mp.GetCNCFolder(index, Nesting.GetBlank().DeletedShapesPrefixSum) + @"\" + Transfer.GetNCFileName(DLs.WNr, DLs.BIndex, -1), FileMode.OpenOrCreate, FileAccess.Write, FileShare.Write)))
+            // Create truncates an existing file, so only the new record remains.
+            using (BinaryWriter BW = new BinaryWriter(File.Open(GlobalV.Mp.GetCNCFolder(index, Nesting.GetBlank().DeletedShapesPrefixSum) + @"\" + Transfer.GetNCFileName(DLs.WNr, DLs.BIndex, -1), FileMode.Create, FileAccess.Write, FileShare.Write)))
             {
                 ATF(BW, GetToolChangeorder(DLs.TNr));
             }
