@@ -85,7 +85,7 @@ namespace DentalCAM.ViewModels.Module {
             foreach (string m in prefab.materialFilter) {
                 MatFilter += m + ";";
             }
-            MatFilter = MatFilter.TrimEnd(';');
+            MatFilter = (MatFilter ?? string.Empty).TrimEnd(';');
 
             RetCode = 1;
             Main.Protocol(DateTime.Now.ToString("dd.MM.yyyy  HH:mm:ss"), LogFileName);
@@ -437,6 +437,7 @@ namespace DentalCAM.ViewModels.Module {
                     iP[(int)ParameterAddresses.WorkConstants.Nest_UserMarkVY] = 9;
                 }
             } catch (Exception ex) {
+                RetCode = 0;
                 ExceptionHandler.TraceException(ex);
             }
 
