@@ -104,6 +104,7 @@ namespace DentalCAM.ViewModels.Module
 
                 // remove the current machines, the fetched ones are added again so they don't show up twice
                 Machines.Clear();
+                BetaMachineCounter = 0;
 
                 // If a cloud call throws partway through, the list keeps only the machines added
                 // so far and the event is not raised.
