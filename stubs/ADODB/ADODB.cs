@@ -16,7 +16,7 @@ using Microsoft.Data.Sqlite;
 
 namespace ADODB
 {
-    public enum CursorTypeEnum { adOpenForwardOnly = 0 }
+    public enum CursorTypeEnum { adOpenForwardOnly = 0, adOpenKeyset = 1 }
 
     public enum LockTypeEnum { adLockOptimistic = 3 }
 

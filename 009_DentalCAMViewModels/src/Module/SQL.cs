@@ -111,7 +111,7 @@ namespace DentalCAM.ViewModels.Module
         public static bool fctSaveRS(ref Connection CN, ref string RecSetName, ref object[,] Datenfeld)
         {
             var RS = new RecordsetClass();
-            RS.Open("SELECT * FROM " + RecSetName, CN, CursorTypeEnum.adOpenForwardOnly, LockTypeEnum.adLockOptimistic);
+            RS.Open("SELECT * FROM " + RecSetName, CN, CursorTypeEnum.adOpenKeyset, LockTypeEnum.adLockOptimistic);
 
             dynamic RScount = 0;
             if (!RS.BOF)
@@ -151,7 +151,7 @@ namespace DentalCAM.ViewModels.Module
         public static bool fctSaveDataSet(ref string DBName, ref string RSname, ref string Passwort, ref string IDFieldname, string ID, ref object[] DS, [Optional, DefaultParameterValue(false)] ref bool ScipIDfield)
         {
             Connection CN = new ConnectionClass();
-            if (fctGetDBconnection(DBName, ref CN) == false)
+            if (fctGetDBconnection(DBName, ref CN, Passwort) == false)
                 return false;
             var RS = new RecordsetClass();
 
@@ -192,7 +192,7 @@ namespace DentalCAM.ViewModels.Module
             bool functionReturnValue = false;
             Connection CN = new ConnectionClass();
 
-            if (fctGetDBconnection(DBName, ref CN) == false)
+            if (fctGetDBconnection(DBName, ref CN, Passwort) == false)
             {
                 functionReturnValue = false;
                 return functionReturnValue;
@@ -311,7 +311,8 @@ namespace DentalCAM.ViewModels.Module
                 else
                     RS.MoveFirst();
 
-                NewID = (int)RS.Fields[0].Value;
+                if (RS.Fields[0].Value != null && !(RS.Fields[0].Value is DBNull))
+                    NewID = (int)RS.Fields[0].Value;
 
                 for (short Feld = 1; Feld < DS.GetLength(0); Feld++)
                 {
@@ -380,7 +381,8 @@ namespace DentalCAM.ViewModels.Module
                 else
                     RS.MoveFirst();
 
-                NewID = (int)RS.Fields[0].Value;
+                if (RS.Fields[0].Value != null && !(RS.Fields[0].Value is DBNull))
+                    NewID = (int)RS.Fields[0].Value;
                 RS.Fields[Field].Value = Content;
                 RS.Update();
                 RS.Close();
