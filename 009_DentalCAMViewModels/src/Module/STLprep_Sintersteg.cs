@@ -440,6 +440,9 @@ namespace DentalCAM.ViewModels.Module
 
     public static void PrintSS()
     {
+      var prevH1 = SB_H1;
+      var prevH2 = SB_H2;
+      var prevH3 = SB_H3;
       SB_H1 = new tdFe[1];
       SB_H2 = new tdFe[1];
       SB_H3 = new tdFe[1];
@@ -528,6 +531,9 @@ namespace DentalCAM.ViewModels.Module
       }
       catch (Exception E)
       {
+        SB_H1 = prevH1;
+        SB_H2 = prevH2;
+        SB_H3 = prevH3;
         ExceptionHandler.TraceException(E);
       }
     }
