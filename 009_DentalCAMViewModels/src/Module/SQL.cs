@@ -349,7 +349,7 @@ namespace DentalCAM.ViewModels.Module
             }
         }
 
-        public static bool FctSaveIDDataSetField(string DBName, string RSName, string IDFieldname, ref object ID, short Field, short Content, ref int NewID, byte SQLiteCon = 0)
+        public static bool FctSaveIDDataSetField(string DBName, string RSName, string IDFieldname, ref object ID, short Field, int Content, ref int NewID, byte SQLiteCon = 0)
         {
             string Password = "";
             Connection CN = new ConnectionClass();

@@ -72,9 +72,9 @@ namespace DentalCAM.ViewModels.Module
                 // Field index 2 holds the status and field index 3 the error code, matching the
                 // column order used when the row is created.
                 DentalCAM.ViewModels.Module.SQL.FctSaveIDDataSetField(DBName, "STLProt", "ID", ref DSID, (Int16) 2, Status, ref help, 1);
-                // The error code is narrowed to Int16, so values outside -32768..32767 wrap; the
-                // default -100000 becomes a different number.
-                DentalCAM.ViewModels.Module.SQL.FctSaveIDDataSetField(DBName, "STLProt", "ID", ref DSID, (Int16) 3, (Int16) MillProcessErrorcode, ref help, 1);
+                // The error code is stored at full width so the default -100000 keeps its
+                // "no mill process error" meaning.
+                DentalCAM.ViewModels.Module.SQL.FctSaveIDDataSetField(DBName, "STLProt", "ID", ref DSID, (Int16) 3, MillProcessErrorcode, ref help, 1);
             }
             catch
             {}
