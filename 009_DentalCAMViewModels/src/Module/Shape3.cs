@@ -20,7 +20,7 @@ namespace DentalCAM.ViewModels.Module
                 using (BinaryWriter STLfile = new BinaryWriter(File.Open(MergeFile, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Write)))
                     {
                     int TotalFacets = 0;
-                    STLfile.Write(LayerChars);
+                    STLfile.Write(System.Text.Encoding.ASCII.GetBytes(LayerChars.PadRight(80)));
                     STLfile.Write(TotalFacets);
                     while (!Layer.EndOfStream)
                     {
@@ -28,9 +28,9 @@ namespace DentalCAM.ViewModels.Module
                         if (str.EndsWith(".stl", StringComparison.Ordinal)
                             && !str.EndsWith("_E.stl", StringComparison.Ordinal)
                             && !str.EndsWith("_H.stl", StringComparison.Ordinal))
-                            CopySTL(PathName + str, MergeFile, ref TotalFacets);
+                            CopySTL(PathName + "\\" + str, MergeFile, ref TotalFacets);
                     }
-                    STLfile.Seek(81, SeekOrigin.Begin);
+                    STLfile.Seek(80, SeekOrigin.Begin);
                     STLfile.Write(TotalFacets);
                 }
             }
