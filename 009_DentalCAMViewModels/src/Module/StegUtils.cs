@@ -375,11 +375,13 @@ namespace DentalCAM.ViewModels.Module
             float distFromStartToSinBar = float.MaxValue;
             if (sinBarPos != null)
                 distFromStartToSinBar = (float)Math.Pow(Math.Pow(pinStartPoint.X - sinBarPos.x, 2) + Math.Pow(pinStartPoint.Y - sinBarPos.y, 2) + Math.Pow(pinStartPoint.Z - sinBarPos.z, 2), 0.5);
-            float distFromStartToWs = (float)Math.Pow(Math.Pow(pinStartPoint.X - workSpacePos.x, 2) + Math.Pow(pinStartPoint.Y - workSpacePos.y, 2) + Math.Pow(pinStartPoint.Z - workSpacePos.z, 2), 0.5);
+            float distFromStartToWs = float.MaxValue;
+            if (workSpacePos != null)
+                distFromStartToWs = (float)Math.Pow(Math.Pow(pinStartPoint.X - workSpacePos.x, 2) + Math.Pow(pinStartPoint.Y - workSpacePos.y, 2) + Math.Pow(pinStartPoint.Z - workSpacePos.z, 2), 0.5);
             // The SInBar hit is used only when it is nearer than the workspace hit and more than
-            // 0.5 mm away. Otherwise the workspace hit is used. If only SInBar was hit,
-            // workSpacePos is null here.
-            var takenPos = (distFromStartToSinBar < distFromStartToWs && distFromStartToSinBar > 0.5f) ? sinBarPos : workSpacePos;
+            // 0.5 mm away. Otherwise the workspace hit is used. If only SInBar was hit, the
+            // SInBar hit is used.
+            var takenPos = (workSpacePos == null || (distFromStartToSinBar < distFromStartToWs && distFromStartToSinBar > 0.5f)) ? sinBarPos : workSpacePos;
 
             int PI = FindOnPath(takenPos.x, takenPos.y, ref PE);
             pinEndPoint.X = PE[PI].X;
