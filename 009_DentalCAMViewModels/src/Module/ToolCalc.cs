@@ -69,8 +69,9 @@ namespace DentalCAM.ViewModels.Module
                 SkipPoints = 1;
 
             //Get collition area including offset for extra optimisation areas in Z dir
-            for (dx = -DS_offset; dx <= DS_offset + SkipPoints; dx += SkipPoints)
-                for (dy = -DS_offset; dy <= DS_offset + SkipPoints; dy += SkipPoints)
+            var ScanRange = Math.Max(Math.Max(DS_offset, DKS_offset), DK);
+            for (dx = -ScanRange; dx <= ScanRange + SkipPoints; dx += SkipPoints)
+                for (dy = -ScanRange; dy <= ScanRange + SkipPoints; dy += SkipPoints)
                 {
                     // Distance is rounded to whole cells, so a cell at 10.4 counts as radius 10.
                     var R = (Single)Math.Round(Math.Pow(Math.Pow((dx), 2) + Math.Pow((dy), 2), 0.5), 0);
