@@ -616,11 +616,11 @@ namespace DentalCAM.ViewModels.Module
             if (Tools.CNCTools[toolIndex].ToolCamNumber % 10 == (int)ToolType.ConusMill_5C || Tools.CNCTools[toolIndex].ToolCamNumber % 10 == (int)ToolType.TorusMill)
             {
                 // The first test accepts universal tools of any length series. The later tests
-                // compare the whole cam number divided by 10, so for 1000-series numbers (for
-                // example 1042, which gives 104) only the first test can match.
-                if (Tools.CNCTools[toolIndex].ToolCamNumber / 10 % 10 == 0 || Tools.CNCTools[toolIndex].ToolCamNumber / 10 == 1 ||
-                    Tools.CNCTools[toolIndex].ToolCamNumber / 10 == 2 || Tools.CNCTools[toolIndex].ToolCamNumber / 10 == 4 ||
-                    Tools.CNCTools[toolIndex].ToolCamNumber / 10 == 6 || Tools.CNCTools[toolIndex].ToolCamNumber / 10 == 7)
+                // compare the cam number without the +1000 offset divided by 10, so 1000-series
+                // numbers (for example 1042, which gives 4) match like their base numbers.
+                if (Tools.CNCTools[toolIndex].ToolCamNumber / 10 % 10 == 0 || Tools.CNCTools[toolIndex].ToolCamNumber % 1000 / 10 == 1 ||
+                    Tools.CNCTools[toolIndex].ToolCamNumber % 1000 / 10 == 2 || Tools.CNCTools[toolIndex].ToolCamNumber % 1000 / 10 == 4 ||
+                    Tools.CNCTools[toolIndex].ToolCamNumber % 1000 / 10 == 6 || Tools.CNCTools[toolIndex].ToolCamNumber % 1000 / 10 == 7)
                 {
                     return true;
                 }
