@@ -79,7 +79,7 @@ namespace DentalCAM.ViewModels.Module
 
             // Truncating the measured size to int can cut off a fractional pixel at the right and
             // bottom edges.
-            img = new Bitmap((int)textSize.Width, (int)textSize.Height);
+            img = new Bitmap(Math.Max(1, (int)textSize.Width), Math.Max(1, (int)textSize.Height));
             drawing = Graphics.FromImage(img);
 
             //Hintergrund füllen dd 8.14.3
