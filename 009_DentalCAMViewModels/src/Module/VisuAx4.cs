@@ -31,7 +31,7 @@ namespace DentalCAM.ViewModels.Module
         }
 
         /// <summary>
-        /// Keeps the highest Z per cell. The first write sets Z0 but leaves Ci untouched; later
+        /// Keeps the highest Z per cell. The first write sets Z0 and Ci; later
         /// writes replace Ci only when Z is higher.
         /// </summary>
         private static void SetGV(ref GraficGrid[,] GD, int X, int Y, float Z, ref Grafic.GraficPoint CI)
@@ -40,6 +40,7 @@ namespace DentalCAM.ViewModels.Module
             {
                 GD[X, Y].Used0 = 1;
                 GD[X, Y].Z0 = Z;
+                GD[X, Y].Ci = CI;
             }
             else
             {
