@@ -464,9 +464,13 @@ namespace DentalCAM.ViewModels.Module
                 // The tooth-number search starts at ToothNumbers, while PartType and
                 // IsScrewRetained move the other index, so both finds run independently.
                 var _index = index;
+                var _end = index;
+                string _tag = "";
+                if (FindXML("</ToothNumbers>", ref _end, ref _tag, ">", "<") != 1)
+                    _end = XmlData.Length;
                 FindXML("<PartType>", ref index, ref _ptype, ">", "<");
                 FindXML("IsScrewRetained", ref index, ref _isScrewRetained, ">", "<");
-                while (FindXML("<int>", ref _index, ref _constructionType, ">", "<") == 1)
+                while (FindXML("<int>", ref _index, ref _constructionType, ">", "<") == 1 && _index <= _end)
                 {
                     // Throws if a listed tooth number has no entry in constructionInfo.
                     _indication.Add(GetIndicationTypeForTooth(constructionInfo[Convert.ToInt32(_constructionType)], _isScrewRetained, _ptype));
