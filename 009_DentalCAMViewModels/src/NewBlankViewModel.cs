@@ -1120,10 +1120,10 @@ namespace DentalCAM.ViewModels
                 }
             }
 
-            if (index == 2)
+            if (index == 1)
             {
-                // This branch runs only for index 2. SetMaterialSet passes index 1 for a blank
-                // change, which reaches neither branch.
+                // This branch runs only for index 1, which SetMaterialSet passes for a blank
+                // change.
                 Material.GetHList(Convert.ToInt32(SelectedMaterialID), Convert.ToInt16(SelectedBlankID), ref tempArray);
 
                 if (tempArray.Length > 1)
@@ -1173,7 +1173,7 @@ namespace DentalCAM.ViewModels
             }
 
             // The Kennung value doubles as the FGMs_Change index: 0 reloads scalings and
-            // dimensions, and 2 reloads heights.
+            // dimensions, and 1 reloads heights.
             FGMs_Change(Kennung, false);
 
             if (Kennung == 0)
@@ -1546,10 +1546,10 @@ namespace DentalCAM.ViewModels
             short CntLength;
 
             // External UI and Z4CAM use a timestamp ID. Dots and colons become hyphens so the ID
-            // works as a folder name, and "hh" is the 12-hour clock.
+            // works as a folder name, and "HH" is the 24-hour clock.
             if (ExternUI.Instance.ExternUI_Type() > 0 || GlobalV.IsZ4CAM == 1)
             {
-                ID = DateTime.Now.ToString("dd.MM.yyyy hh:mm:ss").Replace(".", "-").Replace(":", "-");
+                ID = DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss").Replace(".", "-").Replace(":", "-");
             }
             else
             {
@@ -2015,7 +2015,11 @@ namespace DentalCAM.ViewModels
             IsSaveButtonEnabled = true;
 
             // Copy is enabled only for generic discs, and edit and delete only for user-defined
-            // materials. None of the three is reset to false here.
+            // materials. All three are reset to false first.
+            IsCopyButtonEnabled = false;
+            IsEditButtonEnabled = false;
+            IsDeleteButtonEnabled = false;
+
             if (SelectedMaterial.IsGenericMaterial && SelectedMaterial.Shape == ParameterAddresses.CAMMaterialShape.Disc)
             {
                 IsCopyButtonEnabled = true;
