@@ -147,8 +147,8 @@ namespace DentalCAM.ViewModels
             Name = name;
             HolderType = holderType;
 
-            // This list still holds every code from the parameters, filtered or not; the indexes
-            // used further down refer to it.
+            // This list still holds every code from the parameters, filtered or not; the pairing
+            // checks further down read it.
             MaterialCodes = iP[(int)WorkConstants.Imp_MatIDfilterPrefab].ToString().Split(';').ToList();
             MaterialSubgroups = new List<string>();
             MaterialSubgroupGroupText = Tx.T("Blank.MaterialGroup");
@@ -182,11 +182,11 @@ namespace DentalCAM.ViewModels
                 MaterialSubgroupGroupValue = Module.Material.GetMaterialSubgroup(Convert.ToInt32(codes[0])).ToString();
                 MaterialComboBoxVisibility = Visibility.Hidden;
                 // The holder type selects which of the two paired codes applies; the index refers
-                // to the unfiltered list.
+                // to the filtered list.
                 if (HolderType == CAMMaterialHolderType.NTTradingUnilateral)
-                    MaterialsSelectedIndex = MaterialCodes.IndexOf("261");
+                    MaterialsSelectedIndex = codes.IndexOf("261");
                 else if (HolderType == CAMMaterialHolderType.NTTradingBilateral)
-                    MaterialsSelectedIndex = MaterialCodes.IndexOf("51");
+                    MaterialsSelectedIndex = codes.IndexOf("51");
             }
             else
             {
