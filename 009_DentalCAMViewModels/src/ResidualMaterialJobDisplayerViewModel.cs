@@ -645,9 +645,22 @@ namespace DentalCAM.ViewModels
                                         var capturedBlank = blank;
                                         Task.Run(() =>
                                         {
-                                            if (MW_DataGen.ReadSTL(capturedStlFile, out tdFe[] tdFeArray, out ColoredMeshf tdColoredMeshfObject, false) == 1)
+                                            if (!GlobalSempahore.GetInstance(GlobalSempahoreInstance.MW_DataGenSTL_1).WaitOne(10000))
+                                                return;
+                                            bool success = false;
+                                            float[] extension = null;
+                                            try
                                             {
-                                                MW_DataGen.GetSTLExtension(tdFeArray, out float[] extension);
+                                                success = MW_DataGen.ReadSTL(capturedStlFile, out tdFe[] tdFeArray, out ColoredMeshf tdColoredMeshfObject, false) == 1;
+                                                if (success)
+                                                    MW_DataGen.GetSTLExtension(tdFeArray, out extension);
+                                            }
+                                            finally
+                                            {
+                                                GlobalSempahore.GetInstance(GlobalSempahoreInstance.MW_DataGenSTL_1).Release();
+                                            }
+                                            if (success)
+                                            {
                                                 Application.Current.Dispatcher.Invoke(() =>
                                                 {
                                                     // Any earlier FT meshes are removed before the new
@@ -1151,6 +1164,13 @@ namespace DentalCAM.ViewModels
             // The slice count covers every FTS_* file. It is used for colour spacing even when
             // some of those files are outside 01 to 15.
             int num = Directory.GetFiles(residualMaterialFolder, "FTS_*").Length;
+            if (stlSelectionVM != null)
+            {
+                foreach (var displayedStl in stlSelectionVM.FtSTL)
+                    if (displayedStl.worldId != -1)
+                        World3D.Instance.Remove3DID(simulator, displayedStl.worldId);
+                stlSelectionVM.FtSTL.Clear();
+            }
             for (int i = 1; i <= 15; i++)
             {
                 string text = residualMaterialFolder + "\\FTS_" + Format.fctAddZeros(i.ToString(), 2) + ".stl";
