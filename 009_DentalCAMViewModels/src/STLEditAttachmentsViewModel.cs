@@ -213,9 +213,9 @@ namespace DentalCAM.ViewModels
                     break;
 
                 case 0:
-                    // Saving with no contour built, i.e. step 3 never reached, sends the user back
-                    // to step 3 instead.
-                    if (SelK == null)
+                    // Saving with no contour built from a new pair of faces, or with no unselected
+                    // marker left on the ring, sends the user back to step 3 instead.
+                    if (SelK == null || EVok == 0 || Array.IndexOf(SelK, (byte)0, 1) < 0)
                     {
                         string tempStr = string.Empty;
                         MessageWindowLogic.OpenDialog(Tx.T("EditAttachment. Marking issue"), 1, ref tempStr, true);
