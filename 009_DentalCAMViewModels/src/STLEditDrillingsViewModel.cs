@@ -554,7 +554,8 @@ namespace DentalCAM.ViewModels
             {
                 try
                 {
-                    KreutzProdukt(ref MS[1], ref MS[3], ref drillVector);
+                    if (KreutzProdukt(ref MS[1], ref MS[3], ref drillVector) == 0 || float.IsNaN(drillVector.X))
+                        throw new InvalidOperationException();
 
                     // Flips the axis toward the viewed side and remembers that side. This must
                     // happen before CalcBM, which reads mSide.
@@ -978,6 +979,7 @@ namespace DentalCAM.ViewModels
             }
 
             Module.MW_DataGen.SaveFieldInFile(ref BDL, DDir + @"BD0.stl", false);
+            UnloadDesignCover();
             ID3Ddesign = Module.World3D.Instance.Add3Delement(Mediator.Instance.Send("MainGetMainSimulator") as Simulator, DDir + "BD0.stl", Module.World3D.Instance.Typ3D.DrillingCover, Module.Nesting.GetBlank().GetShape(0), -1, -1, 1, null, false);
         }
 
