@@ -190,8 +190,8 @@ namespace DentalCAM.ViewModels
             mAnzBevoreEdit = _work.DropCount();
             World3D.Instance.ShowOnlyWork(Minidiator.Send("MainGetMainSimulator", null) as MeldeRix.CNCSim.Simulator, Convert.ToInt16(work.GetParameter(ParameterAddresses.WorkConstants.Nest_Windex)), 1, 0, 0, 0);
             // Editing always starts in add mode, with the first tab selected.
-            TabButtonPressedCommand.Execute(1);
             CurrentlySelectedIndex = 0;
+            TabButtonPressedCommand.Execute(1);
         }
 
         /// <summary>
@@ -225,7 +225,7 @@ namespace DentalCAM.ViewModels
                         _drops[_selectedDropIdx].DropData.Diameter1 = Convert.ToSingle(GlobalV.S[ParameterAddresses.HK.Set.DDrops].GetVal());
                         _drops[_selectedDropIdx].DropData.Diameter0 = Convert.ToSingle(GlobalV.S[ParameterAddresses.HK.Set.DDrops1].GetVal());
                         // New STL-data for drop
-                        GenDropVLG(_drops[_selectedDropIdx].DropData.Diameter1, _drops[_selectedDropIdx].DropData.Diameter0);
+                        GenDropVLG(_drops[_selectedDropIdx].DropData.Diameter0, _drops[_selectedDropIdx].DropData.Diameter1);
                         // Copy new data to unused file
                         File.Copy(_editDir + DROP_FILENAME, _editDir + "Drop" + _selectedDropIdx + ".stl", true);
                         // Add the new data to the simulation
@@ -311,13 +311,13 @@ namespace DentalCAM.ViewModels
                 // Change drop state
                 if (DropAction == 2)
                 {
-                    TabButtonPressedCommand.Execute(1);
                     CurrentlySelectedIndex = 0;
+                    TabButtonPressedCommand.Execute(1);
                 }
                 else
                 {
-                    TabButtonPressedCommand.Execute(2);
                     CurrentlySelectedIndex = 1;
+                    TabButtonPressedCommand.Execute(2);
                 }
             }
             // The selection always ends on release, so later mouse moves do not drag anything
