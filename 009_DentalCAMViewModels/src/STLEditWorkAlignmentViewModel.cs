@@ -298,6 +298,8 @@ namespace DentalCAM.ViewModels
             _originalRotationX = Convert.ToSingle(_work.GetParameter(ParameterAddresses.WorkConstants.Nest_RotationX));
             _originalRotationY = Convert.ToSingle(_work.GetParameter(ParameterAddresses.WorkConstants.Nest_RotationY));
             _originalTranslationZ = Convert.ToSingle(_work.GetParameter(ParameterAddresses.WorkConstants.Nest_TranslationZ));
+            _currentAngleX = _originalRotationX;
+            _currentAngleY = _originalRotationY;
 
             Simulator simulator = Minidiator.Send("MainGetMainSimulator") as Simulator;
             SimulatorVisualizer visualizer = Minidiator.Send("MainGetMainVisualizer") as SimulatorVisualizer;
