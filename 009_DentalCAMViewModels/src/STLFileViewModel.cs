@@ -239,10 +239,10 @@ namespace DentalCAM.ViewModels
             get => _isSelected;
             set
             {
-                // Selection only changes while the checkbox is enabled, which needs a set
-                // indication and a compatible holder type. Setting the current value does nothing
-                // and sends no message.
-                if (IsCheckBoxEnabled && value != _isSelected)
+                // Selecting needs the checkbox to be enabled, which needs a set indication and a
+                // compatible holder type; deselecting is always allowed. Setting the current value
+                // does nothing and sends no message.
+                if ((IsCheckBoxEnabled || !value) && value != _isSelected)
                 {
                     _isSelected = value;
                     Minidiator.Send("StlFileViewModel.OnSelectionChanged", this);
