@@ -271,8 +271,16 @@ namespace DentalCAM.ViewModels
                     {
                         // The file is opened without truncating, so writing 80 zero bytes
                         // overwrites only the binary STL header in place. The triangle count and
-                        // facets after it are kept.
-                        writer.Write(myNulls);
+                        // facets after it are kept. ASCII STL files are left as they are.
+                        byte[] head = new byte[84];
+                        int got = writer.BaseStream.Read(head, 0, 84);
+                        writer.BaseStream.Position = 0;
+                        bool isAscii = got >= 5 && System.Text.Encoding.ASCII.GetString(head, 0, 5).ToLower() == "solid"
+                            && (got < 84 || 84L + 50L * BitConverter.ToUInt32(head, 80) != writer.BaseStream.Length);
+                        if (!isAscii)
+                        {
+                            writer.Write(myNulls);
+                        }
                     }
                 }
 
