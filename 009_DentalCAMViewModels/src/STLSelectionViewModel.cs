@@ -241,14 +241,14 @@ namespace DentalCAM.ViewModels
     }
 
     /// <summary>
-    /// The selected index is recomputed from the shown name before loading. The extension check is
-    /// case-sensitive, so a name ending in ".STL" is skipped.
+    /// The selected index is recomputed from the shown name before loading. The extension check
+    /// ignores case, so a name ending in ".STL" is read as well.
     /// </summary>
     public void ImportSTL(string fileName)
     {
       MachiningStrategiesSelectedIndex = FP.GetIndicationIndexFromName(SelectedMachiningStrategyType);
 
-      if (Path.GetExtension(fileName) == ".stl")
+      if (string.Equals(Path.GetExtension(fileName), ".stl", StringComparison.OrdinalIgnoreCase))
       {
         try
         {
