@@ -366,6 +366,8 @@ namespace DentalCAM.ViewModels
                 StoragePeroidForCalculatedObjects = StoragePeroidForCalculatedObjects.Replace(",", ".");
                 if (StoragePeroidForCalculatedObjects.Contains("."))
                     StoragePeroidForCalculatedObjects = StoragePeroidForCalculatedObjects.Substring(0,StoragePeroidForCalculatedObjects.IndexOf("."));
+                if (string.IsNullOrWhiteSpace(StoragePeroidForCalculatedObjects))
+                    StoragePeroidForCalculatedObjects = "0";
 
                 int storageValue = Convert.ToInt32(StoragePeroidForCalculatedObjects);
 
