@@ -54,13 +54,22 @@ namespace DentalCAM.ViewModels
     }
 
     /// <summary>
-    /// async void: an exception from the download is not caught here, so the downloads folder and
+    /// async void: an exception from the download is caught here, and then the downloads folder and
     /// help page are not opened.
     /// </summary>
     private async void OnRunUpdate()
     {
       Minidiator.Send("UpdateWindow.OnRunningUpdate");
-      await FileDownload.DownloadFileAsync(DownloadVersion.DownloadUrl, Path.Combine(FileDownload.GetDownloadsFolder(), "dentalcam_" + DownloadVersion.Version + ".exe"));
+      try
+      {
+        await FileDownload.DownloadFileAsync(DownloadVersion.DownloadUrl, Path.Combine(FileDownload.GetDownloadsFolder(), "dentalcam_" + DownloadVersion.Version + ".exe"));
+      }
+      catch (Exception ex)
+      {
+        Debug.WriteLine(ex);
+        Minidiator.Send("UpdateWindow.OnRanUpdate");
+        return;
+      }
       Minidiator.Send("UpdateWindow.OnRanUpdate");
       ProcessStartInfo info = new ProcessStartInfo { FileName = "explorer.exe", Arguments = "shell:Downloads", UseShellExecute = true };
       Process.Start(info);
