@@ -117,9 +117,9 @@ namespace DentalCAM.Localization {
             string fullDbKey = dbId.ToString();
             // Numeric ids become a zero-padded key, so 42 looks up "_DBID.000042". Other ids are
             // used as they stand.
-            if (int.TryParse(dbId.ToString(), out _)) {
+            if (int.TryParse(dbId.ToString(), out int numericId)) {
                 // db id - add prefix + pad for subsequent matching
-                fullDbKey = string.Format("_DBID.{0:000000}", dbId);
+                fullDbKey = string.Format("_DBID.{0:000000}", numericId);
             }
             string translated = Tx.T(fullDbKey);
 
