@@ -182,9 +182,18 @@ public class LicensingTabViewModel : ViewModelBase
             Minidiator.Send("LicenseTab.OnDownloadingUpdate", null);
             string url = LatestCAMVersion.DownloadLink;
             string outputPath = Path.Combine(FileDownload.GetDownloadsFolder(), "dentalcam_" + LatestCAMVersion.UpdateVersion + ".exe");
-            await FileDownload.DownloadFileAsync(url, outputPath);
-
-            Minidiator.Send("LicenseTab.OnDownloadedUpdate", null);
+            try
+            {
+                await FileDownload.DownloadFileAsync(url, outputPath);
+            }
+            catch (Exception)
+            {
+                return;
+            }
+            finally
+            {
+                Minidiator.Send("LicenseTab.OnDownloadedUpdate", null);
+            }
 
             var psi = new ProcessStartInfo
             {
