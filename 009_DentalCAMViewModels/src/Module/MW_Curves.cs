@@ -1360,14 +1360,14 @@ namespace DentalCAM.ViewModels.Module
                 var N = (float)Math.Pow(Math.Pow(V1.X, 2) + Math.Pow(V1.Y, 2) + Math.Pow(V1.Z, 2), 0.5);
                 var N2 = (float)Math.Pow(Math.Pow(V2.X, 2) + Math.Pow(V2.Y, 2) + Math.Pow(V2.Z, 2), 0.5);
                 var szam = Z / (N * N2);
-                if (szam == 1)
+                if (szam >= 1)
                 {
                     Angle = 0;
                 }
                 else
                 {
                     // This is acos(szam) written with atan: atan(-x/sqrt(1-x²)) + 2·atan(1). szam
-                    // = 1 is handled above because the square root would then be 0.
+                    // >= 1 is handled above because the square root would then be 0 or NaN.
                     Angle = (float)(Math.Atan(-szam / Math.Sqrt(-szam * szam + 1)) + 2 * Math.Atan(1));
                 }
 
