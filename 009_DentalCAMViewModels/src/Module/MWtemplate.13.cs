@@ -59,9 +59,9 @@ namespace DentalCAM.ViewModels.Module
 
 
             LinkAngle = 0;
-            // LinkAngle is passed by reference, so DefineTool may change it. Later steps assign it
-            // again before reading it.
-            DefineTool(writer, ref Tool, ref FB, ref LinkAngle, 0); //Fräser mit Winkel
+            // The GES-reduced D is passed by reference, so DefineTool may change it. Later steps
+            // assign D again before reading it.
+            DefineTool(writer, ref Tool, ref FB, ref D, 0); //Fräser mit Winkel
 
             /* SECTION: <gouge_check> */
             // Kollisionsprüfung
