@@ -86,6 +86,19 @@ namespace DentalCAM.Tests.Utils
         }
 
         [Fact]
+        public void XmlWriterKeepsTextWithGreaterThanAndAttributeValuesWithEquals()
+        {
+            string file = Path.Combine(folder, "inline.xml");
+            using (var writer = IOStreamHelper.CreateXMLWriter(file))
+            {
+                writer.WriteLine("<note>a > b</note>");
+                writer.WriteLine("<link href=\"http://host/?a=1&b=2\" slot=\"1\"/>");
+            }
+            Assert.Equal(new[] { "<note>a &gt; b</note>", "<link href=\"http://host/?a=1&amp;b=2\" slot=\"1\"/>", "" },
+                IOStreamHelper.ReadAllLines(file));
+        }
+
+        [Fact]
         public void ReadsAWindows1252FileAndRewritesItAsUtf8()
         {
             string file = Path.Combine(folder, "ansi.txt");

@@ -92,6 +92,19 @@ namespace DentalCAM.Tests.SetupUtils
         }
 
         [Fact]
+        public void SaveRSWithAValueOfTheWrongTypeKeepsTheTable()
+        {
+            ADODB.Connection cn = null;
+            Assert.True(modSQL.fctGetDBconnection(db, ref cn));
+            var rows = new object[,] { { 7 }, { "Mill" }, { "wide" } };
+            Assert.False(modSQL.fctSaveRS(ref cn, ref table, ref rows));
+            modSQL.CloseCN(ref cn);
+            var data = Query();
+            Assert.Equal(2, data.GetLength(1));
+            Assert.Equal("O'Brien", data[1, 1]);
+        }
+
+        [Fact]
         public void MissingFileGivesFalse()
         {
             object[,] data = null;

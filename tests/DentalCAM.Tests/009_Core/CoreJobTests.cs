@@ -80,6 +80,21 @@ namespace DentalCAM.Tests.Core
         }
 
         [Fact]
+        public void CloudMaterialWithoutAGenericFlagLoadsAsNotGeneric()
+        {
+            // The cloud leaves GenericMaterial out of the second disc.
+            File.WriteAllText(ApplicationInfo.UserDataPath + "\\Materials.json", @"{ ""BlockSizes"": [], ""Materials"": [
+                { ""Id"": ""00000000-0000-0000-0000-000000000007"", ""CAMMaterialCode"": ""7"", ""Name"": ""Zirconia"", ""Group"": 1,
+                  ""Subgroup"": 1, ""Shape"": 1, ""StrategyType"": 1, ""GenericMaterial"": false, ""MachineModels"": [ { ""MachineModelCode"": ""8"" } ] },
+                { ""Id"": ""00000000-0000-0000-0000-000000000009"", ""CAMMaterialCode"": ""9"", ""Name"": ""PMMA"", ""Group"": 3,
+                  ""Subgroup"": 10, ""Shape"": 1, ""StrategyType"": 1, ""MachineModels"": [ { ""MachineModelCode"": ""9"" } ] } ] }");
+
+            Assert.True(Material.GetMaterial());
+            Assert.Equal(1, Material.GetMaterialIndex(9));
+            Assert.False(Material.IsMaterialGeneric(9));
+        }
+
+        [Fact]
         public void CopiedMaterialIsReadBackWithTheOthersAtTheNextLoadAndTheSourceKeepsItsName()
         {
             Files.Input.Materials();

@@ -66,6 +66,31 @@ namespace DentalCAM.Tests.Files
             Assert.Equal(("W001", 12.5), (read.GetParameter(WorkConstants.Nest_WorkFolderName), read.GetParameter(WorkConstants.Nest_TranslationX)));
             Assert.Equal(folder + "W001\\", read.WorkFolder);
         }
+
+        [Fact]
+        public void EachDropOfAnOlderJobKeepsItsOwnCoordinates()
+        {
+            Input.Materials();
+            string folder = Input.BlankFolder();
+            string[] bd =
+            {
+                "JD=18", "ID=B18", "MI=7", "BN=98.5", "BH=14000", "AW=1",
+                "W1P" + WorkConstants.Nest_WorkFolderName + "=W001", "AD=2",
+                "X=1000;Y=2000;D0=1500;D1=900", "X=-3000;Y=4000;D0=1200;D1=800", "TC=0", "E;"
+            };
+            File.WriteAllLines(folder + "BD.dcm", bd);
+            File.WriteAllLines(folder + "\\BD.dcm", bd);
+            GlobalV.Mp = new MP();
+            GlobalV.Mp.AddWork();
+
+            new Job().ReadJobInformation(folder.TrimEnd('\\'));
+
+            Work work = GlobalV.Mp.SendWork(1);
+            Assert.Equal(2, work.DropCount());
+            Work.DropData first = work.GetDropData(1), second = work.GetDropData(2);
+            Assert.Equal((1f, 2f, 1.5f, 0.9f), (first.X, first.Y, first.Diameter0, first.Diameter1));
+            Assert.Equal((-3f, 4f, 1.2f, 0.8f), (second.X, second.Y, second.Diameter0, second.Diameter1));
+        }
     }
 
     [Collection("Core")]

@@ -56,6 +56,22 @@ namespace DentalCAM.Tests.Files
         }
 
         [Fact]
+        public void FootprintOfACutterWiderThanItsShaftReachesTheCutterEdge()
+        {
+            // A 2 mm end mill on a 1 mm shaft, on a 0.1 mm grid: the cutter spans 10 cells, the shaft 5.
+            var tool = new Tool();
+            tool.SetParameter(ParameterAddresses.HK.T.Typ, 0);
+            tool.SetParameter(ParameterAddresses.HK.T.D, 2f);
+            tool.SetParameter(ParameterAddresses.HK.T.DShaft, 1f);
+            tool.SetParameter(ParameterAddresses.HK.T.lS, 5f);
+            var area = new ToolCalc.ToolArea();
+
+            ToolCalc.GetToolArea3D(ref tool, 0, 0.1f, ref area);
+            Assert.Contains(area.RealTool.Skip(1), cell => cell.dX == -10 && cell.dY == 0);
+            Assert.Contains(area.OffsetTool.Skip(1), cell => cell.dX == 0 && cell.dY == 10);
+        }
+
+        [Fact]
         public void TrianglesAreRotatedMovedAndMeasured()
         {
             var triangle = new tdFe { Point2X = 3, Point3Y = 4, NormalX = 1 };
@@ -129,6 +145,41 @@ namespace DentalCAM.Tests.Files
             foreach (string name in new[] { "TF3_WS_C_W003.stl", "TF1_WS_C_W001.stl", "TF1_WS.stl", "TF1_WV_C_W001.stl", "BD.json" })
                 File.WriteAllText(Path.Combine(folder, name), "");
             Assert.Equal(new[] { 1, 3 }, DeadAreas.GetAllDeadAreaIds(folder));
+        }
+
+        [Fact]
+        public void DeadAreaFileOfAWorkIsListedByTheIdAfterItsPrefix()
+        {
+            string folder = Input.Folder();
+            foreach (string name in new[] { "work0010_TF9_WS_C_W009.stl", "TF1_WS_C_W001.stl" })
+                File.WriteAllText(Path.Combine(folder, name), "");
+            Assert.Equal(new[] { 1, 9 }, DeadAreas.GetAllDeadAreaIds(folder));
+        }
+    }
+
+    [Collection("Core")]
+    public class MachiningStepFileTests
+    {
+        [Fact]
+        public void StepLineWithFewerValuesThanWorkTypesLeavesTheOtherSlotsEmpty()
+        {
+            // GetFB looks at the nested blank's material after reading.
+            Input.Materials();
+            var blank = new Blank();
+            blank.Shapes.Add(new Blank.Shape { MaterialID = 7, BlankHeight = 14 });
+            Nesting.SetBlank(blank);
+            // Quality 0, step 1, parameter 5, then values for the first two work types only.
+            string file = FP.GetFBName(7, 0);
+            File.WriteAllText(file, "$0$1$5$2000$3000$" + Environment.NewLine);
+
+            FP.GetFB(7);
+            File.Delete(file);
+            FP.SetParaSets(0, 0);
+            object[] values = null;
+            FP.SendFB(1).GetParameterAray(5, ref values);
+
+            Assert.Equal(new object[] { 2.0, 3.0 }, values.Take(2));
+            Assert.All(values.Skip(2), value => Assert.Equal("", value));
         }
     }
 }

@@ -135,6 +135,22 @@ namespace DentalCAM.Tests.Files
             byte[] cipher = Convert.FromBase64String(File.ReadAllText(nc));
             Assert.True(cipher.Length > 25);
         }
+
+        [Fact]
+        public void CycleFileOfAnEarlierLongerRunIsReplacedByTheToolChangeAlone()
+        {
+            OutPut.LoadPostprocessor();
+            string cnc = Input.Folder();
+            GlobalV.Mp = new MP();
+            GlobalV.Mp.SetCNCFolder(cnc);
+            Nesting.SetBlank(new Blank());
+            var cycle = new Mill.MillFileSet { WNr = 1, BIndex = 12, TNr = 41 };
+            string nc = cnc + "\\W1B12.txt";
+            File.WriteAllText(nc, new string('A', 200)); // the cipher text an earlier run left
+
+            OutPut.CreateIniFile(ref cycle, 0);
+            Assert.Equal(25, new FileInfo(nc).Length);
+        }
     }
 
     [Collection("Core")]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Xml.Linq;
 using DentalCAM.Utils;
@@ -82,6 +83,65 @@ namespace DentalCAM.Tests.Files
             // The machine's protective volume (series 9 of the OEM list) is checked against.
             Assert.Contains("sv1", cycle.Elements("gouge_check").Elements("check_surf").Select(e => (string)e));
             Assert.Equal("true", (string)cycle.Element("machining_direction").Attribute("reverse"));
+        }
+
+        [Fact]
+        public void PreFabRoughCycleWritesPlungeAndRetractWithAPointInAnyCulture()
+        {
+            Input.Materials();
+            Guid oem = Guid.NewGuid();
+            string oemBefore = OEM.Instance.OemGuid;
+            OEM.Instance.UpdateOEM(new List<OemMachineModel> { new OemMachineModel(oem, Guid.NewGuid(), "Demo 5X", "9") },
+                new List<Oem> { new Oem(oem, GlobalV.S[HK.Set.OemID].GetVal().ToString(), "Demo") }, false);
+            var blank = new Blank { MachineType = "Demo 5X" };
+            blank.Shapes.Add(new Blank.Shape { MaterialID = 7, BlankHeight = 14 });
+            Nesting.SetBlank(blank);
+
+            FB step = Step((FbMW.X_Typ, 17), (FbMW.X_Number, "P17"), (FbMW.X_FBName, "R17_0"), (FbMW.X_VS, 1501),
+                (FbMW.X_PathSpacing, 0.5), (FbMW.X_Deliver, 0.3), (FbMW.X_CutTol, 0.01), (FbMW.X_GougheTol, 0.03), (FbMW.X_WZGStation, 5));
+            var tool = new Tool();
+            tool.SetParameter(HK.T.D, 2.0);
+            tool.SetParameter(HK.T.Typ, 1);
+            tool.SetParameter(HK.T.lS, 12);
+            tool.SetParameter(HK.T.DShaft, 3);
+            tool.SetParameter(HK.T.LCuttingEdge, 4);
+            tool.SetParameter(HK.T.LCollet, 20);
+            tool.SetParameter(HK.T.ConeStart, 0);
+            var work = new Work();
+            float rze = 10, zMin = -6, zMax = 5;
+            short wnr = 1, run = 1;
+            MW_DataGen.BarMarker[] bars = null;
+            Mill.PremillFlag[] premillBefore = Mill.mGS.PreMillM;
+            Mill.mGS.PreMillM = new Mill.PremillFlag[3];
+            Mill.mGS.PreMillM[1].Zstart = 5;
+            Mill.mGS.PreMillM[2].Zstart = 2;
+
+            string script = Input.Folder() + "\\Script.xml";
+            object series = GlobalV.S[HK.Set.Series].GetVal();
+            GlobalV.S[HK.Set.Series].SetValue(9);
+            CultureInfo cultureBefore = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                using (XMLStreamWriter writer = IOStreamHelper.CreateXMLWriter(script))
+                {
+                    MWtemplate.CreateHeader(writer);
+                    Assert.Equal(1, MWtemplate.CreateCircel(writer, ref step, ref tool, ref work, ref rze, ref wnr, ref bars, ref run, ref zMin, ref zMax));
+                    writer.WriteLine(MWtemplate.AddTab(0) + "</script>");
+                }
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = cultureBefore;
+                Mill.mGS.PreMillM = premillBefore;
+                GlobalV.S[HK.Set.Series].SetValue(series);
+                OEM.Instance.OemGuid = oemBefore;
+            }
+
+            // The outside calculation program reads every number with a decimal point, whatever the culture.
+            XElement cycle = XDocument.Load(script).Root.Element("cycle");
+            Assert.Equal("P17_01", (string)cycle.Attribute("name"));
+            Assert.Equal(("750.5", "3002"), ((string)cycle.Element("rates").Element("plunge"), (string)cycle.Element("rates").Element("retract")));
         }
     }
 }

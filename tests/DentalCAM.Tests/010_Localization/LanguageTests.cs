@@ -15,7 +15,7 @@ namespace DentalCAM.Tests.Localization
             string folder = Path.Combine(Language.GetDentalCAMPath(), "translations");
             Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(folder, "languagetest.txd"),
-                "<translation><culture name=\"en\"><text key=\"_DBID.900042\">Copy $$$ to $$$</text></culture>" +
+                "<translation><culture name=\"en\"><text key=\"_DBID.900042\">Copy $$$ to $$$</text><text key=\"_DBID.004242\">Paste</text></culture>" +
                 "<culture name=\"de-DE\"><text key=\"_DBID.900042\">Kopiere $$$ nach $$$</text></culture></translation>");
             Language.LoadTranslationFile();
             Language.TranslationFailed += failures.Add;
@@ -29,6 +29,13 @@ namespace DentalCAM.Tests.Localization
             Language.SelectLanguage(1);
             Assert.Equal("Kopiere $$$ nach b", Language.FormatString("900042", "$$$", "b"));
             Assert.Empty(failures);
+        }
+
+        [Fact]
+        public void PadsANumericIdGivenAsText()
+        {
+            Language.SelectLanguage(2);
+            Assert.Equal("Paste", Language.GetTranslatedStringById("4242"));
         }
 
         [Fact]
