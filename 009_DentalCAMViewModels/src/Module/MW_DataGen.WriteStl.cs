@@ -29,7 +29,7 @@ namespace DentalCAM.ViewModels.Module
         #region === External Data Flow =================================================================
 
         #region === Read STL-File ===
-#if false // repeat of ReadSTL in MW_DataGen.8.cs, which is the copy built
+#if false // repeat of ReadSTL in MW_DataGen.SurfacesAndReadStl.cs, which is the copy built
         public static byte ReadSTL(string FN, out tdFe[] D, out ColoredMeshf mesh, bool ignoreFileNotFound = false)
         {
             byte b2;
