@@ -1,5 +1,5 @@
-/* Stand-in for the native mesh toolkit MeshToolkit.dll behind 004_MeshToolkit's CBridge DllImports, written from
-   the C# callers (CBridge.cs, Operations.cs, 009 Material.BlankGeneration.cs). 004_MeshToolkit/MeshToolkit.csproj builds it with gcc
+/* Stand-in for the native mesh toolkit MeshToolkit.dll behind MeshToolkit's CBridge DllImports, written from
+   the C# callers (CBridge.cs, Operations.cs, 009 Material.BlankGeneration.cs). MeshToolkit/MeshToolkit.csproj builds it with gcc
    into libMeshToolkit.dll.so, a name .NET probes for DllImport("MeshToolkit.dll") on Linux.
    Real: data containers (typed items by key, reference counts), geometry containers (meshes, polylines), STL read
    (ASCII and binary; equal vertices welded) and write (binary), polyline files (one point "x;y;z" per line, an empty

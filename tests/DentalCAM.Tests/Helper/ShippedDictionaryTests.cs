@@ -31,10 +31,10 @@ namespace DentalCAM.Tests.Helper
             Language.LoadTranslationFile();
             Language.SelectLanguage(2);
 
-            Dictionary<string, int> li = TextIndexes(Path.Combine(root, "009_DentalCAMViewModels", "src", "Module", "Language.cs"));
+            Dictionary<string, int> li = TextIndexes(Path.Combine(root, "DentalCAM.ViewModels", "src", "Module", "Language.cs"));
             var missing = new List<string>();
             int numericCalls = 0;
-            foreach (string file in new[] { "009_DentalCAMViewModels", "006_DentalCAMViewsDialogsNewUI" }
+            foreach (string file in new[] { "DentalCAM.ViewModels", "DentalCAM.Views.Dialogs.NewUI" }
                 .SelectMany(part => Directory.EnumerateFiles(Path.Combine(root, part, "src"), "*.cs", SearchOption.AllDirectories)))
             {
                 string code = File.ReadAllText(file);

@@ -15,7 +15,7 @@ namespace DentalCAM.Tests.Views
     {
         private static readonly XNamespace X = "http://schemas.microsoft.com/winfx/2006/xaml";
         private static readonly string Root = FindRoot();
-        internal static readonly string Src = Path.Combine(Root, "006_DentalCAMViewsDialogsNewUI", "src");
+        internal static readonly string Src = Path.Combine(Root, "DentalCAM.Views.Dialogs.NewUI", "src");
         private static readonly string Dictionary = Path.Combine(Src, "Themes", "Styles.xaml");
 
         private static readonly Regex EventAttribute = new Regex(@"^(Handler|\w*(Click|Loaded|Changed|Down|Up|Move|Wheel|Opened|Closing|Rendered|Deactivated|Checked|Over|Drop|Enter|Input|Feedback))$");
@@ -103,7 +103,7 @@ namespace DentalCAM.Tests.Views
                         missing.Add($"{xaml}: resource {key}");
             }
             // the dictionary's own look-ups and the view models' Application.Current.FindResource
-            string viewModels = string.Concat(Directory.GetFiles(Path.Combine(Root, "009_DentalCAMViewModels", "src"), "*.cs", SearchOption.AllDirectories).Select(File.ReadAllText));
+            string viewModels = string.Concat(Directory.GetFiles(Path.Combine(Root, "DentalCAM.ViewModels", "src"), "*.cs", SearchOption.AllDirectories).Select(File.ReadAllText));
             foreach (Match m in Regex.Matches(viewModels + File.ReadAllText(Dictionary), @"FindResource\(""([^""]+)""\)|\{StaticResource\s+([^}\s]+)\}"))
                 if (!shared.Contains(m.Groups[1].Value + m.Groups[2].Value))
                     missing.Add($"resource {m.Groups[1].Value}{m.Groups[2].Value}");
