@@ -591,7 +591,7 @@ namespace DentalCAM.ViewModels
                                     {
                                         // If the semaphore is not free within 10 s, this work's FT
                                         // mesh is silently not loaded.
-                                        if (!GlobalSempahore.GetInstance(GlobalSempahoreInstance.MW_DataGenSTL_1).WaitOne(10000))
+                                        if (!GlobalSemaphore.GetInstance(GlobalSemaphoreInstance.MW_DataGenSTL_1).WaitOne(10000))
                                             return;
                                         bool success = false;
                                         float[] extension = null;
@@ -607,7 +607,7 @@ namespace DentalCAM.ViewModels
                                         {
                                             // The semaphore is released before the UI-thread call,
                                             // so the scene update does not hold the reader lock.
-                                            GlobalSempahore.GetInstance(GlobalSempahoreInstance.MW_DataGenSTL_1).Release();
+                                            GlobalSemaphore.GetInstance(GlobalSemaphoreInstance.MW_DataGenSTL_1).Release();
                                         }
                                         if (success)
                                         {
@@ -645,7 +645,7 @@ namespace DentalCAM.ViewModels
                                         var capturedBlank = blank;
                                         Task.Run(() =>
                                         {
-                                            if (!GlobalSempahore.GetInstance(GlobalSempahoreInstance.MW_DataGenSTL_1).WaitOne(10000))
+                                            if (!GlobalSemaphore.GetInstance(GlobalSemaphoreInstance.MW_DataGenSTL_1).WaitOne(10000))
                                                 return;
                                             bool success = false;
                                             float[] extension = null;
@@ -657,7 +657,7 @@ namespace DentalCAM.ViewModels
                                             }
                                             finally
                                             {
-                                                GlobalSempahore.GetInstance(GlobalSempahoreInstance.MW_DataGenSTL_1).Release();
+                                                GlobalSemaphore.GetInstance(GlobalSemaphoreInstance.MW_DataGenSTL_1).Release();
                                             }
                                             if (success)
                                             {

@@ -24,7 +24,7 @@ namespace DentalCAM.ViewModels.Module
 
         private int _numberOfWorks;
         public string FolderName { get; set; }
-        public const string CALULATED_DIRECTORY_FOLDERNAME = "Calculated";
+        public const string CALCULATED_DIRECTORY_FOLDERNAME = "Calculated";
 
         #endregion
 
@@ -558,14 +558,14 @@ namespace DentalCAM.ViewModels.Module
                                         var deadArea = workDeadAreaMapping[key].ToString();
 
                                         // Formatting to \\Calculated\\
-                                        var format = key.Substring(key.LastIndexOf(CALULATED_DIRECTORY_FOLDERNAME));
+                                        var format = key.Substring(key.LastIndexOf(CALCULATED_DIRECTORY_FOLDERNAME));
                                         var updatedKey = PathUtils.MakeRelativePath(key, format);
 
                                         // The sub-job index is the three characters just before the
                                         // first dot in the stored value, so that value must have at
                                         // least three characters in front of a '.'.
-                                        var deadAreaSujbobIndex = int.Parse(deadArea.Substring(deadArea.IndexOf(".") - 3,3));
-                                        workDeadAreaMappingJson[updatedKey] = new DeadAreaInfo(deadArea, true, deadAreaSujbobIndex);
+                                        var deadAreaSubjobIndex = int.Parse(deadArea.Substring(deadArea.IndexOf(".") - 3,3));
+                                        workDeadAreaMappingJson[updatedKey] = new DeadAreaInfo(deadArea, true, deadAreaSubjobIndex);
                                     }
                                     jsonObject["workDeadAreaMapping"] = JObject.FromObject(workDeadAreaMappingJson);
 

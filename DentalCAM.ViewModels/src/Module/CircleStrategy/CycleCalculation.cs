@@ -76,7 +76,7 @@ namespace DentalCAM.ViewModels.Module.CircleStrategy
         {
             // Creating the shared lock once, before any instance runs, means every later
             // GetInstance call for StlPathCalcExeLock finds the same semaphore.
-            GlobalSempahore.GetInstance(GlobalSempahoreInstance.StlPathCalcExeLock);
+            GlobalSemaphore.GetInstance(GlobalSemaphoreInstance.StlPathCalcExeLock);
         }
 
         /// <summary>
@@ -298,14 +298,14 @@ namespace DentalCAM.ViewModels.Module.CircleStrategy
                         Transfer.KillFile(MW_DataGen.GetMWDir() + "stop_stlpathcalc");
                         // Only one engine process runs at a time across instances; the release in
                         // finally keeps the lock from staying taken if ShellWait throws.
-                        GlobalSempahore.GetInstance(GlobalSempahoreInstance.StlPathCalcExeLock).WaitOne();
+                        GlobalSemaphore.GetInstance(GlobalSemaphoreInstance.StlPathCalcExeLock).WaitOne();
                         try
                         {
                             MW_Shell.ShellWait(MW_DataGen.GetMWCoreDir(blisk_grind_strategy) + "stlpathcalc.exe", StartPara, MW_DataGen.GetMWDir().Substring(0, MW_DataGen.GetMWDir().Length - 1), bShowApp: false, CheckCancelProcess: false, CopyLog: true, LogS: MW_DataGen.GetMWDir() + "stlpathcalc.log", LogD: NCOutFolder + "\\Log_C" + Format.fctAddZeros(this.cycleNumber.ToString(), 2) + ".log", CNCFolder, displayErrorMessage: false);
                         }
                         finally
                         {
-                            GlobalSempahore.GetInstance(GlobalSempahoreInstance.StlPathCalcExeLock).Release();
+                            GlobalSemaphore.GetInstance(GlobalSemaphoreInstance.StlPathCalcExeLock).Release();
                         }
 
                         // The engine signals failure by leaving stlpathcalc.err; the stop file,
@@ -491,7 +491,7 @@ namespace DentalCAM.ViewModels.Module.CircleStrategy
                 zFile = MW_DataGen.GetMWDir() + "Input" + WNr + "\\FT.stl";
                 // The same lock as the engine run guards FT.stl, so it is not copied while another
                 // engine process may be writing it.
-                GlobalSempahore.GetInstance(GlobalSempahoreInstance.StlPathCalcExeLock).WaitOne();
+                GlobalSemaphore.GetInstance(GlobalSemaphoreInstance.StlPathCalcExeLock).WaitOne();
                 try
                 {
                     if (File.Exists(zFile))
@@ -557,7 +557,7 @@ namespace DentalCAM.ViewModels.Module.CircleStrategy
                 }
                 finally
                 {
-                    GlobalSempahore.GetInstance(GlobalSempahoreInstance.StlPathCalcExeLock).Release();
+                    GlobalSemaphore.GetInstance(GlobalSemaphoreInstance.StlPathCalcExeLock).Release();
                 }
 
                 if (BNr == Mill.mGS.BindexRegenerateRestblank)

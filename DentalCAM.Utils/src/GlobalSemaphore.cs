@@ -7,7 +7,7 @@ namespace DentalCAM.Utils
   /// One named system semaphore per enum value, with initial and maximum count 1, so it works as a
   /// mutex across processes.
   /// </summary>
-  public class GlobalSempahore
+  public class GlobalSemaphore
   {
     #region Fields
 
@@ -15,8 +15,8 @@ namespace DentalCAM.Utils
     /// Not synchronized. It must be used from a single thread, or access must be serialized by the
     /// caller.
     /// </summary>
-    static Dictionary<GlobalSempahoreInstance, GlobalSempahore> instances =
-        new Dictionary<GlobalSempahoreInstance, GlobalSempahore>();
+    static Dictionary<GlobalSemaphoreInstance, GlobalSemaphore> instances =
+        new Dictionary<GlobalSemaphoreInstance, GlobalSemaphore>();
     
     Semaphore semaphore;
 
@@ -26,13 +26,13 @@ namespace DentalCAM.Utils
 
     #region PUBLIC - Static Methods
 
-    public static Semaphore GetInstance(GlobalSempahoreInstance instanceType)
+    public static Semaphore GetInstance(GlobalSemaphoreInstance instanceType)
     {
-        GlobalSempahore instance = instances.ContainsKey(instanceType) ? instances[instanceType] : null;
+        GlobalSemaphore instance = instances.ContainsKey(instanceType) ? instances[instanceType] : null;
 
         if (instance == null)
         {
-            instance = new GlobalSempahore(instanceType);
+            instance = new GlobalSemaphore(instanceType);
             instances[instanceType] = instance;
         }
 
@@ -48,7 +48,7 @@ namespace DentalCAM.Utils
     /// use GetInstance(..) for Getting an Instance      
     /// </summary>
     /// <param name="instanceType"></param>
-    private GlobalSempahore(GlobalSempahoreInstance instanceType)
+    private GlobalSemaphore(GlobalSemaphoreInstance instanceType)
     {
         // The Global\ prefix makes the name visible across all sessions on the machine.
         string uniqeName = @"Global\" + instanceType.ToString();
