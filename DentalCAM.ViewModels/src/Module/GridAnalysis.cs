@@ -44,23 +44,23 @@ namespace DentalCAM.ViewModels.Module
 			ToolCalc.ToolAreaSet[] CA = null;
 			CalcMonitor.ShowGrid(ref GD, -10f, 10f);
 			// The widening disc has a radius of two grid cells.
-			float num2 = MW_DataGen.GetMW_GS(null) * 2f;
-			OffsetArray<short> offsetArray;
+			float widenRadius = MW_DataGen.GetMW_GS(null) * 2f;
+			OffsetArray<short> styleCopy;
 			float MW_GS = MW_DataGen.GetMW_GS(null);
-			ToolCalc.GetToolArea2D(num2, MW_GS, 1, ref CA);
+			ToolCalc.GetToolArea2D(widenRadius, MW_GS, 1, ref CA);
 			// Seeds are sampled about every 0.5 mm. For example, a cell size of 0.05 gives
 			// round(0.5 / 0.05) = 10 cells.
-			short num3 = (short)Math.Round(0.5 / MW_GS);
+			short seedStep = (short)Math.Round(0.5 / MW_GS);
 			// RV holds 24 rays from 2 mm to 7 mm, used to test whether a seed is enclosed. PL
 			// holds 36 rays from 2 mm to 13 mm, used to find where the boundary starts.
 			CreatePKS(MW_GS, ref RV, 24, 7f, 2f);
 			CreatePKS(MW_GS, ref PL, 36, 13f, 2f);
 			// A ray only counts as blocked once it meets a point more than 1 mm above the seed.
 			float Tmin = 1f;
-			short num4 = 0;
-			for (int i = GD.GetLowerBound(0); i < GD.GetLength(0); i += num3)
+			short regionCount = 0;
+			for (int i = GD.GetLowerBound(0); i < GD.GetLength(0); i += seedStep)
 			{
-				for (int j = GD.GetLowerBound(1); j < GD.GetLength(1); j += num3)
+				for (int j = GD.GetLowerBound(1); j < GD.GetLength(1); j += seedStep)
 				{
 					// Only default-style cells with a value are tried. Cells already claimed by a
 					// region have a style above Default and are skipped, so no region is filled
@@ -72,21 +72,21 @@ namespace DentalCAM.ViewModels.Module
 						{
 							CalcMonitor.ShowGrid(ref GD, 0f, 10f);
 							CalcMonitor.PrintPoint(Side, Xpl, Ypl, 255, 255, 0, 8);
-							num4 = (short)(num4 + 1);
-							FillFit(ref GD, Side, ref PL, Xpl, Ypl, num4);
+							regionCount = (short)(regionCount + 1);
+							FillFit(ref GD, Side, ref PL, Xpl, Ypl, regionCount);
 						}
 					}
 				}
 			}
 			// Widening writes into a copy of the styles. Otherwise cells widened earlier in the
 			// same pass would widen again and spread across the whole grid.
-			offsetArray = new OffsetArray<short>(GD.GetLowerBound(0), GD.GetUpperBound(0), GD.GetLowerBound(1), GD.GetUpperBound(1));
+			styleCopy = new OffsetArray<short>(GD.GetLowerBound(0), GD.GetUpperBound(0), GD.GetLowerBound(1), GD.GetUpperBound(1));
 			CalcMonitor.ShowGrid(ref GD, 0f, 10f);
 			for (int i = GD.GetLowerBound(0); i < GD.GetLength(0); i++)
 			{
 				for (int j = GD.GetLowerBound(1); j < GD.GetLength(1); j++)
 				{
-					offsetArray[i, j] = GD[i, j].Side[Side].Style;
+					styleCopy[i, j] = GD[i, j].Side[Side].Style;
 				}
 			}
 			for (int i = GD.GetLowerBound(0); i < GD.GetLength(0); i++)
@@ -98,7 +98,7 @@ namespace DentalCAM.ViewModels.Module
 					{
 						for (int i2 = 1; i2 < CA.Length; i2++)
 						{
-							SetMG(i + CA[i2].dX, j + CA[i2].dY, ref offsetArray, GD[i, j].Side[Side].Style);
+							SetMG(i + CA[i2].dX, j + CA[i2].dY, ref styleCopy, GD[i, j].Side[Side].Style);
 						}
 					}
 				}
@@ -107,14 +107,14 @@ namespace DentalCAM.ViewModels.Module
 			{
 				for (int j = GD.GetLowerBound(1); j < GD.GetLength(1); j++)
 				{
-					GD[i, j].Side[Side].Style = offsetArray[i, j];
+					GD[i, j].Side[Side].Style = styleCopy[i, j];
 					if (GD[i, j].Side[Side].Style > ParameterAddresses.DfEcode.Fit)
 					{
 						CalcMonitor.PrintPoint(Side, i, j, 0, 255, 0);
 					}
 				}
 			}
-			RoundPL(ref GD, Side, num4);
+			RoundPL(ref GD, Side, regionCount);
 		}
 
 		/// <summary>
@@ -159,58 +159,58 @@ namespace DentalCAM.ViewModels.Module
 		private static byte FindStartingPLPoint(ref OffsetArray<Mill.GridValue> GD, byte Side, int X, int Y, ref CheckStraight[] RV, ref int Xpl, ref int Ypl)
 		{
 			byte result = 0;
-			int[] array = new int[RV.Length];
-			for (short num = 1; num < RV.Length; num = (short)(num + 1))
+			int[] firstGap = new int[RV.Length];
+			for (short ray = 1; ray < RV.Length; ray = (short)(ray + 1))
 			{
-				int num2 = 1;
+				int step = 1;
 				while (true)
 				{
-					if (num2 < RV[num].V.Length)
+					if (step < RV[ray].V.Length)
 					{
-						int i = X + RV[num].V[num2].dX;
-						int num3 = Y + RV[num].V[num2].dY;
-						if (GridHasValue(ref GD, Side, i, num3) == 0)
+						int cellX = X + RV[ray].V[step].dX;
+						int cellY = Y + RV[ray].V[step].dY;
+						if (GridHasValue(ref GD, Side, cellX, cellY) == 0)
 						{
-							array[num] = num2;
-							CalcMonitor.PrintPoint(Side, i, num3, 255, 255, 255, 2);
+							firstGap[ray] = step;
+							CalcMonitor.PrintPoint(Side, cellX, cellY, 255, 255, 255, 2);
 							break;
 						}
-						num2++;
+						step++;
 						continue;
 					}
 					break;
 				}
 			}
 			// Starts at the last index of ray 1, so only gaps that lie closer than that replace
-			// it. A value of 0 in array means the ray had no gap.
-			array[0] = RV[1].V.Length - 1;
-			short num4 = 1;
-			for (short num = 1; num < RV.Length; num = (short)(num + 1))
+			// it. A value of 0 in firstGap means the ray had no gap.
+			firstGap[0] = RV[1].V.Length - 1;
+			short nearestRay = 1;
+			for (short ray = 1; ray < RV.Length; ray = (short)(ray + 1))
 			{
-				if (array[0] > array[num] && array[num] > 0)
+				if (firstGap[0] > firstGap[ray] && firstGap[ray] > 0)
 				{
-					array[0] = array[num];
-					num4 = num;
+					firstGap[0] = firstGap[ray];
+					nearestRay = ray;
 				}
 			}
-			double num5 = 0.0;
-			PassKritSet[] v = RV[num4].V;
-			for (int num2 = 1; num2 < v.Length; num2++)
+			double highestZ = 0.0;
+			PassKritSet[] rayPoints = RV[nearestRay].V;
+			for (int step = 1; step < rayPoints.Length; step++)
 			{
-				PassKritSet passKritSet = v[num2];
-				int i = X + passKritSet.dX;
-				int num3 = Y + passKritSet.dY;
-				if (GridHasValue(ref GD, Side, i, num3) == 0)
+				PassKritSet offset = rayPoints[step];
+				int cellX = X + offset.dX;
+				int cellY = Y + offset.dY;
+				if (GridHasValue(ref GD, Side, cellX, cellY) == 0)
 				{
 					break;
 				}
 				// The first point along the ray is always taken. After that, a point is taken only
 				// if it is strictly higher.
-				if (GD[i, num3].Side[Side].Z > num5 || num2 == 1)
+				if (GD[cellX, cellY].Side[Side].Z > highestZ || step == 1)
 				{
-					num5 = (double)GD[i, num3].Side[Side].Z;
-					Xpl = i;
-					Ypl = num3;
+					highestZ = GD[cellX, cellY].Side[Side].Z;
+					Xpl = cellX;
+					Ypl = cellY;
 					result = 1;
 				}
 			}
@@ -248,29 +248,29 @@ namespace DentalCAM.ViewModels.Module
 			OffsetArray<byte> Lock = new OffsetArray<byte>(GD.GetLowerBound(0), GD.GetUpperBound(0), GD.GetLowerBound(1), GD.GetUpperBound(1));
 			while (true)
 			{
-				short num = 0;
-				float num2 = 0f;
-				for (short num3 = 1; num3 < CA.Length; num3 = (short)(num3 + 1))
+				short bestIndex = 0;
+				float bestZ = 0f;
+				for (short candidate = 1; candidate < CA.Length; candidate = (short)(candidate + 1))
 				{
-					int num4 = PL[PL.Length - 1].X + CA[num3].dX;
-					int num5 = PL[PL.Length - 1].Y + CA[num3].dY;
-					if (Lock[num4, num5] == 0)
+					int candX = PL[PL.Length - 1].X + CA[candidate].dX;
+					int candY = PL[PL.Length - 1].Y + CA[candidate].dY;
+					if (Lock[candX, candY] == 0)
 					{
-						CalcMonitor.PrintPoint(Side, num4, num5, 100, 100, 100);
-						if (GridHasValue(ref GD, Side, num4, num5) == 1 && GD[num4, num5].Side[Side].Style < ParameterAddresses.DfEcode.Fit && (num == 0 || GD[num4, num5].Side[Side].Z > num2))
+						CalcMonitor.PrintPoint(Side, candX, candY, 100, 100, 100);
+						if (GridHasValue(ref GD, Side, candX, candY) == 1 && GD[candX, candY].Side[Side].Style < ParameterAddresses.DfEcode.Fit && (bestIndex == 0 || GD[candX, candY].Side[Side].Z > bestZ))
 						{
-							num = num3;
-							num2 = GD[num4, num5].Side[Side].Z;
+							bestIndex = candidate;
+							bestZ = GD[candX, candY].Side[Side].Z;
 						}
 					}
 				}
-				if (num == 0)
+				if (bestIndex == 0)
 				{
 					return result;
 				}
-				int num6 = PL[PL.Length - 1].X + CA[num].dX;
-				int num7 = PL[PL.Length - 1].Y + CA[num].dY;
-				AddPLPoint(ref num6, ref num7, ref PL);
+				int nextX = PL[PL.Length - 1].X + CA[bestIndex].dX;
+				int nextY = PL[PL.Length - 1].Y + CA[bestIndex].dY;
+				AddPLPoint(ref nextX, ref nextY, ref PL);
 				LockPoints(ref Lock, Xm, Ym, ref PL, PL.Length - 1, PL.Length - 2, ref CLock);
 				// The loop counts as closed once the walk is within 0.4 mm of the first point.
 				// More than 9 elements are required, meaning at least 9 real points, so it cannot
@@ -302,103 +302,103 @@ namespace DentalCAM.ViewModels.Module
 					Lock[x2 + TLock[k].dX, y2 + TLock[k].dY] = 1;
 					CalcMonitor.PrintPoint(1, x2 + TLock[k].dX, y2 + TLock[k].dY, 255, 0, 0);
 				}
-				const float num = 1.6f;
-				float[] array = new float[3];
-				array[1] = (x - X) * MW_DataGen.GetMW_GS(null);
-				array[2] = (y - Y) * MW_DataGen.GetMW_GS(null);
+				const float pushDistance = 1.6f;
+				float[] direction = new float[3];
+				direction[1] = (x - X) * MW_DataGen.GetMW_GS(null);
+				direction[2] = (y - Y) * MW_DataGen.GetMW_GS(null);
 				// Turns the offset into a unit vector. If a point lies exactly on the centre, this
 				// divides by zero.
-				float num2 = (float)Math.Pow(Math.Pow(array[1], 2.0) + Math.Pow(array[2], 2.0), 0.5);
-				array[1] /= num2;
-				array[2] /= num2;
-				x += Convert.ToInt32(array[1] * num / MW_DataGen.GetMW_GS(null));
-				y += Convert.ToInt32(array[2] * num / MW_DataGen.GetMW_GS(null));
-				array[1] = (x2 - X) * MW_DataGen.GetMW_GS(null);
-				array[2] = (y2 - Y) * MW_DataGen.GetMW_GS(null);
-				num2 = (float)Math.Pow(Math.Pow(array[1], 2.0) + Math.Pow(array[2], 2.0), 0.5);
-				array[1] /= num2;
-				array[2] /= num2;
-				x2 += Convert.ToInt32(array[1] * num / MW_DataGen.GetMW_GS(null));
-				y2 += Convert.ToInt32(array[2] * num / MW_DataGen.GetMW_GS(null));
-				int num3 = X;
-				int num4 = X;
-				int num5 = Y;
-				int num6 = Y;
-				if (x < num3)
+				float length = (float)Math.Pow(Math.Pow(direction[1], 2.0) + Math.Pow(direction[2], 2.0), 0.5);
+				direction[1] /= length;
+				direction[2] /= length;
+				x += Convert.ToInt32(direction[1] * pushDistance / MW_DataGen.GetMW_GS(null));
+				y += Convert.ToInt32(direction[2] * pushDistance / MW_DataGen.GetMW_GS(null));
+				direction[1] = (x2 - X) * MW_DataGen.GetMW_GS(null);
+				direction[2] = (y2 - Y) * MW_DataGen.GetMW_GS(null);
+				length = (float)Math.Pow(Math.Pow(direction[1], 2.0) + Math.Pow(direction[2], 2.0), 0.5);
+				direction[1] /= length;
+				direction[2] /= length;
+				x2 += Convert.ToInt32(direction[1] * pushDistance / MW_DataGen.GetMW_GS(null));
+				y2 += Convert.ToInt32(direction[2] * pushDistance / MW_DataGen.GetMW_GS(null));
+				int minX = X;
+				int maxX = X;
+				int minY = Y;
+				int maxY = Y;
+				if (x < minX)
 				{
-					num3 = x;
+					minX = x;
 				}
-				if (x2 < num3)
+				if (x2 < minX)
 				{
-					num3 = x2;
+					minX = x2;
 				}
-				if (x > num4)
+				if (x > maxX)
 				{
-					num4 = x;
+					maxX = x;
 				}
-				if (x2 > num4)
+				if (x2 > maxX)
 				{
-					num4 = x2;
+					maxX = x2;
 				}
-				if (y < num5)
+				if (y < minY)
 				{
-					num5 = y;
+					minY = y;
 				}
-				if (y2 < num5)
+				if (y2 < minY)
 				{
-					num5 = y2;
+					minY = y2;
 				}
-				if (y > num6)
+				if (y > maxY)
 				{
-					num6 = y;
+					maxY = y;
 				}
-				if (y2 > num6)
+				if (y2 > maxY)
 				{
-					num6 = y2;
+					maxY = y2;
 				}
 				CalcMonitor.PrintPoint(1, x, y, 255, 0, 0);
 				CalcMonitor.PrintPoint(1, x2, y2, 255, 0, 0);
 				// A scratch grid one cell larger than the triangle's bounding box, so the edge
 				// lines always fall inside it.
-				OffsetArray<byte> offsetArray = new OffsetArray<byte>(num3 - 1, num4 + 1, num5 - 1, num6 + 1);
-				LockG(ref offsetArray, X, x, Y, y);
-				LockG(ref offsetArray, X, x2, Y, y2);
-				LockG(ref offsetArray, x, x2, y, y2);
+				OffsetArray<byte> triangleLock = new OffsetArray<byte>(minX - 1, maxX + 1, minY - 1, maxY + 1);
+				LockG(ref triangleLock, X, x, Y, y);
+				LockG(ref triangleLock, X, x2, Y, y2);
+				LockG(ref triangleLock, x, x2, y, y2);
 				// Each column is filled between its topmost and bottommost edge cells. This works
 				// because a triangle meets each column in a single span.
-				for (int k = num3; k <= num4; k++)
+				for (int k = minX; k <= maxX; k++)
 				{
-					int l = num5;
-					while (l <= num6)
+					int spanStart = minY;
+					while (spanStart <= maxY)
 					{
-						if (offsetArray[k, l] != 1)
+						if (triangleLock[k, spanStart] != 1)
 						{
-							l++;
+							spanStart++;
 							continue;
 						}
 						break;
 					}
-					int num7 = num6;
-					while (num7 >= num5)
+					int spanEnd = maxY;
+					while (spanEnd >= minY)
 					{
-						if (offsetArray[k, num7] != 1)
+						if (triangleLock[k, spanEnd] != 1)
 						{
-							num7--;
+							spanEnd--;
 							continue;
 						}
 						break;
 					}
 					// Spans with no cell strictly between the two edge cells are not filled.
-					if (num7 - l > 1)
+					if (spanEnd - spanStart > 1)
 					{
-						LockV(ref offsetArray, k, l, num7);
+						LockV(ref triangleLock, k, spanStart, spanEnd);
 					}
 				}
-				for (int k = offsetArray.GetLowerBound(0); k < offsetArray.GetLength(0); k++)
+				for (int k = triangleLock.GetLowerBound(0); k < triangleLock.GetLength(0); k++)
 				{
-					for (int l = offsetArray.GetLowerBound(1); l < offsetArray.GetLength(1); l++)
+					for (int l = triangleLock.GetLowerBound(1); l < triangleLock.GetLength(1); l++)
 					{
-						if (offsetArray[k, l] == 1)
+						if (triangleLock[k, l] == 1)
 						{
 							Lock[k, l] = 1;
 							CalcMonitor.PrintPoint(1, k, l, 0, 0, 0);
@@ -443,82 +443,82 @@ namespace DentalCAM.ViewModels.Module
 		{
 			PathSets[] Path = null;
 			ToolCalc.ToolAreaSet[] CA = null;
-			int num5 = 0;
+			int discIndex = 0;
 			ToolCalc.ToolAreaSet[] CD = null;
 			try
 			{
 				CalcMonitor.ShowGrid(ref GD, 0f, 1f);
 				ToolCalc.GetToolArea2D(1.2f, MW_DataGen.GetMW_GS(null), 0, ref CA);
 				ToolCalc.GetToolArea2D(1.2f + MW_DataGen.GetMW_GS(null), MW_DataGen.GetMW_GS(null), 0, ref CD);
-				for (short num = 1; num <= aPl; num = (short)(num + 1))
+				for (short region = 1; region <= aPl; region = (short)(region + 1))
 				{
-					for (int num2 = GD.GetLowerBound(0); num2 < GD.GetLength(0); num2++)
+					for (int x = GD.GetLowerBound(0); x < GD.GetLength(0); x++)
 					{
 						// Column starts one past the lower bound.
-						for (int num3 = GD.GetLowerBound(1) + 1; num3 < GD.GetLength(1); num3++)
+						for (int y = GD.GetLowerBound(1) + 1; y < GD.GetLength(1); y++)
 						{
-							if (GD[num2, num3].Side[Side].Style == ParameterAddresses.DfEcode.Fit + num)
+							if (GD[x, y].Side[Side].Style == ParameterAddresses.DfEcode.Fit + region)
 							{
-								GD[num2, num3].Side[Side].Marker = 1;
-								CalcMonitor.PrintPoint(Side, num2, num3, 0, 0, 0);
+								GD[x, y].Side[Side].Marker = 1;
+								CalcMonitor.PrintPoint(Side, x, y, 0, 0, 0);
 							}
 							else
 							{
-								GD[num2, num3].Side[Side].Marker = 0;
+								GD[x, y].Side[Side].Marker = 0;
 							}
 						}
 					}
 					FBC.CPA(ref GD, Side, ref Path, 0, 0, 0, 0);
 					// Only used for drawing.
-					for (int num4 = num5 + 1; num4 < Path.Length; num4++)
+					for (int pathIndex = discIndex + 1; pathIndex < Path.Length; pathIndex++)
 					{
-						CalcMonitor.PrintPoint(Side, Path[num4].X, Path[num4].Y, 0, 0, 0);
+						CalcMonitor.PrintPoint(Side, Path[pathIndex].X, Path[pathIndex].Y, 0, 0, 0);
 					}
-					for (int num4 = 1; num4 < Path.Length; num4++)
+					for (int pathIndex = 1; pathIndex < Path.Length; pathIndex++)
 					{
-						for (num5 = 1; num5 < CA.Length; num5++)
+						for (discIndex = 1; discIndex < CA.Length; discIndex++)
 						{
-							int num6 = Path[num4].X + CA[num5].dX;
-							int num7 = Path[num4].Y + CA[num5].dY;
-							if (ToolCalc.InRange(ref GD, num6, num7) == 1)
+							int cellX = Path[pathIndex].X + CA[discIndex].dX;
+							int cellY = Path[pathIndex].Y + CA[discIndex].dY;
+							if (ToolCalc.InRange(ref GD, cellX, cellY) == 1)
 							{
-								GD[num6, num7].Side[Side].Marker = 1;
-								CalcMonitor.PrintPoint(Side, num6, num7, 100, 0, 0);
+								GD[cellX, cellY].Side[Side].Marker = 1;
+								CalcMonitor.PrintPoint(Side, cellX, cellY, 100, 0, 0);
 							}
 						}
 					}
 					// The outline is traced again on the grown marker set before shrinking.
 					FBC.CPA(ref GD, Side, ref Path, 0, 0, 0, 0);
-					for (int num4 = 1; num4 < Path.Length; num4++)
+					for (int pathIndex = 1; pathIndex < Path.Length; pathIndex++)
 					{
-						CalcMonitor.PrintPoint(Side, Path[num4].X, Path[num4].Y, 255, 255, 255);
+						CalcMonitor.PrintPoint(Side, Path[pathIndex].X, Path[pathIndex].Y, 255, 255, 255);
 					}
-					for (int num4 = 1; num4 < Path.Length; num4++)
+					for (int pathIndex = 1; pathIndex < Path.Length; pathIndex++)
 					{
-						for (num5 = 1; num5 < CD.Length; num5++)
+						for (discIndex = 1; discIndex < CD.Length; discIndex++)
 						{
-							int num6 = Path[num4].X + CD[num5].dX;
-							int num7 = Path[num4].Y + CD[num5].dY;
-							if (ToolCalc.InRange(ref GD, num6, num7) == 1)
+							int cellX = Path[pathIndex].X + CD[discIndex].dX;
+							int cellY = Path[pathIndex].Y + CD[discIndex].dY;
+							if (ToolCalc.InRange(ref GD, cellX, cellY) == 1)
 							{
-								GD[num6, num7].Side[Side].Marker = 0;
+								GD[cellX, cellY].Side[Side].Marker = 0;
 							}
 						}
 					}
 					CalcMonitor.ShowGrid(ref GD, 0f, 1f);
-					for (int num2 = GD.GetLowerBound(0); num2 < GD.GetLength(0); num2++)
+					for (int x = GD.GetLowerBound(0); x < GD.GetLength(0); x++)
 					{
-						for (int num3 = GD.GetLowerBound(1) + 1; num3 < GD.GetLength(1); num3++)
+						for (int y = GD.GetLowerBound(1) + 1; y < GD.GetLength(1); y++)
 						{
-							if (GD[num2, num3].Side[Side].Marker == 1)
+							if (GD[x, y].Side[Side].Marker == 1)
 							{
-								GD[num2, num3].Side[Side].Style = Convert.ToInt16(ParameterAddresses.DfEcode.Fit + num);
-								CalcMonitor.PrintPoint(Side, num2, num3, 255, 255, 255);
+								GD[x, y].Side[Side].Style = Convert.ToInt16(ParameterAddresses.DfEcode.Fit + region);
+								CalcMonitor.PrintPoint(Side, x, y, 255, 255, 255);
 							}
-							else if (GD[num2, num3].Side[Side].Style == ParameterAddresses.DfEcode.Fit + num)
+							else if (GD[x, y].Side[Side].Style == ParameterAddresses.DfEcode.Fit + region)
 							{
-								GD[num2, num3].Side[Side].Style = ParameterAddresses.DfEcode.Fit;
-								CalcMonitor.PrintPoint(Side, num2, num3, 255, 0, 0);
+								GD[x, y].Side[Side].Style = ParameterAddresses.DfEcode.Fit;
+								CalcMonitor.PrintPoint(Side, x, y, 255, 0, 0);
 							}
 						}
 					}
@@ -543,80 +543,80 @@ namespace DentalCAM.ViewModels.Module
 			{
 				for (int i = 1; i < PL.Length; i++)
 				{
-					int num = i + 1;
-					if (num >= PL.Length)
+					int next = i + 1;
+					if (next >= PL.Length)
 					{
-						num = 1;
+						next = 1;
 					}
-					int num2 = X;
-					int num3 = X;
-					int num4 = Y;
-					int num5 = Y;
-					if (PL[i].X < num2)
+					int minX = X;
+					int maxX = X;
+					int minY = Y;
+					int maxY = Y;
+					if (PL[i].X < minX)
 					{
-						num2 = PL[i].X;
+						minX = PL[i].X;
 					}
-					if (PL[num].X < num2)
+					if (PL[next].X < minX)
 					{
-						num2 = PL[num].X;
+						minX = PL[next].X;
 					}
-					if (PL[i].X > num3)
+					if (PL[i].X > maxX)
 					{
-						num3 = PL[i].X;
+						maxX = PL[i].X;
 					}
-					if (PL[num].X > num3)
+					if (PL[next].X > maxX)
 					{
-						num3 = PL[num].X;
+						maxX = PL[next].X;
 					}
-					if (PL[i].Y < num4)
+					if (PL[i].Y < minY)
 					{
-						num4 = PL[i].Y;
+						minY = PL[i].Y;
 					}
-					if (PL[num].Y < num4)
+					if (PL[next].Y < minY)
 					{
-						num4 = PL[num].Y;
+						minY = PL[next].Y;
 					}
-					if (PL[i].Y > num5)
+					if (PL[i].Y > maxY)
 					{
-						num5 = PL[i].Y;
+						maxY = PL[i].Y;
 					}
-					if (PL[num].Y > num5)
+					if (PL[next].Y > maxY)
 					{
-						num5 = PL[num].Y;
+						maxY = PL[next].Y;
 					}
 					CalcMonitor.PrintPoint(Side, X, Y, 0, 255, 0, 2);
 					CalcMonitor.PrintPoint(Side, PL[i].X, PL[i].Y, 0, 255, 0, 2);
-					CalcMonitor.PrintPoint(Side, PL[num].X, PL[num].Y, 0, 255, 0, 2);
+					CalcMonitor.PrintPoint(Side, PL[next].X, PL[next].Y, 0, 255, 0, 2);
 					FillG(ref GD, Side, X, PL[i].X, Y, PL[i].Y, aPl);
-					FillG(ref GD, Side, X, PL[num].X, Y, PL[num].Y, aPl);
-					FillG(ref GD, Side, PL[i].X, PL[num].X, PL[i].Y, PL[num].Y, aPl);
-					for (int j = num2; j <= num3; j++)
+					FillG(ref GD, Side, X, PL[next].X, Y, PL[next].Y, aPl);
+					FillG(ref GD, Side, PL[i].X, PL[next].X, PL[i].Y, PL[next].Y, aPl);
+					for (int j = minX; j <= maxX; j++)
 					{
-						int l = num4;
-						while (l <= num5)
+						int spanStart = minY;
+						while (spanStart <= maxY)
 						{
 							// Only the current region's code counts as an edge. Other regions
 							// crossing the box do not bound the span.
-							if (GD[j, l].Side[Side].Style != ParameterAddresses.DfEcode.Fit + aPl)
+							if (GD[j, spanStart].Side[Side].Style != ParameterAddresses.DfEcode.Fit + aPl)
 							{
-								l++;
+								spanStart++;
 								continue;
 							}
 							break;
 						}
-						int num6 = num5;
-						while (num6 >= num4)
+						int spanEnd = maxY;
+						while (spanEnd >= minY)
 						{
-							if (GD[j, num6].Side[Side].Style != ParameterAddresses.DfEcode.Fit + aPl)
+							if (GD[j, spanEnd].Side[Side].Style != ParameterAddresses.DfEcode.Fit + aPl)
 							{
-								num6--;
+								spanEnd--;
 								continue;
 							}
 							break;
 						}
-						if (num6 - l > 1)
+						if (spanEnd - spanStart > 1)
 						{
-							FillV(ref GD, Side, j, l, num6, aPl);
+							FillV(ref GD, Side, j, spanStart, spanEnd, aPl);
 						}
 					}
 				}
@@ -634,25 +634,25 @@ namespace DentalCAM.ViewModels.Module
 		/// </summary>
 		private static void FillV(ref OffsetArray<Mill.GridValue> GD, byte Side, int X, int Y1, int Y2, short aPl)
 		{
-			short num;
+			short step;
 			if (Y1 < Y2)
 			{
-				num = 1;
+				step = 1;
 			}
 			else
 			{
-				num = -1;
+				step = -1;
 			}
 			if (Y1 == Y2)
 			{
 				SetGV(ref GD, X, Y1, Side, aPl);
 				return;
 			}
-			int num2 = Y1;
-			while ((num >= 0) ? (num2 <= Y2) : (num2 >= Y2))
+			int y = Y1;
+			while ((step >= 0) ? (y <= Y2) : (y >= Y2))
 			{
-				SetGV(ref GD, X, num2, Side, aPl);
-				num2 += num;
+				SetGV(ref GD, X, y, Side, aPl);
+				y += step;
 			}
 		}
 
@@ -663,12 +663,12 @@ namespace DentalCAM.ViewModels.Module
 		/// </summary>
 		private static void FillG(ref OffsetArray<Mill.GridValue> GD, byte Side, int X1, int X2, int Y1, int Y2, short aPl)
 		{
-			// When both ends are the same cell, num is 0 and nothing is drawn.
-			int num = (int)Math.Round(Math.Pow(Math.Pow(X1 - X2, 2.0) + Math.Pow(Y1 - Y2, 2.0), 0.5));
-			for (int i = 1; i <= num; i++)
+			// When both ends are the same cell, steps is 0 and nothing is drawn.
+			int steps = (int)Math.Round(Math.Pow(Math.Pow(X1 - X2, 2.0) + Math.Pow(Y1 - Y2, 2.0), 0.5));
+			for (int i = 1; i <= steps; i++)
 			{
-				int X3 = (int)Math.Round(X1 + (double)((X2 - X1) * i) / (double)num);
-				int Y3 = (int)Math.Round(Y1 + (double)((Y2 - Y1) * i) / (double)num);
+				int X3 = (int)Math.Round(X1 + (double)((X2 - X1) * i) / steps);
+				int Y3 = (int)Math.Round(Y1 + (double)((Y2 - Y1) * i) / steps);
 				SetGV(ref GD, X3, Y3, Side, aPl);
 			}
 		}
@@ -695,66 +695,66 @@ namespace DentalCAM.ViewModels.Module
 		private static byte CheckIfFit(ref OffsetArray<Mill.GridValue> GD, byte Side, ref CheckStraight[] RV, float Tmin, int X, int Y, ref int mX, ref int mY)
 		{
 			byte result = 0;
-			int num = 0;
-			int num2 = 0;
-			int num3 = 0;
-			int num4 = 0;
-			int num5 = 0;
-			int num7 = 0;
-			int num8 = 0;
+			int cellX = 0;
+			int cellY = 0;
+			int step = 0;
+			int maxY = 0;
+			int maxX = 0;
+			int minX = 0;
+			int minY = 0;
 			try
 			{
 				float z = GD[X, Y].Side[Side].Z;
-				for (short num9 = 1; num9 < RV.Length; num9 = (short)(num9 + 1))
+				for (short ray = 1; ray < RV.Length; ray = (short)(ray + 1))
 				{
-					for (num3 = 1; num3 < RV[num9].V.Length; num3++)
+					for (step = 1; step < RV[ray].V.Length; step++)
 					{
-						num = X + RV[num9].V[num3].dX;
-						num2 = Y + RV[num9].V[num3].dY;
-						if (ToolCalc.InRange(ref GD, num, num2) == 0)
+						cellX = X + RV[ray].V[step].dX;
+						cellY = Y + RV[ray].V[step].dY;
+						if (ToolCalc.InRange(ref GD, cellX, cellY) == 0)
 						{
-							CalcMonitor.PrintPoint(Side, num, num2, 255, 0, 0, 3);
+							CalcMonitor.PrintPoint(Side, cellX, cellY, 255, 0, 0, 3);
 							return result;
 						}
-						if (GD[num, num2].Side[Side].HasValue == 0 || GD[num, num2].Side[Side].Style > ParameterAddresses.DfEcode.Fit)
+						if (GD[cellX, cellY].Side[Side].HasValue == 0 || GD[cellX, cellY].Side[Side].Style > ParameterAddresses.DfEcode.Fit)
 						{
-							CalcMonitor.PrintPoint(Side, num, num2, 255, 0, 0, 3);
+							CalcMonitor.PrintPoint(Side, cellX, cellY, 255, 0, 0, 3);
 							return result;
 						}
-						CalcMonitor.PrintPoint(Side, num, num2, 255, 255, 255);
-						if (GD[num, num2].Side[Side].Z > z + Tmin)
+						CalcMonitor.PrintPoint(Side, cellX, cellY, 255, 255, 255);
+						if (GD[cellX, cellY].Side[Side].Z > z + Tmin)
 						{
 							break;
 						}
 					}
-					CalcMonitor.PrintPoint(Side, num, num2, 255, 255, 255, 3);
+					CalcMonitor.PrintPoint(Side, cellX, cellY, 255, 255, 255, 3);
 					// The ray ran out without meeting anything higher, so the point is open in
 					// that direction.
-					if (num3 >= RV[(int)num9].V.Length)
+					if (step >= RV[ray].V.Length)
 					{
 						return result;
 					}
-					if (num9 == 1 || num7 > num)
+					if (ray == 1 || minX > cellX)
 					{
-						num7 = num;
+						minX = cellX;
 					}
-					if (num9 == 1 || num8 > num2)
+					if (ray == 1 || minY > cellY)
 					{
-						num8 = num2;
+						minY = cellY;
 					}
-					if (num9 == 1 || num5 < num)
+					if (ray == 1 || maxX < cellX)
 					{
-						num5 = num;
+						maxX = cellX;
 					}
-					if (num9 == 1 || num4 < num2)
+					if (ray == 1 || maxY < cellY)
 					{
-						num4 = num2;
+						maxY = cellY;
 					}
 				}
 				// Midpoint of the bounding box. For example, x from 10 to 15 gives round(12.5) =
 				// 12, since Math.Round rounds to even.
-				mX = (int)Math.Round((double)(num7 + num5) / 2.0);
-				mY = (int)Math.Round((double)(num8 + num4) / 2.0);
+				mX = (int)Math.Round((minX + maxX) / 2.0);
+				mY = (int)Math.Round((minY + maxY) / 2.0);
 				result = 1;
 			}
 			catch (Exception ex)
@@ -773,23 +773,23 @@ namespace DentalCAM.ViewModels.Module
 		public static void CreatePKS(float GS, ref CheckStraight[] RV, short NumDirections, float Lmax, float FirstRad)
 		{
 			RV = new CheckStraight[NumDirections + 1];
-			short num = 1;
-			while (num <= NumDirections)
+			short direction = 1;
+			while (direction <= NumDirections)
 			{
-				RV[num].V = new PassKritSet[1];
-				float num2 = (float)(2.0 * Calc.Pi() * (double)num / (double)NumDirections);
+				RV[direction].V = new PassKritSet[1];
+				float angle = (float)(2.0 * Calc.Pi() * direction / NumDirections);
 				float radius = FirstRad;
 				while ((GS >= 0f) ? (radius <= Lmax) : (radius >= Lmax))
 				{
 					// Using sin for X and cos for Y puts angle 0 along +Y.
-					int dX = (int)Math.Round(radius * Math.Sin(num2) / GS);
-					int dY = (int)Math.Round(radius * Math.Cos(num2) / GS);
-					Array.Resize(ref RV[num].V, RV[num].V.Length + 1);
-					RV[num].V[RV[num].V.Length - 1].dX = dX;
-					RV[num].V[RV[num].V.Length - 1].dY = dY;
+					int dX = (int)Math.Round(radius * Math.Sin(angle) / GS);
+					int dY = (int)Math.Round(radius * Math.Cos(angle) / GS);
+					Array.Resize(ref RV[direction].V, RV[direction].V.Length + 1);
+					RV[direction].V[RV[direction].V.Length - 1].dX = dX;
+					RV[direction].V[RV[direction].V.Length - 1].dY = dY;
 					radius += GS;
 				}
-				num = (short)(num + 1);
+				direction = (short)(direction + 1);
 			}
 		}
 
@@ -799,14 +799,14 @@ namespace DentalCAM.ViewModels.Module
 		private static void LockV(ref OffsetArray<byte> Lock, int X, int Y1, int Y2)
 		{
 			int i = 0;
-			short num;
+			short step;
 			if (Y1 < Y2)
 			{
-				num = 1;
+				step = 1;
 			}
 			else
 			{
-				num = -1;
+				step = -1;
 			}
 			if (Y1 == Y2)
 			{
@@ -814,7 +814,7 @@ namespace DentalCAM.ViewModels.Module
 				CalcMonitor.PrintPoint(1, X, i, 255, 0, 0);
 				return;
 			}
-			for (i = Y1; (num >= 0) ? (i <= Y2) : (i >= Y2); i += num)
+			for (i = Y1; (step >= 0) ? (i <= Y2) : (i >= Y2); i += step)
 			{
 				Lock[X, i] = 1;
 				CalcMonitor.PrintPoint(1, X, i, 255, 0, 0);
@@ -826,13 +826,13 @@ namespace DentalCAM.ViewModels.Module
 		/// </summary>
 		private static void LockG(ref OffsetArray<byte> Lock, int X1, int X2, int Y1, int Y2)
 		{
-			int num = (int)Math.Round(Math.Pow(Math.Pow(X1 - X2, 2.0) + Math.Pow(Y1 - Y2, 2.0), 0.5));
-			for (int i = 1; i <= num; i++)
+			int steps = (int)Math.Round(Math.Pow(Math.Pow(X1 - X2, 2.0) + Math.Pow(Y1 - Y2, 2.0), 0.5));
+			for (int i = 1; i <= steps; i++)
 			{
-				int num2 = (int)Math.Round(X1 + (double)((X2 - X1) * i) / (double)num);
-				int num3 = (int)Math.Round(Y1 + (double)((Y2 - Y1) * i) / (double)num);
-				Lock[num2, num3] = 1;
-				CalcMonitor.PrintPoint(1, num2, num3, 255, 0, 0);
+				int x = (int)Math.Round(X1 + (double)((X2 - X1) * i) / steps);
+				int y = (int)Math.Round(Y1 + (double)((Y2 - Y1) * i) / steps);
+				Lock[x, y] = 1;
+				CalcMonitor.PrintPoint(1, x, y, 255, 0, 0);
 			}
 		}
 	}
