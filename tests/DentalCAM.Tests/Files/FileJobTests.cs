@@ -115,15 +115,21 @@ namespace DentalCAM.Tests.Files
             Mill.mGS.mSide = 0;
         }
 
-        [Fact]
-        public void CycleFileStartsWithItsToolChangeAndIsThenReplacedByTheEncryptedSegment()
+        /// <summary>A job with a new CNC folder and a default blank; gives cycle 12 of work 1 with tool 41, and the folder.</summary>
+        private static Mill.MillFileSet CycleWithTool41(out string cnc)
         {
             OutPut.LoadPostprocessor();
-            string cnc = Input.Folder();
+            cnc = Input.Folder();
             GlobalV.Mp = new MP();
             GlobalV.Mp.SetCNCFolder(cnc);
             Nesting.SetBlank(new Blank());
-            var cycle = new Mill.MillFileSet { WNr = 1, BIndex = 12, TNr = 41 };
+            return new Mill.MillFileSet { WNr = 1, BIndex = 12, TNr = 41 };
+        }
+
+        [Fact]
+        public void CycleFileStartsWithItsToolChangeAndIsThenReplacedByTheEncryptedSegment()
+        {
+            var cycle = CycleWithTool41(out string cnc);
 
             OutPut.CreateIniFile(ref cycle, 0);
             string nc = cnc + "\\W1B12.txt";
@@ -139,12 +145,7 @@ namespace DentalCAM.Tests.Files
         [Fact]
         public void CycleFileOfAnEarlierLongerRunIsReplacedByTheToolChangeAlone()
         {
-            OutPut.LoadPostprocessor();
-            string cnc = Input.Folder();
-            GlobalV.Mp = new MP();
-            GlobalV.Mp.SetCNCFolder(cnc);
-            Nesting.SetBlank(new Blank());
-            var cycle = new Mill.MillFileSet { WNr = 1, BIndex = 12, TNr = 41 };
+            var cycle = CycleWithTool41(out string cnc);
             string nc = cnc + "\\W1B12.txt";
             File.WriteAllText(nc, new string('A', 200)); // the cipher text an earlier run left
 
