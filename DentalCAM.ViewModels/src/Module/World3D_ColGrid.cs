@@ -48,8 +48,7 @@ namespace DentalCAM.ViewModels.Module
             public short SignalObjectID;
         }
         /// <summary>
-        /// Height at which the collision marker objects are placed in the 3D view. The calls in
-        /// this class pass the literal 16 rather than this constant.
+        /// Height at which the collision marker objects are placed in the 3D view.
         /// </summary>
         private const short Zsignal = 16;
         private OffsetArray<ColGrid> CG;
@@ -83,20 +82,20 @@ namespace DentalCAM.ViewModels.Module
         /// </summary>
         public byte GetCrash ()
         {
-            byte b = 0;
+            byte crash = 0;
             if (GlobalV.AutoCalc == 1)
             {
-                return b;
+                return crash;
             }
             if (_crashB == 1)
             {
-                b = 1;
+                crash = 1;
             }
             if (_crashW == 1)
             {
-                b = 2;
+                crash = 2;
             }
-            return b;
+            return crash;
         }
 
         /// <summary>
@@ -109,7 +108,7 @@ namespace DentalCAM.ViewModels.Module
             if (CG == null)
             {
                 CG = new OffsetArray<ColGrid>((long)Math.Round(-1.0F * Radius / CGS), (long)Math.Round(Radius / CGS), (long)Math.Round(-1.0F * Radius / CGS), (long)Math.Round(Radius / CGS));
-                SG = new OffsetArray<SignalGrid>((long)Math.Round((double)(-1.0F * Radius / 10.0F)), (long)Math.Round((double)(Radius / 10.0F)), (long)Math.Round((double)(-1.0F * Radius / 10.0F)), (long)Math.Round((double)(Radius / 10.0F)));
+                SG = new OffsetArray<SignalGrid>((long)Math.Round(-1.0F * Radius / SGS), (long)Math.Round(Radius / SGS), (long)Math.Round(-1.0F * Radius / SGS), (long)Math.Round(Radius / SGS));
             }
         }
 
@@ -130,29 +129,29 @@ namespace DentalCAM.ViewModels.Module
             }
             var isExtendedMillingRangeOn = EngineSets.IsExtendedMillingRangeOn(blank);
             float blankHeight = blank?.GetShape(0).BlankHeight ?? Nesting.GetHeight();
-            // num7 is 2 for blanks taller than 10 mm without extended milling range, otherwise 0.
-            // The grid radius 50 (60 for series 13) is then reduced by it. Example: a 14 mm blank
-            // on series 13 without extended range gives 60 - 2 = 58 mm.
-            float num7 = -((blankHeight > 10f && isExtendedMillingRangeOn == false ? -2f : 0f));
-            float num8 = 50f;
+            // radiusReduction is 2 for blanks taller than 10 mm without extended milling range,
+            // otherwise 0. The grid radius 50 (60 for series 13) is then reduced by it. Example: a
+            // 14 mm blank on series 13 without extended range gives 60 - 2 = 58 mm.
+            float radiusReduction = -((blankHeight > 10f && isExtendedMillingRangeOn == false ? -2f : 0f));
+            float gridRadius = 50f;
             if (Convert.ToInt32(GlobalV.S[(int)ParameterAddresses.HK.Set.Series].GetVal()) == 13)
             {
-                num8 = 60f;
+                gridRadius = 60f;
             }
-            num8 -= num7;
-            DefineCF(num8);
+            gridRadius -= radiusReduction;
+            DefineCF(gridRadius);
             for (int x = CG.GetLowerBound(0); x < CG.GetLength(0); x++)
             {
                 for (int Y = CG.GetLowerBound(1); Y < CG.GetLength(1); Y++)
                 {
-                    ColGrid work = CG[x, Y];
+                    ColGrid cell = CG[x, Y];
 
                     // A fresh length-1 array drops all assignments from earlier works. Slot 0 is
                     // only a placeholder.
-                    work.C = new ColAssignment[1];
-                    work.IsBlank = 0;
+                    cell.C = new ColAssignment[1];
+                    cell.IsBlank = 0;
 
-                    CG[x, Y] = work;
+                    CG[x, Y] = cell;
                 }
             }
             float[,] fgMatrix = null;
@@ -164,31 +163,31 @@ namespace DentalCAM.ViewModels.Module
             {
                 if (bI == 4)
                 {
-                    CG_AddBlankAreaCircle(0.0F, 0.0F, 109.0F, (byte)1, -49.0F, 49.0F, 0.0F, 0.0F, 0.0F);
+                    CG_AddBlankAreaCircle(0.0F, 0.0F, 109.0F, 1, -49.0F, 49.0F, 0.0F, 0.0F, 0.0F);
                     radiusSmall = 54.5F;
                     radiusBig = 54.5F;
                 }
                 else if (bI == 3)
                 {
-                    CG_AddBlankAreaCircle(0.0F, 0.0F, 91.0F, (byte)1, 0.0F, 0.0F, 0.0F, 0.0F, 0.0F);
+                    CG_AddBlankAreaCircle(0.0F, 0.0F, 91.0F, 1, 0.0F, 0.0F, 0.0F, 0.0F, 0.0F);
                     radiusSmall = 45.5F;
                     radiusBig = 45.5F;
                 }
-                else if (num7 == 0.0F && blankHeight > 10.0F)
+                else if (radiusReduction == 0.0F && blankHeight > 10.0F)
                 {
-                    CG_AddBlankAreaCircle(0.0F, 0.0F, 93.1F, (byte)1, 0.0F, 0.0F, 0.0F, 0.0F, 0.0F);
+                    CG_AddBlankAreaCircle(0.0F, 0.0F, 93.1F, 1, 0.0F, 0.0F, 0.0F, 0.0F, 0.0F);
                     radiusSmall = 46.5F;
                     radiusBig = 46.5F;
                 }
                 else if (blankHeight == 10.0F && EngineSets.CanEngineHaveExtendedMillingRange(blank))
                 {
-                    CG_AddBlankAreaCircle(0.0F, 0.0F, 94.0F, (byte)1, 0.0F, 0.0F, 0.0F, 0.0F, 0.0F);
+                    CG_AddBlankAreaCircle(0.0F, 0.0F, 94.0F, 1, 0.0F, 0.0F, 0.0F, 0.0F, 0.0F);
                     radiusSmall = 47.0F;
                     radiusBig = 47.0F;
                 }
                 else
                 {
-                    CG_AddBlankAreaCircle(0.0F, 0.0F, 93.1F, (byte)1, 0.0F, 0.0F, 0.0F, 0.0F, 0.0F);
+                    CG_AddBlankAreaCircle(0.0F, 0.0F, 93.1F, 1, 0.0F, 0.0F, 0.0F, 0.0F, 0.0F);
                     radiusSmall = 46.5F;
                     radiusBig = 46.5F;
                 }
@@ -197,11 +196,11 @@ namespace DentalCAM.ViewModels.Module
                 // outer arc.
                 if (EngineSets.GetEngineTyp(0) == 9 && Convert.ToDouble(GlobalV.S[(int)ParameterAddresses.HK.Set.Aiditehalter].GetVal()) == 1.0)
                 {
-                    CG_AddBlankAreaCircle(0.0F, 0.0F, 100.0F, (byte)1, 0.0F, 0.0F, 0.0F, 0.0F, 0.0F);
+                    CG_AddBlankAreaCircle(0.0F, 0.0F, 100.0F, 1, 0.0F, 0.0F, 0.0F, 0.0F, 0.0F);
                 }
                 else if (EngineSets.GetEngineTyp(0) == 4 && Convert.ToDouble(GlobalV.S[(int)ParameterAddresses.HK.Set.CrescentHolder4].GetVal()) == 1.0)
                 {
-                    CG_AddBlankAreaCircle(0.0F, 0.0F, 92.5F, (byte)1, 0.0F, 0.0F, 0.0F, 0.0F, 0.0F);
+                    CG_AddBlankAreaCircle(0.0F, 0.0F, 92.5F, 1, 0.0F, 0.0F, 0.0F, 0.0F, 0.0F);
                 }
                 else
                 {
@@ -209,89 +208,89 @@ namespace DentalCAM.ViewModels.Module
                     // same two materials are excluded in ShouldCompareWorkWithBlank.
                     if (EngineSets.GetEngineTyp(0) == 5 && Convert.ToDouble(GlobalV.S[(int)ParameterAddresses.HK.Set.CrescentHolder5].GetVal()) == 1.0 && rN != 200 && rN != 159)
                     {
-                        CG_AddBlankAreaCircle(0.0F, 0.0F, 92.5F, (byte)1, 0.0F, 0.0F, 0.0F, 0.0F, 0.0F);
+                        CG_AddBlankAreaCircle(0.0F, 0.0F, 92.5F, 1, 0.0F, 0.0F, 0.0F, 0.0F, 0.0F);
                         radiusBig = 49.0F;
                     }
                     else if (EngineSets.GetEngineTyp(0) == 9 && Convert.ToDouble(GlobalV.S[(int)ParameterAddresses.HK.Set.CrescentHolder9].GetVal()) == 1.0)
                     {
-                        CG_AddBlankAreaCircle(0.0F, 0.0F, 92.5F, (byte)1, 0.0F, 0.0F, 0.0F, 0.0F, 0.0F);
+                        CG_AddBlankAreaCircle(0.0F, 0.0F, 92.5F, 1, 0.0F, 0.0F, 0.0F, 0.0F, 0.0F);
                         // Direction 3 marks as blank only the disc cells more than 5 mm below the
                         // X axis.
-                        CG_AddBlankAreaCrescent(92.5F, (byte)3);
+                        CG_AddBlankAreaCrescent(92.5F, 3);
                         radiusBig = 49.0F;
                     }
                 }
                 // IOP materials clear a line of cells back to non-blank. The line holds 160 points
                 // on y = 42 from x = -20 in 0.25 mm steps, reaching x = 19.75. It is rotated to
                 // three angles, or two on engine 5. Element 0 of both arrays stays unused.
-                if (Material.MaterialIsIOP((short)0, blank) == (byte)1)
+                if (Material.MaterialIsIOP(0, blank) == 1)
                 {
-                    tdFe[] array1 = new tdFe[161];
-                    tdFe[] array2 = new tdFe[161];
-                    array1[1].Point1Y = 42.0F;
-                    array1[1].Point1X = -20.0F;
-                    for (long num10 = 2L; num10 <= array1.Length - 1L; num10++)
+                    tdFe[] linePoints = new tdFe[161];
+                    tdFe[] rotatedPoints = new tdFe[161];
+                    linePoints[1].Point1Y = 42.0F;
+                    linePoints[1].Point1X = -20.0F;
+                    for (long pointIdx = 2L; pointIdx <= linePoints.Length - 1L; pointIdx++)
                     {
-                        array1[(int)num10].Point1Y = array1[(int)num10 - 1].Point1Y;
-                        array1[(int)num10].Point1X = array1[(int)num10 - 1].Point1X + 0.25f;
+                        linePoints[(int)pointIdx].Point1Y = linePoints[(int)pointIdx - 1].Point1Y;
+                        linePoints[(int)pointIdx].Point1X = linePoints[(int)pointIdx - 1].Point1X + 0.25f;
                     }
-                    for (int index = 1; index <= 3; index++)
+                    for (int rotationIdx = 1; rotationIdx <= 3; rotationIdx++)
                     {
-                        float num11;
+                        float angleDeg;
                         if (EngineSets.GetEngineTyp(0) == 4)
                         {
-                            if (index == 1)
+                            if (rotationIdx == 1)
                             {
-                                num11 = 0.0F;
+                                angleDeg = 0.0F;
                             }
-                            else if (index == 2)
+                            else if (rotationIdx == 2)
                             {
-                                num11 = 90.0F;
+                                angleDeg = 90.0F;
                             }
                             else
                             {
-                                num11 = 270.0F;
+                                angleDeg = 270.0F;
                             }
                         }
                         else if (EngineSets.GetEngineTyp(0) == 5)
                         {
-                            if (index == 1)
+                            if (rotationIdx == 1)
                             {
-                                num11 = 135.0F;
+                                angleDeg = 135.0F;
                             }
                             else
                             {
-                                num11 = 45.0F;
+                                angleDeg = 45.0F;
                             }
                         }
-                        else if (index == 1)
+                        else if (rotationIdx == 1)
                         {
-                            num11 = 90.0F;
+                            angleDeg = 90.0F;
                         }
-                        else if (index == 2)
+                        else if (rotationIdx == 2)
                         {
-                            num11 = 180.0F;
+                            angleDeg = 180.0F;
                         }
                         else
                         {
-                            num11 = 270.0F;
+                            angleDeg = 270.0F;
                         }
-                        float[,] numArray = null;
+                        float[,] rotationMatrix = null;
                         // The angle is given in degrees above and converted to radians here.
-                        World3D.Instance.GetTransMatrix(0.0F, 0.0F, 0.0F, 0.0F, 0.0F, (float)((double)num11 * 3.1415926535897931 / 180.0), ref numArray, 0);
-                        for (long num10 = 1L; num10 <= array1.Length - 1L; num10++)
+                        World3D.Instance.GetTransMatrix(0.0F, 0.0F, 0.0F, 0.0F, 0.0F, (float)(angleDeg * 3.1415926535897931 / 180.0), ref rotationMatrix, 0);
+                        for (long pointIdx = 1L; pointIdx <= linePoints.Length - 1L; pointIdx++)
                         {
-                            array2[(int)num10] = array1[(int)num10];
-                            World3D.Instance.TransDfe3D(ref array2[(int)num10], ref numArray);
-                            for (int index2 = 1; index2 <= array2.Length - 1; index2++)
+                            rotatedPoints[(int)pointIdx] = linePoints[(int)pointIdx];
+                            World3D.Instance.TransDfe3D(ref rotatedPoints[(int)pointIdx], ref rotationMatrix);
+                            for (int index2 = 1; index2 <= rotatedPoints.Length - 1; index2++)
                             {
                                 // Truncation rather than rounding maps the point to a cell.
                                 // Example: x = 12.35 gives 61.75 and cell 61.
-                                int index3 = (int)(array2[(int)num10].Point1X / CGS);
-                                int index4 = (int)(array2[(int)num10].Point1Y / CGS);
-                                ColGrid work = CG[index3, index4];
-                                work.IsBlank = 0;
-                                CG[index3, index4] = work;
+                                int cellX = (int)(rotatedPoints[(int)pointIdx].Point1X / CGS);
+                                int cellY = (int)(rotatedPoints[(int)pointIdx].Point1Y / CGS);
+                                ColGrid cell = CG[cellX, cellY];
+                                cell.IsBlank = 0;
+                                CG[cellX, cellY] = cell;
                             }
                         }
                     }
@@ -310,66 +309,64 @@ namespace DentalCAM.ViewModels.Module
                 {
                     blankShapes = blank.GetShapes();
                 }
-                for (int index5 = 0; index5 < blankShapes.Count; ++index5)
+                for (int shapeIdx = 0; shapeIdx < blankShapes.Count; ++shapeIdx)
                 {
-                    if (!blankShapes[index5].IsDeleted)
+                    if (!blankShapes[shapeIdx].IsDeleted)
                     {
-                        Material.GetBlockNestingOffsets((short)blankShapes[index5].MaterialID, 0.0F, 0.0F);
-                        float num11 = 0.0F;
-                        float num12 = 0.0F;
-                        Material.BlankIsMatrixBlank(0, blankShapes[index5].BlankID, ref num11, ref num12);
+                        Material.GetBlockNestingOffsets((short)blankShapes[shapeIdx].MaterialID, 0.0F, 0.0F);
+                        float blockWidth = 0.0F;
+                        float blockLength = 0.0F;
+                        Material.BlankIsMatrixBlank(0, blankShapes[shapeIdx].BlankID, ref blockWidth, ref blockLength);
                         P3D[] refPoints;
                         bool intact = !Directory.Exists(blank.GetCalculatedJobsDirectory());
                         Material.GetRefPointsOfBlank(blankShapes, out refPoints, (byte)0, 0.0F, blank.MachineIndex, intact);
                         // On engine types 6 and 8 the block height used for the grid is capped at
                         // 40 mm.
-                        if (EngineSets.GetEngineTyp((short)0) == 6 || EngineSets.GetEngineTyp((short)0) == 8)
+                        if (EngineSets.GetEngineTyp(0) == 6 || EngineSets.GetEngineTyp(0) == 8)
                         {
-                            if (num12 > 40.0F)
-                                num12 = 40f;
+                            if (blockLength > 40.0F)
+                                blockLength = 40f;
                         }
-                        var num13 = num11 - NOY * 0.0F;
-                        var num14 = num12 - NOY * 0.0F;
-                        tdFe tdFe1 = default(tdFe);
+                        tdFe blockRect = default(tdFe);
                         // Block rectangle in local coordinates. It is centred on x with width
-                        // num13 and starts 0.8 mm above the shaft value. It is then moved to the
-                        // shape's reference point, which is index5 + 1 because reference points
+                        // blockWidth and starts 0.8 mm above the shaft value. It is then moved to the
+                        // shape's reference point, which is shapeIdx + 1 because reference points
                         // are 1-based, and into world space.
-                        tdFe1.Point1X = -0.5f * num13;
-                        tdFe1.Point1Y = FP.MWwvShaft(ref W, blank) + 0.8f;
-                        tdFe1.Point2X = 0.5f * num13;
-                        tdFe1.Point2Y = (float)num14;
-                        Polyline2df[] polyline2dfArray = new Polyline2df[refPoints.Length - 1];
+                        blockRect.Point1X = -0.5f * blockWidth;
+                        blockRect.Point1Y = FP.MWwvShaft(ref W, blank) + 0.8f;
+                        blockRect.Point2X = 0.5f * blockWidth;
+                        blockRect.Point2Y = blockLength;
+                        Polyline2df[] outlines = new Polyline2df[refPoints.Length - 1];
                         float GS = MW_DataGen.GetMW_GS(blank);
                         tdFe TDOld = default(tdFe);
-                        Material.TransformDFeToRefPoint(ref refPoints[index5 + 1], ref tdFe1, ref TDOld);
+                        Material.TransformDFeToRefPoint(ref refPoints[shapeIdx + 1], ref blockRect, ref TDOld);
                         World3D.Instance.TransDfe3D(ref TDOld, ref fgMatrix);
                         // Blank cells are inset by 2 cells (0.4 mm) from each rectangle edge. The
                         // corners are passed by ref, so TDOld comes back ordered with Point1 as
                         // the minimum. The boundary loops below rely on that order.
                         CG_AddBlankBlock(ref TDOld.Point1X, ref TDOld.Point1Y, ref TDOld.Point2X, ref TDOld.Point2Y);
-                        polyline2dfArray[index5] = new Polyline2df();
+                        outlines[shapeIdx] = new Polyline2df();
                         // The rectangle outline is walked counter-clockwise in GS steps. Each
                         // corner can appear twice, and an edge end is reached only when its length
                         // is a multiple of GS.
-                        for (float x = TDOld.Point1X; (double)x <= (double)TDOld.Point2X; x += GS)
+                        for (float x = TDOld.Point1X; x <= TDOld.Point2X; x += GS)
                         {
-                            polyline2dfArray[index5].AddPoint(new Point2d<float>(x, TDOld.Point1Y));
+                            outlines[shapeIdx].AddPoint(new Point2d<float>(x, TDOld.Point1Y));
                         }
-                        for (float Y = TDOld.Point1Y; (double)Y <= (double)TDOld.Point2Y; Y += GS)
+                        for (float Y = TDOld.Point1Y; Y <= TDOld.Point2Y; Y += GS)
                         {
-                            polyline2dfArray[index5].AddPoint(new Point2d<float>(TDOld.Point2X, Y));
+                            outlines[shapeIdx].AddPoint(new Point2d<float>(TDOld.Point2X, Y));
                         }
-                        for (float x = TDOld.Point2X; (double)x >= (double)TDOld.Point1X; x -= GS)
+                        for (float x = TDOld.Point2X; x >= TDOld.Point1X; x -= GS)
                         {
-                            polyline2dfArray[index5].AddPoint(new Point2d<float>(x, TDOld.Point2Y));
+                            outlines[shapeIdx].AddPoint(new Point2d<float>(x, TDOld.Point2Y));
                         }
-                        for (float Y = TDOld.Point2Y; (double)Y >= (double)TDOld.Point1Y; Y -= GS)
+                        for (float Y = TDOld.Point2Y; Y >= TDOld.Point1Y; Y -= GS)
                         {
-                            polyline2dfArray[index5].AddPoint(new Point2d<float>(TDOld.Point1X, Y));
+                            outlines[shapeIdx].AddPoint(new Point2d<float>(TDOld.Point1X, Y));
                         }
                         using XMLStreamWriter xmlStreamWriter = IOStreamHelper.CreateXMLWriter(
-                            File.Open(blank.FolderName + "\\BlankBoundary" + (index5 + 1) + ".xml", FileMode.Create, FileAccess.Write, FileShare.Write));
+                            File.Open(blank.FolderName + "\\BlankBoundary" + (shapeIdx + 1) + ".xml", FileMode.Create, FileAccess.Write, FileShare.Write));
 
                         // Bounding box of the written outline, stored on the shape. The extremes
                         // start at the opposite float limits so the first point always replaces
@@ -378,7 +375,7 @@ namespace DentalCAM.ViewModels.Module
                         float maxX = float.MinValue;
                         float minY = float.MaxValue;
                         float maxY = float.MinValue;
-                        var coordinates = polyline2dfArray[index5].GetPoints();
+                        var coordinates = outlines[shapeIdx].GetPoints();
                         xmlStreamWriter.WriteLine("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
                         xmlStreamWriter.WriteLine("<RhinoDoc>");
                         xmlStreamWriter.WriteLine(MWtemplate.AddTab(1) + "<Curve>");
@@ -403,7 +400,7 @@ namespace DentalCAM.ViewModels.Module
                         xmlStreamWriter.WriteLine(MWtemplate.AddTab(2) + "</Points>");
                         xmlStreamWriter.WriteLine(MWtemplate.AddTab(1) + "</Curve>");
                         xmlStreamWriter.WriteLine("</RhinoDoc>");
-                        blank.SetShapeBoundingBox(index5, minX, minY, maxX, maxY);
+                        blank.SetShapeBoundingBox(shapeIdx, minX, minY, maxX, maxY);
                     }
                 }
             }
@@ -414,130 +411,130 @@ namespace DentalCAM.ViewModels.Module
             }
             else if (bI == 5003)
             {
-                CG_AddBlankAreaCircle(0.0F, 0.0F, 86.5F, (byte)1, 0.0F, 0.0F, 0.0F, 0.0F, 0.0F);
+                CG_AddBlankAreaCircle(0.0F, 0.0F, 86.5F, 1, 0.0F, 0.0F, 0.0F, 0.0F, 0.0F);
                 radiusSmall = 43.25F;
                 radiusBig = 43.25F;
             }
-            else if (Material.MaterialIsPreFabAb(rN) == (byte)1)
+            else if (Material.MaterialIsPreFabAb(rN) == 1)
             {
                 // Prefabricated abutment blanks: a 91 mm disc is marked as blank, then a 30 mm
                 // tall column of cells (±75 cells) around each reference point is cleared. The
                 // column moves 2.6 mm left for Z = 2 and 2.6 mm right for Z = 4.
                 Material.GetRefPointsOfBlank(blank.GetShapes(), out P3D[] refPoints, (byte)0, 0.0F, 0, true);
                 CG_AddBlankAreaCircle(0.0F, 0.0F, 91.0F, 1, 0.0F, 0.0F, 0.0F, 0.0F, 0.0F);
-                for (int index5 = 1; index5 < refPoints.Length; ++index5)
+                for (int refPointIdx = 1; refPointIdx < refPoints.Length; ++refPointIdx)
                 {
-                    float num11 = refPoints[index5].X;
-                    if ((double)refPoints[index5].Z == 2.0)
+                    float columnX = refPoints[refPointIdx].X;
+                    if (refPoints[refPointIdx].Z == 2.0)
                     {
-                        num11 -= 2.6f;
+                        columnX -= 2.6f;
                     }
-                    else if ((double)refPoints[index5].Z == 4.0)
+                    else if (refPoints[refPointIdx].Z == 4.0)
                     {
-                        num11 += 2.6f;
+                        columnX += 2.6f;
                     }
-                    var index3 = (int)Math.Round(num11 / CGS);
-                    for (var index4 = (int)Math.Round(refPoints[index5].Y / CGS - 75.0); index4 <= (int)Math.Round(refPoints[index5].Y / CGS + 75.0); ++index4)
+                    var cellX = (int)Math.Round(columnX / CGS);
+                    for (var cellY = (int)Math.Round(refPoints[refPointIdx].Y / CGS - 75.0); cellY <= (int)Math.Round(refPoints[refPointIdx].Y / CGS + 75.0); ++cellY)
                     {
-                        var work = CG[index3, index4];
-                        work.IsBlank = 0;
-                        CG[index3, index4] = work;
+                        var cell = CG[cellX, cellY];
+                        cell.IsBlank = 0;
+                        CG[cellX, cellY] = cell;
                     }
                 }
             }
             else if (rN == 23 || rN >= 338 && rN <= 341)
             {
-                CG_AddBlankAreaCircle(0.0F, 0.0F, 98.0F, (byte)1, 0.0F, 0.0F, 0.0F, 0.0F, 0.0F);
+                CG_AddBlankAreaCircle(0.0F, 0.0F, 98.0F, 1, 0.0F, 0.0F, 0.0F, 0.0F, 0.0F);
             }
             // Marker objects are created only on the first pass, one per SG cell, at (x * 10, y *
             // 10, 16) mm.
             var mainSimulator = Mediator.Instance.Send("MainGetMainSimulator", null) as Simulator;
-            for (int index5 = SG.GetLowerBound(0); index5 < SG.GetLength(0); ++index5)
+            for (int sgX = SG.GetLowerBound(0); sgX < SG.GetLength(0); ++sgX)
             {
-                for (int index4 = SG.GetLowerBound(1); index4 < SG.GetLength(1); ++index4)
+                for (int sgY = SG.GetLowerBound(1); sgY < SG.GetLength(1); ++sgY)
                 {
-                    if (m3Ddone == (byte)0)
+                    if (m3Ddone == 0)
                     {
-                        float[,] numArray = null;
-                        World3D.Instance.GetTransMatrix(index5 * 10, index4 * 10, 16.0F, 0.0F, 0.0F, 0.0F, ref numArray);
-                        SignalGrid work = SG[index5, index4];
-                        work.SignalObjectID = World3D.Instance.Add3Delement(mainSimulator, ApplicationInfo.GetDentalCAMPath() + "\\GE\\ColSig.stl",
+                        float[,] markerMatrix = null;
+                        World3D.Instance.GetTransMatrix(sgX * SGS, sgY * SGS, Zsignal, 0.0F, 0.0F, 0.0F, ref markerMatrix);
+                        SignalGrid signal = SG[sgX, sgY];
+                        signal.SignalObjectID = World3D.Instance.Add3Delement(mainSimulator, ApplicationInfo.GetDentalCAMPath() + "\\GE\\ColSig.stl",
                             World3D.Instance.Typ3D.CollisionSignal, blank.GetShape(0));
-                        SG[index5, index4] = work;
-                        World3D.Instance.TransFormGE(mainSimulator, numArray, 0, SG[index5, index4].SignalObjectID);
+                        SG[sgX, sgY] = signal;
+                        World3D.Instance.TransFormGE(mainSimulator, markerMatrix, 0, SG[sgX, sgY].SignalObjectID);
                     }
-                    SignalGrid signalGrid = SG[index5, index4];
+                    SignalGrid signalGrid = SG[sgX, sgY];
                     // State 2 is neither hidden nor shown. SetVisPoint acts only on a change, so
                     // this forces the hide call below to reach the 3D object.
-                    signalGrid.SignalVisible = (byte)2;
-                    SG[index5, index4] = signalGrid;
-                    SetVisPoint(index5, index4, (byte)0, (byte)0, 0.0F, 0.0F);
+                    signalGrid.SignalVisible = 2;
+                    SG[sgX, sgY] = signalGrid;
+                    SetVisPoint(sgX, sgY, 0, 0, 0.0F, 0.0F);
                 }
             }
-            m3Ddone = (byte)1;
+            m3Ddone = 1;
         }
 
         /// <summary>
-        /// Eight pockets, each 45° apart on a 32.75 mm circle. num4 is √2, so the diagonal pockets
+        /// Eight pockets, each 45° apart on a 32.75 mm circle. sqrt2 is √2, so the diagonal pockets
         /// sit at 32.75 / √2 ≈ 23.16 mm per axis. Example: ID 401 gives pocket diameter 16 - 2 = 14
         /// mm and cuts cells beyond 32.75 + 8 - 2 = 38.75 mm from the centre.
         /// </summary>
         private void DefineOricon (short bI)
         {
-            float num1 = 0.0F;
-            float num2 = 0.0F;
-            float num3 = 0.0F;
-            float num4 = (float)Math.Pow(2.0, 0.5);
-            float num5 = 32.75F;
+            float nominalDiameter = 0.0F;
+            float pocketX = 0.0F;
+            float pocketY = 0.0F;
+            float sqrt2 = (float)Math.Pow(2.0, 0.5);
+            float circleRadius = 32.75F;
             if (bI == 401)
-                num1 = 16f;
+                nominalDiameter = 16f;
             if (bI == 402)
-                num1 = 20f;
-            float num6 = (float)((double)num5 + (double)num1 / 2.0 - 2.0);
-            float num7 = num1 - 2.0f;
-            for (short index = 1; index <= 8; ++index)
+                nominalDiameter = 20f;
+            float maxRadius = (float)((double)circleRadius + (double)nominalDiameter / 2.0 - 2.0);
+            float pocketDiameter = nominalDiameter - 2.0f;
+            for (short pocketIdx = 1; pocketIdx <= 8; ++pocketIdx)
             {
-                if (index == 1)
+                if (pocketIdx == 1)
                 {
-                    num2 = 0.0F;
-                    num3 = num5;
+                    pocketX = 0.0F;
+                    pocketY = circleRadius;
                 }
-                else if (index == 2)
+                else if (pocketIdx == 2)
                 {
-                    num2 = num5 / num4;
-                    num3 = num5 / num4;
+                    pocketX = circleRadius / sqrt2;
+                    pocketY = circleRadius / sqrt2;
                 }
-                else if (index == 3)
+                else if (pocketIdx == 3)
                 {
-                    num2 = num5;
-                    num3 = 0.0F;
+                    pocketX = circleRadius;
+                    pocketY = 0.0F;
                 }
-                else if (index == 4)
+                else if (pocketIdx == 4)
                 {
-                    num2 = num5 / num4;
-                    num3 = -1f * num5 / num4;
+                    pocketX = circleRadius / sqrt2;
+                    pocketY = -1f * circleRadius / sqrt2;
                 }
-                else if (index == 5)
+                else if (pocketIdx == 5)
                 {
-                    num2 = 0.0F;
-                    num3 = num5 * -1f;
+                    pocketX = 0.0F;
+                    pocketY = circleRadius * -1f;
                 }
-                else if (index == 6)
+                else if (pocketIdx == 6)
                 {
-                    num2 = -1f * num5 / num4;
-                    num3 = -1f * num5 / num4;
+                    pocketX = -1f * circleRadius / sqrt2;
+                    pocketY = -1f * circleRadius / sqrt2;
                 }
-                else if (index == 7)
+                else if (pocketIdx == 7)
                 {
-                    num2 = -1f * num5;
-                    num3 = 0.0F;
+                    pocketX = -1f * circleRadius;
+                    pocketY = 0.0F;
                 }
-                else if (index == 8)
+                else if (pocketIdx == 8)
                 {
-                    num2 = -1f * num5 / num4;
-                    num3 = num5 / num4;
+                    pocketX = -1f * circleRadius / sqrt2;
+                    pocketY = circleRadius / sqrt2;
                 }
-                CG_AddBlankAreaOricon(num2, num3, num7, num6);
+                CG_AddBlankAreaOricon(pocketX, pocketY, pocketDiameter, maxRadius);
             }
         }
 
@@ -551,104 +548,104 @@ namespace DentalCAM.ViewModels.Module
         public static void CreateAllowedAreaCurve (Blank blank = null)
         {
             float GS = MW_DataGen.GetMW_GS(blank);
-            float num1;
-            float num2;
-            float num3;
+            float startAngle;
+            float midAngle;
+            float endAngle;
             if (EngineSets.GetEngineTyp(0) == 5)
             {
-                num1 = -1.570796f;
-                num2 = 1.570796f;
-                num3 = 4.712389f;
+                startAngle = -1.570796f;
+                midAngle = 1.570796f;
+                endAngle = 4.712389f;
             }
             else
             {
                 if (EngineSets.GetEngineTyp(0) == 9)
                 {
-                    num1 = -3.141593f;
-                    num2 = 0.0F;
-                    num3 = 3.141593f;
+                    startAngle = -3.141593f;
+                    midAngle = 0.0F;
+                    endAngle = 3.141593f;
                 }
                 else
                 {
-                    num1 = 0.0F;
-                    num2 = 6.283185f;
-                    num3 = 0.0F;
+                    startAngle = 0.0F;
+                    midAngle = 6.283185f;
+                    endAngle = 0.0F;
                 }
             }
             // Point count makes neighbouring points about GS apart along the arc. Example: a full
             // circle with radiusSmall 46.5 and GS 0.5 gives 2π · 46.5 / 0.5 ≈ 584 points. The end
             // angle itself is never emitted.
-            int num4 = (int)(Math.Abs(num2 - num1) * radiusSmall / GS);
-            Point2d<float> point2d = null;
+            int smallArcPointCount = (int)(Math.Abs(midAngle - startAngle) * radiusSmall / GS);
+            Point2d<float> lastPoint = null;
             Polyline2df polyline2dfList = new Polyline2df();
-            for (int index = 0; index < num4; ++index)
+            for (int index = 0; index < smallArcPointCount; ++index)
             {
-                float num5 = num1 + index * (num2 - num1) / num4;
-                float x = (float)(radiusSmall * Math.Cos(num5));
-                float Y1 = (float)(radiusSmall * Math.Sin(num5));
-                point2d = new Point2d<float>(x, Y1);
-                polyline2dfList.AddPoint(point2d);
+                float angle = startAngle + index * (midAngle - startAngle) / smallArcPointCount;
+                float x = (float)(radiusSmall * Math.Cos(angle));
+                float Y1 = (float)(radiusSmall * Math.Sin(angle));
+                lastPoint = new Point2d<float>(x, Y1);
+                polyline2dfList.AddPoint(lastPoint);
             }
             if (EngineSets.GetEngineTyp(0) == 5 || EngineSets.GetEngineTyp(0) == 9)
             {
-                float X = (float)(radiusBig * Math.Cos(num2));
-                float Y = (float)(radiusBig * Math.Sin(num2));
-                int num5;
+                float X = (float)(radiusBig * Math.Cos(midAngle));
+                float Y = (float)(radiusBig * Math.Sin(midAngle));
+                int connectorSteps;
                 if (EngineSets.GetEngineTyp(0) == 5)
                 {
                     // The connector runs from the last small-arc point toward the first big-arc
                     // point, in GS steps and excluding both ends. It is vertical on engine 5 and
-                    // horizontal on engine 9. If the radii are equal, num5 is at most 0 and
-                    // nothing is added.
-                    num5 = (int)((Y - point2d.Y) / GS);
-                    float y = point2d.Y;
-                    for (int index = 1; index < num5; ++index)
+                    // horizontal on engine 9. If the radii are equal, connectorSteps is at most 0
+                    // and nothing is added.
+                    connectorSteps = (int)((Y - lastPoint.Y) / GS);
+                    float y = lastPoint.Y;
+                    for (int index = 1; index < connectorSteps; ++index)
                     {
-                        float num6 = y + index * GS;
-                        polyline2dfList.AddPoint(new Point2d<float>(point2d.X, num6));
+                        float connectorCoord = y + index * GS;
+                        polyline2dfList.AddPoint(new Point2d<float>(lastPoint.X, connectorCoord));
                     }
                 }
                 else
                 {
-                    num5 = (int)((X - point2d.X) / GS);
-                    float x = point2d.X;
-                    for (int index = 1; index < num5; ++index)
+                    connectorSteps = (int)((X - lastPoint.X) / GS);
+                    float x = lastPoint.X;
+                    for (int index = 1; index < connectorSteps; ++index)
                     {
-                        float num6 = x + index * GS;
-                        polyline2dfList.AddPoint(new Point2d<float>(num6, point2d.Y));
+                        float connectorCoord = x + index * GS;
+                        polyline2dfList.AddPoint(new Point2d<float>(connectorCoord, lastPoint.Y));
                     }
                 }
-                // The second arc continues from num2 to num3 on radiusBig. Its last point is the
-                // start of the closing connector back to radiusSmall.
-                int num7 = (int)(Math.Abs(num3 - num2) * radiusBig / GS);
-                for (int index = 0; index < num7; ++index)
+                // The second arc continues from midAngle to endAngle on radiusBig. Its last point
+                // is the start of the closing connector back to radiusSmall.
+                int bigArcPointCount = (int)(Math.Abs(endAngle - midAngle) * radiusBig / GS);
+                for (int index = 0; index < bigArcPointCount; ++index)
                 {
-                    float num8 = num2 + index * (num3 - num2) / num7;
-                    float x = (float)(radiusBig * Math.Cos(num8));
-                    float Y1 = (float)(radiusBig * Math.Sin(num8));
-                    point2d = new Point2d<float>(x, Y1);
-                    polyline2dfList.AddPoint(point2d);
+                    float angle = midAngle + index * (endAngle - midAngle) / bigArcPointCount;
+                    float x = (float)(radiusBig * Math.Cos(angle));
+                    float Y1 = (float)(radiusBig * Math.Sin(angle));
+                    lastPoint = new Point2d<float>(x, Y1);
+                    polyline2dfList.AddPoint(lastPoint);
                 }
-                X = (float)(radiusSmall * Math.Cos(num3));
-                Y = (float)(radiusSmall * Math.Sin(num3));
+                X = (float)(radiusSmall * Math.Cos(endAngle));
+                Y = (float)(radiusSmall * Math.Sin(endAngle));
                 if (EngineSets.GetEngineTyp(0) == 5)
                 {
-                    num5 = (int)((Y - point2d.Y) / GS);
-                    float y = point2d.Y;
-                    for (int index = 1; index < num5; ++index)
+                    connectorSteps = (int)((Y - lastPoint.Y) / GS);
+                    float y = lastPoint.Y;
+                    for (int index = 1; index < connectorSteps; ++index)
                     {
-                        float num6 = y + index * GS;
-                        polyline2dfList.AddPoint(new Point2d<float>(point2d.X, num6));
+                        float connectorCoord = y + index * GS;
+                        polyline2dfList.AddPoint(new Point2d<float>(lastPoint.X, connectorCoord));
                     }
                 }
                 else
                 {
-                    num5 = (int)((X - point2d.X) / GS);
-                    float x = point2d.X;
-                    for (int index = 1; index < num5; ++index)
+                    connectorSteps = (int)((X - lastPoint.X) / GS);
+                    float x = lastPoint.X;
+                    for (int index = 1; index < connectorSteps; ++index)
                     {
-                        float num6 = x + index * GS;
-                        polyline2dfList.AddPoint(new Point2d<float>(num6, point2d.Y));
+                        float connectorCoord = x + index * GS;
+                        polyline2dfList.AddPoint(new Point2d<float>(connectorCoord, lastPoint.Y));
                     }
                 }
             }
@@ -688,13 +685,13 @@ namespace DentalCAM.ViewModels.Module
                 }
                 if (SG[x, Y].SignalVisible != Vis)
                 {
-                    if (Vis == (byte)1)
+                    if (Vis == 1)
                     {
-                        World3D.Instance.GetTransMatrix(SPX, SPY, 16.0F, 0.0F, 0.0F, 0.0F, ref fgMatrix);
+                        World3D.Instance.GetTransMatrix(SPX, SPY, Zsignal, 0.0F, 0.0F, 0.0F, ref fgMatrix);
                         World3D.Instance.TransFormGE(Mediator.Instance.Send("MainGetMainSimulator", null) as Simulator, fgMatrix, 0, SG[x, Y].SignalObjectID);
                     }
                     World3D.Instance.Set3DobVisible(Mediator.Instance.Send("MainGetMainSimulator", null) as Simulator, SG[x, Y].SignalObjectID, Vis);
-                    if (SkipSetZS == (byte)0)
+                    if (SkipSetZS == 0)
                     {
                         SignalGrid signalGrid = SG[x, Y];
                         signalGrid.SignalVisible = Vis;
@@ -714,22 +711,22 @@ namespace DentalCAM.ViewModels.Module
         /// </summary>
         private void CG_AddBlankAreaCircle (float mX, float mY, float D, byte RemoveOrAdd = 1, float minX = 0.0F, float maxX = 0.0F, float minY = 0.0F, float maxY = 0.0F, float Rmax = 0.0F)
         {
-            int index1 = (int)Math.Round(minX / CGS);
-            int index2 = (int)Math.Round(maxX / CGS);
-            int index3 = (int)Math.Round(minY / CGS);
-            int index4 = (int)Math.Round(maxY / CGS);
-            int index5 = (int)Math.Round(Rmax / CGS);
-            int num1 = (int)Math.Round(D / 2.0F / CGS);
-            for (int index6 = (int)Math.Round(mY - num1); index6 <= Math.Round(mX + num1); ++index6)
+            int minCellX = (int)Math.Round(minX / CGS);
+            int maxCellX = (int)Math.Round(maxX / CGS);
+            int minCellY = (int)Math.Round(minY / CGS);
+            int maxCellY = (int)Math.Round(maxY / CGS);
+            int maxCellRadius = (int)Math.Round(Rmax / CGS);
+            int cellRadius = (int)Math.Round(D / 2.0F / CGS);
+            for (int cellX = (int)Math.Round(mY - cellRadius); cellX <= Math.Round(mX + cellRadius); ++cellX)
             {
-                for (int index7 = (int)Math.Round(mY - num1); index7 <= Math.Round(mY + num1); ++index7)
+                for (int cellY = (int)Math.Round(mY - cellRadius); cellY <= Math.Round(mY + cellRadius); ++cellY)
                 {
-                    int num2 = (int)Math.Round(Math.Pow(Math.Pow((double)(index6 - mX), 2.0) + Math.Pow((double)(index7 - mY), 2.0), 0.5));
-                    if (num2 <= num1 && (index6 >= index1 || index1 == 0) && (index6 <= index2 || index2 == 0) && (index7 >= index3 || index3 == 0) && (index7 <= index4 || index4 == 0) && (num2 < index5 || index5 == 0) && (index6 > CG.GetLowerBound(0) && index6 < CG.GetLength(0) - 1 && (index7 > CG.GetLowerBound(1) && index7 < CG.GetLength(1) - 1)))
+                    int cellDistance = (int)Math.Round(Math.Pow(Math.Pow(cellX - mX, 2.0) + Math.Pow(cellY - mY, 2.0), 0.5));
+                    if (cellDistance <= cellRadius && (cellX >= minCellX || minCellX == 0) && (cellX <= maxCellX || maxCellX == 0) && (cellY >= minCellY || minCellY == 0) && (cellY <= maxCellY || maxCellY == 0) && (cellDistance < maxCellRadius || maxCellRadius == 0) && (cellX > CG.GetLowerBound(0) && cellX < CG.GetLength(0) - 1 && (cellY > CG.GetLowerBound(1) && cellY < CG.GetLength(1) - 1)))
                     {
-                        ColGrid work = CG[index6, index7];
-                        work.IsBlank = RemoveOrAdd;
-                        CG[index6, index7] = work;
+                        ColGrid cell = CG[cellX, cellY];
+                        cell.IsBlank = RemoveOrAdd;
+                        CG[cellX, cellY] = cell;
                     }
                 }
             }
@@ -741,19 +738,19 @@ namespace DentalCAM.ViewModels.Module
         /// </summary>
         private void CG_AddBlankAreaOricon (float mX, float mY, float D, float Rmax)
         {
-            int num1 = (int)Math.Round(mX / CGS);
-            int num2 = (int)Math.Round(mY / CGS);
-            int num3 = (int)Math.Round(Rmax / CGS);
-            int num4 = (int)Math.Round(D / 2.0F / CGS);
-            for (int x = num1 - num4; x <= num1 + num4; ++x)
+            int centerX = (int)Math.Round(mX / CGS);
+            int centerY = (int)Math.Round(mY / CGS);
+            int maxCellRadius = (int)Math.Round(Rmax / CGS);
+            int cellRadius = (int)Math.Round(D / 2.0F / CGS);
+            for (int x = centerX - cellRadius; x <= centerX + cellRadius; ++x)
             {
-                for (int Y = num2 - num4; Y <= num2 + num4; ++Y)
+                for (int Y = centerY - cellRadius; Y <= centerY + cellRadius; ++Y)
                 {
-                    if ((int)Math.Round(Math.Pow(Math.Pow((double)(x - num1), 2.0) + Math.Pow((double)(Y - num2), 2.0), 0.5)) <= num4 && (int)Math.Round(Math.Pow(Math.Pow((double)x, 2.0) + Math.Pow((double)Y, 2.0), 0.5)) < num3 && (x > CG.GetLowerBound(0) && x < CG.GetLength(0) - 1 && (Y > CG.GetLowerBound(1) && Y < CG.GetLength(1) - 1)))
+                    if ((int)Math.Round(Math.Pow(Math.Pow(x - centerX, 2.0) + Math.Pow(Y - centerY, 2.0), 0.5)) <= cellRadius && (int)Math.Round(Math.Pow(Math.Pow(x, 2.0) + Math.Pow(Y, 2.0), 0.5)) < maxCellRadius && (x > CG.GetLowerBound(0) && x < CG.GetLength(0) - 1 && (Y > CG.GetLowerBound(1) && Y < CG.GetLength(1) - 1)))
                     {
-                        ColGrid work = CG[x, Y];
-                        work.IsBlank = 1;
-                        CG[x, Y] = work;
+                        ColGrid cell = CG[x, Y];
+                        cell.IsBlank = 1;
+                        CG[x, Y] = cell;
                     }
                 }
             }
@@ -766,36 +763,36 @@ namespace DentalCAM.ViewModels.Module
         /// </summary>
         private void CG_AddBlankAreaCrescent (float D, byte Direction)
         {
-            int num1 = (int)Math.Round(D / 2.0F / CGS);
-            for (int index = -1 * num1; index <= num1; ++index)
+            int cellRadius = (int)Math.Round(D / 2.0F / CGS);
+            for (int x = -1 * cellRadius; x <= cellRadius; ++x)
             {
-                for (int Y = -1 * num1; Y <= num1; ++Y)
+                for (int Y = -1 * cellRadius; Y <= cellRadius; ++Y)
                 {
-                    if ((int)Math.Round(Math.Pow(Math.Pow((double)index, 2.0) + Math.Pow((double)Y, 2.0), 0.5)) <= num1 && (index > CG.GetLowerBound(0) && index < CG.GetLength(0) - 1 && (Y > CG.GetLowerBound(1) && Y < CG.GetLength(1) - 1)))
+                    if ((int)Math.Round(Math.Pow(Math.Pow(x, 2.0) + Math.Pow(Y, 2.0), 0.5)) <= cellRadius && (x > CG.GetLowerBound(0) && x < CG.GetLength(0) - 1 && (Y > CG.GetLowerBound(1) && Y < CG.GetLength(1) - 1)))
                     {
-                        if (Direction == (byte)1)
+                        if (Direction == 1)
                         {
-                            if ((double)Y * CGS > -2.0F)
+                            if (Y * CGS > -2.0F)
                             {
-                                ColGrid work = CG[index, Y];
-                                work.IsBlank = 1;
-                                CG[index, Y] = work;
+                                ColGrid cell = CG[x, Y];
+                                cell.IsBlank = 1;
+                                CG[x, Y] = cell;
                             }
                         }
-                        else if (Direction == (byte)3)
+                        else if (Direction == 3)
                         {
-                            if ((double)Y * CGS < -5.0F)
+                            if (Y * CGS < -5.0F)
                             {
-                                ColGrid work = CG[index, Y];
-                                work.IsBlank = 1;
-                                CG[index, Y] = work;
+                                ColGrid cell = CG[x, Y];
+                                cell.IsBlank = 1;
+                                CG[x, Y] = cell;
                             }
                         }
-                        else if (Direction == (byte)4 && (double)index * CGS < -2.0F)
+                        else if (Direction == 4 && x * CGS < -2.0F)
                         {
-                            ColGrid work = CG[index, Y];
-                            work.IsBlank = 1;
-                            CG[index, Y] = work;
+                            ColGrid cell = CG[x, Y];
+                            cell.IsBlank = 1;
+                            CG[x, Y] = cell;
                         }
                     }
                 }
@@ -808,25 +805,25 @@ namespace DentalCAM.ViewModels.Module
         /// </summary>
         private void CG_AddBlankBlock (ref float X1, ref float Y1, ref float X2, ref float Y2)
         {
-            if ((double)Y2 < (double)Y1)
+            if (Y2 < Y1)
             {
-                float num = Y1;
+                float swap = Y1;
                 Y1 = Y2;
-                Y2 = num;
+                Y2 = swap;
             }
-            if ((double)X2 < (double)X1)
+            if (X2 < X1)
             {
-                float num = X1;
+                float swap = X1;
                 X1 = X2;
-                X2 = num;
+                X2 = swap;
             }
-            for (int index1 = (int)Math.Round((double)X1 / CGS + 2.0); index1 <= Math.Round((double)X2 / CGS - 2.0); ++index1)
+            for (int cellX = (int)Math.Round(X1 / CGS + 2.0); cellX <= Math.Round(X2 / CGS - 2.0); ++cellX)
             {
-                for (int index2 = (int)Math.Round((double)Y1 / CGS + 2.0); index2 <= Math.Round((double)Y2 / CGS - 2.0); ++index2)
+                for (int cellY = (int)Math.Round(Y1 / CGS + 2.0); cellY <= Math.Round(Y2 / CGS - 2.0); ++cellY)
                 {
-                    ColGrid work = CG[index1, index2];
-                    work.IsBlank = 1;
-                    CG[index1, index2] = work;
+                    ColGrid cell = CG[cellX, cellY];
+                    cell.IsBlank = 1;
+                    CG[cellX, cellY] = cell;
                 }
             }
         }
@@ -873,21 +870,21 @@ namespace DentalCAM.ViewModels.Module
                 return;
             if (MW_DataGen.TryReadStl(stlFile, out var stlContent, out _, false))
             {
-                for (int index = 1; index <= (int)Math.Round((double)(stlContent.Length - 1) / 2.0); ++index)
+                for (int elementIdx = 1; elementIdx <= (int)Math.Round((stlContent.Length - 1) / 2.0); ++elementIdx)
                 {
-                    work.AddColPoint(stlContent[index].Point1X, stlContent[index].Point1Y, stlContent[index].Point1Z, (byte)collisionType);
-                    work.AddColPoint(stlContent[index].Point2X, stlContent[index].Point2Y, stlContent[index].Point2Z, (byte)collisionType);
+                    work.AddColPoint(stlContent[elementIdx].Point1X, stlContent[elementIdx].Point1Y, stlContent[elementIdx].Point1Z, (byte)collisionType);
+                    work.AddColPoint(stlContent[elementIdx].Point2X, stlContent[elementIdx].Point2Y, stlContent[elementIdx].Point2Z, (byte)collisionType);
                 }
             }
         }
 
         public void HideCollisionMarks()
         {
-            for (int index1 = SG.GetLowerBound(0); index1 < SG.GetLength(0); ++index1)
+            for (int sgX = SG.GetLowerBound(0); sgX < SG.GetLength(0); ++sgX)
             {
-                for (int index2 = SG.GetLowerBound(1); index2 < SG.GetLength(1); ++index2)
+                for (int sgY = SG.GetLowerBound(1); sgY < SG.GetLength(1); ++sgY)
                 {
-                    SetVisPoint(index1, index2, (byte)0, (byte)0, 0.0F, 0.0F);
+                    SetVisPoint(sgX, sgY, 0, 0, 0.0F, 0.0F);
                 }
             }
         }
@@ -929,9 +926,9 @@ namespace DentalCAM.ViewModels.Module
                             {
                                 CG[x, Y].C[j] = CG[x, Y].C[j + 1];
                             }
-                            ColGrid work = CG[x, Y];
-                            Array.Resize(ref work.C, CG[x, Y].C.GetUpperBound(0));
-                            CG[x, Y] = work;
+                            ColGrid cell = CG[x, Y];
+                            Array.Resize(ref cell.C, CG[x, Y].C.GetUpperBound(0));
+                            CG[x, Y] = cell;
                         }
                         else
                         {
@@ -993,7 +990,7 @@ namespace DentalCAM.ViewModels.Module
                 return;
             }
             float[,] fgMatrix = null;
-            Work work = GlobalV.Mp.SendWork((short)workIdx);
+            Work work = GlobalV.Mp.SendWork(workIdx);
             work.SendTransMatrix(ref fgMatrix);
             RemoveWorkFromColGrid(workIdx);
             if (Convert.ToDouble(work.GetParameter(ParameterAddresses.WorkConstants.Nest_MMill)) != 3.0)
@@ -1035,7 +1032,7 @@ namespace DentalCAM.ViewModels.Module
                     int CPXr = 0;
                     int CPYr = 0;
                     DeadArea.DeadAreas.TF_SendCP(deadAreaIdx, colPointIdx, ref CPXr, ref CPYr);
-                    if (CPXr >= CG.GetLowerBound(0) && CPXr <= CG.GetUpperBound(0) && (CPYr >= CG.GetLowerBound(1) && CPYr <= CG.GetUpperBound(1)) && CG[CPXr, CPYr].IsBlank == (byte)1)
+                    if (CPXr >= CG.GetLowerBound(0) && CPXr <= CG.GetUpperBound(0) && (CPYr >= CG.GetLowerBound(1) && CPYr <= CG.GetUpperBound(1)) && CG[CPXr, CPYr].IsBlank == 1)
                     {
                         SetColPoint(CPXr, CPYr, (short)-deadAreaIdx, (byte)COLLISION_TYPE_DEAD_AREA);
                     }
@@ -1053,50 +1050,50 @@ namespace DentalCAM.ViewModels.Module
             blank = blank ?? Nesting.GetBlank();
             _crashB = 0;
             _crashW = 0;
-            for (int index1 = SG.GetLowerBound(0); index1 < SG.GetLength(0); ++index1)
+            for (int sgX = SG.GetLowerBound(0); sgX < SG.GetLength(0); ++sgX)
             {
-                for (int index2 = SG.GetLowerBound(1); index2 < SG.GetLength(1); ++index2)
+                for (int sgY = SG.GetLowerBound(1); sgY < SG.GetLength(1); ++sgY)
                 {
-                    SetVisPoint(index1, index2, 0, 0, 0.0F, 0.0F);
+                    SetVisPoint(sgX, sgY, 0, 0, 0.0F, 0.0F);
                 }
             }
             var isExtendedMillingRangeOn = EngineSets.IsExtendedMillingRangeOn(blank);
-            for (int index1 = CG.GetLowerBound(0); index1 < CG.GetLength(0); ++index1)
+            for (int cellX = CG.GetLowerBound(0); cellX < CG.GetLength(0); ++cellX)
             {
-                for (int index2 = CG.GetLowerBound(1); index2 < CG.GetLength(1); ++index2)
+                for (int cellY = CG.GetLowerBound(1); cellY < CG.GetLength(1); ++cellY)
                 {
                     // Cells with only dead area entries, or with none (All is true on an empty
                     // sequence), cannot collide.
-                    if (!CG[index1, index2].C.Skip(1).All(colPoint => colPoint.Wi < 0))
+                    if (!CG[cellX, cellY].C.Skip(1).All(colPoint => colPoint.Wi < 0))
                     {
                         // Outside the blank, any non-open-area entry is a collision with extended
                         // range off. With extended range on, only the engine-specific regions
                         // count.
-                        if (CG[index1, index2].IsBlank == 0 && CG[index1, index2].C.Length > 1)
+                        if (CG[cellX, cellY].IsBlank == 0 && CG[cellX, cellY].C.Length > 1)
                         {
-                            for (short index3 = 1; index3 < CG[index1, index2].C.Length; ++index3)
+                            for (short assignmentIdx = 1; assignmentIdx < CG[cellX, cellY].C.Length; ++assignmentIdx)
                             {
-                                float realX = (float)(index1 * CGS);
-                                float realY = (float)(index2 * CGS);
+                                float realX = (float)(cellX * CGS);
+                                float realY = (float)(cellY * CGS);
                                 if (
-                                    isExtendedMillingRangeOn && CG[index1, index2].C[index3].Typ == COLLISION_TYPE_WORK && ShouldCompareWorkWithBlank(realX, realY)
-                                    || (!isExtendedMillingRangeOn || ShouldCompareCoordinateWithBlankHolder(realX, realY)) && CG[index1, index2].C[index3].Typ != COLLISION_TYPE_OPEN_AREA
+                                    isExtendedMillingRangeOn && CG[cellX, cellY].C[assignmentIdx].Typ == COLLISION_TYPE_WORK && ShouldCompareWorkWithBlank(realX, realY)
+                                    || (!isExtendedMillingRangeOn || ShouldCompareCoordinateWithBlankHolder(realX, realY)) && CG[cellX, cellY].C[assignmentIdx].Typ != COLLISION_TYPE_OPEN_AREA
                                 )
                                 {
                                     _crashB = 1;
-                                    SetVisPoint((int)Math.Round((index1 * CGS + 5.0) / 10.0), (int)Math.Round((index2 * CGS - 5.0) / 10.0), (byte)1, (byte)0, realX, realY);
+                                    SetVisPoint((int)Math.Round((cellX * CGS + SGS / 2.0) / SGS), (int)Math.Round((cellY * CGS - SGS / 2.0) / SGS), 1, 0, realX, realY);
                                 }
                             }
                         }
-                        else if (CG[index1, index2].C.Length > 2)
+                        else if (CG[cellX, cellY].C.Length > 2)
                         {
-                            for (int index3 = 1; index3 < CG[index1, index2].C.Length; ++index3)
+                            for (int assignmentIdx = 1; assignmentIdx < CG[cellX, cellY].C.Length; ++assignmentIdx)
                             {
-                                if (CG[index1, index2].C[index3].Typ == 2)
+                                if (CG[cellX, cellY].C[assignmentIdx].Typ == COLLISION_TYPE_WORK)
                                 {
                                     _crashW = 1;
-                                    SetVisPoint((int)Math.Round((index1 * CGS + 5.0) / 10.0), (int)Math.Round((index2 * CGS - 5.0) / 10.0), (byte)1, (byte)0,
-                                        (float)(index1 * CGS), (float)(index2 * CGS));
+                                    SetVisPoint((int)Math.Round((cellX * CGS + SGS / 2.0) / SGS), (int)Math.Round((cellY * CGS - SGS / 2.0) / SGS), 1, 0,
+                                        (float)(cellX * CGS), (float)(cellY * CGS));
                                 }
                             }
                         }
@@ -1142,8 +1139,8 @@ namespace DentalCAM.ViewModels.Module
         /// </summary>
         private void CheckForMeshInside (short workIndex)
         {
-            short num1 = GlobalV.Mp.CountWorks();
-            int num2 = num1 + DeadArea.DeadAreas.GetDeadAreaCount();
+            short workCount = GlobalV.Mp.CountWorks();
+            int objectCount = workCount + DeadArea.DeadAreas.GetDeadAreaCount();
             float[,] fgMatrix1 = null;
             float X1 = 0.0F;
             float Y1 = 0.0F;
@@ -1157,26 +1154,26 @@ namespace DentalCAM.ViewModels.Module
             }
             // Four sample points at quarters of path 1. Example: 100 elements give points 1, 26,
             // 51 and 76.
-            Point2d<float>[] point2dArray = new Point2d<float>[4];
-            for (int index1 = 0; index1 < point2dArray.Length; ++index1)
+            Point2d<float>[] samplePoints = new Point2d<float>[4];
+            for (int sampleIdx = 0; sampleIdx < samplePoints.Length; ++sampleIdx)
             {
-                work1.SendPathPoint(1, index1 * (int)work1.NumPathElements(1) / 4 + 1, ref X1, ref Y1, ref Z1, ref Typ1);
+                work1.SendPathPoint(1, sampleIdx * work1.NumPathElements(1) / 4 + 1, ref X1, ref Y1, ref Z1, ref Typ1);
                 World3D.Instance.TransformPoint(ref X1, ref Y1, ref Z1, ref fgMatrix1, fgMatrix1[0, 3], fgMatrix1[1, 3], fgMatrix1[2, 3]);
-                point2dArray[index1] = new Point2d<float>(X1, Y1);
+                samplePoints[sampleIdx] = new Point2d<float>(X1, Y1);
             }
             // End point of the test ray. An odd number of crossings between a sample point and
             // this point means the sample is inside the outline.
-            Point2d<float> point2d = new Point2d<float>(-55f, 0.0F);
-            for (short index1 = 1; index1 <= num2; ++index1)
+            Point2d<float> rayEnd = new Point2d<float>(-55f, 0.0F);
+            for (short otherIdx = 1; otherIdx <= objectCount; ++otherIdx)
             {
                 Work work2 = null;
                 float[,] fgMatrix2 = null;
-                if (index1 <= num1)
+                if (otherIdx <= workCount)
                 {
-                    work2 = GlobalV.Mp.SendWork(index1);
+                    work2 = GlobalV.Mp.SendWork(otherIdx);
                     work2.SendTransMatrix(ref fgMatrix2);
                 }
-                if (work2 == null || (int)index1 != workIndex && Convert.ToInt32(work2.GetParameter(ParameterAddresses.WorkConstants.Nest_MMill)) != 3)
+                if (work2 == null || otherIdx != workIndex && Convert.ToInt32(work2.GetParameter(ParameterAddresses.WorkConstants.Nest_MMill)) != 3)
                 {
                     Polyline2df polyline2dfList = new Polyline2df();
                     float X2 = 0.0f;
@@ -1187,40 +1184,40 @@ namespace DentalCAM.ViewModels.Module
                     bool bIntersect = false;
                     if (work2 != null)
                     {
-                        for (int index2 = 1; index2 <= (int)work2.NumPathElements(1); ++index2)
+                        for (int elementIdx = 1; elementIdx <= work2.NumPathElements(1); ++elementIdx)
                         {
-                            work2.SendPathPoint(1, index2, ref X2, ref Y2, ref Z2, ref Typ2);
+                            work2.SendPathPoint(1, elementIdx, ref X2, ref Y2, ref Z2, ref Typ2);
                             World3D.Instance.TransformPoint(ref X2, ref Y2, ref Z2, ref fgMatrix2, fgMatrix2[0, 3], fgMatrix2[1, 3], fgMatrix2[2, 3]);
                             polyline2dfList.AddPoint(new Point2d<float>(X2, Y2));
                         }
                     }
                     else
                     {
-                        polyline2dfList = DeadArea.DeadAreas.WorkSpaceCurves[(int)(index1 - num1 - 1)];
+                        polyline2dfList = DeadArea.DeadAreas.WorkSpaceCurves[otherIdx - workCount - 1];
                     }
                     List<Point2d<float>> points = polyline2dfList.GetPoints();
-                    bool flag = true;
-                    for (int index2 = 0; index2 < point2dArray.Length; ++index2)
+                    bool allInside = true;
+                    for (int sampleIdx = 0; sampleIdx < samplePoints.Length; ++sampleIdx)
                     {
-                        int num3 = 0;
-                        for (int index3 = 0; index3 < points.Count; ++index3)
+                        int crossings = 0;
+                        for (int segmentIdx = 0; segmentIdx < points.Count; ++segmentIdx)
                         {
-                            Point2d<float> segmentPointStart = points[index3];
-                            Point2d<float> segmentPointEnd = points[(index3 + 1) % points.Count];
-                            Nesting.FindIntersection(point2dArray[index2], point2d, segmentPointStart, segmentPointEnd,
+                            Point2d<float> segmentPointStart = points[segmentIdx];
+                            Point2d<float> segmentPointEnd = points[(segmentIdx + 1) % points.Count];
+                            Nesting.FindIntersection(samplePoints[sampleIdx], rayEnd, segmentPointStart, segmentPointEnd,
                                 out bPtOnSeg, out bIntersect, out _);
                             if (bIntersect)
                             {
-                                ++num3;
+                                ++crossings;
                             }
                         }
-                        if (num3 % 2 == 0)
+                        if (crossings % 2 == 0)
                         {
-                            flag = false;
+                            allInside = false;
                             break;
                         }
                     }
-                    if (flag)
+                    if (allInside)
                     {
                         work1.SendPathPoint(1, 1, ref X1, ref Y1, ref Z1, ref Typ1);
                         World3D.Instance.TransformPoint(ref X1, ref Y1, ref Z1, ref fgMatrix1, fgMatrix1[0, 3], fgMatrix1[1, 3], fgMatrix1[2, 3]);
@@ -1239,8 +1236,8 @@ namespace DentalCAM.ViewModels.Module
         /// </summary>
         private void CheckForOpenArea (short workIndex)
         {
-            short num1 = GlobalV.Mp.CountWorks();
-            int num2 = num1 + DeadArea.DeadAreas.GetDeadAreaCount();
+            short workCount = GlobalV.Mp.CountWorks();
+            int objectCount = workCount + DeadArea.DeadAreas.GetDeadAreaCount();
             float[,] fgMatrix1 = null;
             float X1 = 0.0F;
             float Y1 = 0.0F;
@@ -1252,26 +1249,26 @@ namespace DentalCAM.ViewModels.Module
             {
                 return;
             }
-            Point2d<float>[] point2dArray = new Point2d<float>[4];
-            for (int index = 0; index < point2dArray.Length; ++index)
+            Point2d<float>[] samplePoints = new Point2d<float>[4];
+            for (int sampleIdx = 0; sampleIdx < samplePoints.Length; ++sampleIdx)
             {
-                work1.SendPathPoint(1, index * (int)work1.NumPathElements(1) / 4 + 1, ref X1, ref Y1, ref Z1, ref Typ1);
+                work1.SendPathPoint(1, sampleIdx * work1.NumPathElements(1) / 4 + 1, ref X1, ref Y1, ref Z1, ref Typ1);
                 World3D.Instance.TransformPoint(ref X1, ref Y1, ref Z1, ref fgMatrix1, fgMatrix1[0, 3], fgMatrix1[1, 3], fgMatrix1[2, 3]);
-                point2dArray[index] = new Point2d<float>(X1, Y1);
+                samplePoints[sampleIdx] = new Point2d<float>(X1, Y1);
             }
-            Point2d<float> point2d = new Point2d<float>(-55f, 0.0F);
-            for (short index1 = 1; index1 <= num2; ++index1)
+            Point2d<float> rayEnd = new Point2d<float>(-55f, 0.0F);
+            for (short otherIdx = 1; otherIdx <= objectCount; ++otherIdx)
             {
                 Work work2 = null;
                 float[,] fgMatrix2 = null;
-                if (index1 <= num1)
+                if (otherIdx <= workCount)
                 {
-                    work2 = GlobalV.Mp.SendWork(index1);
+                    work2 = GlobalV.Mp.SendWork(otherIdx);
                     work2.SendTransMatrix(ref fgMatrix2);
                 }
                 // Dead areas are numbered after the works. The work itself and works with
                 // Nest_MMill 3 are not compared.
-                if (work2 == null || (int)index1 != workIndex && Convert.ToInt32(work2.GetParameter(ParameterAddresses.WorkConstants.Nest_MMill)) != 3)
+                if (work2 == null || otherIdx != workIndex && Convert.ToInt32(work2.GetParameter(ParameterAddresses.WorkConstants.Nest_MMill)) != 3)
                 {
                     Polyline2df polyline2dfList1 = new Polyline2df();
                     Polyline2df polyline2dfList2 = new Polyline2df();
@@ -1284,16 +1281,16 @@ namespace DentalCAM.ViewModels.Module
                     bool bIntersect = false;
                     if (work2 != null)
                     {
-                        for (int index2 = 1; index2 <= (int)work2.NumPathElements(3); ++index2)
+                        for (int elementIdx = 1; elementIdx <= work2.NumPathElements(3); ++elementIdx)
                         {
-                            work2.SendPathPoint(3, index2, ref X2, ref Y2, ref Z2, ref Typ2);
+                            work2.SendPathPoint(3, elementIdx, ref X2, ref Y2, ref Z2, ref Typ2);
                             World3D.Instance.TransformPoint(ref X2, ref Y2, ref Z2, ref fgMatrix2, fgMatrix2[0, 3], fgMatrix2[1, 3], fgMatrix2[2, 3]);
                             polyline2dfList1.AddPoint(new Point2d<float>(X2, Y2));
                         }
-                        for (int index2 = 1; index2 <= (int)work2.NumPathElements(1); ++index2)
+                        for (int elementIdx = 1; elementIdx <= work2.NumPathElements(1); ++elementIdx)
                         {
-                            work2.SendPathPoint(1, index2, ref X2, ref Y2, ref Z2, ref Typ2);
-                            if (Typ2 == (byte)11)
+                            work2.SendPathPoint(1, elementIdx, ref X2, ref Y2, ref Z2, ref Typ2);
+                            if (Typ2 == 11)
                             {
                                 World3D.Instance.TransformPoint(ref X2, ref Y2, ref Z2, ref fgMatrix2, fgMatrix2[0, 3], fgMatrix2[1, 3], fgMatrix2[2, 3]);
                                 polyline2dfList3.AddPoint(new Point2d<float>(X2, Y2));
@@ -1308,74 +1305,74 @@ namespace DentalCAM.ViewModels.Module
                     else
                     {
                         // Deleted dead areas keep their numbers but are skipped.
-                        if (DeadArea.DeadAreas.TF_IsDeleted((short)(index1 - num1)))
+                        if (DeadArea.DeadAreas.TF_IsDeleted((short)(otherIdx - workCount)))
                         {
                             continue;
                         }
-                        polyline2dfList1 = DeadArea.DeadAreas.WorkSpaceCurves[(int)(index1 - num1 - 1)];
+                        polyline2dfList1 = DeadArea.DeadAreas.WorkSpaceCurves[otherIdx - workCount - 1];
                     }
                     List<Point2d<float>> points1 = polyline2dfList1.GetPoints();
                     List<Point2d<float>> points2 = polyline2dfList3.GetPoints();
                     List<Point2d<float>> points3 = polyline2dfList2.GetPoints();
-                    bool[] flagArray = new bool[4];
-                    for (int index2 = 0; index2 < point2dArray.Length; ++index2)
+                    bool[] sampleInside = new bool[4];
+                    for (int sampleIdx = 0; sampleIdx < samplePoints.Length; ++sampleIdx)
                     {
-                        int num3 = 0;
-                        int num4 = 0;
-                        int num5 = 0;
+                        int path3Crossings = 0;
+                        int path1Crossings = 0;
+                        int type11Crossings = 0;
                         // The path 3 outline is counted only when the other work has a numeric
                         // MinCClampPointX. Dead area curves are always counted.
                         if (work2 == null || float.TryParse(work2.GetParameter(ParameterAddresses.WorkConstants.MinCClampPointX)?.ToString(), out _))
                         {
-                            for (int index3 = 0; index3 < points1.Count; ++index3)
+                            for (int segmentIdx = 0; segmentIdx < points1.Count; ++segmentIdx)
                             {
-                                Point2d<float> segmentPointStart = points1[index3];
-                                Point2d<float> segmentPointEnd = points1[(index3 + 1) % points1.Count];
-                                Nesting.FindIntersection(point2dArray[index2], point2d, segmentPointStart, segmentPointEnd,
+                                Point2d<float> segmentPointStart = points1[segmentIdx];
+                                Point2d<float> segmentPointEnd = points1[(segmentIdx + 1) % points1.Count];
+                                Nesting.FindIntersection(samplePoints[sampleIdx], rayEnd, segmentPointStart, segmentPointEnd,
                                     out bPtOnSeg, out bIntersect, out _);
                                 if (bIntersect)
                                 {
-                                    ++num3;
+                                    ++path3Crossings;
                                 }
                             }
                         }
-                        for (int index3 = 0; index3 < points3.Count; ++index3)
+                        for (int segmentIdx = 0; segmentIdx < points3.Count; ++segmentIdx)
                         {
-                            Point2d<float> segmentPointStart = points3[index3];
-                            Point2d<float> segmentPointEnd = points3[(index3 + 1) % points3.Count];
-                            Nesting.FindIntersection(point2dArray[index2], point2d, segmentPointStart, segmentPointEnd,
+                            Point2d<float> segmentPointStart = points3[segmentIdx];
+                            Point2d<float> segmentPointEnd = points3[(segmentIdx + 1) % points3.Count];
+                            Nesting.FindIntersection(samplePoints[sampleIdx], rayEnd, segmentPointStart, segmentPointEnd,
                                 out bPtOnSeg, out bIntersect, out _);
                             if (bIntersect)
                             {
-                                ++num4;
+                                ++path1Crossings;
                             }
                         }
-                        for (int index3 = 0; index3 < points2.Count; ++index3)
+                        for (int segmentIdx = 0; segmentIdx < points2.Count; ++segmentIdx)
                         {
-                            Point2d<float> segmentPointStart = points2[index3];
-                            Point2d<float> segmentPointEnd = points2[(index3 + 1) % points2.Count];
-                            Nesting.FindIntersection(point2dArray[index2], point2d, segmentPointStart, segmentPointEnd,
+                            Point2d<float> segmentPointStart = points2[segmentIdx];
+                            Point2d<float> segmentPointEnd = points2[(segmentIdx + 1) % points2.Count];
+                            Nesting.FindIntersection(samplePoints[sampleIdx], rayEnd, segmentPointStart, segmentPointEnd,
                                 out bPtOnSeg, out bIntersect, out _);
                             if (bIntersect)
                             {
-                                ++num5;
+                                ++type11Crossings;
                             }
                         }
                         // A sample counts as enclosed when it is inside the outer outline (path 3
                         // or the non-type-11 part of path 1) and outside the type-11 part.
-                        flagArray[index2] = ((num3 % 2 == 1 || num4 % 2 == 1) && num5 % 2 == 0);
-                        if (index2 == (int)point2dArray.Length - 1)
+                        sampleInside[sampleIdx] = ((path3Crossings % 2 == 1 || path1Crossings % 2 == 1) && type11Crossings % 2 == 0);
+                        if (sampleIdx == samplePoints.Length - 1)
                         {
-                            bool flag = true;
-                            for (int index3 = 0; index3 < flagArray.Length; ++index3)
+                            bool allInside = true;
+                            for (int checkIdx = 0; checkIdx < sampleInside.Length; ++checkIdx)
                             {
-                                if (!flagArray[index3])
+                                if (!sampleInside[checkIdx])
                                 {
-                                    flag = false;
+                                    allInside = false;
                                     break;
                                 }
                             }
-                            if (flag)
+                            if (allInside)
                             {
                                 work1.SendPathPoint(2, 1, ref X1, ref Y1, ref Z1, ref Typ1);
                                 World3D.Instance.TransformPoint(ref X1, ref Y1, ref Z1, ref fgMatrix1, fgMatrix1[0, 3], fgMatrix1[1, 3], fgMatrix1[2, 3]);
@@ -1399,13 +1396,13 @@ namespace DentalCAM.ViewModels.Module
         /// </summary>
         private void FindIntersection ()
         {
-            short work = GlobalV.Mp.CountWorks();
-            int num = work + DeadArea.DeadAreas.GetDeadAreaCount();
+            short workCount = GlobalV.Mp.CountWorks();
+            int objectCount = workCount + DeadArea.DeadAreas.GetDeadAreaCount();
             float[,] fgMatrix = null;
-            for (short nr = 1; nr <= num; ++nr)
+            for (short nr = 1; nr <= objectCount; ++nr)
             {
                 Work workref = null;
-                if (nr <= work)
+                if (nr <= workCount)
                 {
                     workref = GlobalV.Mp.SendWork(nr);
                     workref.SendTransMatrix(ref fgMatrix);
@@ -1416,16 +1413,16 @@ namespace DentalCAM.ViewModels.Module
                 byte Typ2 = 0;
                 bool bPtOnSeg = false;
                 bool bIntersect = false;
-                Point2d<float> point3d = null;
-                List<Point2d<float>> points3d = new List<Point2d<float>>();
+                Point2d<float> crossingPoint = null;
+                List<Point2d<float>> intersectionPoints = new List<Point2d<float>>();
                 int intersetionPointsNumber = 0;
                 Polyline2df polyline2dfList = new Polyline2df();
                 Polyline2df polyline2dfList2 = new Polyline2df();
                 if (workref != null)
                 {
-                    for (int index2 = 1; index2 <= (int)workref.NumPathElements(1); ++index2)
+                    for (int elementIdx = 1; elementIdx <= workref.NumPathElements(1); ++elementIdx)
                     {
-                        workref.SendPathPoint(1, index2, ref X2, ref Y2, ref Z2, ref Typ2);
+                        workref.SendPathPoint(1, elementIdx, ref X2, ref Y2, ref Z2, ref Typ2);
                         World3D.Instance.TransformPoint(ref X2, ref Y2, ref Z2, ref fgMatrix, fgMatrix[0, 3], fgMatrix[1, 3],
                             fgMatrix[2, 3]);
                         if (Typ2 != 11)
@@ -1433,9 +1430,9 @@ namespace DentalCAM.ViewModels.Module
                             polyline2dfList.AddPoint(new Point2d<float>(X2, Y2));
                         }
                     }
-                    for (int index2 = 1; index2 <= (int)workref.NumPathElements(2); ++index2)
+                    for (int elementIdx = 1; elementIdx <= workref.NumPathElements(2); ++elementIdx)
                     {
-                        workref.SendPathPoint(2, index2, ref X2, ref Y2, ref Z2, ref Typ2);
+                        workref.SendPathPoint(2, elementIdx, ref X2, ref Y2, ref Z2, ref Typ2);
                         World3D.Instance.TransformPoint(ref X2, ref Y2, ref Z2, ref fgMatrix, fgMatrix[0, 3], fgMatrix[1, 3], fgMatrix[2, 3]);
                         polyline2dfList2.AddPoint(new Point2d<float>(X2, Y2));
                     }
@@ -1447,20 +1444,20 @@ namespace DentalCAM.ViewModels.Module
                 if (File.Exists(ApplicationInfo.UserDataPath + "\\B.txt")) { File.Delete(ApplicationInfo.UserDataPath + "\\B.txt"); }
                 using (var fw = new StreamWriter(File.Open(ApplicationInfo.UserDataPath + "\\A.txt", FileMode.Create, FileAccess.Write)))
                 {
-                    for (var index2 = 0; index2 < points1.Count; ++index2)
+                    for (var pointIdx = 0; pointIdx < points1.Count; ++pointIdx)
                     {
-                        fw.WriteLine(points1[index2].X + " " + points1[index2].Y);
+                        fw.WriteLine(points1[pointIdx].X + " " + points1[pointIdx].Y);
                     }
                 }
                 using (var fw = new StreamWriter(File.Open(ApplicationInfo.UserDataPath + "\\B.txt", FileMode.Create, FileAccess.Write)))
                 {
-                    for (var index2 = 0; index2 < points2.Count; ++index2)
+                    for (var pointIdx = 0; pointIdx < points2.Count; ++pointIdx)
                     {
-                        fw.WriteLine(points2[index2].X + " " + points2[index2].Y);
+                        fw.WriteLine(points2[pointIdx].X + " " + points2[pointIdx].Y);
                     }
                 }
 
-                for (short nr2 = 1; nr2 <= num; ++nr2)
+                for (short nr2 = 1; nr2 <= objectCount; ++nr2)
                 {
                     if (nr2 != nr)
                     {
@@ -1469,9 +1466,9 @@ namespace DentalCAM.ViewModels.Module
                         Work work2 = GlobalV.Mp.SendWork(nr2);
                         Polyline2df polyline2dfList3 = new Polyline2df();
                         work2.SendTransMatrix(ref fgMatrix2);
-                        for (int index2 = 1; index2 <= (int)work2.NumPathElements(2); ++index2)
+                        for (int elementIdx = 1; elementIdx <= work2.NumPathElements(2); ++elementIdx)
                         {
-                            work2.SendPathPoint(2, index2, ref X2, ref Y2, ref Z2, ref Typ2);
+                            work2.SendPathPoint(2, elementIdx, ref X2, ref Y2, ref Z2, ref Typ2);
                             World3D.Instance.TransformPoint(ref X2, ref Y2, ref Z2, ref fgMatrix2, fgMatrix2[0, 3], fgMatrix2[1, 3], fgMatrix2[2, 3]);
                             polyline2dfList3.AddPoint(new Point2d<float>(X2, Y2));
                         }
@@ -1480,20 +1477,20 @@ namespace DentalCAM.ViewModels.Module
                         if (File.Exists(ApplicationInfo.UserDataPath + "\\C.txt")) { File.Delete(ApplicationInfo.UserDataPath + "\\C.txt"); }
                         using (var fw = new StreamWriter(File.Open(ApplicationInfo.UserDataPath + "\\C.txt", FileMode.Create, FileAccess.Write)))
                         {
-                            for (var index2 = 0; index2 < points3.Count; ++index2)
+                            for (var pointIdx = 0; pointIdx < points3.Count; ++pointIdx)
                             {
-                                fw.WriteLine(points3[index2].X + " " + points3[index2].Y);
+                                fw.WriteLine(points3[pointIdx].X + " " + points3[pointIdx].Y);
                             }
                         }
-                        for (var index1 = 0; index1 < points1.Count; ++index1)
+                        for (var segmentIdx = 0; segmentIdx < points1.Count; ++segmentIdx)
                         {
-                            var points_1A = points1[index1];
-                            var points_1B = points1[(index1 + 1) % points1.Count];
-                            for (var index2 = 0; index2 < points3.Count; ++index2)
+                            var points_1A = points1[segmentIdx];
+                            var points_1B = points1[(segmentIdx + 1) % points1.Count];
+                            for (var otherSegmentIdx = 0; otherSegmentIdx < points3.Count; ++otherSegmentIdx)
                             {
-                                var point4A = points3[index2];
-                                var point4B = points3[(index2 + 1) % points3.Count];
-                                Nesting.FindIntersection(points_1A, points_1B, point4A, point4B, out bPtOnSeg, out bIntersect, out point3d);
+                                var point4A = points3[otherSegmentIdx];
+                                var point4B = points3[(otherSegmentIdx + 1) % points3.Count];
+                                Nesting.FindIntersection(points_1A, points_1B, point4A, point4B, out bPtOnSeg, out bIntersect, out crossingPoint);
                                 if (bIntersect)
                                 {
                                     intersetionPointsNumber++;
@@ -1502,22 +1499,22 @@ namespace DentalCAM.ViewModels.Module
                         }
                         if (intersetionPointsNumber > 0)
                         {
-                            for (var index1 = 0; index1 < points2.Count; ++index1)
+                            for (var segmentIdx = 0; segmentIdx < points2.Count; ++segmentIdx)
                             {
-                                var point3A = points2[index1];
-                                var point3B = points2[(index1 + 1) % points2.Count];
-                                for (var index2 = 0; index2 < points3.Count; ++index2)
+                                var point3A = points2[segmentIdx];
+                                var point3B = points2[(segmentIdx + 1) % points2.Count];
+                                for (var otherSegmentIdx = 0; otherSegmentIdx < points3.Count; ++otherSegmentIdx)
                                 {
-                                    var point4A = points3[index2];
-                                    var point4B = points3[(index2 + 1) % points3.Count];
-                                    Nesting.FindIntersection(point3A, point3B, point4A, point4B, out bPtOnSeg, out bIntersect, out point3d);
-                                    if (bIntersect) { points3d.Add(point3A); }
+                                    var point4A = points3[otherSegmentIdx];
+                                    var point4B = points3[(otherSegmentIdx + 1) % points3.Count];
+                                    Nesting.FindIntersection(point3A, point3B, point4A, point4B, out bPtOnSeg, out bIntersect, out crossingPoint);
+                                    if (bIntersect) { intersectionPoints.Add(point3A); }
                                 }
                             }
                         }
                         // GenerateCollisionArea also runs when no intersection was found. The
                         // points list carries over between comparisons.
-                        GenerateCollisionArea(points3d, workref);
+                        GenerateCollisionArea(intersectionPoints, workref);
                     }
                 }
             }
@@ -1531,31 +1528,31 @@ namespace DentalCAM.ViewModels.Module
         private void GenerateCollisionArea (List<Point2d<float>> intersectionPoints, Work W)
         {
             Polyline2df polyline2dfList = new Polyline2df();
-            List<Point2d<float>> list = new List<Point2d<float>>();
+            List<Point2d<float>> pairedPoints = new List<Point2d<float>>();
             for (int index = 0; index < intersectionPoints.Count; ++index)
             {
-                list.Add(intersectionPoints[index]);
+                pairedPoints.Add(intersectionPoints[index]);
                 int onPath = StegUtils.FindOnPath(intersectionPoints[index].X, intersectionPoints[index].Y, ref W.WP.PE);
-                list.Add(new Point2d<float>(W.WP.PE[onPath].X, W.WP.PE[onPath].Y));
+                pairedPoints.Add(new Point2d<float>(W.WP.PE[onPath].X, W.WP.PE[onPath].Y));
             }
-            for (int index = 0; index < list.Count; index += 4)
+            for (int index = 0; index < pairedPoints.Count; index += 4)
             {
-                for (int Arg = GetNextPathPoint(ref W.WP.PS, list[index].X, list[index].Y); (W.WP.PS[Arg].X != list[index + 2].X && W.WP.PS[Arg].Y != list[index + 2].Y);
-                     Arg = GetNextPathPoint(ref W.WP.PS, W.WP.PS[Arg].X, W.WP.PS[Arg].Y))
+                for (int pathPointIdx = GetNextPathPoint(ref W.WP.PS, pairedPoints[index].X, pairedPoints[index].Y); (W.WP.PS[pathPointIdx].X != pairedPoints[index + 2].X && W.WP.PS[pathPointIdx].Y != pairedPoints[index + 2].Y);
+                     pathPointIdx = GetNextPathPoint(ref W.WP.PS, W.WP.PS[pathPointIdx].X, W.WP.PS[pathPointIdx].Y))
                 {
-                    polyline2dfList.AddPoint(new Point2d<float>(W.WP.PS[Arg].X, W.WP.PS[Arg].Y));
+                    polyline2dfList.AddPoint(new Point2d<float>(W.WP.PS[pathPointIdx].X, W.WP.PS[pathPointIdx].Y));
                 }
-                var interpolatedPointsForSectionStartBorder = InterpolateLine(list[index + 2], list[index + 3], 0.05f);
+                var interpolatedPointsForSectionStartBorder = InterpolateLine(pairedPoints[index + 2], pairedPoints[index + 3], 0.05f);
                 foreach (var point in interpolatedPointsForSectionStartBorder)
                 {
                     polyline2dfList.AddPoint(point);
                 }
-                for (int Arg = GetNextPathPoint(ref W.WP.PE, list[index + 3].X, list[index + 3].Y); (W.WP.PE[Arg].X != list[index + 1].X && W.WP.PE[Arg].Y != list[index + 1].Y);
-                     Arg = GetNextPathPoint(ref W.WP.PE, W.WP.PE[Arg].X, W.WP.PE[Arg].Y))
+                for (int pathPointIdx = GetNextPathPoint(ref W.WP.PE, pairedPoints[index + 3].X, pairedPoints[index + 3].Y); (W.WP.PE[pathPointIdx].X != pairedPoints[index + 1].X && W.WP.PE[pathPointIdx].Y != pairedPoints[index + 1].Y);
+                     pathPointIdx = GetNextPathPoint(ref W.WP.PE, W.WP.PE[pathPointIdx].X, W.WP.PE[pathPointIdx].Y))
                 {
-                    polyline2dfList.AddPoint(new Point2d<float>(W.WP.PE[Arg].X, W.WP.PE[Arg].Y));
+                    polyline2dfList.AddPoint(new Point2d<float>(W.WP.PE[pathPointIdx].X, W.WP.PE[pathPointIdx].Y));
                 }
-                var interpolatedPointsForSectionEndBorder = InterpolateLine(list[index + 1], list[index], 0.05f);
+                var interpolatedPointsForSectionEndBorder = InterpolateLine(pairedPoints[index + 1], pairedPoints[index], 0.05f);
                 foreach (var point in interpolatedPointsForSectionEndBorder)
                 {
                     polyline2dfList.AddPoint(point);
@@ -1585,18 +1582,18 @@ namespace DentalCAM.ViewModels.Module
         /// </summary>
         private static int GetNextPathPoint (ref Work.PathPoint[] Path, float X, float Y)
         {
-            int num1 = 0;
-            int num2 = 0;
+            int nearestIdx = 0;
+            int nearestDist = 0;
             for (int index = 1; index < Path.Length; ++index)
             {
-                int num3 = Convert.ToInt32(STLprep_Sintersteg.CalcDist(Path[index].X, Path[index].Y, X, Y));
-                if (index == 1 || num3 < num2)
+                int dist = Convert.ToInt32(STLprep_Sintersteg.CalcDist(Path[index].X, Path[index].Y, X, Y));
+                if (index == 1 || dist < nearestDist)
                 {
-                    num1 = index;
-                    num2 = num3;
+                    nearestIdx = index;
+                    nearestDist = dist;
                 }
             }
-            return num1;
+            return nearestIdx;
         }
 
         /// <summary>
@@ -1614,18 +1611,18 @@ namespace DentalCAM.ViewModels.Module
             {
                 return;
             }
-            short index = 1;
-            while (index < CG[x, Y].C.Length)
+            short slotIdx = 1;
+            while (slotIdx < CG[x, Y].C.Length)
             {
-                if (CG[x, Y].C[index].Wi == Wi) { return; }
-                ++index;
+                if (CG[x, Y].C[slotIdx].Wi == Wi) { return; }
+                ++slotIdx;
             }
-            ColGrid work = CG[x, Y];
+            ColGrid cell = CG[x, Y];
             // The array grows by exactly one. The index returned by the loop is the new last slot.
-            Array.Resize(ref work.C, index + 1);
-            CG[x, Y] = work;
-            CG[x, Y].C[index].Wi = Wi;
-            CG[x, Y].C[index].Typ = Typ;
+            Array.Resize(ref cell.C, slotIdx + 1);
+            CG[x, Y] = cell;
+            CG[x, Y].C[slotIdx].Wi = Wi;
+            CG[x, Y].C[slotIdx].Typ = Typ;
         }
     }
 }
