@@ -234,25 +234,25 @@ namespace DentalCAM.ViewModels
             var shapes = blank.GetShapes().Where((DentalCAM.ViewModels.Module.Blank.Shape shape) => !shape.IsDeleted).ToList();
             // When the blank holds more than one material, per-material details are not filled and
             // their panel is collapsed.
-            bool flag = BlankViewModel.CheckBlankContainsDistinctMaterials(blank);
-            Material = ((!flag) ? Module.Material.GetMaterialName(Module.Material.GetMaterialIndex(shapes[0].MaterialID, -1)) : Tx.T("Blank.MaterialVarious"));
+            bool hasDistinctMaterials = BlankViewModel.CheckBlankContainsDistinctMaterials(blank);
+            Material = ((!hasDistinctMaterials) ? Module.Material.GetMaterialName(Module.Material.GetMaterialIndex(shapes[0].MaterialID, -1)) : Tx.T("Blank.MaterialVarious"));
             MachineType = blank.MachineType;
             IsCreateJobReportActivated = Convert.ToBoolean(GlobalV.S[(int)ParameterAddresses.HK.Set.ShowReport].GetVal());
-            JobID = CalculateJobId(blank, flag, mustCncDir);
+            JobID = CalculateJobId(blank, hasDistinctMaterials, mustCncDir);
             // The holder type is read from the first shape even in the mixed-material case.
             ParameterAddresses.CAMMaterialHolderType? materialHolderType = Module.Material.GetMaterialHolderType(shapes[0].MaterialID);
             IsBlockHolder = materialHolderType == ParameterAddresses.CAMMaterialHolderType.BlockHolder;
-            MaterialDetailVisibility = ((!flag) ? Visibility.Visible : Visibility.Collapsed);
-            if (!flag)
+            MaterialDetailVisibility = ((!hasDistinctMaterials) ? Visibility.Visible : Visibility.Collapsed);
+            if (!hasDistinctMaterials)
             {
                 // Each "various" check compares every other shape against the first. A single
                 // shape always shows its own value.
-                bool flag2 = shapes.Count > 1 && shapes.Skip(1).Any((DentalCAM.ViewModels.Module.Blank.Shape shape) => shape.Diameter != shapes[0].Diameter);
-                Size = (flag2 ? Tx.T("Blank.SizeVarious") : shapes[0].Diameter);
-                bool flag3 = shapes.Count > 1 && shapes.Skip(1).Any((DentalCAM.ViewModels.Module.Blank.Shape shape) => shape.BlankHeight != shapes[0].BlankHeight);
-                Height = (flag3 ? Tx.T("Blank.SizeVarious") : (shapes[0].BlankHeight.ToString() + " mm"));
-                bool flag4 = shapes.Count > 1 && shapes.Skip(1).Any((DentalCAM.ViewModels.Module.Blank.Shape shape) => shape.Color != shapes[0].Color);
-                Color = (flag4 ? Tx.T("Blank.ColorVarious") : shapes[0].Color);
+                bool sizeVaries = shapes.Count > 1 && shapes.Skip(1).Any((DentalCAM.ViewModels.Module.Blank.Shape shape) => shape.Diameter != shapes[0].Diameter);
+                Size = (sizeVaries ? Tx.T("Blank.SizeVarious") : shapes[0].Diameter);
+                bool heightVaries = shapes.Count > 1 && shapes.Skip(1).Any((DentalCAM.ViewModels.Module.Blank.Shape shape) => shape.BlankHeight != shapes[0].BlankHeight);
+                Height = (heightVaries ? Tx.T("Blank.SizeVarious") : (shapes[0].BlankHeight.ToString() + " mm"));
+                bool colorVaries = shapes.Count > 1 && shapes.Skip(1).Any((DentalCAM.ViewModels.Module.Blank.Shape shape) => shape.Color != shapes[0].Color);
+                Color = (colorVaries ? Tx.T("Blank.ColorVarious") : shapes[0].Color);
                 // Any differing axis among the three scaling factors counts as varied scaling.
                 if (shapes.Count > 1 && shapes.Skip(1).Any((DentalCAM.ViewModels.Module.Blank.Shape shape) => shape.Scalings[0] != shapes[0].Scalings[0] || shape.Scalings[1] != shapes[0].Scalings[1] || shape.Scalings[2] != shapes[0].Scalings[2]))
                 {
@@ -294,12 +294,12 @@ namespace DentalCAM.ViewModels
             if (isMultiJob && string.IsNullOrEmpty(mustCncDir))
             {
                 int blockMaterialIDs = Nesting.GetBlockMaterialIDs(false).Count;
-                string text = new System.IO.DirectoryInfo(blank.CalculatedJobsFoldersAbsolute.Last()).Name.Substring(4);
+                string firstJobNumber = new System.IO.DirectoryInfo(blank.CalculatedJobsFoldersAbsolute.Last()).Name.Substring(4);
                 // For example, with folder suffix "000120" and 3 materials, the end is 120+3-1 =
                 // 122, giving "000120 - 000122". A non-numeric suffix throws.
-                int num = Convert.ToInt32(text) + blockMaterialIDs - 1;
-                string value = num.ToString("D6");
-                return text + " - " + value;
+                int lastJobNumber = Convert.ToInt32(firstJobNumber) + blockMaterialIDs - 1;
+                string value = lastJobNumber.ToString("D6");
+                return firstJobNumber + " - " + value;
             }
             return new System.IO.DirectoryInfo(blank.CalculatedJobsFoldersAbsolute.Last()).Name.Substring(4);
         }

@@ -2054,18 +2054,18 @@ namespace DentalCAM.ViewModels
 
     private void OnQualityUpdatedForAll(int quality)
     {
-      for (int index1 = 0; index1 < this.STLSelectionList.Count; ++index1)
+      for (int selectionIndex = 0; selectionIndex < this.STLSelectionList.Count; ++selectionIndex)
       {
-        if (this.STLSelectionList[index1].STLSelectionVisibility == Visibility.Visible)
+        if (this.STLSelectionList[selectionIndex].STLSelectionVisibility == Visibility.Visible)
         {
-          this.STLSelectionList[index1].MachiningQuality = quality;
-          for (short index2 = 1; (int) index2 <= (int) Module.GlobalV.Mp.CountWorks(); ++index2)
+          this.STLSelectionList[selectionIndex].MachiningQuality = quality;
+          for (short workIndex = 1; (int) workIndex <= (int) Module.GlobalV.Mp.CountWorks(); ++workIndex)
           {
-            Module.Work work = Module.GlobalV.Mp.SendWork((short) index2);
+            Module.Work work = Module.GlobalV.Mp.SendWork(workIndex);
             // Example: ID "STL 3" parses to 3, so quality goes to work index 3.
-            string str = this.STLSelectionList[index1].ID.Substring(this.STLSelectionList[index1].ID.IndexOf("STL ") + 4);
+            string str = this.STLSelectionList[selectionIndex].ID.Substring(this.STLSelectionList[selectionIndex].ID.IndexOf("STL ") + 4);
             int stlNumber = Convert.ToInt32(str);
-            if ((int) index2 == stlNumber)
+            if ((int) workIndex == stlNumber)
               work.SetParameter(ParameterAddresses.WorkConstants.Imp_Quality, (object) quality);
           }
         }
@@ -2095,12 +2095,12 @@ namespace DentalCAM.ViewModels
       {
         if (this.STLSelectionList[index].STLSelectionVisibility == Visibility.Collapsed)
         {
-          for (int index1 = 0; index1 < this.STLSelectionList.Count; ++index1)
+          for (int otherIndex = 0; otherIndex < this.STLSelectionList.Count; ++otherIndex)
           {
-            if (index1 != index && this.STLSelectionList[index1].STLSelectionVisibility == Visibility.Visible)
+            if (otherIndex != index && this.STLSelectionList[otherIndex].STLSelectionVisibility == Visibility.Visible)
             {
-              this.STLSelectionList[index1].STLFileSelectionChangedCommand.Execute((object) null);
-              this._currentlySelectedSTLs.Remove(index1);
+              this.STLSelectionList[otherIndex].STLFileSelectionChangedCommand.Execute((object) null);
+              this._currentlySelectedSTLs.Remove(otherIndex);
             }
           }
           this.STLDetailsPanelVisibility = Visibility.Visible;
@@ -2577,8 +2577,8 @@ namespace DentalCAM.ViewModels
       // new one is shown; an out-of-range index clears the indication.
       if (this.MaterialShape == ParameterAddresses.CAMMaterialShape.Block || this.ClearAllBeforeSelection)
       {
-        for (int index1 = 0; index1 < this.STLSelectionList.Count; ++index1)
-          this.STLSelectionList[index1].STLSelectionVisibility = Visibility.Hidden;
+        for (int i = 0; i < this.STLSelectionList.Count; ++i)
+          this.STLSelectionList[i].STLSelectionVisibility = Visibility.Hidden;
       }
       if (index > -1 && index < this.STLSelectionList.Count)
       {

@@ -106,23 +106,23 @@ namespace DentalCAM.ViewModels.Module
             List<Ax4.PointInSpace> PL = null;
             BL = new DrillSet[1];
             Ax4.ImportSTL(ref PL, 0.25f, DDir + (W.GetParameter(ParameterAddresses.WorkConstants.Nest_WorkFileName)?.ToString()));
-            Ax4.PointInSpace[] array = new Ax4.PointInSpace[PL.Count()];
-            int num;
+            Ax4.PointInSpace[] tiltedPoints = new Ax4.PointInSpace[PL.Count()];
+            int i;
             // All points start at status 1 (surface); index 0 is skipped, as everywhere in these
             // lists.
-            for (num = 1; num < PL.Count(); num++)
+            for (i = 1; i < PL.Count(); i++)
             {
-                Ax4.PointInSpace pointInSpace = PL[num];
+                Ax4.PointInSpace pointInSpace = PL[i];
                 pointInSpace.Status = 1;
-                PL[num] = pointInSpace;
+                PL[i] = pointInSpace;
             }
-            int num2 = Convert.ToInt32(W.GetParameter(ParameterAddresses.WorkConstants.ReferencePoint));
-            if (num2 > 0)
+            int shapeIndex = Convert.ToInt32(W.GetParameter(ParameterAddresses.WorkConstants.ReferencePoint));
+            if (shapeIndex > 0)
             {
-                num2 = num2 - 1;
+                shapeIndex = shapeIndex - 1;
             }
             float Scal = 0;
-            Nesting.GetDefaultScalFactors(ref Scal, ref Scal, ref Scal, blank.GetShape(num2));
+            Nesting.GetDefaultScalFactors(ref Scal, ref Scal, ref Scal, blank.GetShape(shapeIndex));
             ToolCalc.ToolAreaSet[] TAS_HKRing = null;
             ToolCalc.ToolAreaSet[] TAS_Hollow = null;
             ToolCalc.ToolAreaSet[] TAS_Work = null;
@@ -163,11 +163,11 @@ namespace DentalCAM.ViewModels.Module
             }
             float a = 0f;
             float b = 0f;
-            TiltPL(a, b, PL, ref array);
-            Ax4.PLtoGRID(ref array, ref G);
+            TiltPL(a, b, PL, ref tiltedPoints);
+            Ax4.PLtoGRID(ref tiltedPoints, ref G);
             VisuAx4.VisuGD(ref G);
-            CheckForDrills(ref W, a, b, ref G, PL, ref array, ref TAS_Hollow, ref TAS_Work, ref TAS_Mark, ref TAS_HKRing, ref BL);
-            num = 1;
+            CheckForDrills(ref W, a, b, ref G, PL, ref tiltedPoints, ref TAS_Hollow, ref TAS_Work, ref TAS_Mark, ref TAS_HKRing, ref BL);
+            i = 1;
             // Tilt pairs where either a or b is zero are skipped; only the untilted pass at (0,0)
             // above covers that axis. With 28 degrees and 3-degree steps a and b run -28 to 26.
             for (a = -1f * MaxAngle; a <= MaxAngle; a += 3f)
@@ -176,22 +176,22 @@ namespace DentalCAM.ViewModels.Module
                 {
                     if (a != 0f && b != 0f)
                     {
-                        TiltPL(a, b, PL, ref array);
-                        Ax4.PLtoGRID(ref array, ref G);
+                        TiltPL(a, b, PL, ref tiltedPoints);
+                        Ax4.PLtoGRID(ref tiltedPoints, ref G);
                         VisuAx4.VisuGD(ref G);
-                        CheckForDrills(ref W, a, b, ref G, PL, ref array, ref TAS_Hollow, ref TAS_Work, ref TAS_Mark, ref TAS_HKRing, ref BL);
-                        num++;
+                        CheckForDrills(ref W, a, b, ref G, PL, ref tiltedPoints, ref TAS_Hollow, ref TAS_Work, ref TAS_Mark, ref TAS_HKRing, ref BL);
+                        i++;
                     }
                 }
             }
-            short num4 = 0;
-            for (num = 1; num < BL.Length; num++)
+            short drillCount = 0;
+            for (i = 1; i < BL.Length; i++)
             {
-                DrillDetailAx5.DrillEvaluation(ref W, ref BL[num], ref num4, DDir);
+                DrillDetailAx5.DrillEvaluation(ref W, ref BL[i], ref drillCount, DDir);
             }
-            // Only drills DrillEvaluation accepts are counted in num4, so the stored count can be
-            // lower than BL.Length - 1.
-            W.SetParameter(ParameterAddresses.WorkConstants.C_NumDrillings, num4, true);
+            // Only drills DrillEvaluation accepts are counted in drillCount, so the stored count can
+            // be lower than BL.Length - 1.
+            W.SetParameter(ParameterAddresses.WorkConstants.C_NumDrillings, drillCount, true);
         }
 
         private static void CheckForDrills(ref Work W, float a, float b, ref OffsetArray<Ax4.Ax4Grid> G, List<Ax4.PointInSpace> PL, ref Ax4.PointInSpace[] PLR, ref ToolCalc.ToolAreaSet[] HollowRing, ref ToolCalc.ToolAreaSet[] WorkRing, ref ToolCalc.ToolAreaSet[] MarkRing, ref ToolCalc.ToolAreaSet[] SelRing, ref DrillSet[] BL)
@@ -365,16 +365,16 @@ namespace DentalCAM.ViewModels.Module
             float[,] RXZ = new float[3, 3];
             // b turns the points in RX and a in RXZ, both converted from degrees to radians; only
             // matrix indices 1 and 2 are filled.
-            float num = (float)((double)b * Calc.Pi() / 180.0);
-            float num2 = (float)((double)a * Calc.Pi() / 180.0);
-            RX[1, 1] = (float)Math.Cos(num);
-            RX[2, 1] = (float)(Math.Sin(num) * -1.0);
-            RX[1, 2] = (float)Math.Sin(num);
-            RX[2, 2] = (float)Math.Cos(num);
-            RXZ[1, 1] = (float)Math.Cos(num2);
-            RXZ[2, 1] = (float)(Math.Sin(num2) * -1.0);
-            RXZ[1, 2] = (float)Math.Sin(num2);
-            RXZ[2, 2] = (float)Math.Cos(num2);
+            float bRadians = (float)((double)b * Calc.Pi() / 180.0);
+            float aRadians = (float)((double)a * Calc.Pi() / 180.0);
+            RX[1, 1] = (float)Math.Cos(bRadians);
+            RX[2, 1] = (float)(Math.Sin(bRadians) * -1.0);
+            RX[1, 2] = (float)Math.Sin(bRadians);
+            RX[2, 2] = (float)Math.Cos(bRadians);
+            RXZ[1, 1] = (float)Math.Cos(aRadians);
+            RXZ[2, 1] = (float)(Math.Sin(aRadians) * -1.0);
+            RXZ[1, 2] = (float)Math.Sin(aRadians);
+            RXZ[2, 2] = (float)Math.Cos(aRadians);
             for (int i = 1; i < PL.Count; i = i + 1)
             {
                 Calc.TiltPointInSpace(ref RX, ref RXZ, PL[i], ref PLR[i]);

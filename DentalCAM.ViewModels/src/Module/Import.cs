@@ -25,16 +25,16 @@ namespace DentalCAM.ViewModels.Module
 
             // A positive reference point is shifted down by one before it is used as the shape
             // index; 0 stays 0.
-            int num = Convert.ToInt32(iP[(int)ParameterAddresses.WorkConstants.ReferencePoint]);
-			if (num > 0)
+            int shapeIndex = Convert.ToInt32(iP[(int)ParameterAddresses.WorkConstants.ReferencePoint]);
+			if (shapeIndex > 0)
 			{
-				num--;
+				shapeIndex--;
 			}
 			                        
             float m_proz_x = 0f;
 			float m_proz_y = 0f;
 			float m_proz_z = 0f;
-			Nesting.GetDefaultScalFactors(ref m_proz_x, ref m_proz_y, ref m_proz_z, blank.GetShape(num));
+			Nesting.GetDefaultScalFactors(ref m_proz_x, ref m_proz_y, ref m_proz_z, blank.GetShape(shapeIndex));
 			// Both lists start with a default element so that mesh index 1 is the first real
 			// triangle, as in the arrays read from STL.
 			List<tdFe> list = new List<tdFe>
@@ -154,30 +154,30 @@ namespace DentalCAM.ViewModels.Module
 		public static void CenterSTL(string FN, int MatID, int blankID, ref float minX, ref float maxX, ref float minY, ref float maxY, ref float minZ, ref float maxZ, ref tdFe[] D, List<tdFe> tempD, List<tdFe> tempDUnscaled, ref double Surface, ref float ZvX, ref float ZvY, ref float ZvZ, float ScalX, float ScalY, float ScalZ, bool isOriginalSTLUsed)
 		{
 			MW_DataGen.ReadSTL(FN, out var SFd, out var _, false);
-			int num = 0;
+			int keptCount = 0;
 			// Triangles whose three X coordinates are all exactly 0 are dropped, and tempD grows
-			// so that num keeps matching the new index.
+			// so that keptCount keeps matching the new index.
 			for (int i = 1; i < SFd.Length; i++)
 			{
 				tdFe item = SFd[i];
 				if (item.Point1X != 0f || item.Point2X != 0f || item.Point3X != 0f)
 				{
-					num++;
+					keptCount++;
 					tempD.Add(item);
-					tdFe value = tempD[num];
+					tdFe value = tempD[keptCount];
 					value.Color = ParameterAddresses.DfEcode.Default;
-					tempD[num] = value;
+					tempD[keptCount] = value;
 					tempDUnscaled.Add(value);
 				}
 			}
-			num = 0;
+			keptCount = 0;
 			for (int j = 1; j < Enumerable.Count<tdFe>(tempD); j++)
 			{
-				num++;
+				keptCount++;
 				tdFe value2 = tempD[j];
 				value2.Color = ParameterAddresses.DfEcode.Default;
 				tempD[j] = value2;
-				if (num == 1)
+				if (keptCount == 1)
 				{
 					// The first triangle seeds the bounds from Point2; every later triangle is
 					// compared by Point1 only.
@@ -290,24 +290,23 @@ namespace DentalCAM.ViewModels.Module
 
 		public static void ScaleWorkBlankWithOffset(float minX, float maxX, tdFe[] meshPoints, float offset)
 		{
-			float num = maxX;
-			float num2 = num - minX;
+			float span = maxX - minX;
 			// Points left of maxX are stretched away from maxX so that the X span grows by offset.
 			// For example, a span of 10 with an offset of 1 gives a factor of 1.1.
-			float num3 = (num2 + offset) / num2;
+			float stretchFactor = (span + offset) / span;
 			for (int i = 0; i < meshPoints.Length; i++)
 			{
-				if (meshPoints[i].Point1X < num)
+				if (meshPoints[i].Point1X < maxX)
 				{
-					meshPoints[i].Point1X = num + (meshPoints[i].Point1X - num) * num3;
+					meshPoints[i].Point1X = maxX + (meshPoints[i].Point1X - maxX) * stretchFactor;
 				}
-				if (meshPoints[i].Point2X < num)
+				if (meshPoints[i].Point2X < maxX)
 				{
-					meshPoints[i].Point2X = num + (meshPoints[i].Point2X - num) * num3;
+					meshPoints[i].Point2X = maxX + (meshPoints[i].Point2X - maxX) * stretchFactor;
 				}
-				if (meshPoints[i].Point3X < num)
+				if (meshPoints[i].Point3X < maxX)
 				{
-					meshPoints[i].Point3X = num + (meshPoints[i].Point3X - num) * num3;
+					meshPoints[i].Point3X = maxX + (meshPoints[i].Point3X - maxX) * stretchFactor;
 				}
 			}
 		}

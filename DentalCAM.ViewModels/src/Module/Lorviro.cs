@@ -37,13 +37,13 @@ namespace DentalCAM.ViewModels.Module
             ReadBDT(Nesting.GetFolderName() + W.GetParameter(ParameterAddresses.WorkConstants.Nest_WorkFileName).ToString().Substring(0, W.GetParameter(ParameterAddresses.WorkConstants.Nest_WorkFileName).ToString().Length - 3) + "spl", ref BV);
             // BV index 0 is an unused slot, so the drill count is Length - 1.
             W.SetParameter(ParameterAddresses.WorkConstants.C_NumDrillings, BV.Length - 1, true);
-            string Text = Utils.ApplicationInfo.UserDataPath + "\\tempFA\\W" + (W.GetParameter(ParameterAddresses.WorkConstants.Nest_Windex)?.ToString()) + "BD0.stl";
-            string Text2 = Utils.ApplicationInfo.UserDataPath + "\\tempFA\\W" + (W.GetParameter(ParameterAddresses.WorkConstants.Nest_Windex)?.ToString()) + "BD1.stl";
-            for (short num = 1; num < BV.Length; num = (short)(num + 1))
+            string bd0FileName = Utils.ApplicationInfo.UserDataPath + "\\tempFA\\W" + (W.GetParameter(ParameterAddresses.WorkConstants.Nest_Windex)?.ToString()) + "BD0.stl";
+            string bd1FileName = Utils.ApplicationInfo.UserDataPath + "\\tempFA\\W" + (W.GetParameter(ParameterAddresses.WorkConstants.Nest_Windex)?.ToString()) + "BD1.stl";
+            for (short drillIndex = 1; drillIndex < BV.Length; drillIndex = (short)(drillIndex + 1))
             {
-                V0.X = BV[num].P0.X - BV[num].PM.X;
-                V0.Y = BV[num].P0.Y - BV[num].PM.Y;
-                V0.Z = BV[num].P0.Z - BV[num].PM.Z;
+                V0.X = BV[drillIndex].P0.X - BV[drillIndex].PM.X;
+                V0.Y = BV[drillIndex].P0.Y - BV[drillIndex].PM.Y;
+                V0.Z = BV[drillIndex].P0.Z - BV[drillIndex].PM.Z;
                 MW_DataGen.NormaliseVector(ref V0);
                 // Both halves, P0 to PM and PM to P1, must pass CheckDrillVector; if either fails
                 // the drill is skipped but still counted above.
@@ -51,32 +51,32 @@ namespace DentalCAM.ViewModels.Module
                 {
                     continue;
                 }
-                V0.X = BV[num].PM.X - BV[num].P1.X;
-                V0.Y = BV[num].PM.Y - BV[num].P1.Y;
-                V0.Z = BV[num].PM.Z - BV[num].P1.Z;
+                V0.X = BV[drillIndex].PM.X - BV[drillIndex].P1.X;
+                V0.Y = BV[drillIndex].PM.Y - BV[drillIndex].P1.Y;
+                V0.Z = BV[drillIndex].PM.Z - BV[drillIndex].P1.Z;
                 MW_DataGen.NormaliseVector(ref V0);
                 if (DrillDetailAx5.CheckDrillVector(ref V0) != 0)
                 {
-                    V0.X = BV[num].P0.X - BV[num].PM.X;
-                    V0.Y = BV[num].P0.Y - BV[num].PM.Y;
-                    V0.Z = BV[num].P0.Z - BV[num].PM.Z;
+                    V0.X = BV[drillIndex].P0.X - BV[drillIndex].PM.X;
+                    V0.Y = BV[drillIndex].P0.Y - BV[drillIndex].PM.Y;
+                    V0.Z = BV[drillIndex].P0.Z - BV[drillIndex].PM.Z;
                     MW_DataGen.NormaliseVector(ref V0);
-                    V1.X = BV[num].P0.X;
-                    V1.Y = BV[num].P0.Y;
-                    V1.Z = BV[num].P0.Z;
+                    V1.X = BV[drillIndex].P0.X;
+                    V1.Y = BV[drillIndex].P0.Y;
+                    V1.Z = BV[drillIndex].P0.Z;
                     // Each accepted drill writes two direction vectors and two rings, one at P0
                     // into the BD0 file and one at P1 into the BD1 file, both using D0.
-                    MW_DataGen.SaveVector(Utils.ApplicationInfo.UserDataPath + "\\tempFA\\W" + (W.GetParameter(ParameterAddresses.WorkConstants.Nest_Windex)?.ToString()) + "BV0_" + (num).ToString(), ref V0, "");
-                    GenBNG(Text, num, ref V0, ref V1, BV[num].D0);
-                    V0.X = BV[num].PM.X - BV[num].P1.X;
-                    V0.Y = BV[num].PM.Y - BV[num].P1.Y;
-                    V0.Z = BV[num].PM.Z - BV[num].P1.Z;
+                    MW_DataGen.SaveVector(Utils.ApplicationInfo.UserDataPath + "\\tempFA\\W" + (W.GetParameter(ParameterAddresses.WorkConstants.Nest_Windex)?.ToString()) + "BV0_" + (drillIndex).ToString(), ref V0, "");
+                    GenBNG(bd0FileName, drillIndex, ref V0, ref V1, BV[drillIndex].D0);
+                    V0.X = BV[drillIndex].PM.X - BV[drillIndex].P1.X;
+                    V0.Y = BV[drillIndex].PM.Y - BV[drillIndex].P1.Y;
+                    V0.Z = BV[drillIndex].PM.Z - BV[drillIndex].P1.Z;
                     MW_DataGen.NormaliseVector(ref V0);
-                    V1.X = BV[num].P1.X;
-                    V1.Y = BV[num].P1.Y;
-                    V1.Z = BV[num].P1.Z;
-                    MW_DataGen.SaveVector(Utils.ApplicationInfo.UserDataPath + "\\tempFA\\W" + (W.GetParameter(ParameterAddresses.WorkConstants.Nest_Windex)?.ToString()) + "BV1_" + (num).ToString(), ref V0, "");
-                    GenBNG(Text2, num, ref V0, ref V1, BV[num].D0);
+                    V1.X = BV[drillIndex].P1.X;
+                    V1.Y = BV[drillIndex].P1.Y;
+                    V1.Z = BV[drillIndex].P1.Z;
+                    MW_DataGen.SaveVector(Utils.ApplicationInfo.UserDataPath + "\\tempFA\\W" + (W.GetParameter(ParameterAddresses.WorkConstants.Nest_Windex)?.ToString()) + "BV1_" + (drillIndex).ToString(), ref V0, "");
+                    GenBNG(bd1FileName, drillIndex, ref V0, ref V1, BV[drillIndex].D0);
                 }
             }
         }
@@ -103,34 +103,34 @@ namespace DentalCAM.ViewModels.Module
             BG0.Point1Z = P.Z;
             Calc.TiltDfE(ref RX, ref RXY, ref BG0, ref BBG);
             tdFe[] ring = new tdFe[181];
-            float num = D0 / 2f;
-            float num2 = 0f;
-            for (short num3 = 1; num3 < ring.Length; num3 = (short)(num3 + 1))
+            float radius = D0 / 2f;
+            float angle = 0f;
+            for (short segment = 1; segment < ring.Length; segment = (short)(segment + 1))
             {
-                float num4 = num2;
+                float previousAngle = angle;
                 // Step k spans angles (k-1)/180 and k/180 of a full turn, so 180 triangles close
                 // the circle; index 0 stays empty.
-                num2 = (float)((double)num3 / 180.0 * 2.0 * Calc.Pi());
-                ring[num3].Point2X = BBG.Point1X;
-                ring[num3].Point2Y = BBG.Point1Y;
-                ring[num3].Point2Z = BBG.Point1Z;
-                ring[num3].NormalZ = 1f;
-                ring[num3].Point1X = (float)((double)ring[num3].Point2X + Math.Sin(num2) * (double)num);
-                ring[num3].Point1Y = (float)((double)ring[num3].Point2Y + Math.Cos(num2) * (double)num);
-                ring[num3].Point1Z = ring[num3].Point2Z;
-                ring[num3].Point3X = (float)((double)ring[num3].Point2X + Math.Sin(num4) * (double)num);
-                ring[num3].Point3Y = (float)((double)ring[num3].Point2Y + Math.Cos(num4) * (double)num);
-                ring[num3].Point3Z = ring[num3].Point2Z;
+                angle = (float)((double)segment / 180.0 * 2.0 * Calc.Pi());
+                ring[segment].Point2X = BBG.Point1X;
+                ring[segment].Point2Y = BBG.Point1Y;
+                ring[segment].Point2Z = BBG.Point1Z;
+                ring[segment].NormalZ = 1f;
+                ring[segment].Point1X = (float)((double)ring[segment].Point2X + Math.Sin(angle) * (double)radius);
+                ring[segment].Point1Y = (float)((double)ring[segment].Point2Y + Math.Cos(angle) * (double)radius);
+                ring[segment].Point1Z = ring[segment].Point2Z;
+                ring[segment].Point3X = (float)((double)ring[segment].Point2X + Math.Sin(previousAngle) * (double)radius);
+                ring[segment].Point3Y = (float)((double)ring[segment].Point2Y + Math.Cos(previousAngle) * (double)radius);
+                ring[segment].Point3Z = ring[segment].Point2Z;
             }
             Calc.GetRotationMatrix((float)(Math.Atan(BV.Y / BV.Z) * -1.0), ref RX);
             Calc.GetRotationMatrix((float)(Math.Atan(BV.X / BV.Z) * -1.0), ref RXY);
-            tdFe[] array = new tdFe[ring.Length];
-            for (short num5 = 1; num5 < ring.Length; num5 = (short)(num5 + 1))
+            tdFe[] tiltedRing = new tdFe[ring.Length];
+            for (short segment = 1; segment < ring.Length; segment = (short)(segment + 1))
             {
-                Calc.TiltDfERev(ref RX, ref RXY, ref ring[num5], ref array[num5]);
-                array[num5].Color = Bindex;
+                Calc.TiltDfERev(ref RX, ref RXY, ref ring[segment], ref tiltedRing[segment]);
+                tiltedRing[segment].Color = Bindex;
             }
-            MW_DataGen.WriteSTL(FileName, tdFeUtils.ToMesh(array, false));
+            MW_DataGen.WriteSTL(FileName, tdFeUtils.ToMesh(tiltedRing, false));
         }
 
         /// <summary>
@@ -148,35 +148,35 @@ namespace DentalCAM.ViewModels.Module
                     string text = t.ReadLine();
                     if (text.StartsWith("Diameter:"))
                     {
-                        float num = Convert.ToSingle(Main.CheckKomma(text.Substring(9, 10).Trim()));
-                        for (byte b2 = 1; b2 < 4; b2 = (byte)(b2 + 1))
+                        float diameter = Convert.ToSingle(Main.CheckKomma(text.Substring(9, 10).Trim()));
+                        for (byte row = 1; row < 4; row = (byte)(row + 1))
                         {
                             text = t.ReadLine();
                             // If the third point line is empty, the second point becomes the far
                             // end and the midpoint is averaged, e.g. ends (0,0,0) and (0,0,4) give
                             // PM (0,0,2).
-                            if (string.IsNullOrEmpty(text) && b2 == 3)
+                            if (string.IsNullOrEmpty(text) && row == 3)
                             {
-                                for (byte b3 = 1; b3 < 4; b3 = (byte)(b3 + 1))
+                                for (byte column = 1; column < 4; column = (byte)(column + 1))
                                 {
-                                    R[b2, b3] = R[2, b3];
+                                    R[row, column] = R[2, column];
                                 }
-                                for (byte b4 = 1; b4 < 4; b4 = (byte)(b4 + 1))
+                                for (byte column = 1; column < 4; column = (byte)(column + 1))
                                 {
-                                    R[2, b4] = (R[1, b4] + R[3, b4]) / 2f;
+                                    R[2, column] = (R[1, column] + R[3, column]) / 2f;
                                 }
                                 continue;
                             }
-                            for (byte b5 = 1; b5 < 4; b5 = (byte)(b5 + 1))
+                            for (byte column = 1; column < 4; column = (byte)(column + 1))
                             {
-                                short num2 = (short)(text.IndexOf(";") + 1);
-                                R[b2, b5] = Convert.ToSingle(Main.CheckKomma(text.Substring(0, num2 - 1).Trim()));
-                                text = text.Substring(num2);
+                                short afterSemicolon = (short)(text.IndexOf(";") + 1);
+                                R[row, column] = Convert.ToSingle(Main.CheckKomma(text.Substring(0, afterSemicolon - 1).Trim()));
+                                text = text.Substring(afterSemicolon);
                             }
                         }
                         Array.Resize(ref b, b.Length + 1);
-                        b[b.Length - 1].D0 = num;
-                        b[b.Length - 1].D1 = num;
+                        b[b.Length - 1].D0 = diameter;
+                        b[b.Length - 1].D1 = diameter;
                         // Ends are ordered so P0 always has the higher Z of rows 1 and 3.
                         if ((double)R[1, 3] < (double)R[3, 3])
                         {

@@ -23,8 +23,8 @@ namespace DentalCAM.ViewModels.Module
         {
             string reverse;
             float num;
-            float num2;
-            float num5;
+            float pathSpacing;
+            float containmentOffset;
             // X_Angle == 1 adds reverse="true" to the machining, tool, clearance and tilt axis
             // directions below. Otherwise the attribute is left out entirely.
             if (Convert.ToInt32(fB.GetParameter(ParameterAddresses.HK.FbMW.X_Angle)) == 1)
@@ -72,9 +72,9 @@ namespace DentalCAM.ViewModels.Module
                 num = Convert.ToSingle(Tool.GetParameter(ParameterAddresses.HK.T.D)) - Material.GetAmA_Rest() * 2f;
             }
 
-            float num4 = 1.5f; // AddMill to Default Value
+            float shaftShortening = 1.5f; // AddMill to Default Value
 
-            DefineTool(writer, ref Tool, ref fB, ref num, num4); // Tool
+            DefineTool(writer, ref Tool, ref fB, ref num, shaftShortening); // Tool
 
             // The first gouge check tilts the tool away up to Ax5FG, converting 3-axis to 5-axis
             // motion, and includes special machining surfaces. It uses tolerance index 0.
@@ -287,8 +287,8 @@ namespace DentalCAM.ViewModels.Module
             // The containment offset adds the tool radius, the contour offset, the 2D curve offset
             // and a fixed 0.1. For example, D 2.0, contour offset 0.05 and curve offset 0.2 give
             // 1.0 + 0.05 + 0.2 + 0.1 = 1.35.
-            num5 = Convert.ToSingle(Tool.GetParameter(ParameterAddresses.HK.T.D)) / 2f + Convert.ToSingle(fB.GetParameter(ParameterAddresses.HK.FbMW.X_ContourOffset)) + Convert.ToSingle(fB.GetParameter(ParameterAddresses.HK.FbMW.X_Offset2DCurve)) + 0.1f;
-            writer.WriteLine(AddTab(4) + @"<offset>" + SetDecPunkt(num5) + @"</offset>");
+            containmentOffset = Convert.ToSingle(Tool.GetParameter(ParameterAddresses.HK.T.D)) / 2f + Convert.ToSingle(fB.GetParameter(ParameterAddresses.HK.FbMW.X_ContourOffset)) + Convert.ToSingle(fB.GetParameter(ParameterAddresses.HK.FbMW.X_Offset2DCurve)) + 0.1f;
+            writer.WriteLine(AddTab(4) + @"<offset>" + SetDecPunkt(containmentOffset) + @"</offset>");
             writer.WriteLine(AddTab(4) + @"<hole>false</hole>");
             writer.WriteLine(AddTab(3) + @"</containment>");
 
@@ -332,12 +332,12 @@ namespace DentalCAM.ViewModels.Module
                 writer.WriteLine(AddTab(3) + @"</angles>");
             }
 
-            num2 = Convert.ToSingle(fB.GetParameter(ParameterAddresses.HK.FbMW.X_PathSpacing));
+            pathSpacing = Convert.ToSingle(fB.GetParameter(ParameterAddresses.HK.FbMW.X_PathSpacing));
             // The material may adjust the finishing path spacing through the ref argument. The
             // adjusted value is used for both stepover and depth step.
-            Material.CheckPathSpacingFinishing(Nesting.GetMaterialID(-1, true), ref num2, 0, ref W, ref fB);
-            writer.WriteLine(AddTab(3) + @"<stepover>" + SetDecPunkt(num2) + @"</stepover>");
-            writer.WriteLine(AddTab(3) + @"<depth_step>" + SetDecPunkt(num2) + @"</depth_step>");
+            Material.CheckPathSpacingFinishing(Nesting.GetMaterialID(-1, true), ref pathSpacing, 0, ref W, ref fB);
+            writer.WriteLine(AddTab(3) + @"<stepover>" + SetDecPunkt(pathSpacing) + @"</stepover>");
+            writer.WriteLine(AddTab(3) + @"<depth_step>" + SetDecPunkt(pathSpacing) + @"</depth_step>");
             // Indication type 7 always uses cut order 2 and ignores the X_CutOrder of the job.
             if (Convert.ToInt32(W.GetParameter(ParameterAddresses.WorkConstants.Imp_IndicationType)) == 7)
             {

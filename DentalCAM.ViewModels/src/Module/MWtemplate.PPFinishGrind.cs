@@ -11,41 +11,41 @@ namespace DentalCAM.ViewModels.Module
 
         private static void Create_PPFinishGrind(StreamWriter writer, ref FB fB, ref Tool Tool, Int16 Typ, ref Work W)
         {
-            string str3;
+            string reverse;
             float TCD;
-            float num;
+            float clampPointX;
             // The 5-axis release angle read here is only ever lowered below, never raised; any
             // value of 0 or less yields a 3-axis tool axis at the end of the cycle.
-            float num2 = System.Convert.ToSingle(fB.GetParameter(HK.FbMW.X_5axRelease));
-            float num4 = EngineSets.MaxAngle();
+            float releaseAngle = System.Convert.ToSingle(fB.GetParameter(HK.FbMW.X_5axRelease));
+            float maxReleaseAngle = EngineSets.MaxAngle();
             // A tilted workpiece caps the release at 21 degrees, or at the machine maximum if that
             // is smaller, because the smaller of the two wins in the clamps that follow.
             if (System.Convert.ToInt32(W.GetParameter(WorkConstants.Imp_IsWorkTilted)) == 1)
             {
-                num4 = 21f;
+                maxReleaseAngle = 21f;
             }
             // Clamps to the workpiece limit; for an untilted workpiece this equals the machine
             // maximum, so the next check then changes nothing.
-            if (num2 > num4)
+            if (releaseAngle > maxReleaseAngle)
             {
-                num2 = num4;
+                releaseAngle = maxReleaseAngle;
             }
             // Re-reads the machine maximum so the release never exceeds it, even when the
             // tilted-work limit of 21 is larger than what the machine allows.
-            if (num2 > EngineSets.MaxAngle())
+            if (releaseAngle > EngineSets.MaxAngle())
             {
-                num2 = EngineSets.MaxAngle();
+                releaseAngle = EngineSets.MaxAngle();
             }
             // When the angle flag is 1, the same reverse attribute is appended to the machining
             // direction, the tool direction and the clearance direction, so all three flip
             // together.
             if (System.Convert.ToInt32(fB.GetParameter(HK.FbMW.X_Angle)) == 1)
             {
-                str3 = " reverse=\"true\"";
+                reverse = " reverse=\"true\"";
             }
             else
             {
-                str3 = "";
+                reverse = "";
             }
             // Emits one complete cycle element; the matching closing tag is written last, after
             // the spindle settings, so everything in between must stay inside it.
@@ -86,7 +86,7 @@ namespace DentalCAM.ViewModels.Module
             writer.WriteLine(AddTab(3) + "<check_surf>coping</check_surf>");
             // The closed blank collision surface is chosen only when the minimum clamp point X
             // parses as a number; an empty or non-numeric value falls back to the open variant.
-            if (float.TryParse(W.GetParameter(WorkConstants.MinCClampPointX)?.ToString(), out num))
+            if (float.TryParse(W.GetParameter(WorkConstants.MinCClampPointX)?.ToString(), out clampPointX))
             {
                 writer.WriteLine(AddTab(3) + "<check_surf>blank_collcheck_closed</check_surf>");
             }
@@ -130,8 +130,8 @@ namespace DentalCAM.ViewModels.Module
             writer.WriteLine(AddTab(2) + "<mach_surf>");
             writer.WriteLine(AddTab(3) + "<name>pinG</name>");
             writer.WriteLine(AddTab(2) + "</mach_surf>");
-            writer.WriteLine(AddTab(2) + "<machining_direction name=\"I\"" + str3 + "/>");
-            writer.WriteLine(AddTab(2) + "<tool_direction name=\"I\"" + str3 + "/>");
+            writer.WriteLine(AddTab(2) + "<machining_direction name=\"I\"" + reverse + "/>");
+            writer.WriteLine(AddTab(2) + "<tool_direction name=\"I\"" + reverse + "/>");
             writer.WriteLine(AddTab(2) + "<pattern>");
             writer.WriteLine(AddTab(3) + "<type>Projectcurves</type>");
             writer.WriteLine(AddTab(3) + "<heights start=\"blank_max_mach\" end=\"coping_min_mach\"/>");
@@ -160,7 +160,7 @@ namespace DentalCAM.ViewModels.Module
             writer.WriteLine(AddTab(3) + "<distances>");
             writer.WriteLine(AddTab(4) + "<clearance_area>");
             writer.WriteLine(AddTab(5) + DefaultClearence(Typ, 0f, null));
-            writer.WriteLine(AddTab(5) + "<direction name=\"I\"" + str3 + "/>");
+            writer.WriteLine(AddTab(5) + "<direction name=\"I\"" + reverse + "/>");
             writer.WriteLine(AddTab(4) + "</clearance_area>");
             writer.WriteLine(AddTab(4) + KeepOrientation(Typ));
             writer.WriteLine(AddTab(4) + "<rapid>0.2</rapid>");
@@ -210,7 +210,7 @@ namespace DentalCAM.ViewModels.Module
             writer.WriteLine(AddTab(3) + "-");
             // A release above zero switches to 5-axis output with a fixed tilt of 0; explicit axis
             // limits are added only for engine type 1.
-            if (num2 > 0f)
+            if (releaseAngle > 0f)
             {
                 writer.WriteLine(AddTab(3) + "<out_type>5axis</out_type>");
                 writer.WriteLine(AddTab(3) + "<tilt_strategy>fixed_angle</tilt_strategy>");

@@ -8,17 +8,17 @@ public static partial class MWtemplate
 {
 	private static void Create_Rough_Attachments(StreamWriter writer, ref FB fB, ref Tool Tool, short Typ, ref Work W)
 	{
-		string text;
+		string reverse;
 		// When X_Angle is 1, this reverse attribute goes onto the machining direction, the tool
 		// direction and the clearance-area direction, so all three flip together. Any other value
 		// leaves them unreversed.
 		if (Convert.ToInt32(fB.GetParameter(ParameterAddresses.HK.FbMW.X_Angle)) == 1)
 		{
-			text = " reverse=\"true\"";
+			reverse = " reverse=\"true\"";
 		}
 		else
 		{
-			text = "";
+			reverse = "";
 		}
 		writer.WriteLine(AddTab(1) + "<cycle name=\"" + fB.GetParameter(ParameterAddresses.HK.FbMW.X_Number) + "\" type=\"finish\">");
 		writer.WriteLine(AddTab(2) + "<post_process_only>false</post_process_only>");
@@ -44,9 +44,9 @@ public static partial class MWtemplate
 		// The tool diameter is reduced by the material allowance before it is defined, so a
 		// diameter of 2.5 with an allowance of 0.1 is passed as 2.4. The value is passed by ref,
 		// so DefineTool can change it further.
-		float num = Convert.ToSingle(Tool.GetParameter(ParameterAddresses.HK.T.D));
-		num -= Material.GetAmA_GES();
-		DefineTool(writer, ref Tool, ref fB, ref num, 0f);
+		float toolDiameter = Convert.ToSingle(Tool.GetParameter(ParameterAddresses.HK.T.D));
+		toolDiameter -= Material.GetAmA_GES();
+		DefineTool(writer, ref Tool, ref fB, ref toolDiameter, 0f);
 		writer.WriteLine(AddTab(2) + "<gouge_check>");
 		writer.WriteLine(AddTab(3) + "<status>true</status>");
 		writer.WriteLine(AddTab(3) + "<check_flute>true</check_flute>");
@@ -204,8 +204,8 @@ public static partial class MWtemplate
 			writer.WriteLine(AddTab(2) + "</mach_surf>");
 		}
 		writer.WriteLine(AddTab(2) + "<use_blank>false</use_blank>");
-		writer.WriteLine(AddTab(2) + "<machining_direction name=\"I\"" + text + "/>");
-		writer.WriteLine(AddTab(2) + "<tool_direction name=\"I\"" + text + "/>");
+		writer.WriteLine(AddTab(2) + "<machining_direction name=\"I\"" + reverse + "/>");
+		writer.WriteLine(AddTab(2) + "<tool_direction name=\"I\"" + reverse + "/>");
 		writer.WriteLine(AddTab(2) + "<!-- pattern definition -->");
 		writer.WriteLine(AddTab(2) + "<pattern>");
 		writer.WriteLine(AddTab(3) + "<type>" + GetMwFbName(0) + "</type>");
@@ -214,8 +214,8 @@ public static partial class MWtemplate
 		writer.WriteLine(AddTab(3) + "<containment>");
 		writer.WriteLine(AddTab(4) + "<name>C</name>");
 		// The containment boundary is offset by the job's 2D curve offset, unchanged.
-		float num4 = Convert.ToSingle(fB.GetParameter(ParameterAddresses.HK.FbMW.X_Offset2DCurve));
-		writer.WriteLine(AddTab(4) + "<offset>" + SetDecPunkt(num4) + "</offset>");
+		float containmentOffset = Convert.ToSingle(fB.GetParameter(ParameterAddresses.HK.FbMW.X_Offset2DCurve));
+		writer.WriteLine(AddTab(4) + "<offset>" + SetDecPunkt(containmentOffset) + "</offset>");
 		writer.WriteLine(AddTab(4) + "<hole>false</hole>");
 		writer.WriteLine(AddTab(3) + "</containment>");
 		writer.WriteLine(AddTab(3) + "<rough_diameter>" + SetDecPunkt(4.0) + "</rough_diameter>");
@@ -237,7 +237,7 @@ public static partial class MWtemplate
 		writer.WriteLine(AddTab(4) + "<clearance_area>");
 		// The clearance area and the orientation setting both depend on the part type.
 		writer.WriteLine(AddTab(5) + DefaultClearence(Typ, 0f, null));
-		writer.WriteLine(AddTab(5) + "<direction name=\"I\"" + text + "/>");
+		writer.WriteLine(AddTab(5) + "<direction name=\"I\"" + reverse + "/>");
 		writer.WriteLine(AddTab(4) + "</clearance_area>");
 		writer.WriteLine(AddTab(4) + KeepOrientation(Typ));
 		// The rapid distance is 1.5 times the depth step, but never below 0.4. A step of 0.2 gives

@@ -766,19 +766,19 @@ namespace DentalCAM.ViewModels.Module
         public static float GetRoughDistGrindBar(ref Work W, byte Side)
         {
             var result = 0.0f;
-            var num = 0.0f;
+            var nodeZ = 0.0f;
             var b = 0.0f;
             var h = 0.0f;
             byte mat = 0;
-            W.GetGrindBarNode(ref b, ref h, ref num, ref mat);
-            float num2;
+            W.GetGrindBarNode(ref b, ref h, ref nodeZ, ref mat);
+            float gap;
             if (Side == 0)
-                num2 = Nesting.GetHeight() / 2f - num;
+                gap = Nesting.GetHeight() / 2f - nodeZ;
             else
-                num2 = Nesting.GetHeight() / 2f - num * -1;
-            if (num2 > 8f)
+                gap = Nesting.GetHeight() / 2f - nodeZ * -1;
+            if (gap > 8f)
                 result = 3f;
-            else if (num2 > 3f)
+            else if (gap > 3f)
                 result = 2f;
             else
                 result = 2f;
@@ -890,9 +890,9 @@ namespace DentalCAM.ViewModels.Module
         {
             ColB = Grafic.ColBL;
             if (MatID != 56) return;
-            int num = Zlin.GetUpperBound(0) - 1;
+            int searchEnd = Zlin.GetUpperBound(0) - 1;
             short index;
-            for (index = (short) 1; index <= num; index = (short) unchecked(index + 1))
+            for (index = (short) 1; index <= searchEnd; index = (short) unchecked(index + 1))
             {
                 if (Zlin[index] > Z)
                     break;

@@ -21,9 +21,9 @@ public static partial class Material
     public static void GetRefPointsOfBlank(List<Blank.Shape> shapes, out P3D[] RP, byte AddBlankLen = 1, float LR = 0,
         short machineIndex = 0, bool holderFlipped = true)
     {
-        float num;
-        float result = 0f;
-        float result2 = 0f;
+        float slotX;
+        float blankWidth = 0f;
+        float blankLength = 0f;
         short blankID = 0;
         RP = new P3D[1];
         var ShapeLen = new List<(float lr, float bl, int idx)>();
@@ -41,13 +41,13 @@ public static partial class Material
 
         // If any shape anywhere in the list uses material 262, every slot switches to the 262
         // layout. Other materials in the same holder are included.
-        var result3 = false;
+        var anyMaterial262 = false;
         foreach (var shape in shapes)
         {
             if (shape.MaterialID != 262)
                 continue;
 
-            result3 = true;
+            anyMaterial262 = true;
             break;
         }
 
@@ -63,17 +63,17 @@ public static partial class Material
             if (bLsInd != 0 && bLsInd + 1 >= RP.Length)
                 break;
 
-            // Fills result and result2 by reference for this material and blank. result2 is the
-            // length subtracted from or added to the base offset further down.
-            BlankIsMatrixBlank(materialID, blankID, ref result, ref result2);
+            // Fills blankWidth and blankLength by reference for this material and blank.
+            // blankLength is the length subtracted from or added to the base offset further down.
+            BlankIsMatrixBlank(materialID, blankID, ref blankWidth, ref blankLength);
 
             if (materialID != 0 && blankID != 0)
-                ShapeLen.Add(new ValueTuple<float, float, int>(result2, result, bLsInd));
+                ShapeLen.Add(new ValueTuple<float, float, int>(blankLength, blankWidth, bLsInd));
 
             // A positive LR replaces the length from BlankIsMatrixBlank for the position maths
             // only. ShapeLen has already been given the unreplaced value.
             if (LR > 0f)
-                result2 = LR;
+                blankLength = LR;
 
             // These are the branches where each iteration writes only its own slot. The array is
             // created only when bLsInd is 0. All other branches rebuild the whole RP on every
@@ -82,16 +82,16 @@ public static partial class Material
             {
                 if (EngineSets.GetEngineTyp(machineIndex) is 2 or 4)
                 {
-                    if (result3)
+                    if (anyMaterial262)
                     {
                         // Worked example for material 262 on engine 2/4: the base is 41 − 14 = 27.
                         // With AddBlankLen 1 and a length of 10 it becomes 27 − 10 + 0.4 = 17.4.
-                        num = 41f;
-                        num -= 14f;
+                        slotX = 41f;
+                        slotX -= 14f;
                         if (AddBlankLen == 1)
                         {
-                            num -= result2;
-                            num += 0.4f;
+                            slotX -= blankLength;
+                            slotX += 0.4f;
                         }
 
                         if (bLsInd == 0)
@@ -101,12 +101,12 @@ public static partial class Material
                         // six sit at +X with side 2. Y runs 22, 0, −22 on each side.
                         if (bLsInd <= 2)
                         {
-                            RP[bLsInd + 1].X = -num;
+                            RP[bLsInd + 1].X = -slotX;
                             RP[bLsInd + 1].Z = 4;
                         }
                         else
                         {
-                            RP[bLsInd + 1].X = num;
+                            RP[bLsInd + 1].X = slotX;
                             RP[bLsInd + 1].Z = 2;
                         }
 
@@ -122,29 +122,29 @@ public static partial class Material
                         // The sign of the base depends on both the material's flip side and
                         // holderFlipped. If both apply, the slot is at +18 with side 2. Otherwise
                         // it is at −18 with side 4.
-                        var flag = MaterialFlipSide(materialID) == 1;
-                        num = flag && holderFlipped ? 18f : -18f;
+                        var flipSide = MaterialFlipSide(materialID) == 1;
+                        slotX = flipSide && holderFlipped ? 18f : -18f;
 
                         if (MaterialMandrelTyp(materialID) == CAMBlockMandrelType.CerecWithPlate)
-                            num += flag && holderFlipped ? 1 : -1;
+                            slotX += flipSide && holderFlipped ? 1 : -1;
 
                         if (blankID == 1102)
-                            num -= 2.5f;
+                            slotX -= 2.5f;
 
                         // The length always moves the point toward zero. It is subtracted on the
                         // positive side and added on the negative side. Example: unflipped with
                         // length 10 gives −18 + 10 + 0.4 = −7.6.
                         if (AddBlankLen == 1)
                         {
-                            if (flag && holderFlipped)
-                                num -= result2;
+                            if (flipSide && holderFlipped)
+                                slotX -= blankLength;
                             else
-                                num += result2;
+                                slotX += blankLength;
 
                             // The 0.4 margin is left out for blanks 5001 and 1102. Its sign
                             // follows the side, in the same way as the length.
                             if (blankID != 5001 && blankID != 1102)
-                                num += flag && holderFlipped ? -0.4f : 0.4f;
+                                slotX += flipSide && holderFlipped ? -0.4f : 0.4f;
                         }
 
                         // This layout has only slots 1–3, so from bLsInd 3 on the loop ends at the
@@ -164,8 +164,8 @@ public static partial class Material
                             RP[bLsInd + 1].Y = -22f;
                         }
 
-                        RP[bLsInd + 1].Z = flag && holderFlipped ? 2 : 4;
-                        RP[bLsInd + 1].X = num;
+                        RP[bLsInd + 1].Z = flipSide && holderFlipped ? 2 : 4;
+                        RP[bLsInd + 1].X = slotX;
                     }
                 }
                 else if (EngineSets.GetEngineTyp(machineIndex) == 5)
@@ -173,14 +173,14 @@ public static partial class Material
                     // Material 262 on engine 5 has a 2+2 layout. The base is 41 − 15 = 26. Slots
                     // 1–2 are at −X with side 4 and slots 3–4 at +X with side 2. Y alternates 10
                     // and −10.
-                    if (result3)
+                    if (anyMaterial262)
                     {
-                        num = 41f;
-                        num -= 15f;
+                        slotX = 41f;
+                        slotX -= 15f;
                         if (AddBlankLen == 1)
                         {
-                            num -= result2;
-                            num += 0.4f;
+                            slotX -= blankLength;
+                            slotX += 0.4f;
                         }
 
                         if (bLsInd == 0)
@@ -188,12 +188,12 @@ public static partial class Material
 
                         if (bLsInd <= 1)
                         {
-                            RP[bLsInd + 1].X = -num;
+                            RP[bLsInd + 1].X = -slotX;
                             RP[bLsInd + 1].Z = 4;
                         }
                         else
                         {
-                            RP[bLsInd + 1].X = num;
+                            RP[bLsInd + 1].X = slotX;
                             RP[bLsInd + 1].Z = 2;
                         }
 
@@ -204,24 +204,24 @@ public static partial class Material
                     }
                     else
                     {
-                        var flag2 = MaterialFlipSide(materialID) == 1;
+                        var flipSide = MaterialFlipSide(materialID) == 1;
                         // Worked example: 28 − 2.5 = 25.5. CerecWithPlate subtracts 1 and blank
                         // 1102 adds 3.5. With a length of 10 and the 0.4 margin the result is 25.5
                         // − 10 + 0.4 = 15.9.
-                        num = 28f;
-                        num -= 2.5f;
+                        slotX = 28f;
+                        slotX -= 2.5f;
 
                         if (MaterialMandrelTyp(materialID) == CAMBlockMandrelType.CerecWithPlate)
-                            num -= 1;
+                            slotX -= 1;
 
                         if (blankID == 1102)
-                            num += 3.5f;
+                            slotX += 3.5f;
 
                         if (AddBlankLen == 1)
                         {
-                            num -= result2;
+                            slotX -= blankLength;
                             if (blankID != 5001 && blankID != 1102)
-                                num += 0.4f;
+                                slotX += 0.4f;
                         }
 
                         if (bLsInd == 0)
@@ -229,12 +229,12 @@ public static partial class Material
 
                         if (bLsInd <= 2)
                         {
-                            RP[bLsInd + 1].X = -num;
+                            RP[bLsInd + 1].X = -slotX;
                             RP[bLsInd + 1].Z = 4;
                         }
                         else
                         {
-                            RP[bLsInd + 1].X = num;
+                            RP[bLsInd + 1].X = slotX;
                             RP[bLsInd + 1].Z = 2;
                         }
 
@@ -247,23 +247,23 @@ public static partial class Material
 
                         // A flipped holder with a flip-side material mirrors the slot across Y. X
                         // and Z are not changed.
-                        if (flag2 && holderFlipped)
+                        if (flipSide && holderFlipped)
                             RP[bLsInd + 1].Y *= -1f;
                     }
                 }
                 else if (EngineSets.GetEngineTyp(machineIndex) == 3)
                 {
-                    if (result3)
+                    if (anyMaterial262)
                     {
                         // For 262 on engine 3 the base is 24.5 − 3 − 18 = 3.5. Two slots both have
                         // side 2, at Y 14 and −14.
-                        num = 24.5f;
-                        num -= 3f;
-                        num -= 18f;
+                        slotX = 24.5f;
+                        slotX -= 3f;
+                        slotX -= 18f;
                         if (AddBlankLen == 1)
                         {
-                            num -= result2;
-                            num += 0.4f;
+                            slotX -= blankLength;
+                            slotX += 0.4f;
                         }
 
                         if (bLsInd == 0)
@@ -276,24 +276,24 @@ public static partial class Material
                             RP[bLsInd + 1].Y = -14f;
                         }
 
-                        RP[bLsInd + 1].X = num;
+                        RP[bLsInd + 1].X = slotX;
                         RP[bLsInd + 1].Z = 2;
                     }
                     else
                     {
-                        var flag3 = MaterialFlipSide(materialID) == 1;
-                        num = 22f;
+                        var flipSide = MaterialFlipSide(materialID) == 1;
+                        slotX = 22f;
                         if (MaterialMandrelTyp(materialID) == CAMBlockMandrelType.CerecWithPlate)
-                            num -= 1;
+                            slotX -= 1;
 
                         if (blankID == 1102)
-                            num += 2.5f;
+                            slotX += 2.5f;
 
                         if (AddBlankLen == 1)
                         {
-                            num -= result2;
+                            slotX -= blankLength;
                             if (blankID != 5001 && blankID != 1102)
-                                num += 0.4f;
+                                slotX += 0.4f;
                         }
 
                         if (bLsInd == 0)
@@ -310,55 +310,55 @@ public static partial class Material
                             RP[bLsInd + 1].Y = -19f;
                         }
 
-                        RP[bLsInd + 1].X = num;
+                        RP[bLsInd + 1].X = slotX;
                         RP[bLsInd + 1].Z = 2;
 
-                        if (flag3 && holderFlipped)
+                        if (flipSide && holderFlipped)
                             RP[bLsInd + 1].Y *= -1f;
                     }
                 }
                 else if (EngineSets.GetEngineTyp(machineIndex) is 6 or 8)
                 {
-                    if (result3)
+                    if (anyMaterial262)
                     {
                         // For 262 on engines 6/8 the base is 22 − 21.5 = 0.5. There is a single
                         // slot at Y 0.
-                        num = 22f;
-                        num -= 21.5f;
+                        slotX = 22f;
+                        slotX -= 21.5f;
                         if (AddBlankLen == 1)
                         {
-                            num -= result2;
+                            slotX -= blankLength;
                             if (blankID != 5001 && blankID != 1102)
-                                num += 0.4f;
+                                slotX += 0.4f;
                         }
 
                         if (bLsInd == 0)
                             RP = new P3D[2];
 
-                        RP[bLsInd + 1].X = num;
+                        RP[bLsInd + 1].X = slotX;
                         RP[bLsInd + 1].Y = 0f;
                         RP[bLsInd + 1].Z = 2;
                     }
                     else
                     {
-                        num = 22f;
+                        slotX = 22f;
                         if (MaterialMandrelTyp(materialID) == CAMBlockMandrelType.CerecWithPlate)
-                            num -= 1;
+                            slotX -= 1;
 
                         if (blankID == 1102)
-                            num += 2.5f;
+                            slotX += 2.5f;
 
                         if (AddBlankLen == 1)
                         {
-                            num -= result2;
+                            slotX -= blankLength;
                             if (blankID != 5001 && blankID != 1102)
-                                num += 0.4f;
+                                slotX += 0.4f;
                         }
 
                         if (bLsInd == 0)
                             RP = new P3D[2];
 
-                        RP[bLsInd + 1].X = num;
+                        RP[bLsInd + 1].X = slotX;
                         RP[bLsInd + 1].Y = 0f;
                         RP[bLsInd + 1].Z = 2;
                     }
@@ -367,17 +367,17 @@ public static partial class Material
                 {
                     // On engine 7 every slot is on side 2 and the base is 7.5. The 0.4 margin is
                     // left out only for blank 5001, not for 1102.
-                    var flag4 = MaterialFlipSide(materialID) == 1;
-                    num = 7.5f;
+                    var flipSide = MaterialFlipSide(materialID) == 1;
+                    slotX = 7.5f;
 
                     if (MaterialMandrelTyp(materialID) == CAMBlockMandrelType.CerecWithPlate)
-                        num -= 1;
+                        slotX -= 1;
 
                     if (AddBlankLen == 1)
                     {
-                        num -= result2;
+                        slotX -= blankLength;
                         if (blankID != 5001)
-                            num += 0.4f;
+                            slotX += 0.4f;
                     }
 
                     if (bLsInd == 0)
@@ -394,29 +394,29 @@ public static partial class Material
                         RP[bLsInd + 1].Y = -22f;
                     }
 
-                    RP[bLsInd + 1].X = num;
+                    RP[bLsInd + 1].X = slotX;
                     RP[bLsInd + 1].Z = 2;
 
-                    if (flag4 && holderFlipped)
+                    if (flipSide && holderFlipped)
                         RP[bLsInd + 1].Y *= -1f;
                 }
                 else if (EngineSets.GetEngineTyp(machineIndex) == 9)
                 {
-                    var flag5 = MaterialFlipSide(materialID) == 1;
-                    num = 28f;
-                    num -= 2.5f;
+                    var flipSide = MaterialFlipSide(materialID) == 1;
+                    slotX = 28f;
+                    slotX -= 2.5f;
 
                     if (MaterialMandrelTyp(materialID) == CAMBlockMandrelType.CerecWithPlate)
-                        num -= 1;
+                        slotX -= 1;
 
                     if (blankID == 1102)
-                        num += 3.5f;
+                        slotX += 3.5f;
 
                     if (AddBlankLen == 1)
                     {
-                        num -= result2;
+                        slotX -= blankLength;
                         if (blankID != 5001 && blankID != 1102)
-                            num += 0.4f;
+                            slotX += 0.4f;
                     }
 
                     if (bLsInd == 0)
@@ -424,12 +424,12 @@ public static partial class Material
 
                     if (bLsInd <= 2)
                     {
-                        RP[bLsInd + 1].X = -num;
+                        RP[bLsInd + 1].X = -slotX;
                         RP[bLsInd + 1].Z = 4;
                     }
                     else
                     {
-                        RP[bLsInd + 1].X = num;
+                        RP[bLsInd + 1].X = slotX;
                         RP[bLsInd + 1].Z = 2;
                     }
 
@@ -440,36 +440,36 @@ public static partial class Material
                     else
                         RP[bLsInd + 1].Y = -19f;
 
-                    if (flag5 && holderFlipped)
+                    if (flipSide && holderFlipped)
                         RP[bLsInd + 1].Y *= -1f;
                 }
                 else if (EngineSets.GetEngineTyp(machineIndex) == 10)
                 {
-                    num = 22f;
+                    slotX = 22f;
                     if (MaterialMandrelTyp(materialID) == CAMBlockMandrelType.CerecWithPlate)
-                        num -= 1;
+                        slotX -= 1;
 
                     if (blankID == 1102)
-                        num += 2.5f;
+                        slotX += 2.5f;
 
                     if (AddBlankLen == 1)
                     {
-                        num -= result2;
+                        slotX -= blankLength;
                         if (blankID != 5001 && blankID != 1102)
-                            num += 0.4f;
+                            slotX += 0.4f;
                     }
 
                     if (bLsInd == 0)
                         RP = new P3D[2];
 
                     // Engine 10 has one slot on the negative side with side 4.
-                    RP[bLsInd + 1].X = num * -1f;
+                    RP[bLsInd + 1].X = slotX * -1f;
                     RP[bLsInd + 1].Y = 0f;
                     RP[bLsInd + 1].Z = 4;
 
                     // For 262 only slot 1 is moved, by +21.5, after X has been negated. Example:
                     // 22 − 10 + 0.4 = 12.4 becomes −12.4 + 21.5 = 9.1.
-                    if (result3)
+                    if (anyMaterial262)
                         RP[1].X += 21.5f;
                 }
             }
@@ -477,39 +477,39 @@ public static partial class Material
             {
                 if (EngineSets.GetEngineTyp(machineIndex) is 2 or 4)
                 {
-                    var flag6 = MaterialFlipSide(materialID) == 1;
+                    var flipSide = MaterialFlipSide(materialID) == 1;
                     // Materials 355 and 356 are the only flip-side materials that start on the
                     // positive side, at +18. Other flip-side materials start at −21 and non-flip
                     // materials at −20. holderFlipped is not used here.
-                    if (flag6)
+                    if (flipSide)
                     {
                         if (materialID is 355 or 356)
-                            num = 18f;
+                            slotX = 18f;
                         else
-                            num = -21f;
+                            slotX = -21f;
                     }
                     else
                     {
-                        num = -20f;
+                        slotX = -20f;
                     }
 
                     if (MaterialMandrelTyp(materialID) == CAMBlockMandrelType.CerecWithPlate)
-                        num += 1;
+                        slotX += 1;
 
                     if (blankID == 1102)
-                        num -= 2.5f;
+                        slotX -= 2.5f;
 
                     if (AddBlankLen == 1)
                     {
-                        if (flag6)
-                            num -= result2;
+                        if (flipSide)
+                            slotX -= blankLength;
                         else
-                            num += result2;
+                            slotX += blankLength;
 
                         // In this branch the margin is subtracted, not added, whatever side the
                         // point is on.
                         if (blankID != 5001 && blankID != 1102)
-                            num -= 0.4f;
+                            slotX -= 0.4f;
                     }
 
                     // All three slots are on side 4 at Y 22, 0 and −22.
@@ -517,40 +517,40 @@ public static partial class Material
                     RP[1].Z = 4;
                     RP[2].Z = 4;
                     RP[3].Z = 4;
-                    RP[1].X = num;
+                    RP[1].X = slotX;
                     RP[1].Y = 22f;
-                    RP[2].X = num;
+                    RP[2].X = slotX;
                     RP[2].Y = 0f;
-                    RP[3].X = num;
+                    RP[3].X = slotX;
                     RP[3].Y = -22f;
                 }
                 else if (EngineSets.GetEngineTyp(machineIndex) == 5)
                 {
-                    num = 28f;
-                    num -= 2.5f;
+                    slotX = 28f;
+                    slotX -= 2.5f;
 
                     if (MaterialMandrelTyp(materialID) == CAMBlockMandrelType.CerecWithPlate)
-                        num -= 1;
+                        slotX -= 1;
 
                     if (blankID == 1102)
-                        num += 3.5f;
+                        slotX += 3.5f;
 
                     if (AddBlankLen == 1)
                     {
-                        num -= result2;
+                        slotX -= blankLength;
                         if (blankID != 5001 && blankID != 1102)
-                            num += 0.4f;
+                            slotX += 0.4f;
                     }
 
                     RP = new P3D[7];
                     RP[1].Z = 2;
                     RP[2].Z = 2;
                     RP[3].Z = 2;
-                    RP[1].X = num;
+                    RP[1].X = slotX;
                     RP[1].Y = 19f;
-                    RP[2].X = num;
+                    RP[2].X = slotX;
                     RP[2].Y = 0f;
-                    RP[3].X = num;
+                    RP[3].X = slotX;
                     RP[3].Y = -19f;
                     var b = 4;
                     // Slots 4–6 mirror slots 1–3 in X, keep their Y values and use side 4 instead
@@ -565,104 +565,104 @@ public static partial class Material
                 }
                 else if (EngineSets.GetEngineTyp(machineIndex) == 3)
                 {
-                    num = 22f;
+                    slotX = 22f;
                     if (MaterialMandrelTyp(materialID) == CAMBlockMandrelType.CerecWithPlate)
-                        num -= 1;
+                        slotX -= 1;
 
                     if (blankID == 1102)
-                        num += 2.5f;
+                        slotX += 2.5f;
 
                     if (AddBlankLen == 1)
                     {
-                        num -= result2;
+                        slotX -= blankLength;
                         if (blankID != 5001 && blankID != 1102)
-                            num += 0.4f;
+                            slotX += 0.4f;
                     }
 
                     RP = new P3D[4];
                     RP[1].Z = 2;
                     RP[2].Z = 2;
                     RP[3].Z = 2;
-                    RP[1].X = num;
+                    RP[1].X = slotX;
                     RP[1].Y = 19f;
-                    RP[2].X = num;
+                    RP[2].X = slotX;
                     RP[2].Y = 0f;
-                    RP[3].X = num;
+                    RP[3].X = slotX;
                     RP[3].Y = -19f;
                 }
                 else if (EngineSets.GetEngineTyp(machineIndex) is 6 or 8)
                 {
-                    num = 22f;
+                    slotX = 22f;
                     if (MaterialMandrelTyp(materialID) == CAMBlockMandrelType.CerecWithPlate)
-                        num -= 1;
+                        slotX -= 1;
 
                     if (blankID == 1102)
-                        num += 2.5f;
+                        slotX += 2.5f;
 
                     if (AddBlankLen == 1)
                     {
-                        num -= result2;
+                        slotX -= blankLength;
                         if (blankID != 5001 && blankID != 1102)
-                            num += 0.4f;
+                            slotX += 0.4f;
                     }
 
                     RP = new P3D[2];
-                    RP[1].X = num;
+                    RP[1].X = slotX;
                     RP[1].Y = 0f;
                     RP[1].Z = 2;
                 }
                 else if (EngineSets.GetEngineTyp(machineIndex) == 7)
                 {
-                    num = 7.5f;
+                    slotX = 7.5f;
 
                     if (MaterialMandrelTyp(materialID) == CAMBlockMandrelType.CerecWithPlate)
-                        num -= 1;
+                        slotX -= 1;
 
                     if (AddBlankLen == 1)
                     {
-                        num -= result2;
+                        slotX -= blankLength;
                         if (blankID != 5001)
-                            num += 0.4f;
+                            slotX += 0.4f;
                     }
 
                     RP = new P3D[4];
                     RP[1].Z = 2;
                     RP[2].Z = 2;
                     RP[3].Z = 2;
-                    RP[1].X = num;
+                    RP[1].X = slotX;
                     RP[1].Y = 22f;
-                    RP[2].X = num;
+                    RP[2].X = slotX;
                     RP[2].Y = 0f;
-                    RP[3].X = num;
+                    RP[3].X = slotX;
                     RP[3].Y = -22f;
                 }
                 else if (EngineSets.GetEngineTyp(machineIndex) == 9)
                 {
-                    num = 28f;
-                    num -= 2.5f;
+                    slotX = 28f;
+                    slotX -= 2.5f;
 
                     if (MaterialMandrelTyp(materialID) == CAMBlockMandrelType.CerecWithPlate)
-                        num -= 1;
+                        slotX -= 1;
 
                     if (blankID == 1102)
-                        num += 3.5f;
+                        slotX += 3.5f;
 
                     if (AddBlankLen == 1)
                     {
-                        num -= result2;
+                        slotX -= blankLength;
                         if (blankID != 5001 && blankID != 1102)
-                            num += 0.4f;
+                            slotX += 0.4f;
                     }
 
                     RP = new P3D[7];
                     RP[1].Z = 2;
                     RP[2].Z = 2;
                     RP[3].Z = 2;
-                    RP[1].X = num;
+                    RP[1].X = slotX;
                     RP[1].Y = 19f;
-                    RP[2].X = num;
+                    RP[2].X = slotX;
                     RP[2].Y = 0f;
-                    RP[3].X = num;
+                    RP[3].X = slotX;
                     RP[3].Y = -19f;
                     var b = 4;
                     while (b <= 6)
@@ -675,25 +675,25 @@ public static partial class Material
                 }
                 else if (EngineSets.GetEngineTyp(machineIndex) == 10)
                 {
-                    num = 22f;
+                    slotX = 22f;
                     if (MaterialMandrelTyp(materialID) == CAMBlockMandrelType.CerecWithPlate)
-                        num -= 1;
+                        slotX -= 1;
 
                     if (blankID == 1102)
-                        num += 2.5f;
+                        slotX += 2.5f;
 
                     if (AddBlankLen == 1)
                     {
-                        num -= result2;
+                        slotX -= blankLength;
                         if (blankID != 5001 && blankID != 1102)
-                            num += 0.4f;
+                            slotX += 0.4f;
                     }
 
                     if (bLsInd == 0)
                         RP = new P3D[2];
 
                     RP = new P3D[2];
-                    RP[1].X = num * -1f;
+                    RP[1].X = slotX * -1f;
                     RP[1].Y = 0f;
                     RP[1].Z = 4;
                 }
@@ -732,25 +732,25 @@ public static partial class Material
             }
             else if (blankID == 202)
             {
-                num = 4f;
+                slotX = 4f;
                 RP = new P3D[4];
                 RP[1].Z = 2;
                 RP[2].Z = 2;
                 RP[3].Z = 2;
-                RP[1].X = num;
+                RP[1].X = slotX;
                 // Blank 202 runs Y from −19 up to 19, the reverse of most layouts here.
                 RP[1].Y = -19f;
-                RP[2].X = num;
+                RP[2].X = slotX;
                 RP[2].Y = 0f;
-                RP[3].X = num;
+                RP[3].X = slotX;
                 RP[3].Y = 19f;
             }
             else if (blankID == 203)
             {
-                num = 2f;
+                slotX = 2f;
                 RP = new P3D[2];
                 RP[1].Z = 2;
-                RP[1].X = num;
+                RP[1].X = slotX;
                 RP[1].Y = 0f;
             }
             else if (blankID is > 1000 and < 1200)
@@ -768,7 +768,7 @@ public static partial class Material
                         var x3 = 25f;
                         var x4 = 20f;
                         if (AddBlankLen == 1)
-                            x3 -= result2;
+                            x3 -= blankLength;
 
                         RP[1].X = x3 * -1f;
                         RP[1].Y = x4;
@@ -794,7 +794,7 @@ public static partial class Material
                         var x3 = 27.25f;
                         var x4 = 18f;
                         if (AddBlankLen == 1)
-                            x3 -= result2;
+                            x3 -= blankLength;
 
                         RP[1].X = x3 * -1f;
                         RP[1].Y = x4;
@@ -820,7 +820,7 @@ public static partial class Material
                         var x3 = 26f;
                         var x4 = 20f;
                         if (AddBlankLen == 1)
-                            x3 -= result2;
+                            x3 -= blankLength;
 
                         RP[1].X = x3 * -1f;
                         RP[1].Y = x4;
@@ -847,7 +847,7 @@ public static partial class Material
                         var x3 = 27f;
                         x3 -= 5f;
                         var x4 = 23f;
-                        if (AddBlankLen == 1) x3 -= result2;
+                        if (AddBlankLen == 1) x3 -= blankLength;
 
                         RP[1].X = x3 * -1f;
                         RP[1].Y = x4;
@@ -876,72 +876,72 @@ public static partial class Material
                     if (materialID == 172)
                     {
                         RP = new P3D[4];
-                        num = 24.5f;
-                        num -= 24f;
+                        slotX = 24.5f;
+                        slotX -= 24f;
                         if (AddBlankLen == 1)
-                            num -= result2;
+                            slotX -= blankLength;
 
-                        RP[1].X = num;
+                        RP[1].X = slotX;
                         RP[1].Y = 20f;
                         RP[1].Z = 2;
-                        RP[2].X = num;
+                        RP[2].X = slotX;
                         RP[2].Y = 0f;
                         RP[2].Z = 2;
-                        RP[3].X = num;
+                        RP[3].X = slotX;
                         RP[3].Y = -20f;
                         RP[3].Z = 2;
                     }
                     else if (materialID == 226)
                     {
                         RP = new P3D[4];
-                        num = 24.5f;
-                        num -= 18f;
+                        slotX = 24.5f;
+                        slotX -= 18f;
                         if (AddBlankLen == 1)
-                            num -= result2;
+                            slotX -= blankLength;
 
-                        RP[1].X = num;
+                        RP[1].X = slotX;
                         RP[1].Y = 16f;
                         RP[1].Z = 2;
-                        RP[2].X = num;
+                        RP[2].X = slotX;
                         RP[2].Y = 0f;
                         RP[2].Z = 2;
-                        RP[3].X = num;
+                        RP[3].X = slotX;
                         RP[3].Y = -16f;
                         RP[3].Z = 2;
                     }
                     else if (materialID == 189)
                     {
                         RP = new P3D[4];
-                        num = 24.5f;
-                        num -= 14f;
+                        slotX = 24.5f;
+                        slotX -= 14f;
                         if (AddBlankLen == 1)
-                            num -= result2;
+                            slotX -= blankLength;
 
-                        RP[1].X = num;
+                        RP[1].X = slotX;
                         RP[1].Y = 19f;
                         RP[1].Z = 2;
-                        RP[2].X = num;
+                        RP[2].X = slotX;
                         RP[2].Y = 0f;
                         RP[2].Z = 2;
-                        RP[3].X = num;
+                        RP[3].X = slotX;
                         RP[3].Y = -19f;
                         RP[3].Z = 2;
                     }
                     else if (materialID == 58)
                     {
                         RP = new P3D[4];
-                        num = 24.5f;
-                        num -= 15f;
+                        slotX = 24.5f;
+                        slotX -= 15f;
                         if (AddBlankLen == 1)
-                            num -= result2;
+                            slotX -= blankLength;
 
-                        RP[1].X = num;
+                        RP[1].X = slotX;
                         RP[1].Y = 19f;
                         RP[1].Z = 2;
-                        RP[2].X = num;
+                        RP[2].X = slotX;
                         RP[2].Y = 0f;
                         RP[2].Z = 2;
-                        RP[3].X = num;
+                        RP[3].X = slotX;
                         RP[3].Y = -19f;
                         RP[3].Z = 2;
                     }
@@ -950,16 +950,16 @@ public static partial class Material
                         // Other materials get only two slots, at Y ±11.5. The base is 24.5 − 10.5
                         // − 5 = 9.
                         RP = new P3D[3];
-                        num = 24.5f;
-                        num -= 10.5f;
-                        num -= 5f;
+                        slotX = 24.5f;
+                        slotX -= 10.5f;
+                        slotX -= 5f;
                         if (AddBlankLen == 1)
-                            num -= result2;
+                            slotX -= blankLength;
 
-                        RP[1].X = num;
+                        RP[1].X = slotX;
                         RP[1].Y = 11.5f;
                         RP[1].Z = 2;
-                        RP[2].X = num;
+                        RP[2].X = slotX;
                         RP[2].Y = -11.5f;
                         RP[2].Z = 2;
                     }
@@ -967,22 +967,22 @@ public static partial class Material
                 else if (EngineSets.GetEngineTyp(machineIndex) is 6 or 8)
                 {
                     RP = new P3D[2];
-                    num = 24.5f;
+                    slotX = 24.5f;
                     // Material 98 keeps the full 24.5 base without a material-specific reduction.
                     if (materialID != 98)
                     {
                         if (materialID is 51 or 261)
-                            num -= 10f;
+                            slotX -= 10f;
                         else if (materialID == 58)
-                            num -= 16f;
+                            slotX -= 16f;
                         else
-                            num -= 14.5f;
+                            slotX -= 14.5f;
                     }
 
                     if (AddBlankLen == 1)
-                        num -= result2;
+                        slotX -= blankLength;
 
-                    RP[1].X = num;
+                    RP[1].X = slotX;
                     RP[1].Y = 0f;
                     RP[1].Z = 2;
                 }
@@ -994,45 +994,45 @@ public static partial class Material
                 if (EngineSets.GetEngineTyp(machineIndex) is 2 or 4 or 5 or 7)
                 {
                     RP = new P3D[7];
-                    num = 26f;
+                    slotX = 26f;
                     var x3 = 21f;
                     if (AddBlankLen == 1)
-                        num -= result2;
+                        slotX -= blankLength;
 
-                    RP[1].X = num;
+                    RP[1].X = slotX;
                     RP[1].Y = x3 * -1f;
                     RP[1].Z = 2;
-                    RP[2].X = num;
+                    RP[2].X = slotX;
                     RP[2].Y = 0f;
                     RP[2].Z = 2;
-                    RP[3].X = num;
+                    RP[3].X = slotX;
                     RP[3].Y = x3;
                     RP[3].Z = 2;
-                    RP[4].X = num * -1f;
+                    RP[4].X = slotX * -1f;
                     RP[4].Y = x3 * -1f;
                     RP[4].Z = 4;
-                    RP[5].X = num * -1f;
+                    RP[5].X = slotX * -1f;
                     RP[5].Y = 0f;
                     RP[5].Z = 4;
-                    RP[6].X = num * -1f;
+                    RP[6].X = slotX * -1f;
                     RP[6].Y = x3;
                     RP[6].Z = 4;
                 }
                 else if (EngineSets.GetEngineTyp(machineIndex) is 3 or 6)
                 {
                     RP = new P3D[4];
-                    num = 10.5f;
+                    slotX = 10.5f;
                     var x3 = 19f;
                     if (AddBlankLen == 1)
-                        num -= result2;
+                        slotX -= blankLength;
 
-                    RP[1].X = num;
+                    RP[1].X = slotX;
                     RP[1].Y = x3;
                     RP[1].Z = 2;
-                    RP[2].X = num;
+                    RP[2].X = slotX;
                     RP[2].Y = 0f;
                     RP[2].Z = 2;
-                    RP[3].X = num;
+                    RP[3].X = slotX;
                     RP[3].Y = x3 * -1f;
                     RP[3].Z = 2;
 
@@ -1068,56 +1068,56 @@ public static partial class Material
                 if (EngineSets.GetEngineTyp(machineIndex) is 2 or 5)
                 {
                     RP = new P3D[7];
-                    num = 7f;
+                    slotX = 7f;
                     if (AddBlankLen == 1)
-                        num += result2;
+                        slotX += blankLength;
 
-                    RP[1].X = num * -1f;
+                    RP[1].X = slotX * -1f;
                     RP[1].Y = 20f;
                     RP[1].Z = 2;
-                    RP[2].X = num;
+                    RP[2].X = slotX;
                     RP[2].Y = 20f;
                     RP[2].Z = 4;
-                    RP[3].X = num * -1f;
+                    RP[3].X = slotX * -1f;
                     RP[3].Y = 0f;
                     RP[3].Z = 2;
-                    RP[4].X = num;
+                    RP[4].X = slotX;
                     RP[4].Y = 0f;
                     RP[4].Z = 4;
-                    RP[5].X = num * -1f;
+                    RP[5].X = slotX * -1f;
                     RP[5].Y = -20f;
                     RP[5].Z = 2;
-                    RP[6].X = num;
+                    RP[6].X = slotX;
                     RP[6].Y = -20f;
                     RP[6].Z = 4;
                 }
                 else if (EngineSets.GetEngineTyp(machineIndex) == 3)
                 {
                     RP = new P3D[4];
-                    num = 24.5f;
-                    num -= 10f;
+                    slotX = 24.5f;
+                    slotX -= 10f;
                     if (AddBlankLen == 1)
-                        num -= result2;
+                        slotX -= blankLength;
 
-                    RP[1].X = num;
+                    RP[1].X = slotX;
                     RP[1].Y = 19f;
                     RP[1].Z = 2;
-                    RP[2].X = num;
+                    RP[2].X = slotX;
                     RP[2].Y = 0f;
                     RP[2].Z = 2;
-                    RP[3].X = num;
+                    RP[3].X = slotX;
                     RP[3].Y = -19f;
                     RP[3].Z = 2;
                 }
                 else if (EngineSets.GetEngineTyp(machineIndex) is 6 or 8)
                 {
                     RP = new P3D[2];
-                    num = 24.5f;
-                    num -= 10f;
+                    slotX = 24.5f;
+                    slotX -= 10f;
                     if (AddBlankLen == 1)
-                        num -= result2;
+                        slotX -= blankLength;
 
-                    RP[1].X = num;
+                    RP[1].X = slotX;
                     RP[1].Y = 0f;
                     RP[1].Z = 2;
                 }
@@ -1130,42 +1130,42 @@ public static partial class Material
                     // Blanks 4001 and 7001 on engine 2 use the 22-base six-slot layout with rows
                     // at ±23. On engine 3 they differ only in the row Y: ±11.5 for 4001 and ±9.5
                     // for 7001.
-                    num = 27f;
-                    num -= 5f;
+                    slotX = 27f;
+                    slotX -= 5f;
                     if (AddBlankLen == 1)
-                        num -= result2;
+                        slotX -= blankLength;
 
-                    RP[1].X = num * -1f;
+                    RP[1].X = slotX * -1f;
                     RP[1].Y = 23f;
                     RP[1].Z = 4;
-                    RP[2].X = num;
+                    RP[2].X = slotX;
                     RP[2].Y = 23f;
                     RP[2].Z = 2;
-                    RP[3].X = num * -1f;
+                    RP[3].X = slotX * -1f;
                     RP[3].Y = 0f;
                     RP[3].Z = 4;
-                    RP[4].X = num;
+                    RP[4].X = slotX;
                     RP[4].Y = 0f;
                     RP[4].Z = 2;
-                    RP[5].X = num * -1f;
+                    RP[5].X = slotX * -1f;
                     RP[5].Y = -23f;
                     RP[5].Z = 4;
-                    RP[6].X = num;
+                    RP[6].X = slotX;
                     RP[6].Y = -23f;
                     RP[6].Z = 2;
                 }
                 else if (EngineSets.GetEngineTyp(machineIndex) == 3)
                 {
                     RP = new P3D[3];
-                    num = 24.5f;
-                    num -= 15f;
+                    slotX = 24.5f;
+                    slotX -= 15f;
                     if (AddBlankLen == 1)
-                        num -= result2;
+                        slotX -= blankLength;
 
-                    RP[1].X = num;
+                    RP[1].X = slotX;
                     RP[1].Y = 11.5f;
                     RP[1].Z = 2;
-                    RP[2].X = num;
+                    RP[2].X = slotX;
                     RP[2].Y = -11.5f;
                     RP[2].Z = 2;
                 }
@@ -1175,42 +1175,42 @@ public static partial class Material
                 if (EngineSets.GetEngineTyp(machineIndex) == 2)
                 {
                     RP = new P3D[7];
-                    num = 27f;
-                    num -= 5f;
+                    slotX = 27f;
+                    slotX -= 5f;
                     if (AddBlankLen == 1)
-                        num -= result2;
+                        slotX -= blankLength;
 
-                    RP[1].X = num * -1f;
+                    RP[1].X = slotX * -1f;
                     RP[1].Y = 23f;
                     RP[1].Z = 4;
-                    RP[2].X = num;
+                    RP[2].X = slotX;
                     RP[2].Y = 23f;
                     RP[2].Z = 2;
-                    RP[3].X = num * -1f;
+                    RP[3].X = slotX * -1f;
                     RP[3].Y = 0f;
                     RP[3].Z = 4;
-                    RP[4].X = num;
+                    RP[4].X = slotX;
                     RP[4].Y = 0f;
                     RP[4].Z = 2;
-                    RP[5].X = num * -1f;
+                    RP[5].X = slotX * -1f;
                     RP[5].Y = -23f;
                     RP[5].Z = 4;
-                    RP[6].X = num;
+                    RP[6].X = slotX;
                     RP[6].Y = -23f;
                     RP[6].Z = 2;
                 }
                 else if (EngineSets.GetEngineTyp(machineIndex) == 3)
                 {
                     RP = new P3D[3];
-                    num = 24.5f;
-                    num -= 15f;
+                    slotX = 24.5f;
+                    slotX -= 15f;
                     if (AddBlankLen == 1)
-                        num -= result2;
+                        slotX -= blankLength;
 
-                    RP[1].X = num;
+                    RP[1].X = slotX;
                     RP[1].Y = 9.5f;
                     RP[1].Z = 2;
-                    RP[2].X = num;
+                    RP[2].X = slotX;
                     RP[2].Y = -9.5f;
                     RP[2].Z = 2;
                 }

@@ -33,64 +33,64 @@ namespace DentalCAM.ViewModels.Module
             {
                 Utils.Minidiator.Send("MainWindowVisibilityUpdated", true);
             }
-            string[] array = new string[1];
-            // A zero return ends here without any nesting or shutdown; array[0] is skipped, since
+            string[] lines = new string[1];
+            // A zero return ends here without any nesting or shutdown; lines[0] is skipped, since
             // parsing starts at index 1.
-            if (XML.Instance.ReadXMLExtern(FN + "\\Protokoll.txt", ref array) == 0)
+            if (XML.Instance.ReadXMLExtern(FN + "\\Protokoll.txt", ref lines) == 0)
             {
                 return;
             }
-            tJob[] array2 = new tJob[1];
-            short num = 0;
-            short num2 = 1;
+            tJob[] jobs = new tJob[1];
+            short jobIndex = 0;
+            short lineIndex = 1;
             // Lines are matched by prefix and not exclusively, so any line starting with "Job"
             // opens a new job even if it also matches another key.
-            while (num2 < array.Length)
+            while (lineIndex < lines.Length)
             {
-                string text = array[(int)num2];
-                if (text.StartsWith("Projektname=", StringComparison.Ordinal))
+                string line = lines[(int)lineIndex];
+                if (line.StartsWith("Projektname=", StringComparison.Ordinal))
                 {
-                    string text2 = text.Substring("Projektname=".Length);
+                    string projectName = line.Substring("Projektname=".Length);
                 }
-                if (text.StartsWith("Job", StringComparison.Ordinal))
+                if (line.StartsWith("Job", StringComparison.Ordinal))
                 {
-                    num += 1;
-                    // Growing by one per Job header keeps num as the index of the job currently
-                    // being filled.
-                    Array.Resize<tJob>(ref array2, (int)(num + 1));
-                    array2[(int)num].STL = new ImportObject[1];
+                    jobIndex += 1;
+                    // Growing by one per Job header keeps jobIndex as the index of the job
+                    // currently being filled.
+                    Array.Resize<tJob>(ref jobs, (int)(jobIndex + 1));
+                    jobs[(int)jobIndex].STL = new ImportObject[1];
                 }
-                if (text.StartsWith("Blankheight=", StringComparison.Ordinal))
+                if (line.StartsWith("Blankheight=", StringComparison.Ordinal))
                 {
-                    array2[(int)num].Blankheight = Convert.ToSingle(text.Substring("Blankheight=".Length));
+                    jobs[(int)jobIndex].Blankheight = Convert.ToSingle(line.Substring("Blankheight=".Length));
                 }
-                if (text.StartsWith("Name=", StringComparison.Ordinal))
+                if (line.StartsWith("Name=", StringComparison.Ordinal))
                 {
-                    array2[(int)num].Jobname = text.Substring("Name=".Length);
+                    jobs[(int)jobIndex].Jobname = line.Substring("Name=".Length);
                 }
-                if (text.StartsWith("ImportSTL", StringComparison.Ordinal))
+                if (line.StartsWith("ImportSTL", StringComparison.Ordinal))
                 {
                     // A new import slot is appended and Filename, Indication and Quality fill the
                     // last slot; before any ImportSTL line they write into slot 0.
-                    Array.Resize<ImportObject>(ref array2[(int)num].STL, array2[(int)num].STL.Length + 1);
+                    Array.Resize<ImportObject>(ref jobs[(int)jobIndex].STL, jobs[(int)jobIndex].STL.Length + 1);
                 }
-                if (text.StartsWith("Filename=", StringComparison.Ordinal))
+                if (line.StartsWith("Filename=", StringComparison.Ordinal))
                 {
-                    array2[(int)num].STL[array2[(int)num].STL.Length - 1].STLfilename = text.Substring("Filename=".Length);
+                    jobs[(int)jobIndex].STL[jobs[(int)jobIndex].STL.Length - 1].STLfilename = line.Substring("Filename=".Length);
                 }
-                if (text.StartsWith("Indication=", StringComparison.Ordinal))
+                if (line.StartsWith("Indication=", StringComparison.Ordinal))
                 {
-                    array2[(int)num].STL[array2[(int)num].STL.Length - 1].Indication = Convert.ToInt16(text.Substring("Indication=".Length));
+                    jobs[(int)jobIndex].STL[jobs[(int)jobIndex].STL.Length - 1].Indication = Convert.ToInt16(line.Substring("Indication=".Length));
                 }
-                if (text.StartsWith("Quality=", StringComparison.Ordinal))
+                if (line.StartsWith("Quality=", StringComparison.Ordinal))
                 {
-                    array2[(int)num].STL[array2[(int)num].STL.Length - 1].Quality = Convert.ToInt16(text.Substring("Quality=".Length));
+                    jobs[(int)jobIndex].STL[jobs[(int)jobIndex].STL.Length - 1].Quality = Convert.ToInt16(line.Substring("Quality=".Length));
                 }
-                num2 += 1;
+                lineIndex += 1;
             }
             // Length above 1 means at least one Job header was read; nesting then runs with
             // AutoCalc 3 before the reset to 0 and the application exit.
-            if (array2.Length > 1)
+            if (jobs.Length > 1)
             {
                 GlobalV.AutoCalc = 3;
                 Nesting.Reset_Renamed(1, false, false);

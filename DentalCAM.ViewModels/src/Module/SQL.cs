@@ -136,9 +136,7 @@ namespace DentalCAM.ViewModels.Module
                 for (short fa = 0; fa < Datenfeld.GetLength(0); fa++)
                 {
                     Field Rsfield = RS.Fields[fa];
-                    int index1 = fa;
-                    int index2 = (int)RScount;
-                    Rsfield.Value = Datenfeld[index1, index2];
+                    Rsfield.Value = Datenfeld[fa, (int)RScount];
                 }
                 RS.Update();
                 RScount = (int)RScount + 1;

@@ -209,8 +209,7 @@ namespace DentalCAM.ViewModels.Module
             // Drill vectors are loaded lazily from the file "BV<index>" and cached. Growing the
             // array to index+1 leaves any lower slots that were skipped as zero vectors, and those
             // are never loaded later.
-            bool flag = this.BVL.Length <= (int)index;
-            if (flag)
+            if (this.BVL.Length <= (int)index)
             {
                 string value = Path.Combine(drillVectorDir, string.Format("BV{0}", index));
                 MW_Curves.GetVector(ref value, ref p3D, ref p3D2);
@@ -323,8 +322,7 @@ namespace DentalCAM.ViewModels.Module
             {
                 // On type-4 engines with CrescentHolder4 set, the leftmost distance is measured
                 // along Y instead of X. Conversion errors are traced and give 0.
-                bool flag = EngineSets.GetEngineTyp(0) == 4 && Convert.ToDouble(GlobalV.S[ParameterAddresses.HK.Set.CrescentHolder4].GetVal()) == 1.0;
-                if (flag)
+                if (EngineSets.GetEngineTyp(0) == 4 && Convert.ToDouble(GlobalV.S[ParameterAddresses.HK.Set.CrescentHolder4].GetVal()) == 1.0)
                 {
                     result = Convert.ToSingle(this.iP[WorkConstants.Nest_TranslationY]);
                 }
@@ -349,8 +347,7 @@ namespace DentalCAM.ViewModels.Module
             VY = 0f;
             // When the material holds the STL zero point, no offset is computed and VX and VY stay
             // 0.
-            bool flag = Material.HoldSTLZeroPoint((int)blank.GetMaterialID(-1, true), Convert.ToInt32(blank.GetBlankID())) == 1;
-            if (!flag)
+            if (Material.HoldSTLZeroPoint((int)blank.GetMaterialID(-1, true), Convert.ToInt32(blank.GetBlankID())) != 1)
             {
                 this.SendTransMatrix(ref tm, 0, 0, false);
                 Work.PathPoint[] Ps = new Work.PathPoint[1];
@@ -367,23 +364,19 @@ namespace DentalCAM.ViewModels.Module
                     // Finds the outermost transformed points: P[1] has the largest Y, P[3] the
                     // smallest Y, P[2] the largest X and P[4] the smallest X. The j == 1 test
                     // seeds all four with the first point.
-                    bool flag2 = j == 1 || Ps[j].Y > P[1].Y;
-                    if (flag2)
+                    if (j == 1 || Ps[j].Y > P[1].Y)
                     {
                         P[1] = Ps[j];
                     }
-                    flag2 = (j == 1 || Ps[j].Y < P[3].Y);
-                    if (flag2)
+                    if (j == 1 || Ps[j].Y < P[3].Y)
                     {
                         P[3] = Ps[j];
                     }
-                    flag2 = (j == 1 || Ps[j].X > P[2].X);
-                    if (flag2)
+                    if (j == 1 || Ps[j].X > P[2].X)
                     {
                         P[2] = Ps[j];
                     }
-                    flag2 = (j == 1 || Ps[j].X < P[4].X);
-                    if (flag2)
+                    if (j == 1 || Ps[j].X < P[4].X)
                     {
                         P[4] = Ps[j];
                     }
@@ -391,16 +384,14 @@ namespace DentalCAM.ViewModels.Module
                 // Direction 4 puts the work 1 unit beyond its largest X, and direction 2 puts it 1
                 // unit past its smallest X. Both centre it in Y. Other directions leave (0, 0), as
                 // does a material that holds the STL zero point.
-                bool flag3 = (int)Direction == 4;
-                if (flag3)
+                if ((int)Direction == 4)
                 {
                     VX = P[2].X * -1f - 1f;
                     VY = (P[1].Y + P[3].Y) / -2f;
                 }
                 else
                 {
-                    flag3 = ((int)Direction == 2);
-                    if (flag3)
+                    if ((int)Direction == 2)
                     {
                         VX = P[4].X * -1f + 1f;
                         VY = (P[1].Y + P[3].Y) / -2f;
@@ -414,8 +405,7 @@ namespace DentalCAM.ViewModels.Module
         /// </summary>
         public void SetIsFrontToothCavity(short CNr, byte IsFrontTooth)
         {
-            bool flag = (int)CNr >= this.IsFrontToothCavity.Length;
-            if (flag)
+            if ((int)CNr >= this.IsFrontToothCavity.Length)
             {
                 Array.Resize<byte>(ref this.IsFrontToothCavity, (int)(CNr + 1));
             }
@@ -423,9 +413,8 @@ namespace DentalCAM.ViewModels.Module
         }
         public byte GetIsFrontToothCavity(short CNr)
         {
-            bool flag = (int)CNr >= this.IsFrontToothCavity.Length || CNr < 0;
             byte result;
-            if (flag)
+            if ((int)CNr >= this.IsFrontToothCavity.Length || CNr < 0)
             {
                 result = 0;
             }
@@ -464,23 +453,19 @@ namespace DentalCAM.ViewModels.Module
             // The position is stored first and then clamped into the print area, one axis bound at
             // a time. For example, with PrintAreaXs = 5, an x of 2 is stored as 5.0. Clamped
             // values are stored as double, while values left unclamped stay float.
-            bool flag = Convert.ToDouble(this.iP[WorkConstants.Nest_TranslationX]) < Convert.ToDouble(GlobalV.P[HK.Grafic.PrintAreaXs].GetVal());
-            if (flag)
+            if (Convert.ToDouble(this.iP[WorkConstants.Nest_TranslationX]) < Convert.ToDouble(GlobalV.P[HK.Grafic.PrintAreaXs].GetVal()))
             {
                 this.iP[WorkConstants.Nest_TranslationX] = Convert.ToDouble(GlobalV.P[HK.Grafic.PrintAreaXs].GetVal());
             }
-            flag = (Convert.ToDouble(this.iP[WorkConstants.Nest_TranslationX]) > Convert.ToDouble(GlobalV.P[HK.Grafic.PrintAreaXe].GetVal()));
-            if (flag)
+            if (Convert.ToDouble(this.iP[WorkConstants.Nest_TranslationX]) > Convert.ToDouble(GlobalV.P[HK.Grafic.PrintAreaXe].GetVal()))
             {
                 this.iP[WorkConstants.Nest_TranslationX] = Convert.ToDouble(GlobalV.P[HK.Grafic.PrintAreaXe].GetVal());
             }
-            flag = (Convert.ToDouble(this.iP[WorkConstants.Nest_TranslationY]) < Convert.ToDouble(GlobalV.P[HK.Grafic.PrintAreaYs].GetVal()));
-            if (flag)
+            if (Convert.ToDouble(this.iP[WorkConstants.Nest_TranslationY]) < Convert.ToDouble(GlobalV.P[HK.Grafic.PrintAreaYs].GetVal()))
             {
                 this.iP[WorkConstants.Nest_TranslationY] = Convert.ToDouble(GlobalV.P[HK.Grafic.PrintAreaYs].GetVal());
             }
-            flag = (Convert.ToDouble(this.iP[WorkConstants.Nest_TranslationY]) > Convert.ToDouble(GlobalV.P[HK.Grafic.PrintAreaYe].GetVal()));
-            if (flag)
+            if (Convert.ToDouble(this.iP[WorkConstants.Nest_TranslationY]) > Convert.ToDouble(GlobalV.P[HK.Grafic.PrintAreaYe].GetVal()))
             {
                 this.iP[WorkConstants.Nest_TranslationY] = Convert.ToDouble(GlobalV.P[HK.Grafic.PrintAreaYe].GetVal());
             }
@@ -573,9 +558,9 @@ namespace DentalCAM.ViewModels.Module
             // count.
             using (BinaryWriter binaryWriter = new BinaryWriter(File.Open(FN, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Write)))
             {
-                int num = P.Length - 1;
-                binaryWriter.Write(num);
-                for (int i = 1; i <= num; i++)
+                int lastIndex = P.Length - 1;
+                binaryWriter.Write(lastIndex);
+                for (int i = 1; i <= lastIndex; i++)
                 {
                     binaryWriter.Write(P[i].X);
                     binaryWriter.Write(P[i].Y);
@@ -705,9 +690,8 @@ namespace DentalCAM.ViewModels.Module
         }
         public float CalcZheight()
         {
-            bool flag = Convert.ToDouble(this.iP[WorkConstants.Imp_IsWorkTilted]) == 0.0;
             float result;
-            if (flag)
+            if (Convert.ToDouble(this.iP[WorkConstants.Imp_IsWorkTilted]) == 0.0)
             {
                 result = Convert.ToSingle(this.iP[WorkConstants.Imp_ZheightBLO0]);
             }
@@ -762,8 +746,7 @@ namespace DentalCAM.ViewModels.Module
             try
             {
                 // Cp stays null until ClearColPoints is called, and then 0 is reported.
-                bool flag = this.Cp != null;
-                if (flag)
+                if (this.Cp != null)
                 {
                     result = this.Cp.Length - 1;
                 }
@@ -793,22 +776,19 @@ namespace DentalCAM.ViewModels.Module
                 World3D.Instance.GetTransMatrix(0f, 0f, 0f, Convert.ToSingle(this.iP[WorkConstants.Nest_RotationX]), Convert.ToSingle(this.iP[WorkConstants.Nest_RotationY]), 0, ref TM, Revers);
                 return;
             }
-            bool flag = SkipVzXYRot == 0;
-            if (flag)
+            if (SkipVzXYRot == 0)
             {
                 World3D.Instance.GetTransMatrix(Convert.ToSingle(this.iP[WorkConstants.Nest_TranslationX]), Convert.ToSingle(this.iP[WorkConstants.Nest_TranslationY]), Convert.ToSingle(this.iP[WorkConstants.Nest_TranslationZ]), Convert.ToSingle(this.iP[WorkConstants.Nest_RotationX]), Convert.ToSingle(this.iP[WorkConstants.Nest_RotationY]), Convert.ToSingle(this.iP[WorkConstants.Nest_RotationZ]), ref TM, Revers);
             }
             else
             {
-                flag = (SkipVzXYRot == 1);
-                if (flag)
+                if (SkipVzXYRot == 1)
                 {
                     World3D.Instance.GetTransMatrix(Convert.ToSingle(this.iP[WorkConstants.Nest_TranslationX]), Convert.ToSingle(this.iP[WorkConstants.Nest_TranslationY]), 0f, 0f, 0f, Convert.ToSingle(this.iP[WorkConstants.Nest_RotationZ]), ref TM, Revers);
                 }
                 else
                 {
-                    flag = (SkipVzXYRot == 2);
-                    if (flag)
+                    if (SkipVzXYRot == 2)
                     {
                         World3D.Instance.GetTransMatrix(Convert.ToSingle(this.iP[WorkConstants.Nest_TranslationX]), Convert.ToSingle(this.iP[WorkConstants.Nest_TranslationY]), Convert.ToSingle(this.iP[WorkConstants.Nest_TranslationZ]), 0f, 0f, 0f, ref TM, Revers);
                     }
@@ -868,8 +848,7 @@ namespace DentalCAM.ViewModels.Module
         /// </summary>
         public void AddToPath(float x, float Y, float Z, byte PathID, byte TypOfPathPoint = 0)
         {
-            bool flag = PathID == 1;
-            if (flag)
+            if (PathID == 1)
             {
                 Array.Resize<Work.PathPoint>(ref this.PathWV, this.PathWV.Length + 1);
                 this.PathWV[this.PathWV.Length - 1].X = x;
@@ -879,8 +858,7 @@ namespace DentalCAM.ViewModels.Module
             }
             else
             {
-                flag = (PathID == 2);
-                if (flag)
+                if (PathID == 2)
                 {
                     Array.Resize<Work.PathPoint>(ref this.PathWS, this.PathWS.Length + 1);
                     this.PathWS[this.PathWS.Length - 1].X = x;
@@ -952,9 +930,9 @@ namespace DentalCAM.ViewModels.Module
             bar.Work.GetBars().Remove(bar.WorldId);
             // Bar files live in the parent of the work folder. The trailing backslash is cut
             // first, so that LastIndexOf finds the separator before the work's own name.
-            string text = this.WorkFolder.Substring(0, this.WorkFolder.Length - 1);
-            string text2 = bar.GetBarFileName();
-            File.Delete(text.Substring(0, text.LastIndexOf("\\")) + "\\" + text2);
+            string trimmedWorkFolder = this.WorkFolder.Substring(0, this.WorkFolder.Length - 1);
+            string barFileName = bar.GetBarFileName();
+            File.Delete(trimmedWorkFolder.Substring(0, trimmedWorkFolder.LastIndexOf("\\")) + "\\" + barFileName);
         }
 
 
@@ -1024,46 +1002,42 @@ namespace DentalCAM.ViewModels.Module
             // V is indexed from 1 in the order the dictionary is enumerated. RefreshBarView relies
             // on GetBarsAsList using that same order.
             V = new byte[this.bars.Count + 1];
-            bool flag = GlobalV.Mp != null && GlobalV.Mp.HasLoadedWork();
-            if (flag)
+            if (GlobalV.Mp != null && GlobalV.Mp.HasLoadedWork())
             {
-                short num = 1;
+                short barIndex = 1;
                 foreach (Steg3D current in this.GetBars().Values)
                 {
-                    bool flag2 = current.SG.Deleted == 1;
-                    if (flag2)
+                    if (current.SG.Deleted == 1)
                     {
-                        V[num] = 0;
+                        V[barIndex] = 0;
                     }
                     else
                     {
-                        V[num] = 1;
+                        V[barIndex] = 1;
                         short num2 = Convert.ToInt16(this.GetParameter(WorkConstants.Nest_MMill));
                         short num3 = 1;
-                        bool flag3 = current.SG.Wie > 0;
-                        if (flag3)
+                        if (current.SG.Wie > 0)
                         {
                             num3 = Convert.ToInt16(this.GetParameter(WorkConstants.Nest_MMill));
                         }
-                        bool flag4 = num2 > 1 || num3 > 1;
-                        if (flag4)
+                        if (num2 > 1 || num3 > 1)
                         {
-                            V[num] = 0;
+                            V[barIndex] = 0;
                         }
                     }
-                    num += 1;
+                    barIndex += 1;
                 }
             }
         }
         public void RefreshBarView(short workIndex)
         {
-            byte[] array = null;
-            this.GetBarVisList(ref array);
+            byte[] visibility = null;
+            this.GetBarVisList(ref visibility);
             List<Steg3D> barsAsList = GetBarsAsList();
-            // array has one more entry than there are bars, so the list index is num - 1.
-            for (short num = 1; num < array.Length; num += 1)
+            // visibility has one more entry than there are bars, so the list index is barIndex - 1.
+            for (short barIndex = 1; barIndex < visibility.Length; barIndex += 1)
             {
-                World3D.Instance.SetBarVis(barsAsList[(int)(num - 1)].WorldId, array[(int)num]);
+                World3D.Instance.SetBarVis(barsAsList[(int)(barIndex - 1)].WorldId, visibility[(int)barIndex]);
             }
         }
         public void ClearBars()
@@ -1080,8 +1054,7 @@ namespace DentalCAM.ViewModels.Module
             {
                 // Returns true when no live bar has a Remove value other than 2, and also when
                 // there are no bars at all.
-                bool flag = current.SG.Deleted == 0 && current.SG.Remove != 2;
-                if (flag)
+                if (current.SG.Deleted == 0 && current.SG.Remove != 2)
                 {
                     return false;
                 }
@@ -1091,31 +1064,29 @@ namespace DentalCAM.ViewModels.Module
         public byte WHasDoubleBar()
         {
             byte result = 0;
-            short num = short.Parse(this.GetParameter(WorkConstants.Nest_Windex).ToString());
+            short workIndex = short.Parse(this.GetParameter(WorkConstants.Nest_Windex).ToString());
             List<Steg3D> list = new List<Steg3D>();
-            short num2 = 1;
+            short workNumber = 1;
             // Checks every bar of every work. The result is 1 if any live bar starts at this work
             // and ends at another work, or ends here and starts at some work.
-            while (num2 <= GlobalV.Mp.CountWorks())
+            while (workNumber <= GlobalV.Mp.CountWorks())
             {
-                foreach (KeyValuePair<short, Steg3D> current in GlobalV.Mp.SendWork(num2).GetBars())
+                foreach (KeyValuePair<short, Steg3D> current in GlobalV.Mp.SendWork(workNumber).GetBars())
                 {
                     list.Add(current.Value);
                 }
-                num2 += 1;
+                workNumber += 1;
             }
             foreach (Steg3D current2 in list)
             {
-                bool flag = current2.SG.Deleted == 0;
-                if (flag)
+                if (current2.SG.Deleted == 0)
                 {
-                    bool flag2 = current2.SG.WIS == num && current2.SG.Wie != 0;
-                    if (!flag2)
+                    bool isDoubleBar = current2.SG.WIS == workIndex && current2.SG.Wie != 0;
+                    if (!isDoubleBar)
                     {
-                        flag2 = (current2.SG.WIS != 0 && current2.SG.Wie == num);
+                        isDoubleBar = (current2.SG.WIS != 0 && current2.SG.Wie == workIndex);
                     }
-                    bool flag3 = flag2;
-                    if (flag3)
+                    if (isDoubleBar)
                     {
                         result = 1;
                         return result;
@@ -1126,16 +1097,14 @@ namespace DentalCAM.ViewModels.Module
         }
         public byte BarBelongsToWork(short S)
         {
-            short num = short.Parse(this.GetParameter(WorkConstants.Nest_Windex).ToString());
+            short workIndex = short.Parse(this.GetParameter(WorkConstants.Nest_Windex).ToString());
             Dictionary<short, Steg3D> bars = this.GetBars();
-            bool flag = bars.ContainsKey(S);
-            if (flag)
+            if (bars.ContainsKey(S))
             {
                 Steg3D steg3D = bars[S];
                 // The bar must be stored under its own world id, start at this work and not be
                 // deleted.
-                bool flag2 = steg3D != null && steg3D.WorldId == S && steg3D.SG.WIS == num && steg3D.SG.Deleted == 0;
-                if (flag2)
+                if (steg3D != null && steg3D.WorldId == S && steg3D.SG.WIS == workIndex && steg3D.SG.Deleted == 0)
                 {
                     return 1;
                 }
@@ -1147,8 +1116,7 @@ namespace DentalCAM.ViewModels.Module
             short result = 0;
             foreach (Steg3D current in this.GetBars().Values)
             {
-                bool flag = (int)current.SG.Remove == (int)RemIndex && current.SG.Deleted != 1;
-                if (flag)
+                if ((int)current.SG.Remove == (int)RemIndex && current.SG.Deleted != 1)
                 {
                     result = 1;
                     return result;
@@ -1156,8 +1124,7 @@ namespace DentalCAM.ViewModels.Module
             }
             // A material with a fixed bar always counts as having a remove bar, whatever bars are
             // present.
-            bool flag2 = Material.MaterialHasFixBar(materialID) == 1;
-            if (flag2)
+            if (Material.MaterialHasFixBar(materialID) == 1)
             {
                 result = 1;
             }
@@ -1165,19 +1132,18 @@ namespace DentalCAM.ViewModels.Module
         }
         public void SendPosForLabel(ref float x, ref float Y)
         {
-            int num = 0;
+            int leftmostIndex = 0;
             for (int i = 1; i < this.WP.PS.Length; i += 1)
             {
                 // Picks the point with the smallest X, starting at index 1. With only slot 0
                 // present, slot 0 is returned.
-                bool flag = i == 1 || this.WP.PS[i].X < this.WP.PS[num].X;
-                if (flag)
+                if (i == 1 || this.WP.PS[i].X < this.WP.PS[leftmostIndex].X)
                 {
-                    num = i;
+                    leftmostIndex = i;
                 }
             }
-            x = this.WP.PS[num].X;
-            Y = this.WP.PS[num].Y;
+            x = this.WP.PS[leftmostIndex].X;
+            Y = this.WP.PS[leftmostIndex].Y;
         }
         public bool CanMergeFT()
         {

@@ -182,9 +182,7 @@ namespace DentalCAMSetup.Utils.Modules
                     for (k = 0; k <= loopTo1; k++)
                     {
                         ADODB.Field F = RS.Fields[k];
-                        System.Object[,] ArrayColumn0 = Datenfeld;
-                        System.Int16 ArrayRow1 = k;
-                        F.Value = ArrayColumn0[ArrayRow1, (int)i];
+                        F.Value = Datenfeld[k, (int)i];
                     }
                     RS.Update();
                     i++;
