@@ -1,8 +1,9 @@
 // Stand-in for the ADODB COM library (ADO connections and recordsets), which no registry serves.
 // Real work over Microsoft.Data.Sqlite: it opens the SQLite database file that a connection string names
 // (Database= of the SQLite ODBC form, Data Source= of the ACE OLE DB form) and reads a query into a snapshot
-// cursor; for "SELECT * FROM table ..." it writes AddNew/Update/Delete back by rowid. A file that is not an
-// SQLite database (e.g. an Access .mdb, which needs the ACE provider) fails with a COMException as ADO does.
+// cursor; for "SELECT * FROM table ..." it writes AddNew/Update/Delete back by rowid, within the connection's
+// transaction where BeginTrans opened one. A file that is not an SQLite database (e.g. an Access .mdb, which
+// needs the ACE provider) fails with a COMException as ADO does.
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
