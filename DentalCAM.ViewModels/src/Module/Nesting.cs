@@ -332,7 +332,7 @@ namespace DentalCAM.ViewModels.Module
           int referencePoint,
           bool useScaling = false)
         {
-            short num = 0;
+            short indicator = 0;
             float sx = 0.0f;
             float sy = 0.0f;
             float sz = 0.0f;
@@ -340,7 +340,7 @@ namespace DentalCAM.ViewModels.Module
             // dZminToBlank are left unchanged.
             if (GetMaterialID() == 0)
             {
-                num = (byte)0;
+                indicator = 0;
                 Zprint = Hblo0;
             }
             else
@@ -369,9 +369,9 @@ namespace DentalCAM.ViewModels.Module
                 // The result is half the space left between blank top and Zprint. Example: blank
                 // 20, Zprint 18 gives 1.0, which rates 3.
                 dZminToBlank = (float)((double)shape.BlankHeight - (double)Zprint) / 2f;
-                num = Convert.ToInt16(GetIndicatorZSdZminToBlank((float)dZminToBlank));
+                indicator = Convert.ToInt16(GetIndicatorZSdZminToBlank((float)dZminToBlank));
             }
-            return num;
+            return indicator;
         }
 
         /// <summary>
@@ -381,30 +381,30 @@ namespace DentalCAM.ViewModels.Module
         /// </summary>
         public static short CheckHeight(float h)
         {
-            short num;
+            short rating;
             // These material ids skip the height check and always rate 3.
             if (GetMaterialID() == 23 || GetMaterialID() >= 338 && GetMaterialID() <= 341)
             {
-                num = 3;
-                return num;
+                rating = 3;
+                return rating;
             }
             Blank.Shape shape = blank.GetShape(0);
             if (Material.MaterialIsPreFabAb(GetMaterialID()) == 1)
             {
                 if ((double)h < (double)shape.BlankHeight - 0.3)
-                    num = 3;
+                    rating = 3;
                 else if ((double)h < (double)shape.BlankHeight - 0.1)
-                    num = 2;
+                    rating = 2;
                 else
-                    num = 1;
+                    rating = 1;
             }
             else if ((double)h < (double)shape.BlankHeight - 0.5)
-                num = 3;
+                rating = 3;
             else if ((double)h < (double)shape.BlankHeight - 0.3)
-                num = 2;
+                rating = 2;
             else
-                num = 1;
-            return num;
+                rating = 1;
+            return rating;
         }
 
         public static bool GetAreEmptyAreasLoaded()
@@ -676,15 +676,15 @@ namespace DentalCAM.ViewModels.Module
         /// <param name="Value">The value.</param>
         public static void ExtractValue(string Expression, ref short PIndex, ref object Value)
         {
-            short t;
-            short t1;
+            short indexOfP;
+            short indexOfEquals;
 
             // Extract value = 17 from the following string: Z001P0017= 0999.475
-            t = (short)Expression.IndexOf("P");
-            t1 = (short)Expression.IndexOf("=");
+            indexOfP = (short)Expression.IndexOf("P");
+            indexOfEquals = (short)Expression.IndexOf("=");
             // Throws if the string has no "=" or nothing numeric between "P" and "=".
-            PIndex = (short)Math.Round(Convert.ToDouble(Expression.Substring(t + 1, t1 - t - 1)));
-            Value = Expression.Substring(t1 + 1, Expression.Length - t1 - 1);
+            PIndex = (short)Math.Round(Convert.ToDouble(Expression.Substring(indexOfP + 1, indexOfEquals - indexOfP - 1)));
+            Value = Expression.Substring(indexOfEquals + 1, Expression.Length - indexOfEquals - 1);
             if (double.TryParse(Value.ToString(), out var value))
                 Value = value / 1000;
         }
@@ -788,17 +788,17 @@ namespace DentalCAM.ViewModels.Module
             // The blank is shifted out (0) while the work matrix is read and shifted back (1)
             // afterwards, so the matrix is taken in unshifted blank coordinates.
             World3D.Instance.BlankShift(Minidiator.Send("MainGetMainSimulator") as MeldeRix.CNCSim.Simulator, 0, shape.MaterialID);
-            float[,] numArray2 = new float[4, 4];
-            work.SendTransMatrix(ref numArray2);
+            float[,] transMatrix = new float[4, 4];
+            work.SendTransMatrix(ref transMatrix);
             float[] customMatrix = new float[16];
-            int num = 0;
+            int matrixIndex = 0;
 
             // Flattens the 4x4 matrix row by row into the 16 values the managed matrix takes.
             for (byte i = 0; i < 4; i++)
             {
                 for (byte j = 0; j < 4; j++)
                 {
-                    customMatrix[num++] = numArray2[i, j];
+                    customMatrix[matrixIndex++] = transMatrix[i, j];
                 }
             }
 
@@ -1145,16 +1145,16 @@ namespace DentalCAM.ViewModels.Module
             MeldeRix.ColoredMeshf openareaMesh;
             MW_DataGen.ReadSTL(ApplicationInfo.UserDataPath + "\\Edit\\OpenAreaMesh.stl", out fields, out openareaMesh, false);
 
-            numArray2 = new float[4, 4];
-            work.SendTransMatrix(ref numArray2, 0, 0, false);
+            transMatrix = new float[4, 4];
+            work.SendTransMatrix(ref transMatrix, 0, 0, false);
             customMatrix = new float[16];
-            num = 0;
+            matrixIndex = 0;
 
             for (byte i = 0; i < 4; i++)
             {
                 for (byte j = 0; j < 4; j++)
                 {
-                    customMatrix[num++] = numArray2[i, j];
+                    customMatrix[matrixIndex++] = transMatrix[i, j];
                 }
             }
 
@@ -1188,7 +1188,7 @@ namespace DentalCAM.ViewModels.Module
 
                 if (outMode == 11)
                 {
-                    World3D.Instance.TransformPoint(ref xc, ref yc, ref zMiddle, ref numArray2, numArray2[0, 3], numArray2[1, 3], numArray2[2, 3]);
+                    World3D.Instance.TransformPoint(ref xc, ref yc, ref zMiddle, ref transMatrix, transMatrix[0, 3], transMatrix[1, 3], transMatrix[2, 3]);
                     hole.AddPoint(new Point3d<double>(xc, yc, z / 2));
                 }
             }
@@ -1269,15 +1269,15 @@ namespace DentalCAM.ViewModels.Module
             byte de = 0;
             float xa = 0f;
             float ya = 0f;
-            var numArray2 = new float[4, 4];
-            W.SendTransMatrix(ref numArray2);
+            var transMatrix = new float[4, 4];
+            W.SendTransMatrix(ref transMatrix);
             var customMatrix = new float[16];
-            var num = 0;
+            var matrixIndex = 0;
             for (byte i = 0; i < 4; i++)
             {
                 for (byte j = 0; j < 4; j++)
                 {
-                    customMatrix[num++] = numArray2[i, j];
+                    customMatrix[matrixIndex++] = transMatrix[i, j];
                 }
             }
 
@@ -1543,16 +1543,16 @@ namespace DentalCAM.ViewModels.Module
             // The shift out and back around reading the matrix matches VisualizeOpenArea.
             World3D.Instance.BlankShift(Minidiator.Send("MainGetMainSimulator") as MeldeRix.CNCSim.Simulator, 0, shape.MaterialID);
 
-            var numArray = new float[4, 4];
-            W.SendTransMatrix(ref numArray, 0, 0, false);
+            var transMatrix = new float[4, 4];
+            W.SendTransMatrix(ref transMatrix, 0, 0, false);
             var customMatrix = new float[16];
-            var num = 0;
+            var matrixIndex = 0;
 
             for (byte row = 0; row < 4; row++)
             {
                 for (byte column = 0; column < 4; column++)
                 {
-                    customMatrix[num++] = numArray[row, column];
+                    customMatrix[matrixIndex++] = transMatrix[row, column];
                 }
             }
 
@@ -1634,7 +1634,7 @@ namespace DentalCAM.ViewModels.Module
             // The new status is stored as the work's Nest_MMill parameter.
             W.SetParameter(ParameterAddresses.WorkConstants.Nest_MMill, mmill, true);
 
-            if (Convert.ToDouble(SetGrafic) == 1)
+            if (SetGrafic == 1)
             {
                 GlobalV.Mp.FillFGrow(WNr);
                 W.SendTransMatrix(ref trFM, 0, 0, false);
