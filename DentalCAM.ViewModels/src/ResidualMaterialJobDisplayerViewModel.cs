@@ -589,27 +589,7 @@ namespace DentalCAM.ViewModels
                                     var capturedBlank = blank;
                                     Task.Run(() =>
                                     {
-                                        // If the semaphore is not free within 10 s, this work's FT
-                                        // mesh is silently not loaded.
-                                        if (!GlobalSemaphore.GetInstance(GlobalSemaphoreInstance.MW_DataGenSTL_1).WaitOne(10000))
-                                            return;
-                                        bool success = false;
-                                        float[] extension = null;
-                                        try
-                                        {
-                                            success = MW_DataGen.ReadSTL(capturedStlFile, out tdFe[] tdFeArray, out ColoredMeshf tdColoredMeshfObject, false) == 1;
-                                            if (success)
-                                            {
-                                                MW_DataGen.GetSTLExtension(tdFeArray, out extension);
-                                            }
-                                        }
-                                        finally
-                                        {
-                                            // The semaphore is released before the UI-thread call,
-                                            // so the scene update does not hold the reader lock.
-                                            GlobalSemaphore.GetInstance(GlobalSemaphoreInstance.MW_DataGenSTL_1).Release();
-                                        }
-                                        if (success)
+                                        if (ReadFtStl(capturedStlFile, out float[] extension))
                                         {
                                             // Scene and entry changes are made on the UI thread.
                                             // This path adds a mesh without removing the earlier
@@ -645,31 +625,14 @@ namespace DentalCAM.ViewModels
                                         var capturedBlank = blank;
                                         Task.Run(() =>
                                         {
-                                            if (!GlobalSemaphore.GetInstance(GlobalSemaphoreInstance.MW_DataGenSTL_1).WaitOne(10000))
-                                                return;
-                                            bool success = false;
-                                            float[] extension = null;
-                                            try
-                                            {
-                                                success = MW_DataGen.ReadSTL(capturedStlFile, out tdFe[] tdFeArray, out ColoredMeshf tdColoredMeshfObject, false) == 1;
-                                                if (success)
-                                                    MW_DataGen.GetSTLExtension(tdFeArray, out extension);
-                                            }
-                                            finally
-                                            {
-                                                GlobalSemaphore.GetInstance(GlobalSemaphoreInstance.MW_DataGenSTL_1).Release();
-                                            }
-                                            if (success)
+                                            if (ReadFtStl(capturedStlFile, out float[] extension))
                                             {
                                                 Application.Current.Dispatcher.Invoke(() =>
                                                 {
                                                     // Any earlier FT meshes are removed before the new
                                                     // one is added, so a refresh keeps a single FT mesh
                                                     // per entry.
-                                                    foreach (var displayedStl in capturedStlSelectionVM.FtSTL)
-                                                        if (displayedStl.worldId != -1)
-                                                            World3D.Instance.Remove3DID(capturedSimulator, displayedStl.worldId);
-                                                    capturedStlSelectionVM.FtSTL.Clear();
+                                                    RemoveFtMeshes(capturedSimulator, capturedStlSelectionVM);
                                                     short worldID = World3D.Instance.Add3Delement(capturedSimulator, capturedStlFile,
                                                         World3D.Instance.Typ3D.ResidualMaterial, capturedBlank.GetShape(0), 1, 0, 0, null, false);
                                                     capturedStlSelectionVM.FtSTL.Add(new DisplayedSTL(capturedStlFile, worldID));
@@ -1155,6 +1118,41 @@ namespace DentalCAM.ViewModels
         }
 
         /// <summary>
+        /// Reads an FT mesh and its extent under the global semaphore that guards MW_DataGen.ReadSTL,
+        /// which is not thread safe. If the semaphore is not free within 10 s, the mesh is silently
+        /// not loaded. The semaphore is released before the caller's UI-thread call, so the scene
+        /// update does not hold the reader lock.
+        /// </summary>
+        private static bool ReadFtStl(string stlFile, out float[] extension)
+        {
+            extension = null;
+            if (!GlobalSemaphore.GetInstance(GlobalSemaphoreInstance.MW_DataGenSTL_1).WaitOne(10000))
+                return false;
+            try
+            {
+                if (MW_DataGen.ReadSTL(stlFile, out tdFe[] tdFeArray, out ColoredMeshf _, false) != 1)
+                    return false;
+                MW_DataGen.GetSTLExtension(tdFeArray, out extension);
+                return true;
+            }
+            finally
+            {
+                GlobalSemaphore.GetInstance(GlobalSemaphoreInstance.MW_DataGenSTL_1).Release();
+            }
+        }
+
+        /// <summary>
+        /// Removes the entry's FT meshes from the scene and empties its list.
+        /// </summary>
+        private static void RemoveFtMeshes(MeldeRix.CNCSim.Simulator simulator, STLResidualMaterialSelectionViewModel entry)
+        {
+            foreach (var displayedStl in entry.FtSTL)
+                if (displayedStl.worldId != -1)
+                    World3D.Instance.Remove3DID(simulator, displayedStl.worldId);
+            entry.FtSTL.Clear();
+        }
+
+        /// <summary>
         /// Loads the depth slices FTS_01 to FTS_15 as coloured meshes, then reads the extent from
         /// the parent folder's FT.stl. It needs a non-null entry even though the parameter has a
         /// default, because the check below reads it.
@@ -1165,12 +1163,7 @@ namespace DentalCAM.ViewModels
             // some of those files are outside 01 to 15.
             int num = Directory.GetFiles(residualMaterialFolder, "FTS_*").Length;
             if (stlSelectionVM != null)
-            {
-                foreach (var displayedStl in stlSelectionVM.FtSTL)
-                    if (displayedStl.worldId != -1)
-                        World3D.Instance.Remove3DID(simulator, displayedStl.worldId);
-                stlSelectionVM.FtSTL.Clear();
-            }
+                RemoveFtMeshes(simulator, stlSelectionVM);
             for (int i = 1; i <= 15; i++)
             {
                 string text = residualMaterialFolder + "\\FTS_" + Format.fctAddZeros(i.ToString(), 2) + ".stl";
