@@ -1504,8 +1504,8 @@ namespace DentalCAM.ViewModels
       }));
       DentalCAM.Utils.Minidiator.Register("PropertiesSetWorkspaceVisibility", (Action<object>) (parameter =>
       {
-        this.OnViewerStatusChangedButtonPressed();
         DentalCAM.Utils.Minidiator.Send("PropertiesWorkspaceStatusUpdated", (object) (bool) parameter);
+        this.OnViewerStatusChangedButtonPressed();
       }));
       DentalCAM.Utils.Minidiator.Register("PropertiesUpdateExpanders", (Action<object>) (parameter =>
       {
