@@ -985,10 +985,10 @@ namespace DentalCAM.ViewModels
 
         /// <summary>
         /// Turns the preview cover into the final hole. 36 screen-space hit tests on a circle of
-        /// the chosen diameter around the viewport center find the surface, and each rim point is
-        /// pushed along the axis to that depth. On side 1 a cap (DZ) may also be added. The files
-        /// BD&lt;n&gt;, BVV&lt;n&gt;, BV&lt;n&gt; and optionally DZ&lt;n&gt; are written, and the
-        /// drilling is appended to the list. n is the list count plus 1.
+        /// the chosen diameter around the viewport center find the surface, and each rim point
+        /// whose sample hit is pushed along the axis to that depth. On side 1 a cap (DZ) may also
+        /// be added. The files BD&lt;n&gt;, BVV&lt;n&gt;, BV&lt;n&gt; and optionally DZ&lt;n&gt;
+        /// are written, and the drilling is appended to the list. n is the list count plus 1.
         /// </summary>
         private DrillingsViewModel GenerateDrillVector()
         {
@@ -1096,11 +1096,15 @@ namespace DentalCAM.ViewModels
 
             for (I = 1; I <= AnzDP; ++I)
             {
+                // A sample that missed has no surface point: its depth stays 0 and it is left out
+                // of the range, which starts at the first sample that hit.
+                if (DZ[I] == 0)
+                    continue;
                 plx[I] = (float)Math.Pow(Math.Pow(P[I].X - DfE[I].Point1X, 2) + Math.Pow(P[I].Y - DfE[I].Point1Y, 2) + Math.Pow(P[I].Z - DfE[I].Point1Z, 2), 0.5);
                 plx[I] -= 0.050f;
-                if (I == 1 || plx[I] > h[2])
+                if (I == Array.IndexOf(DZ, (byte)1) || plx[I] > h[2])
                     h[2] = plx[I];
-                if (I == 1 || plx[I] < h[1])
+                if (I == Array.IndexOf(DZ, (byte)1) || plx[I] < h[1])
                     h[1] = plx[I];
             }
 
