@@ -108,7 +108,8 @@ namespace DentalCAMSetup.ViewModels.MainWindowViewModel
                     return false;
                 }
 
-                File.Move(Path.Combine(destDirPath, modMain.G.CamName), Path.Combine(destDirPath, modMain.G.CamName));
+                // The release ships the launcher as DentalCAM.Launcher.exe; it takes the name given by --exename.
+                File.Move(Path.Combine(destDirPath, "DentalCAM.Launcher.exe"), Path.Combine(destDirPath, modMain.G.CamName));
 
                 // Copy uninstaller
                 var uninstallPath = Path.Combine(modMain.baseDirectory, "Data", "uninstall.exe");

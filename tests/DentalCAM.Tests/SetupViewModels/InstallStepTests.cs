@@ -26,7 +26,7 @@ namespace DentalCAM.Tests.SetupViewModels
             modMain.G.CamName = "DentalCAM.exe";
             modMain.G.IsPreDllUpdate = false;
             modMain.G.IconLocation = modMain.G.SmallIconLocation = null;
-            foreach (string file in new[] { "DentalCAM.exe", "lib.dll", "Set.pdt", "materials.json", "DentalCNC.exe",
+            foreach (string file in new[] { "DentalCAM.Launcher.exe", "lib.dll", "Set.pdt", "materials.json", "DentalCNC.exe",
                 "Archiv/job.txt", "MST/m.txt", "sub/a.txt" })
                 Write(Path.Combine(release, file), "release " + file);
         }
@@ -53,6 +53,18 @@ namespace DentalCAM.Tests.SetupViewModels
             Assert.True(Directory.Exists(userData + "CNCTransfer"));
             foreach (string left in new[] { "DentalCAM.exe", "DentalCNC.exe", "sub", "MST" })
                 Assert.False(Path.Exists(userData + left), left);
+        }
+
+        [Fact]
+        public void TheShippedLauncherTakesTheExeName()
+        {
+            Assert.True(new CopyStep().Run());
+            Assert.Equal("release DentalCAM.Launcher.exe", File.ReadAllText(modMain.G.InSet.DestPath + "DentalCAM.exe"));
+            Assert.False(File.Exists(modMain.G.InSet.DestPath + "DentalCAM.Launcher.exe"));
+
+            modMain.G.CamName = "DentalCAM.Launcher.exe";
+            Assert.True(new CopyStep().Run());
+            Assert.True(File.Exists(modMain.G.InSet.DestPath + "DentalCAM.Launcher.exe"));
         }
 
         [Fact]
