@@ -97,10 +97,9 @@ namespace DentalCAM.ViewModels.Module
                         if (Bar[i].Color != ParameterAddresses.DfEcode.SInBar && MaxZ < IstEcke.Point1Z)
                             MaxZ = IstEcke.Point1Z;
                     }
-                    // The tilted facet replaces the source only when recentering. Otherwise the
-                    // untilted Bar is what gets written.
-                    Bar[i] = IstEcke;
                 }
+                // The tilted facet replaces the source, so FND receives the tilted mesh.
+                Bar[i] = IstEcke;
 
                 // Inside the loop, so FND is rewritten once per facet and only the last write is
                 // kept.

@@ -92,6 +92,25 @@ namespace DentalCAM.Tests.Files
             Assert.Equal((1f, 1f, 1f), (centroid.X, centroid.Y, centroid.Z));
             Assert.Equal(1, new[] { new tdFe(), triangle }.ToMesh().TriangleCount);
         }
+
+        [Fact]
+        public void TiltWithoutRecenteringWritesTheTiltedMesh()
+        {
+            string folder = Input.Folder();
+            var triangle = Input.Triangle(1, 2, 3, 0);
+            MW_DataGen.WriteSTL(folder + "\\W.stl", new[] { new tdFe(), triangle }.ToMesh());
+            float vX = 0, vY = 0, vZ = 0;
+            MW_Math.TiltSTL_BLO(folder + "\\W.stl", folder + "\\Wk.stl", 0.3f, 0.2f, 0, ref vX, ref vY, ref vZ);
+
+            float[,] a = null, b = null;
+            Calc.GetRotationMatrix(0.3f, ref a);
+            Calc.GetRotationMatrix(0.2f, ref b);
+            var tilted = new tdFe();
+            Calc.TiltDfE(ref a, ref b, ref triangle, ref tilted);
+            MW_DataGen.ReadSTL(folder + "\\Wk.stl", out tdFe[] written, out _);
+            Assert.Equal(new[] { tilted.Point1Z, tilted.Point2Z, tilted.Point3Z }.Select(v => MathF.Round(v, 3)),
+                new[] { written[1].Point1Z, written[1].Point2Z, written[1].Point3Z }.Select(v => MathF.Round(v, 3)));
+        }
     }
 
     [Collection("Core")]
