@@ -100,11 +100,10 @@ namespace DentalCAM.ViewModels.Module
                 }
                 // The tilted facet replaces the source, so FND receives the tilted mesh.
                 Bar[i] = IstEcke;
-
-                // Inside the loop, so FND is rewritten once per facet and only the last write is
-                // kept.
-                MW_DataGen.WriteSTL(FND, tdFeUtils.ToMesh(Bar, false));
             }
+
+            // Written once, after every facet has been tilted.
+            MW_DataGen.WriteSTL(FND, tdFeUtils.ToMesh(Bar, false));
 
             if (ReCenter == 1)
             {

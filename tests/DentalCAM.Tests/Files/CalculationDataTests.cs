@@ -111,6 +111,19 @@ namespace DentalCAM.Tests.Files
             Assert.Equal(new[] { tilted.Point1Z, tilted.Point2Z, tilted.Point3Z }.Select(v => MathF.Round(v, 3)),
                 new[] { written[1].Point1Z, written[1].Point2Z, written[1].Point3Z }.Select(v => MathF.Round(v, 3)));
         }
+
+        [Fact]
+        public void TiltOfAMeshWithThousandsOfFacetsWritesItOnce()
+        {
+            string folder = Input.Folder();
+            var facets = new[] { new tdFe() }.Concat(Enumerable.Range(0, 3000).Select(i => Input.Triangle(i % 100, i / 100, 1, 0)));
+            MW_DataGen.WriteSTL(folder + "\\W.stl", facets.ToArray().ToMesh());
+            float vX = 0, vY = 0, vZ = 0;
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            MW_Math.TiltSTL_BLO(folder + "\\W.stl", folder + "\\Wk.stl", 0.3f, 0.2f, 1, ref vX, ref vY, ref vZ);
+            // Written once this takes some milliseconds; rewritten per facet it took half a minute.
+            Assert.InRange(watch.ElapsedMilliseconds, 0, 5000);
+        }
     }
 
     [Collection("Core")]
