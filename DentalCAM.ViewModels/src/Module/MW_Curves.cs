@@ -1464,7 +1464,7 @@ namespace DentalCAM.ViewModels.Module
                 ES[i].InternMulticurve = 1;
             }
 
-            else if (fB.GetParameter(ParameterAddresses.HK.FbMW.X_M_ModelFitting) != fB.GetParameter(ParameterAddresses.HK.FbMW.X_M_RemainingSurface) && ((FP.CheckTypForModellPassung(Convert.ToInt16(W.GetParameter(ParameterAddresses.WorkConstants.Imp_IndicationType))) == 1) && FBtyp < 3))
+            else if (Convert.ToDouble(fB.GetParameter(ParameterAddresses.HK.FbMW.X_M_ModelFitting)) != Convert.ToDouble(fB.GetParameter(ParameterAddresses.HK.FbMW.X_M_RemainingSurface)) && ((FP.CheckTypForModellPassung(Convert.ToInt16(W.GetParameter(ParameterAddresses.WorkConstants.Imp_IndicationType))) == 1) && FBtyp < 3))
             {
                 r = W.GetParameter(ParameterAddresses.WorkConstants.C_NumModelFits);
                 ES = new InsertT[Convert.ToInt32(r) + 1];

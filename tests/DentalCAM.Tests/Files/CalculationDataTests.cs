@@ -6,6 +6,8 @@ using DentalCAM.ViewModels.Module;
 using DentalCAM.ViewModels.Module.DeadArea;
 using Xunit;
 using DfEcode = DentalCAM.ViewModels.Module.ParameterAddresses.DfEcode;
+using FbMW = DentalCAM.ViewModels.Module.ParameterAddresses.HK.FbMW;
+using WorkConstants = DentalCAM.ViewModels.Module.ParameterAddresses.WorkConstants;
 
 namespace DentalCAM.Tests.Files
 {
@@ -212,6 +214,30 @@ namespace DentalCAM.Tests.Files
 
             Assert.Equal(new object[] { 2.0, 3.0 }, values.Take(2));
             Assert.All(values.Skip(2), value => Assert.Equal("", value));
+        }
+
+        [Fact]
+        public void ModelFitCurvesAreTakenOnlyWhenModelFittingAndRemainingSurfaceDiffer()
+        {
+            Input.Materials();
+            var blank = new Blank();
+            blank.Shapes.Add(new Blank.Shape { MaterialID = 7, BlankHeight = 14 });
+            Nesting.SetBlank(blank);
+            var work = new Work();
+            work.SetParameter(WorkConstants.Imp_IndicationType, 8); // a model-fit indication
+            work.SetParameter(WorkConstants.C_NumModelFits, 2);
+            var step = new FB();
+            step.SetParameter(FbMW.X_FBName, new object[] { "R10_PDS" });
+            foreach (short p in new[] { FbMW.X_Angle, FbMW.X_M_ModelFitting, FbMW.X_M_RemainingSurface, FbMW.X_M_Fitting })
+                step.SetParameter(p, new object[] { 0 });
+            MW_Curves.InsertT[] inserts = null;
+            MW_DataGen.BarMarker[] bars = null;
+            float ff = 0;
+
+            Assert.Equal(0, Convert.ToInt32(MW_Curves.GetNumInsertVectors(ref work, 1, ref step, ref inserts, ref bars, ref ff, Input.Folder())));
+            step.SetParameter(FbMW.X_M_ModelFitting, new object[] { 1 });
+            Assert.Equal(2, Convert.ToInt32(MW_Curves.GetNumInsertVectors(ref work, 1, ref step, ref inserts, ref bars, ref ff, Input.Folder())));
+            Assert.Equal("MPS0C2.stl", inserts[2].FN_Curve);
         }
     }
 }
