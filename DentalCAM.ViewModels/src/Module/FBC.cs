@@ -458,24 +458,28 @@ namespace DentalCAM.ViewModels.Module
             }
         }
 
-        public static void CheckVS(BinaryWriter BW)
+        /// <summary>
+        /// Feed for the move from the machine position mCNC.MP to NP: a level or rising move uses
+        /// VSfeld[1], a vertical plunge VSfeld[4], any other descent the band of its slope.
+        /// </summary>
+        public static void CheckVS(BinaryWriter BW, MachinePosition NP)
         {
-            if (mCNC.MP.Ax[3] >= mCNC.MP.Ax[3])
+            if (NP.Ax[3] >= mCNC.MP.Ax[3])
             {
                 SetVS(BW, mGS.VSfeld[1]);
                 return;
             }
 
-            float L = (float)Math.Pow((Math.Pow(mCNC.MP.Ax[1] - mCNC.MP.Ax[1], 2) + Math.Pow(mCNC.MP.Ax[2] - mCNC.MP.Ax[2], 2)), 0.5);
+            float L = (float)Math.Pow((Math.Pow(NP.Ax[1] - mCNC.MP.Ax[1], 2) + Math.Pow(NP.Ax[2] - mCNC.MP.Ax[2], 2)), 0.5);
             if (L == 0)
             {
                 SetVS(BW, mGS.VSfeld[4]);
                 return;
             }
 
-            float dZ = mCNC.MP.Ax[3] - mCNC.MP.Ax[3];
+            float dZ = mCNC.MP.Ax[3] - NP.Ax[3];
 
-            // Slope of the move in degrees, from Z rise over XY length.
+            // Slope of the move in degrees, from Z drop over XY length.
             float Grad = (float)(180 * Math.Atan(dZ / L) / Calc.Pi());
 
             // Feed band by slope: below 25° uses VSfeld[1], below 50° [2], below 75° [3],

@@ -44,6 +44,21 @@ namespace DentalCAM.Tests.Files
         }
 
         [Fact]
+        public void FeedOfAMoveFollowsTheSlopeOfItsDescent()
+        {
+            Mill.mGS.VSfeld = new[] { 0, 100, 200, 300, 400 };
+            Mill.mCNC.VS = 0;
+            Mill.mCNC.MP.Ax = new float[] { 0, 0, 0, 5, 0, 0 };
+            var output = new MemoryStream();
+            var writer = new BinaryWriter(output);
+
+            FBC.CheckVS(writer, new MachinePosition { Ax = new float[] { 0, 1, 0, 4, 0, 0 } }); // 45° down: band 2
+            FBC.CheckVS(writer, new MachinePosition { Ax = new float[] { 0, 0, 0, 3, 0, 0 } }); // straight down: band 4
+            // Each feed order is a style byte and six Int32, the feed first.
+            Assert.Equal((200000, 400000), (BitConverter.ToInt32(output.ToArray(), 1), BitConverter.ToInt32(output.ToArray(), 26)));
+        }
+
+        [Fact]
         public void PassCriteriaRaysRunOutwardInGridSteps()
         {
             GridAnalysis.CheckStraight[] rays = null;
