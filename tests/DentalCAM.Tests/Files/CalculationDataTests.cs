@@ -6,6 +6,8 @@ using DentalCAM.ViewModels.Module;
 using DentalCAM.ViewModels.Module.DeadArea;
 using Xunit;
 using DfEcode = DentalCAM.ViewModels.Module.ParameterAddresses.DfEcode;
+using FbMW = DentalCAM.ViewModels.Module.ParameterAddresses.HK.FbMW;
+using WorkConstants = DentalCAM.ViewModels.Module.ParameterAddresses.WorkConstants;
 
 namespace DentalCAM.Tests.Files
 {
@@ -39,6 +41,21 @@ namespace DentalCAM.Tests.Files
             // A flat surface has the normal (0, 0, 1).
             FBC.CalcNV(ref grid, 0, 0.05f);
             Assert.Equal((0f, 0f, 1f), (grid[4, 4].Side[0].NX, grid[4, 4].Side[0].NY, grid[4, 4].Side[0].NZ));
+        }
+
+        [Fact]
+        public void FeedOfAMoveFollowsTheSlopeOfItsDescent()
+        {
+            Mill.mGS.VSfeld = new[] { 0, 100, 200, 300, 400 };
+            Mill.mCNC.VS = 0;
+            Mill.mCNC.MP.Ax = new float[] { 0, 0, 0, 5, 0, 0 };
+            var output = new MemoryStream();
+            var writer = new BinaryWriter(output);
+
+            FBC.CheckVS(writer, new MachinePosition { Ax = new float[] { 0, 1, 0, 4, 0, 0 } }); // 45° down: band 2
+            FBC.CheckVS(writer, new MachinePosition { Ax = new float[] { 0, 0, 0, 3, 0, 0 } }); // straight down: band 4
+            // Each feed order is a style byte and six Int32, the feed first.
+            Assert.Equal((200000, 400000), (BitConverter.ToInt32(output.ToArray(), 1), BitConverter.ToInt32(output.ToArray(), 26)));
         }
 
         [Fact]
@@ -91,6 +108,38 @@ namespace DentalCAM.Tests.Files
             var centroid = Calc.ComputeCentroid(new[] { new tdFe(), new tdFe { Point2X = 3, Point3Y = 3, Point1Z = 3 } });
             Assert.Equal((1f, 1f, 1f), (centroid.X, centroid.Y, centroid.Z));
             Assert.Equal(1, new[] { new tdFe(), triangle }.ToMesh().TriangleCount);
+        }
+
+        [Fact]
+        public void TiltWithoutRecenteringWritesTheTiltedMesh()
+        {
+            string folder = Input.Folder();
+            var triangle = Input.Triangle(1, 2, 3, 0);
+            MW_DataGen.WriteSTL(folder + "\\W.stl", new[] { new tdFe(), triangle }.ToMesh());
+            float vX = 0, vY = 0, vZ = 0;
+            MW_Math.TiltSTL_BLO(folder + "\\W.stl", folder + "\\Wk.stl", 0.3f, 0.2f, 0, ref vX, ref vY, ref vZ);
+
+            float[,] a = null, b = null;
+            Calc.GetRotationMatrix(0.3f, ref a);
+            Calc.GetRotationMatrix(0.2f, ref b);
+            var tilted = new tdFe();
+            Calc.TiltDfE(ref a, ref b, ref triangle, ref tilted);
+            MW_DataGen.ReadSTL(folder + "\\Wk.stl", out tdFe[] written, out _);
+            Assert.Equal(new[] { tilted.Point1Z, tilted.Point2Z, tilted.Point3Z }.Select(v => MathF.Round(v, 3)),
+                new[] { written[1].Point1Z, written[1].Point2Z, written[1].Point3Z }.Select(v => MathF.Round(v, 3)));
+        }
+
+        [Fact]
+        public void TiltOfAMeshWithThousandsOfFacetsWritesItOnce()
+        {
+            string folder = Input.Folder();
+            var facets = new[] { new tdFe() }.Concat(Enumerable.Range(0, 3000).Select(i => Input.Triangle(i % 100, i / 100, 1, 0)));
+            MW_DataGen.WriteSTL(folder + "\\W.stl", facets.ToArray().ToMesh());
+            float vX = 0, vY = 0, vZ = 0;
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            MW_Math.TiltSTL_BLO(folder + "\\W.stl", folder + "\\Wk.stl", 0.3f, 0.2f, 1, ref vX, ref vY, ref vZ);
+            // Written once this takes some milliseconds; rewritten per facet it took half a minute.
+            Assert.InRange(watch.ElapsedMilliseconds, 0, 5000);
         }
     }
 
@@ -180,6 +229,30 @@ namespace DentalCAM.Tests.Files
 
             Assert.Equal(new object[] { 2.0, 3.0 }, values.Take(2));
             Assert.All(values.Skip(2), value => Assert.Equal("", value));
+        }
+
+        [Fact]
+        public void ModelFitCurvesAreTakenOnlyWhenModelFittingAndRemainingSurfaceDiffer()
+        {
+            Input.Materials();
+            var blank = new Blank();
+            blank.Shapes.Add(new Blank.Shape { MaterialID = 7, BlankHeight = 14 });
+            Nesting.SetBlank(blank);
+            var work = new Work();
+            work.SetParameter(WorkConstants.Imp_IndicationType, 8); // a model-fit indication
+            work.SetParameter(WorkConstants.C_NumModelFits, 2);
+            var step = new FB();
+            step.SetParameter(FbMW.X_FBName, new object[] { "R10_PDS" });
+            foreach (short p in new[] { FbMW.X_Angle, FbMW.X_M_ModelFitting, FbMW.X_M_RemainingSurface, FbMW.X_M_Fitting })
+                step.SetParameter(p, new object[] { 0 });
+            MW_Curves.InsertT[] inserts = null;
+            MW_DataGen.BarMarker[] bars = null;
+            float ff = 0;
+
+            Assert.Equal(0, Convert.ToInt32(MW_Curves.GetNumInsertVectors(ref work, 1, ref step, ref inserts, ref bars, ref ff, Input.Folder())));
+            step.SetParameter(FbMW.X_M_ModelFitting, new object[] { 1 });
+            Assert.Equal(2, Convert.ToInt32(MW_Curves.GetNumInsertVectors(ref work, 1, ref step, ref inserts, ref bars, ref ff, Input.Folder())));
+            Assert.Equal("MPS0C2.stl", inserts[2].FN_Curve);
         }
     }
 }
