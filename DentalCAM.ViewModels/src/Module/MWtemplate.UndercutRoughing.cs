@@ -67,11 +67,12 @@ namespace DentalCAM.ViewModels.Module
             writer.WriteLine(AddTab(3) + "<use_rapid_feed>true</use_rapid_feed>");
             writer.WriteLine(AddTab(3) + "<rapid_feed_rate>100</rapid_feed_rate>");
             writer.WriteLine(AddTab(2) + "</feed_rate_advanced>");
-            // For a grinding-strategy material with a front tooth cavity, the method stops here.
-            // Nothing after the advanced feed block is written for this cycle, not even the tool,
-            // the checks or the closing tag.
+            // For a grinding-strategy material with a front tooth cavity, the cycle is closed and
+            // the method stops here. Nothing after the advanced feed block is written for this
+            // cycle: no tool, checks, pattern, links or spindle.
             if (Material.MaterialUseGrindingStrategy(Nesting.GetMaterialID(-1, true)) && W.GetIsFrontToothCavity(1) == 1)
             {
+                writer.WriteLine(AddTab(1) + "</cycle>");
                 return;
             }
             // The effective diameter is the nominal one minus the material rest allowance on both

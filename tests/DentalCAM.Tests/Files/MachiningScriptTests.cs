@@ -9,6 +9,7 @@ using ObdaRa.DTOs;
 using Xunit;
 using FbMW = DentalCAM.ViewModels.Module.ParameterAddresses.HK.FbMW;
 using HK = DentalCAM.ViewModels.Module.ParameterAddresses.HK;
+using Material = DentalCAM.ViewModels.Module.Material;
 
 namespace DentalCAM.Tests.Files
 {
@@ -58,9 +59,9 @@ namespace DentalCAM.Tests.Files
         /// Writes a script of the header and the one cycle CreateCircel makes of the step with the tool, on machine
         /// series 9, and gives its root. Afterwards the series is set back and the OEM set to oemBefore.
         /// </summary>
-        private static XElement WriteScript(FB step, Tool tool, string oemBefore)
+        private static XElement WriteScript(FB step, Tool tool, string oemBefore, Work work = null)
         {
-            var work = new Work();
+            work ??= new Work();
             float rze = 10, zMin = -6, zMax = 5;
             short wnr = 1, run = 1;
             MW_DataGen.BarMarker[] bars = null;
@@ -137,6 +138,31 @@ namespace DentalCAM.Tests.Files
             XElement cycle = root.Element("cycle");
             Assert.Equal("P17_01", (string)cycle.Attribute("name"));
             Assert.Equal(("750.5", "3002"), ((string)cycle.Element("rates").Element("plunge"), (string)cycle.Element("rates").Element("retract")));
+        }
+
+        [Fact]
+        public void UndercutRoughingOfAFrontToothCavityInAGrindingMaterialIsAClosedCycle()
+        {
+            string oemBefore = DemoMachineWithBlank();
+            Material.GetMaterials().Single(m => m.camMaterialCode == "7").strategyType = ParameterAddresses.CAMStrategyType.DiscGrinding;
+            var work = new Work();
+            work.SetIsFrontToothCavity(1, 1);
+
+            FB step = Step((FbMW.X_Typ, 30), (FbMW.X_Number, "U30"), (FbMW.X_FBName, "R30_0"), (FbMW.X_VS, 1200));
+            XElement root;
+            try
+            {
+                root = WriteScript(step, SphereTool(1.0), oemBefore, work);
+            }
+            finally
+            {
+                Input.Materials();
+            }
+
+            // The cycle ends after its rates; the script's end follows it.
+            XElement cycle = Assert.Single(root.Elements("cycle"));
+            Assert.Equal("1200", (string)cycle.Element("rates").Element("feed"));
+            Assert.Null(cycle.Element("tool"));
         }
     }
 }
