@@ -77,10 +77,11 @@ namespace DentalCAM.ViewModels.Module
             writer.WriteLine(AddTab(3) + "<rapid_feed_rate>100</rapid_feed_rate>");
             writer.WriteLine(AddTab(2) + "</feed_rate_advanced>");
             // When the material uses the grinding strategy and the first front tooth cavity flag
-            // is set, the method returns right after the rates block, so no tool, gouge checks,
-            // pattern, links, spindle or closing cycle tag are written by this method.
+            // is set, the cycle is closed right after the rates block and the method returns, so
+            // no tool, gouge checks, pattern, links or spindle are written by this method.
             if (Material.MaterialUseGrindingStrategy(Nesting.GetMaterialID(-1, true)) == true && W.GetIsFrontToothCavity(1) == 1)
             {
+                writer.WriteLine(AddTab(1) + "</cycle>");
                 return;
             }
             float toolRadius;

@@ -140,15 +140,17 @@ namespace DentalCAM.Tests.Files
             Assert.Equal(("750.5", "3002"), ((string)cycle.Element("rates").Element("plunge"), (string)cycle.Element("rates").Element("retract")));
         }
 
-        [Fact]
-        public void UndercutRoughingOfAFrontToothCavityInAGrindingMaterialIsAClosedCycle()
+        [Theory]
+        [InlineData(30)] // undercut roughing
+        [InlineData(0)] // roughing
+        public void RoughingOfAFrontToothCavityInAGrindingMaterialIsAClosedCycle(int type)
         {
             string oemBefore = DemoMachineWithBlank();
             Material.GetMaterials().Single(m => m.camMaterialCode == "7").strategyType = ParameterAddresses.CAMStrategyType.DiscGrinding;
             var work = new Work();
             work.SetIsFrontToothCavity(1, 1);
 
-            FB step = Step((FbMW.X_Typ, 30), (FbMW.X_Number, "U30"), (FbMW.X_FBName, "R30_0"), (FbMW.X_VS, 1200));
+            FB step = Step((FbMW.X_Typ, type), (FbMW.X_Number, "U30"), (FbMW.X_FBName, "R30_0"), (FbMW.X_VS, 1200));
             XElement root;
             try
             {
