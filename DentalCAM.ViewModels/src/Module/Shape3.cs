@@ -17,7 +17,7 @@ namespace DentalCAM.ViewModels.Module
             using (StreamReader Layer = new StreamReader(File.Open(FileName, FileMode.Open, FileAccess.Read, FileShare.Read)))
             {
                 LayerChars = "3Shape";
-                using (BinaryWriter STLfile = new BinaryWriter(File.Open(MergeFile, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Write)))
+                using (BinaryWriter STLfile = new BinaryWriter(File.Open(MergeFile, FileMode.Create, FileAccess.Write, FileShare.Write)))
                     {
                     int TotalFacets = 0;
                     STLfile.Write(System.Text.Encoding.ASCII.GetBytes(LayerChars.PadRight(80)));
@@ -28,7 +28,7 @@ namespace DentalCAM.ViewModels.Module
                         if (str.EndsWith(".stl", StringComparison.Ordinal)
                             && !str.EndsWith("_E.stl", StringComparison.Ordinal)
                             && !str.EndsWith("_H.stl", StringComparison.Ordinal))
-                            CopySTL(PathName + "\\" + str, MergeFile, ref TotalFacets);
+                            CopySTL(PathName + "\\" + str, STLfile, ref TotalFacets);
                     }
                     STLfile.Seek(80, SeekOrigin.Begin);
                     STLfile.Write(TotalFacets);
@@ -36,7 +36,7 @@ namespace DentalCAM.ViewModels.Module
             }
         }
 
-        private static void CopySTL(String STLname, String fileName, ref int C)
+        private static void CopySTL(String STLname, BinaryWriter STLfile, ref int C)
         {
             tdFe[] STLList;
             MeldeRix.ColoredMeshf STLMesh;
@@ -53,7 +53,13 @@ namespace DentalCAM.ViewModels.Module
                 }
             }
 
-            MW_DataGen.WriteSTL(fileName, tdFeUtils.ToMesh(list, false));
+            // The facets go into the merge file the caller holds open, after those of the parts before.
+            foreach (tdFe fe in list)
+            {
+                foreach (float value in new[] { fe.NormalX, fe.NormalY, fe.NormalZ, fe.Point1X, fe.Point1Y, fe.Point1Z, fe.Point2X, fe.Point2Y, fe.Point2Z, fe.Point3X, fe.Point3Y, fe.Point3Z })
+                    STLfile.Write(value);
+                STLfile.Write(fe.Color);
+            }
         }
     }
 }

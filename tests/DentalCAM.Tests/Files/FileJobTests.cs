@@ -84,6 +84,22 @@ namespace DentalCAM.Tests.Files
             MW_DataGen.SaveFieldInFile(ref empty, file);
             Assert.False(File.Exists(file));
         }
+
+        [Fact]
+        public void MergedThreeShapeCaseHoldsTheTrianglesOfEveryListedPart()
+        {
+            string folder = Input.Folder();
+            var upper = new[] { new tdFe(), Input.Triangle(1, 2, 3, 4) };
+            var lower = new[] { new tdFe(), Input.Triangle(-1, 2, 0, 0), Input.Triangle(5, -6, 7, 0) };
+            MW_DataGen.SaveFieldInFile(ref upper, folder + "\\upper.stl");
+            MW_DataGen.SaveFieldInFile(ref lower, folder + "\\lower.stl");
+            File.WriteAllLines(folder + "\\case.3ShapeCAM", new[] { "upper.stl", "lower.stl" });
+
+            Shape3.MergeFile(folder + "\\case.3ShapeCAM");
+
+            Assert.Equal(1, MW_DataGen.ReadSTL(ApplicationInfo.UserDataPath + "\\STLimp\\STLvs.stl", out tdFe[] read, out _));
+            Assert.Equal(new[] { upper[1], lower[1], lower[2] }, read.Skip(1));
+        }
     }
 
     [Collection("Core")]
