@@ -42,12 +42,12 @@ namespace DentalCAM.ViewModels.Module
                     GlobalV.S[Set.LatestOEMDatabaseUpdate].SetValue(Math.Floor(DateTime.Now.ToOADate()), 0);
                 }
 
-                // The update message is sent before UpdateOEM runs, and it is sent even when
-                // either list is null.
-                Mediator.Instance.Send("MainOEMDatabaseUpdated", null);
                 // With a null list, UpdateOEM keeps the previous OEMDatabase, so the machine store
                 // below works on the old data.
                 UpdateOEM(machines, customers, true);
+                // The update message is sent after UpdateOEM, so listeners read the new data; it
+                // is sent even when either list is null.
+                Mediator.Instance.Send("MainOEMDatabaseUpdated", null);
                 if (machineStore != null)
                 {
                     await machineStore.UpdateMachineStatus(licenseService);

@@ -191,6 +191,23 @@ namespace DentalCAM.Tests.Core
         }
 
         [Fact]
+        public async Task OemLoadTellsItsListenersWhenTheNewDataIsInPlace()
+        {
+            OEM_DB seen = null;
+            Mediator.Instance.Register("MainOEMDatabaseUpdated", (Action<object>)(_ => seen = OEM.Instance.OEMDatabase));
+            try
+            {
+                await OEM.Instance.LoadOEM(new LicenseService(), null);
+            }
+            finally
+            {
+                Mediator.Instance.Unregister("MainOEMDatabaseUpdated");
+            }
+            Assert.NotNull(seen);
+            Assert.Same(OEM.Instance.OEMDatabase, seen);
+        }
+
+        [Fact]
         public void CalculationRunReadsTheOemDataTheMainProgramSaved()
         {
             var oem = Guid.NewGuid();
