@@ -276,7 +276,7 @@ namespace DentalCAM.ViewModels.Module
 		public bool TryGetParameter(short paramIndex, out object value)
 		{
 			value = iP[paramIndex];
-            return value == null;
+            return value != null;
 		}
         public object GetParameter(short Pindex)
         {

@@ -212,6 +212,21 @@ namespace DentalCAM.Tests.Core
     }
 
     [Collection("Core")]
+    public class WorkTests
+    {
+        [Fact]
+        public void TryGetParameterAnswersTrueWithTheValueOnlyForASetSlot()
+        {
+            var work = new Work();
+            work.SetParameter(ParameterAddresses.WorkConstants.Nest_MMill, 1);
+            Assert.True(work.TryGetParameter(ParameterAddresses.WorkConstants.Nest_MMill, out object value));
+            Assert.Equal(1, value);
+            Assert.False(work.TryGetParameter(ParameterAddresses.WorkConstants.Nest_WorkFolderName, out value));
+            Assert.Null(value);
+        }
+    }
+
+    [Collection("Core")]
     public class LicenceTests
     {
         [Fact]
