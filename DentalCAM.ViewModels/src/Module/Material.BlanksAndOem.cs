@@ -125,8 +125,8 @@ namespace DentalCAM.ViewModels.Module
 			List<(int, float)> layerPercentPairs = new List<(int, float)>();
 			var m = GetMaterialIndex(id);
 
-			// If no colour matches colorValue, this stays the default value and the Discs access
-			// below goes through that default.
+			// If no colour matches colorValue, this stays the default value, whose lists are null,
+			// and an empty layer list is returned.
 			Material.Color currentColor = default(Material.Color);
 
 			for (int i = 0; i < M[m].materialColours.Count; i++)
@@ -141,7 +141,7 @@ namespace DentalCAM.ViewModels.Module
 
 			// Disc layers are used in preference to block layers; the block list is only read when
 			// the colour has no discs.
-			if (currentColor.Discs.Count != 0)
+			if (currentColor.Discs?.Count > 0)
 			{
 				for (int i = 0; i < currentColor.Discs.Count; i++)
 				{
@@ -165,7 +165,7 @@ namespace DentalCAM.ViewModels.Module
 				}
 			}
 
-			else if (currentColor.Blocks.Count != 0)
+			else if (currentColor.Blocks?.Count > 0)
 			{
 				for (int i = 0; i < currentColor.Blocks.Count; i++)
 				{

@@ -95,6 +95,13 @@ namespace DentalCAM.Tests.Core
         }
 
         [Fact]
+        public void LayersOfAColourTheMaterialLacksAreNone()
+        {
+            Files.Input.Materials();
+            Assert.Empty(Material.GetMaterialLayers(7, "14 mm", "", "A2"));
+        }
+
+        [Fact]
         public void CopiedMaterialIsReadBackWithTheOthersAtTheNextLoadAndTheSourceKeepsItsName()
         {
             Files.Input.Materials();
