@@ -142,6 +142,22 @@ namespace DentalCAM.Tests.Files
             Assert.True(cipher.Length > 25);
         }
 
+        [Theory]
+        [InlineData(21)] // copies the ready NC file PR<angle>.nc
+        [InlineData(22)] // writes the operator dialog record
+        public void CycleTypeWritesItsNcFileIntoTheCncFolderWhereItIsEncrypted(int type)
+        {
+            CycleWithTool41(out string cnc);
+            File.WriteAllText(MW_DataGen.GetMWDir() + "Input1\\PR1.nc", "G1 X1");
+            var step = new FB();
+            step.SetParameter(ParameterAddresses.HK.FbMW.X_Angle, new object[] { 1 });
+            step.SetParameter(ParameterAddresses.HK.FbMW.X_NC_Prename, new object[] { 3 });
+            var strategy = (CycleTypeStrategy)Activator.CreateInstance(typeof(CycleTypeStrategy).Assembly.GetType(typeof(CycleTypeStrategy).FullName + type));
+
+            Assert.True(new CycleTypeStrategyProcessor(strategy).Process(1, 12, step, cnc, null, null, null, 0, new LicenseService()));
+            Assert.True(Convert.FromBase64String(File.ReadAllText(cnc + "\\W1B12.txt")).Length > 5);
+        }
+
         [Fact]
         public void CycleFileOfAnEarlierLongerRunIsReplacedByTheToolChangeAlone()
         {

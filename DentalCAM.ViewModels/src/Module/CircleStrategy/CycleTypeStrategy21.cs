@@ -28,15 +28,14 @@ namespace DentalCAM.ViewModels.Module.CircleStrategy
             float Zmat,
             ILicenseService licenseService)
         {
-            // Unlike type 11, the target path is prefixed with the transfer folder setting and the
-            // source file is PR plus the angle.
+            // As for type 11 the target lies in the CNC folder, which already lies in the transfer
+            // folder; the source file is PR plus the angle.
             File.Copy(
                 MW_DataGen.GetMWDir() + "Input"
                 + workNumber + "\\PR"
                 + fB.GetParameter(ParameterAddresses.HK.FbMW.X_Angle)?.ToString()
                 + ".nc",
-                GlobalV.S[ParameterAddresses.HK.Set.TransferFolder].GetVal()?.ToString()
-                + CNCFolder + "\\"
+                CNCFolder + "\\"
                 + Transfer.GetNCFileName(
                     workNumber,
                     cycleNumber));

@@ -27,10 +27,10 @@ namespace DentalCAM.ViewModels.Module.CircleStrategy
             float Zmat,
             ILicenseService licenseService)
         {
-            // The NC path is built with the transfer folder prefix; the dialog gets FB by
-            // reference and may change it.
+            // The NC file lies in the CNC folder, where the processor encrypts it; the dialog gets
+            // FB by reference and may change it.
             MW_Repost.PostUserDialog(
-                GlobalV.S[ParameterAddresses.HK.Set.TransferFolder].GetVal()?.ToString() + CNCFolder + "\\" + Transfer.GetNCFileName(workNumber, cycleNumber),
+                CNCFolder + "\\" + Transfer.GetNCFileName(workNumber, cycleNumber),
                 ref fB);
 
             // Always true; nothing here reports failure.

@@ -64,8 +64,7 @@ namespace DentalCAM.ViewModels.Module.CircleStrategy
             string CNCFolder)
         {
             string name = Transfer.GetNCFileName(workNumber, cycleNumber);
-            // Reading throws if the NC file is missing, which happens when a strategy writes it
-            // elsewhere, e.g. under the transfer folder prefix.
+            // Reading throws if the NC file is missing.
             byte[] rawBytes = File.ReadAllBytes(CNCFolder + "\\" + name);
             string encryptedString = licenseService.EncryptJobSegment((TaltetraVersion)Constants.Version, rawBytes);
             // The plain NC file is overwritten with its encrypted text; calling this twice would
