@@ -370,10 +370,10 @@ namespace DentalCAM.ViewModels.Module
 
       else if (ID >= 100 & ID < 200)
       {
-        // Without shapes, one reference point is built from MatID and ID alone. In that case
-        // shapes stays null when it is indexed later in this branch.
+        // Without shapes, the one block is built from MatID, ID and h alone. It keeps
+        // BlockPosition 0, the number the block preview writes its mesh under.
         if (shapes == null)
-          GetRefPointsOfBlank(new List<Blank.Shape>() { new Blank.Shape() { MaterialID = MatID, BlankID = ID } }, out RP);
+          GetRefPointsOfBlank(shapes = new List<Blank.Shape>() { new Blank.Shape() { MaterialID = MatID, BlankID = ID, BlankHeight = h } }, out RP);
         else
         {
           GetRefPointsOfBlank(shapes, out RP);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using DentalCAM.Utils;
@@ -40,6 +41,32 @@ namespace DentalCAM.Tests.Files
             JToken savedWork = saved["works"].Single();
             // Numbers are stored in thousandths.
             Assert.Equal((12500, -3250, "W001"), ((int)savedWork["Nest_TranslationX"], (int)savedWork["Nest_TranslationY"], (string)savedWork["Nest_WorkFolderName"]));
+        }
+
+        [Fact]
+        public void SingleBlockBlankWithoutShapesIsBuiltFromThePreviewBlock()
+        {
+            File.WriteAllText(ApplicationInfo.UserDataPath + "\\Materials.json", @"{ ""BlockSizes"": [ { ""Id"": ""00000000-0000-0000-0000-000000000100"",
+                  ""Code"": 100, ""X"": 15500, ""Y"": 14500, ""Z"": 18000 } ], ""Materials"": [
+                { ""Id"": ""00000000-0000-0000-0000-000000000012"", ""CAMMaterialCode"": ""12"", ""Name"": ""Glass ceramic"", ""Group"": 1, ""Subgroup"": 1,
+                  ""Shape"": 2, ""StrategyType"": 1, ""GenericMaterial"": false, ""MachineModels"": [ { ""MachineModelCode"": ""8"" } ] } ] }");
+            Assert.True(Material.GetMaterial());
+            string folder = Input.Folder();
+            // The block preview's mesh, and the one block the block panel holds.
+            Directory.CreateDirectory(Path.Combine(ApplicationInfo.UserDataPath, "Blanks"));
+            var block = new[] { new tdFe(), Input.Triangle(0, 0, 1, 3) };
+            MW_DataGen.SaveFieldInFile(ref block, Path.Combine(ApplicationInfo.UserDataPath, "Blanks", "Block0.stl"));
+            Minidiator.Register("BlockWorkflowGetNumberOfBlocks", parameter => 1);
+            try
+            {
+                Assert.True(Material.GenerateBlank(folder, 12, 100, "", 18, null, null, new List<float>(), "Blank.stl"));
+            }
+            finally
+            {
+                Minidiator.Unregister("BlockWorkflowGetNumberOfBlocks");
+            }
+            Assert.Equal(1, MW_DataGen.ReadSTL(folder + "\\Blank.stl", out tdFe[] blank, out _));
+            Assert.Equal(2, blank.Length);
         }
 
         [Fact]
