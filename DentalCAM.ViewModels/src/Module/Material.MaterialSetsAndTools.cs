@@ -511,77 +511,83 @@ namespace DentalCAM.ViewModels.Module
             string fileDirectory = Path.Combine(ApplicationInfo.UserDataPath, "MST\\");
 
             // The current files are backed up and the folder emptied, so every file rewritten
-            // below starts empty; files of materials not in M are restored from the backup
-            // afterwards.
+            // below starts empty; the files not rewritten, such as those of materials not in M,
+            // are restored from the backup afterwards, also when a write fails.
             Transfer.CopyFolder(fileDirectory, fileDirectoryTMP);
             Transfer.ClearFolder(fileDirectory);
 
-            for (short i = 0; i < M.Count; i++)
+            try
             {
-                string formattedName;
-                if (M[i].materialHasGrinding)
+                for (short i = 0; i < M.Count; i++)
                 {
-                    if (M[i].isGrinding)
+                    string formattedName;
+                    if (M[i].materialHasGrinding)
                     {
-                        // Grinding
-                        formattedName = fileDirectory + "\\MS_" + M[i].camMaterialCode + "#2.msv";
-                    }
-                    else
-                    {
-                        // Firing
-                        formattedName = fileDirectory + "\\MS_" + M[i].camMaterialCode + "#1.msv";
-                    }
-                }
-                else
-                {
-                    formattedName = fileDirectory + "\\MS_" + M[i].camMaterialCode + ".msv";
-                }
-                // Only the bare file name is kept, to compare with the backup names further down.
-                validFiles.Add(formattedName.Substring(formattedName.LastIndexOf("\\") + 1));
-
-                using (StreamWriter sw = IOStreamHelper.CreateWriter(formattedName, FileShare.None))
-                {
-                    string caviTeleLine = string.Empty;
-                    // Parameters are numbered from 1 to NumP inclusive, matching the numbers
-                    // ReadMSV parses.
-                    for (short j = 1; j <= ParameterAddresses.HK.Set.MS.NumP; j++)
-                    {
-                        if (j == ParameterAddresses.HK.Set.MS.FavoriteHeightDimensionPairs)
+                        if (M[i].isGrinding)
                         {
-                            if (M[i].MS.P[j] != null && M[i].MS.P[j] is List<(int, string)>)
-                            {
-                                caviTeleLine = "$" + j + "$" + ExtractFavoriteHeightDimensionString(i, j) + "$";
-                            }
-                            else
-                            {
-                                caviTeleLine = "$" + j + "$0$";
-                            }
+                            // Grinding
+                            formattedName = fileDirectory + "\\MS_" + M[i].camMaterialCode + "#2.msv";
                         }
                         else
                         {
-                            // Numeric values are written times 1000 to match the division in
-                            // ReadMSV, e.g. 0.05 is written as 50.
-                            caviTeleLine = "$" + j + "$" + (GetMSP(i, j) * 1000.0f) + "$";
+                            // Firing
+                            formattedName = fileDirectory + "\\MS_" + M[i].camMaterialCode + "#1.msv";
                         }
+                    }
+                    else
+                    {
+                        formattedName = fileDirectory + "\\MS_" + M[i].camMaterialCode + ".msv";
+                    }
+                    // Only the bare file name is kept, to compare with the backup names further down.
+                    validFiles.Add(formattedName.Substring(formattedName.LastIndexOf("\\") + 1));
 
-                        if (caviTeleLine != "0$")
+                    using (StreamWriter sw = IOStreamHelper.CreateWriter(formattedName, FileShare.None))
+                    {
+                        string caviTeleLine = string.Empty;
+                        // Parameters are numbered from 1 to NumP inclusive, matching the numbers
+                        // ReadMSV parses.
+                        for (short j = 1; j <= ParameterAddresses.HK.Set.MS.NumP; j++)
                         {
-                            sw.WriteLine(caviTeleLine);
+                            if (j == ParameterAddresses.HK.Set.MS.FavoriteHeightDimensionPairs)
+                            {
+                                if (M[i].MS.P[j] != null && M[i].MS.P[j] is List<(int, string)>)
+                                {
+                                    caviTeleLine = "$" + j + "$" + ExtractFavoriteHeightDimensionString(i, j) + "$";
+                                }
+                                else
+                                {
+                                    caviTeleLine = "$" + j + "$0$";
+                                }
+                            }
+                            else
+                            {
+                                // Numeric values are written times 1000 to match the division in
+                                // ReadMSV, e.g. 0.05 is written as 50.
+                                caviTeleLine = "$" + j + "$" + (GetMSP(i, j) * 1000.0f) + "$";
+                            }
+
+                            if (caviTeleLine != "0$")
+                            {
+                                sw.WriteLine(caviTeleLine);
+                            }
                         }
                     }
                 }
             }
-
-            string[] filesToDelete = Directory.GetFiles(fileDirectoryTMP);
-
-            foreach (string file in filesToDelete)
+            finally
             {
-                string fileName = file.Substring(file.LastIndexOf("\\") + 1);
-                if (!validFiles.Contains(fileName))
+                string[] filesToDelete = Directory.GetFiles(fileDirectoryTMP);
+
+                foreach (string file in filesToDelete)
                 {
-                    // Files that were not rewritten, such as other material codes, are copied
-                    // back; rewritten ones are not, so the new content is kept.
-                    File.Copy(file, fileDirectory + fileName);
+                    string fileName = file.Substring(file.LastIndexOf("\\") + 1);
+                    if (!validFiles.Contains(fileName) && !File.Exists(fileDirectory + fileName))
+                    {
+                        // Files that were not rewritten, such as other material codes, are copied
+                        // back; rewritten ones are not, so the new content is kept, nor are files
+                        // the emptying could not delete (e.g. a locked one), which kept their content.
+                        File.Copy(file, fileDirectory + fileName);
+                    }
                 }
             }
 
