@@ -95,6 +95,13 @@ namespace DentalCAM.Tests.Core
         }
 
         [Fact]
+        public void LayersOfAColourTheMaterialLacksAreNone()
+        {
+            Files.Input.Materials();
+            Assert.Empty(Material.GetMaterialLayers(7, "14 mm", "", "A2"));
+        }
+
+        [Fact]
         public void CopiedMaterialIsReadBackWithTheOthersAtTheNextLoadAndTheSourceKeepsItsName()
         {
             Files.Input.Materials();
@@ -225,6 +232,21 @@ namespace DentalCAM.Tests.Core
                 GlobalV.AutoCalc = 0;
             }
             Assert.Equal("Calc Mill", OEM.Instance.Seriesname(7));
+        }
+    }
+
+    [Collection("Core")]
+    public class WorkTests
+    {
+        [Fact]
+        public void TryGetParameterAnswersTrueWithTheValueOnlyForASetSlot()
+        {
+            var work = new Work();
+            work.SetParameter(ParameterAddresses.WorkConstants.Nest_MMill, 1);
+            Assert.True(work.TryGetParameter(ParameterAddresses.WorkConstants.Nest_MMill, out object value));
+            Assert.Equal(1, value);
+            Assert.False(work.TryGetParameter(ParameterAddresses.WorkConstants.Nest_WorkFolderName, out value));
+            Assert.Null(value);
         }
     }
 
