@@ -985,10 +985,10 @@ namespace DentalCAM.ViewModels
 
         /// <summary>
         /// Turns the preview cover into the final hole. 36 screen-space hit tests on a circle of
-        /// the chosen diameter around the viewport center find the surface, and each rim point
-        /// whose sample hit is pushed along the axis to that depth. On side 1 a cap (DZ) may also
-        /// be added. The files BD&lt;n&gt;, BVV&lt;n&gt;, BV&lt;n&gt; and optionally DZ&lt;n&gt;
-        /// are written, and the drilling is appended to the list. n is the list count plus 1.
+        /// the chosen diameter around the viewport center find the surface, and each rim point whose
+        /// sample hit is pushed along the axis to that depth. On side 1 a cap (DZ) may also be added. The files
+        /// BD&lt;n&gt;, BVV&lt;n&gt;, BV&lt;n&gt; and optionally DZ&lt;n&gt; are written, and the
+        /// drilling is appended to the list. n is the list count plus 1.
         /// </summary>
         private DrillingsViewModel GenerateDrillVector()
         {
