@@ -1093,6 +1093,7 @@ namespace DentalCAM.ViewModels
             Module.MW_DataGen.SaveFieldInFile(ref DZZ, ApplicationInfo.UserDataPath + @"\DD.stl", false);
 
             Y1 = 1;
+            int firstHit = Array.IndexOf(DZ, (byte)1);
 
             for (I = 1; I <= AnzDP; ++I)
             {
@@ -1102,9 +1103,9 @@ namespace DentalCAM.ViewModels
                     continue;
                 plx[I] = (float)Math.Pow(Math.Pow(P[I].X - DfE[I].Point1X, 2) + Math.Pow(P[I].Y - DfE[I].Point1Y, 2) + Math.Pow(P[I].Z - DfE[I].Point1Z, 2), 0.5);
                 plx[I] -= 0.050f;
-                if (I == Array.IndexOf(DZ, (byte)1) || plx[I] > h[2])
+                if (I == firstHit || plx[I] > h[2])
                     h[2] = plx[I];
-                if (I == Array.IndexOf(DZ, (byte)1) || plx[I] < h[1])
+                if (I == firstHit || plx[I] < h[1])
                     h[1] = plx[I];
             }
 
