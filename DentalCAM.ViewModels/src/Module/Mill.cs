@@ -1028,7 +1028,8 @@ namespace DentalCAM.ViewModels.Module
 
         /// <summary>
         /// Runs the toolpath calculation for job folder 0. When MWcalc returns 0 it logs the error,
-        /// removes the work directory and returns early, so no protocol or timing is written.
+        /// removes the work directory and returns early, so no protocol or timing is written; when
+        /// MWcalc throws it logs the error and returns early as well.
         /// </summary>
         public static void MillFunc(MP Pr, ILicenseService licenseService)
         {
@@ -1086,6 +1087,7 @@ namespace DentalCAM.ViewModels.Module
             {
                 Main.DCCP(JobFolder, "Error: " + ex.Message);
                 ExternUI.Instance.ExocadsErrorLog("Error: " + ex.Message);
+                return;
             }
 
             for (short W = 1; W < WL.Length; W++)
@@ -1913,8 +1915,8 @@ namespace DentalCAM.ViewModels.Module
                         }
 
                         // On a protetic disk, only _PSM blocks are kept in the first job. In later
-                        // jobs the blocks must end in _PSM, and when ProteticDiskOklusal is 0 they
-                        // must also end in _PFZ.
+                        // jobs the _PSM blocks are dropped, and when ProteticDiskOklusal is 0 only
+                        // the blocks ending in _PFZ are kept.
                         if (Material.MaterialIsProteticDisk(MaterialID) == 1)
                         {
                             if (mGS.ProtDiskJobCount == 1)
@@ -1926,7 +1928,7 @@ namespace DentalCAM.ViewModels.Module
                             }
                             else
                             {
-                                if (FBName.Substring(FBName.Length - 4, 4) != "_PSM")
+                                if (FBName.Substring(FBName.Length - 4, 4) == "_PSM")
                                 {
                                     Use = 0;
                                 }
@@ -2134,10 +2136,10 @@ namespace DentalCAM.ViewModels.Module
                             if (Material.GetSpecialToolCavity(MaterialIndex) == 1)
                             {
                                 // With the special cavity tool, the tool number is moved to the
-                                // same tens group with unit digit 6. For example TNr 23 gives 2.3,
-                                // which rounds to 2 and becomes 26.
+                                // same tens group with unit digit 6. For example TNr 23 or 27 gives
+                                // 2.3 or 2.7, which floors to 2 and becomes 26.
                                 double ToolGroup = DL[Last].TNr / 10d;
-                                DL[Last].TNr = (short)(Math.Round(ToolGroup) * 10d + 6d);
+                                DL[Last].TNr = (short)(Math.Floor(ToolGroup) * 10d + 6d);
                             }
                         }
                     }

@@ -65,7 +65,7 @@ namespace DentalCAM.ViewModels.Module
                 ProcessStartInfo psi = new ProcessStartInfo
                 {
                     FileName = Process.GetCurrentProcess().MainModule.FileName,
-                    Arguments = "-autoCalc:" + dir + " -autoCalcID:2",
+                    ArgumentList = { "-autoCalc:" + dir, "-autoCalcID:2" },
                     CreateNoWindow = true,
                     UseShellExecute = false
 

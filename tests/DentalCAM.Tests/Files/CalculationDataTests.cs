@@ -255,4 +255,70 @@ namespace DentalCAM.Tests.Files
             Assert.Equal("MPS0C2.stl", inserts[2].FN_Curve);
         }
     }
+
+    [Collection("Core")]
+    public class MillFileListTests
+    {
+        /// <summary>
+        /// The rows GetFileFollowUpList gives for one work on a disc of the material in the given job: one step
+        /// per name, each switched on for every work type and on tool station 27.
+        /// </summary>
+        private static Mill.MillFileSet[] Rows(int materialId, byte job, params string[] names)
+        {
+            var blank = new Blank();
+            blank.Shapes.Add(new Blank.Shape { MaterialID = materialId, BlankHeight = 14 });
+            Nesting.SetBlank(blank);
+            string file = FP.GetFBName(materialId, 0);
+            File.WriteAllLines(file, names.SelectMany((name, i) => Enumerable.Range(1, FbMW.NumP).Select(slot => "$0$" + (i + 1) + "$" + slot + "$"
+                + (slot == FbMW.X_FBName ? name : slot == FbMW.X_WZGStation ? "27000" : slot == FbMW.X_Execute ? "1000" : "0") + "$")));
+            FP.GetFB(materialId);
+            File.Delete(file);
+            GlobalV.Mp = new MP();
+            GlobalV.Mp.SetCNCFolder(Input.Folder());
+            GlobalV.Mp.SetCNCFolder(Input.Folder());
+            GlobalV.Mp.AddWork();
+            byte jobBefore = Mill.mGS.ProtDiskJobCount;
+            Mill.mGS.ProtDiskJobCount = job;
+            Mill.MillFileSet[] rows = null;
+            try
+            {
+                Mill.GetFileFollowUpList(GlobalV.Mp, new short[] { 0, 1 }, ref rows);
+            }
+            finally
+            {
+                Mill.mGS.ProtDiskJobCount = jobBefore;
+            }
+            return rows;
+        }
+
+        [Fact]
+        public void SpecialCavityToolStaysInTheTensGroupOfTheStation()
+        {
+            Input.Materials();
+            short index = Material.GetMaterialIndex(7);
+            Material.SetMSP(index, ParameterAddresses.HK.Set.MS.SpecialToolCav, 1);
+            try
+            {
+                // Station 27 is in group 2, so the special tool is 26, not 36.
+                Assert.Equal(26, Rows(7, 1, "S10_CAV_180_SK")[1].TNr);
+            }
+            finally
+            {
+                Material.SetMSP(index, ParameterAddresses.HK.Set.MS.SpecialToolCav, 0);
+            }
+        }
+
+        [Fact]
+        public void LaterJobOnAProstheticDiscWithoutOcclusalMillingTakesItsPfzStep()
+        {
+            // Code 71 is a prosthetic disc; its occlusal setting stays 0.
+            File.WriteAllText(ApplicationInfo.UserDataPath + "\\Materials.json", @"{ ""BlockSizes"": [], ""Materials"": [
+                { ""Id"": ""00000000-0000-0000-0000-000000000071"", ""CAMMaterialCode"": ""71"", ""Name"": ""Denture"", ""Group"": 3, ""Subgroup"": 10,
+                  ""Shape"": 1, ""StrategyType"": 1, ""GenericMaterial"": false, ""MachineModels"": [ { ""MachineModelCode"": ""8"", ""StrategyId"": ""7000"" } ] } ] }");
+            Assert.True(Material.GetMaterial());
+
+            // The shell (_PSM) is milled in the first job only.
+            Assert.Equal(new short[] { 2 }, Rows(71, 2, "R10_PSM", "R10_PFZ").Skip(1).Select(row => row.BIndex));
+        }
+    }
 }

@@ -575,9 +575,9 @@ namespace DentalCAM.ViewModels.Module.CircleStrategy
             }
             catch (Exception e1)
             {
-                // Any copy failure is only traced; the caller carries on as if the files were
-                // saved.
+                // A copy failure is traced and passed on, so the calculation ends as failed.
                 ExceptionHandler.TraceException(e1);
+                throw;
             }
         }
 
