@@ -1566,13 +1566,15 @@ namespace DentalCAM.ViewModels
       this.MouseDownDuplicateCommand = new DelegateCommand((Action<object>) (parameter => this.OnMouseDownDuplicateCommandExecute()));
       this.MachineTypeSelectionChangedCommand = new DelegateCommand((Action<object>) (parameter => this.OnMachineTypeSelectionChanged()));
       this.CToolChangedCommand = new DelegateCommand((Action<object>) (parameter => this.OnCToolChanged()));
-      // An unrecognised entry gives -1, which Convert.ToByte rejects with an OverflowException.
+      // No selection or an unrecognised entry gives -1, which leaves the stored sequence as it is.
       this.ToolUsageSequenceSelectionChangedCommand = new DelegateCommand((Action<object>) (parameter =>
       {
         int value = this.SetToolUsageSequence(this.ToolUsageSequenceSelectedIndex);
         if (value >= 0)
+        {
           this._toolUsageSemanticValue = value;
-        this.UpdateJobDetailsComboBoxes(Convert.ToByte(value));
+          this.UpdateJobDetailsComboBoxes(Convert.ToByte(value));
+        }
       }));
       this.AddLabelForeground = (Brush) Brushes.Black;
       this.EditForeground = (Brush) Brushes.Black;
@@ -2007,9 +2009,9 @@ namespace DentalCAM.ViewModels
       this.InitializeDrillings(work, drillings);
       List<STLFileSelectionViewModel> stlFileSelectionViewModelList = this.STLSelectionList;
       STLFileSelectionViewModel selectionViewModel = new STLFileSelectionViewModel();
-      // IDs are "STL n" with n = list count + 1; OnQualityUpdatedForAll and
+      // IDs are "STL n" with n = the work's index; OnQualityUpdatedForAll and
       // OnDeleteSTLButtonPressed parse n back out of this text as the work number.
-      selectionViewModel.ID = "STL " + (this.STLSelectionList.Count + 1).ToString();
+      selectionViewModel.ID = "STL " + Module.GlobalV.Mp.GetWorkIndex(work).ToString();
       selectionViewModel.Material = "Zirconia";
       selectionViewModel.Height = Convert.ToSingle(Module.Format.GAS((object) zHeight, 1));
       selectionViewModel.STLSelectionVisibility = Visibility.Collapsed;
@@ -2960,7 +2962,7 @@ namespace DentalCAM.ViewModels
                     newWork.IsLocked = false;
                   }
                   DentalCAM.Utils.Minidiator.Send("PropertiesSTLSelectionListItemAdded", (object) newWork);
-                  DentalCAM.Utils.Minidiator.Send("STLFileSelectionQualityUpdated", (object) new object[2]{ (object) (Module.Nesting.GetBlank().NumberOfWorks - 1), newWork.GetParameter(ParameterAddresses.WorkConstants.Imp_Quality) });
+                  DentalCAM.Utils.Minidiator.Send("STLFileSelectionQualityUpdated", (object) new object[2]{ (object) (this.STLSelectionList.Count - 1), newWork.GetParameter(ParameterAddresses.WorkConstants.Imp_Quality) });
                   Module.MillTime.CalcMillTime(Module.Nesting.GetBlank());
                   if (restore && !clampPointsReset)
                   {
@@ -3040,8 +3042,7 @@ namespace DentalCAM.ViewModels
         this.SetWorksToolSelectionToMaterialDefault(workIndex);
       Module.World3D.Instance.ReloadBlankHolders(DentalCAM.Utils.Minidiator.Send("MainGetMainSimulator") as MeldeRix.CNCSim.Simulator);
       Module.World3D.Instance.SetStandardPerspective(DentalCAM.Utils.Minidiator.Send("MainGetMainVisualizer") as SimulatorVisualizer, (short) 0, blank.GetShape((short) 0).MaterialID, (byte) 0, false, 0.0f, 0.0f, 0.0f, 0.0f, seriesIndex, (short) 0);
-      // Without force, this keeps an existing ToolsList.
-      this.InitializeToolViewModels();
+      this.InitializeToolViewModels(true);
     }
 
     private void OnCToolChanged()
@@ -3080,7 +3081,7 @@ namespace DentalCAM.ViewModels
         }
         Module.Material.DefineBarScroll(materialId);
         this.UpdateExistingPins();
-        this.InitializeToolViewModels();
+        this.InitializeToolViewModels(true);
       }
       catch
       {

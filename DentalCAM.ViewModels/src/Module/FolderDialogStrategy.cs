@@ -29,10 +29,10 @@ namespace DentalCAM.ViewModels.Module
                     else
                         dialog.Title = Constants.Appl;
                     dialog.InitialDirectory = InitDir;
-                    // NewDir is set only for Style 1 and OK; otherwise it keeps its incoming
+                    // NewDir is set for Style 0 or 1 and OK; otherwise it keeps its incoming
                     // value.
                     if (dialog.ShowDialog() == CommonFileDialogResult.Ok)
-                        if(Style == 1)
+                        if(Style == 0 || Style == 1)
                             NewDir = dialog.FileName;
                 }
                 catch (Exception Exc)
