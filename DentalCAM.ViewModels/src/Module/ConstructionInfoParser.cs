@@ -125,6 +125,8 @@ namespace DentalCAM.ViewModels.Module
             // Tooth indices start at 2 because index 1 is used for the construction-file curves,
             // such as ED1 and DT1.
             int toothIndex = 2;
+            // Drill holes are numbered across all construction files, so none overwrites another.
+            int drillHoleIndex = 1;
 
 
             //文件不为空继续访问
@@ -135,7 +137,6 @@ namespace DentalCAM.ViewModels.Module
                 if (constructionFileElement != null)
                 {
                     XmlNodeList drillHoles = constructionFileElement.SelectNodes("DrillHoles/DrillHole");
-                    int drillHoleIndex = 1;
                     foreach (XmlNode item in drillHoles)
                     {
                         XmlNode drillHoleType = item.SelectSingleNode("HoleType");
@@ -149,7 +150,7 @@ namespace DentalCAM.ViewModels.Module
                         }
                     }
                     // This ED1 entry is written after the drill holes. With several construction
-                    // files, each later file overwrites the earlier keys.
+                    // files, each later file overwrites the earlier ED1.
                     ParseCurves(constructionFileElement, 1, 2);
                 }
                 _constructionFile = _constructionFile.NextSibling;

@@ -499,8 +499,8 @@ namespace DentalCAM.ViewModels.Module
                         {
                             // Triangles colored 3 and above are bar n - 2. For example, color 3
                             // goes to Steg1. Colors 0 and 1 belong to the work and are dropped. A
-                            // color of 2 or above the bar count would throw, and the error is only
-                            // traced.
+                            // color of 2 or above the bar count would throw, and the calculation
+                            // fails.
                             if (lTri[j].Color > 1)
                             {
                                 triangles[lTri[j].Color - 3].Add(lTri[j]);
@@ -514,6 +514,7 @@ namespace DentalCAM.ViewModels.Module
                     catch (Exception e)
                     {
                         ExceptionHandler.TraceException(e);
+                        throw;
                     }
                 }
                 if (File.Exists(InDir + "UserLabel.stl"))

@@ -732,9 +732,9 @@ namespace DentalCAM.ViewModels.Module
         }
 
         /// <summary>
-        /// NOY and NOX are passed by value, so the caller never sees these assignments.
+        /// Gives the material's block nesting offsets in NOY and NOX, or 0 where it has none.
         /// </summary>
-        public static void GetBlockNestingOffsets(short MatID, float NOY, float NOX)
+        public static void GetBlockNestingOffsets(short MatID, out float NOY, out float NOX)
         {
             NOY = 0f;
             NOX = 0f;

@@ -961,14 +961,14 @@ namespace DentalCAM.ViewModels.Module
             this.bars = new Dictionary<short, Steg3D>();
         }
         /// <summary>
-        /// savedBars is always set to null afterwards, so a second recovery has nothing to restore.
-        /// Errors during recovery are swallowed.
+        /// savedBars is always set to null afterwards, so a second recovery has nothing to restore
+        /// and keeps the bars as they are. Errors during recovery are swallowed.
         /// </summary>
         public void RecoverBarFromCache()
         {
             try
             {
-                this.bars = this.savedBars;
+                this.bars = this.savedBars ?? this.bars;
                 foreach (KeyValuePair<short, Steg3D> current in this.GetBars())
                 {
                     Steg3D value = current.Value;

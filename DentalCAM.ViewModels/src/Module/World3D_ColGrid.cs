@@ -313,7 +313,7 @@ namespace DentalCAM.ViewModels.Module
                 {
                     if (!blankShapes[shapeIdx].IsDeleted)
                     {
-                        Material.GetBlockNestingOffsets((short)blankShapes[shapeIdx].MaterialID, 0.0F, 0.0F);
+                        Material.GetBlockNestingOffsets((short)blankShapes[shapeIdx].MaterialID, out _, out _);
                         float blockWidth = 0.0F;
                         float blockLength = 0.0F;
                         Material.BlankIsMatrixBlank(0, blankShapes[shapeIdx].BlankID, ref blockWidth, ref blockLength);

@@ -248,6 +248,15 @@ namespace DentalCAM.Tests.Core
             Assert.False(work.TryGetParameter(ParameterAddresses.WorkConstants.Nest_WorkFolderName, out value));
             Assert.Null(value);
         }
+
+        [Fact]
+        public void SecondBarRecoveryKeepsTheBars()
+        {
+            var work = new Work();
+            work.RecoverBarFromCache();
+            work.RecoverBarFromCache();
+            Assert.Equal(0, work.BarCount());
+        }
     }
 
     [Collection("Core")]

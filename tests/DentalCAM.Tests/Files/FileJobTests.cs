@@ -303,6 +303,19 @@ namespace DentalCAM.Tests.Files
         }
 
         [Fact]
+        public void ScrewHolesOfEveryConstructionFileKeepTheirOwnCurves()
+        {
+            string hole = "<DrillHole><HoleType>ScrewHoleForPartAboveAbutment</HoleType><CurveTop><Vec3><x>{0}</x><y>0</y><z>0</z></Vec3></CurveTop></DrillHole>";
+            string file = "<ConstructionFile><DrillHoles>" + hole + "</DrillHoles></ConstructionFile>";
+            var xml = new System.Xml.XmlDocument();
+            xml.LoadXml("<ConstuctionInfo><ConstructionFileList>" + string.Format(file, 1) + string.Format(file, 2) + "</ConstructionFileList></ConstuctionInfo>");
+            var parser = new ConstructionInfoParser(xml);
+            parser.ParseCurvesTable("crown.stl");
+            Assert.Equal(new[] { "START_DT1", "1 0 0", "END_DT1", "START_DT2", "2 0 0", "END_DT2" },
+                parser.ToString().Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries));
+        }
+
+        [Fact]
         public void BLOcheckFindsTheTiltThatFlattensAnInclinedPart()
         {
             // A plate 20 wide in Y that rises 4 degrees along Y.
