@@ -106,8 +106,8 @@ namespace DentalCAM.ViewModels.Module
                 Machines.Clear();
                 BetaMachineCounter = 0;
 
-                // If a cloud call throws partway through, the list keeps only the machines added
-                // so far and the event is not raised.
+                // If a cloud call fails partway through, the list gets back the machines it held
+                // before and the event is not raised.
                 try
                 {
                     foreach (var rm in registeredMachines)
@@ -149,6 +149,12 @@ namespace DentalCAM.ViewModels.Module
                 catch (Exception ex)
                 {
                     ExceptionHandler.TraceException(ex);
+                    Machines.Clear();
+                    BetaMachineCounter = 0;
+                    foreach (var rm in registeredMachines)
+                    {
+                        AddMachine(rm);
+                    }
                 }
             }
         }
