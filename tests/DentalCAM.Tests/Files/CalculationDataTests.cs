@@ -214,9 +214,7 @@ namespace DentalCAM.Tests.Files
         {
             // GetFB looks at the nested blank's material after reading.
             Input.Materials();
-            var blank = new Blank();
-            blank.Shapes.Add(new Blank.Shape { MaterialID = 7, BlankHeight = 14 });
-            Nesting.SetBlank(blank);
+            Input.Disc(7);
             // Quality 0, step 1, parameter 5, then values for the first two work types only.
             string file = FP.GetFBName(7, 0);
             File.WriteAllText(file, "$0$1$5$2000$3000$" + Environment.NewLine);
@@ -235,9 +233,7 @@ namespace DentalCAM.Tests.Files
         public void ModelFitCurvesAreTakenOnlyWhenModelFittingAndRemainingSurfaceDiffer()
         {
             Input.Materials();
-            var blank = new Blank();
-            blank.Shapes.Add(new Blank.Shape { MaterialID = 7, BlankHeight = 14 });
-            Nesting.SetBlank(blank);
+            Input.Disc(7);
             var work = new Work();
             work.SetParameter(WorkConstants.Imp_IndicationType, 8); // a model-fit indication
             work.SetParameter(WorkConstants.C_NumModelFits, 2);
@@ -265,9 +261,7 @@ namespace DentalCAM.Tests.Files
         /// </summary>
         private static Mill.MillFileSet[] Rows(int materialId, byte job, params string[] names)
         {
-            var blank = new Blank();
-            blank.Shapes.Add(new Blank.Shape { MaterialID = materialId, BlankHeight = 14 });
-            Nesting.SetBlank(blank);
+            Input.Disc(materialId);
             string file = FP.GetFBName(materialId, 0);
             File.WriteAllLines(file, names.SelectMany((name, i) => Enumerable.Range(1, FbMW.NumP).Select(slot => "$0$" + (i + 1) + "$" + slot + "$"
                 + (slot == FbMW.X_FBName ? name : slot == FbMW.X_WZGStation ? "27000" : slot == FbMW.X_Execute ? "1000" : "0") + "$")));

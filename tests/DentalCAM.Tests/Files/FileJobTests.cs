@@ -44,6 +44,14 @@ namespace DentalCAM.Tests.Files
             Assert.True(Material.GetMaterial());
         }
 
+        /// <summary>Nests one 14 mm disc of the material, whose material GetFB and the step lists look at.</summary>
+        public static void Disc(int materialId)
+        {
+            var blank = new Blank();
+            blank.Shapes.Add(new Blank.Shape { MaterialID = materialId, BlankHeight = 14 });
+            Nesting.SetBlank(blank);
+        }
+
         public static tdFe Triangle(float x, float y, float z, short color)
         {
             return new tdFe
